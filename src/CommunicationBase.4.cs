@@ -1,0 +1,246 @@
+using System;
+using Crc32;
+using VisuPress;
+using VisuPress.Logging;
+using VisuPress.DataTransfer;
+
+namespace FtdiCommunication
+{
+    public partial class CommunicationBase
+    {
+        #region Query command methods
+        /// <summary>
+        /// Frame layout: 2-byte length (low byte first), command byte, 2-byte message id (low byte
+        /// first), then a CRC8 over all preceding bytes as the last byte.
+        /// </summary>
+        private byte[] CmdClearUserData()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            // DataLength is written low byte first; its upper bits beyond 16 are dropped.
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_CLEARUSERDATA[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            // The checksum covers every byte except the last, so it must be written after all
+            // other fields are set.
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdLoadUserData()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_LOADUSERDATA[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdSaveUserData()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_SAVEUSERDATA[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdGetFlashStorageStatus()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_GETFLASHSTORAGESTATUS[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdOverwriteFactoryDefaults()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_OVERWRITEFACTORYDEFAULTS[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdReadSensorAvg()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_READSENSORAVG[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdReadSensorRaw()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_READSENSORRAW[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        /// <summary>
+        /// Unlike the other builders, the whole CMD_SETVOLTAGE array is copied, and its length
+        /// enters the buffer size.
+        /// </summary>
+        private byte[] CmdSetVoltage(ushort voltage, ushort delay)
+        {
+            var cmdData = new byte[CMD_SETVOLTAGE.Length + CMD_COMMON_QUERYLEN + 1 + sizeof(ushort) + sizeof(ushort)];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            // Bytes 3 and 4 are overwritten below, so this layout stays consistent only while
+            // CMD_SETVOLTAGE is one byte long.
+            Buffer.BlockCopy(CMD_SETVOLTAGE, 0, cmdData, 2, CMD_SETVOLTAGE.Length);
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            // Voltage and delay follow the message id, each as 2 bytes low byte first, e.g. 0x1234
+            // gives 0x34 then 0x12.
+            cmdData[5] = (byte)voltage;
+            cmdData[6] = (byte)(voltage >> 8);
+            cmdData[7] = (byte)delay;
+            cmdData[8] = (byte)(delay >> 8);
+
+            // The CRC index equals the count of bytes it covers, i.e. the last slot, because the
+            // buffer is exactly one byte longer.
+            int cmdPartCRC = CMD_SETVOLTAGE.Length + CMD_COMMON_QUERYLEN + sizeof(ushort) + sizeof(ushort);
+
+            cmdData[cmdPartCRC] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdPartCRC)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdSetDisplayBrightness(byte brightnessPercentage)
+        {
+            // One extra payload byte shifts the CRC to index 6.
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1 + sizeof(byte)];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_SETDISPLAYBRIGHTNESS[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            // The percentage is sent unchecked, so values above 100 are passed to the device
+            // unchanged.
+            cmdData[5] = brightnessPercentage;
+
+            cmdData[6] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdGetDisplayBrightness()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_GETDISPLAYBRIGHTNESS[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdReadAmbientSensorRaw()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_READAMBIENTSENSORRAW[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdSetBluetooth(bool enable)
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1 + sizeof(byte)];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_SETBLUETOOTH[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            // The flag byte takes ENABLE_FLAG or DISABLE_FLAG, and the CRC moves to index 6.
+            cmdData[5] = enable ? ENABLE_FLAG : DISABLE_FLAG;
+
+            cmdData[6] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdGetBluetooth()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_GETBLUETOOTH[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdSetDebug(bool enable)
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1 + sizeof(byte)];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_SETDEBUG[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = enable ? ENABLE_FLAG : DISABLE_FLAG;
+
+            cmdData[6] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        private byte[] CmdGetDebug()
+        {
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
+            cmdData[0] = (byte)DataLength;
+            cmdData[1] = (byte)(DataLength >> 8);
+            cmdData[2] = CMD_GETDEBUG[0];
+            cmdData[3] = MessageIdLowByte;
+            cmdData[4] = MessageIdHighByte;
+            cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];
+
+            return cmdData;
+        }
+
+        #endregion
+
+        #region Command sender methods
+        #endregion
+    }
+}

@@ -1,0 +1,15 @@
+using VisuPress;
+using VisuPress.Logging;
+
+namespace FtdiCommunication
+{
+    public abstract partial class CommunicationBase
+    {
+        #region Sensor functions
+
+        #endregion
+
+        #region Sensor helper function
+        #endregion
+    }
+}

@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+
+namespace FtdiCommunication
+{
+    public abstract partial class CommunicationBase
+    {
+        #region BasicTransfer
+
+        #endregion
+    }
+}

@@ -1,0 +1,42 @@
+using System.Runtime.CompilerServices;
+using System.IO.Ports;
+using System.Windows;
+using System.Windows.Threading;
+using TT_FTD2XX_NET;
+using Crc32;
+using VisuPress;
+using VisuPress.Logging;
+using VisuPress.DataTransfer;
+
+namespace FtdiCommunication
+{
+    public abstract partial class CommunicationBase
+    {
+        #region Helper methods for data (de)serialization and checksum
+        #endregion
+
+        #region Device functions
+        #endregion
+
+        #region Measurement functions
+
+        #endregion
+
+        #region Power file functions
+        #endregion
+
+        #region Data handling helper method
+
+        #endregion
+
+        #region Query command methods
+        #endregion
+
+        #region Command sender methods
+
+        #endregion
+
+        #region Helper methods
+        #endregion
+    }
+}

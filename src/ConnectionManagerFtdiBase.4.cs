@@ -1,0 +1,1228 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using FTD2XX_NET;
+using Helpers;
+using DorroRix.Logging;
+
+namespace FtdiCommunication
+{
+  /// <summary>
+  /// Class implementing Protocol according to specification
+  /// </summary>
+  public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdiBase
+  {
+    #region Listen for Data
+
+    #region Properties
+
+    /// <summary>
+    /// Indicates wheter the port shall listen for data
+    /// </summary>
+    protected bool ShallListeningData { get; set; } = false;
+
+    /// <summary>
+    /// Indicates whether the port shall stop listening for data
+    /// </summary>  
+    protected bool ShallStopListeningData { get; set; } = true;
+
+    #endregion
+
+    #region Methods
+
+    /// <summary>
+    /// Stop listening for sensor data
+    /// </summary>
+    /// <returns>Returns if listening for data has stop</returns>
+    public virtual bool StopListeningData()
+    {
+      // Both flags together give three states: listening (true/false), paused (false/false) and
+      // stopped (false/true).
+      if (!this.ShallListeningData && this.ShallStopListeningData)
+      {
+        return true;
+      }
+      this.ShallListeningData = false;
+      this.ShallStopListeningData = true;
+      return this.ShallStopListeningData;
+    }
+
+    /// <summary>
+    /// Pause listenting for data
+    /// Like as stopping listening data, but also required for usage while 
+    /// index pages are access by HTTP
+    /// </summary>
+    /// <returns>Returns indicatation wheter listening for data has been paused</returns>
+    public virtual bool PauseListeningData()
+    {
+      // The state with both flags false means paused, as opposed to stopped, where
+      // ShallStopListeningData is true. Callers tell the two apart by that flag.
+      if (!this.ShallListeningData && !this.ShallStopListeningData)
+      {
+        return true;
+      }
+      this.ShallListeningData = false;
+      this.ShallStopListeningData = false;
+      return !this.ShallListeningData;
+    }
+
+    /// <summary>
+    /// Stores the information wheter data stream is reading from respective client or not
+    /// </summary>
+    protected bool[] DataStreamingStarted { get; set; }
+
+    /// <summary>
+    /// indicates wheter the reading of sensor value from a certain client shall stop
+    /// for a short period to allow writing, reading or executing motor commands, liek as move or home 
+    /// </summary>
+    protected bool[] ShallStopListeningDataFromClient { get; set; }
+
+    /// <summary>
+    /// Stops/unblock reading of sensor data from client for a certain connection (programmatically)
+    /// </summary>
+    /// <param name="nConnectionIndex">Connection index</param>
+    public virtual bool AllowListeningDataFromClient(int nConnectionIndex)
+    {
+      if (this.ShallStopListeningDataFromClient == null)
+        return false;
+
+      // Only indexes past the end are rejected. A negative index is not checked and throws on
+      // access.
+      if (nConnectionIndex > this.ShallStopListeningDataFromClient.Length - 1)
+        return false;
+
+      this.ShallStopListeningDataFromClient[nConnectionIndex] = false;
+      return !this.ShallStopListeningDataFromClient[nConnectionIndex];
+    }
+
+    /// <summary>
+    /// Checks wheter sensor data are accepted / updatable (not blocked for special 
+    /// operation, designed for a connection)
+    /// </summary>
+    /// <param name="nConnectionIndex">Connection index</param>
+    /// <returns>Returns indication wheter sensor data of client are accepted</returns>
+    public virtual bool IsClientAllowedListeningData(int nConnectionIndex)
+    {
+      if (this.ShallStopListeningDataFromClient == null)
+        return false;
+
+      if (nConnectionIndex > this.ShallStopListeningDataFromClient.Length - 1)
+        return false;
+
+      return !this.ShallStopListeningDataFromClient[nConnectionIndex];
+    }
+
+    /// <summary>
+    /// Stops/blocks reading of sensor data from client for a certain connection (programmatically)
+    /// </summary>
+    /// <param name="nConnectionIndex">Connection index</param>
+    /// <returns>Indicator wheter the sensor data of a client shall not be read anymore</returns>
+    public virtual bool StopListeningDataFromClient(int nConnectionIndex)
+    {
+      if (this.ShallStopListeningDataFromClient == null)
+        return false;
+
+      if (nConnectionIndex > this.ShallStopListeningDataFromClient.Length - 1)
+        return false;
+
+      this.ShallStopListeningDataFromClient[nConnectionIndex] = true;
+      return this.ShallStopListeningDataFromClient[nConnectionIndex];
+    }
+
+    #region Cancellation
+
+    /// <summary>
+    /// Used for cancellation on ListenToConnections() method, e.g. closing port
+    /// </summary>
+    public CancellationTokenSource ListenToConnectionsCancellationTokenSource { get; set; }
+
+    /// <summary>
+    /// Checks whether the ListenToConnections method has been requested for cancellation
+    /// </summary>
+    public bool IsListeningForDataCancellationRequested
+    {
+      get {
+        // Device not opening or already opened
+        if (this.ListenToConnectionsCancellationTokenSource == null)
+          return false;
+
+        return this.ListenToConnectionsCancellationTokenSource.IsCancellationRequested;
+      }
+    }
+
+    /// <summary>
+    /// Invoke cancellation request of infinite listening sensor data process
+    /// </summary>
+    /// <returns>idicates wheter cancellation has been requested</returns>
+    public virtual bool CancelListeningData()
+    {
+      // Cancel is only called if no cancellation was requested yet; the source is kept and not
+      // replaced here.
+      if (ListenToConnectionsCancellationTokenSource != null) {
+        if (!ListenToConnectionsCancellationTokenSource.IsCancellationRequested) {
+          ListenToConnectionsCancellationTokenSource.Cancel();
+        }
+      }
+
+      // The paused state (both flags false) also counts as listening, so a paused loop gets the
+      // same wait as a running one.
+      bool bWasListeningBeforeStop = false;
+      if (this.ShallListeningData || !this.ShallStopListeningData)
+        bWasListeningBeforeStop = true;
+      this.StopListeningData();
+
+      // Gives a running loop 50 ms to see the cleared flags before the result is checked.
+      if (bWasListeningBeforeStop)
+        Task.Delay(50).Wait();
+
+      // True only once the loop has left its listening state and the stop flag is set.
+      return !this.IsListeningForStreamData && this.ShallStopListeningData;
+    }
+
+    /// <summary>
+    /// Creates a new ListenToConnectionsCancellationTokenSource if port is open
+    /// </summary>
+    protected void ResetListenCancellationTokenSource()
+    {
+      // No source is created without devices or with a closed port, so callers that use .Token
+      // right after this call need a source left from earlier.
+      if (this.ftdiDeviceCount == 0)
+        return;
+
+      // Do not set cancellation on closed port (e.g. terminated while
+      // connecting)
+      if (this.SharedDevicePort == null)
+        return;
+
+      this.ListenToConnectionsCancellationTokenSource
+              = new CancellationTokenSource();
+
+      // A new token source also clears the stream-canceled state, so a restarted loop can poll
+      // again.
+      this.IsReadingStreamDataCanceled = false;
+    }
+
+    #endregion
+
+    #region ProcessDownloadDataCancellationTokenSource
+
+    /// <summary>
+    /// Used for cancellation of processing download data
+    /// </summary>
+    public CancellationTokenSource ProcessDownloadDataCancellationTokenSource { get; set; }
+
+    /// <summary>
+    /// Checks whether processing download data has been requested for cancellation
+    /// </summary>
+    public bool IsProcessDownloadDataCancellationRequested
+    {
+      get {
+        // Device not opening or already opened
+        if (this.ProcessDownloadDataCancellationTokenSource == null)
+          return false;
+
+        return this.ProcessDownloadDataCancellationTokenSource.IsCancellationRequested;
+      }
+    }
+
+    /// <summary>
+    /// Interrupts Firmware Update for all device nodes
+    /// (Shall interrupt ListenForRecordData())
+    /// </summary>
+    /// <returns></returns>
+    public virtual bool CancelProcessingDownloadData( )
+    {
+      if (this.ProcessDownloadDataCancellationTokenSource != null) {
+        if (!this.ProcessDownloadDataCancellationTokenSource.IsCancellationRequested) {
+          this.ProcessDownloadDataCancellationTokenSource.Cancel();
+        }
+        return this.ProcessDownloadDataCancellationTokenSource.IsCancellationRequested;
+      }
+      else
+        return false;      
+     }
+
+    /// <summary>
+    /// Creates a new ProcessDownloadDataCancellationTokenSource if port is open
+    /// </summary>
+    protected void ResetProcessingDownloadDataCancellationTokenSource()
+    {
+      if (this.ftdiDeviceCount == 0)
+        return;
+
+      // Do not set cancellation on closed port (e.g. terminated while connecting)
+      if (this.SharedDevicePort == null)
+        return;
+
+      this.ProcessDownloadDataCancellationTokenSource
+              = new CancellationTokenSource();
+    }
+
+    #endregion
+
+    /// <summary>
+    /// Poll data from all clients, one data set per client
+    /// </summary>
+    /// <returns>Returns indicator wheter reception of data has be processed or not</returns>
+    public async Task<bool> PollSensorValuesFromClients()
+    {
+      // Read of DataStream has been stopped
+      if (IsReadingStreamDataCanceled == true)
+        return false;
+
+      // Reading is started again if any client has not started streaming yet, not only when none
+      // has.
+      if ((this.DataStreamingStarted == null) || DataStreamingStarted.Any(x => !x))
+      {
+        if (StartDataReadingForAllClients() == false)
+          return false;
+      }
+
+      // Sync mode: each call reads one data set per client.
+      return await CheckNewPackagesFromClient(CommunicationMode.Sync);
+    }
+
+    #region Listen for Shared Connection Data Stream
+    
+    /// <summary>
+    /// Used for cancellation of ListenForConnectionData() method, e.g. for closing port
+    /// Cancellation shall be set additional for client / sensor direct read commands
+    /// </summary>
+    /// <param name="cancelToken">Cancellation token to set close request for listen method</param>    
+    protected async Task<bool> DirectReadStreamFromClients
+      (CancellationToken cancelToken, CommunicationMode communicationMode)
+    {
+      if (this.IsAtLeastOneDeviceConnected == false)
+        return false;
+
+      // ProcessDownloadDataCancellationTokenSource must be set before this is called, or this line
+      // throws. A cancellation already requested throws before any polling.
+      var processCancelToken = ProcessDownloadDataCancellationTokenSource.Token;
+      processCancelToken.ThrowIfCancellationRequested();
+
+      bool bResult = true;
+
+      // Adding Task to avoid deadlock on  ClientDataReceivedEvent.WaitAndReset() for 
+      // the case that cancellation is requested and ClientDataReceivedEvent has 
+      // never been set
+      Task.Delay(1);
+
+      try
+      {
+        bool bOldState = IsReadingStreamDataCanceled;       
+        IsReadingStreamDataCanceled = !await PollSensorValuesFromClients();
+        
+        // Raises ConnectionStatesChanged only on a change of the canceled state, not on every
+        // poll.
+        if (IsReadingStreamDataCanceled != bOldState) {
+          // Trigger after state change
+          ConnectionStatesChanged(this, EventArgs.Empty); // Empty = No Data!
+        }
+      }
+      catch (Exception ex)
+      {
+        bResult = false;
+        this.IsReadingStreamDataCanceled = true;
+        // Any failure during polling stops listening for data until it is started again.
+        this.ShallListeningData = false;
+      }
+      finally {
+        // Runs after success and after a caught exception, so a cancelled download always leaves
+        // this method by throwing OperationCanceledException.
+        processCancelToken.ThrowIfCancellationRequested();
+      }
+
+      return bResult;
+    }
+
+    /// <summary>
+    /// Indicator whether thread is waiting for data permanently
+    /// </summary>
+    public bool IsListeningForStreamData {
+      get {
+        // Both the request flag and the loop's own running flag must be set. Clearing
+        // ShallListeningData alone makes this false at once.
+        return (this.ShallListeningData && this.IsListeningForData);
+      }
+    }
+
+    /// <summary>
+    /// Indicator whether stream data stop flag to indicate reading has been finished
+    /// (e.g. not by closing the port)
+    /// </summary>
+    public bool IsReadingStreamDataCanceled {
+      // With no device connected this always reads true, so PollSensorValuesFromClients returns
+      // false at once.
+      get {
+        if (!this.IsAtLeastOneDeviceConnected)
+          return true;
+
+        return this._IsReadingStreamDataCanceled;
+      }
+      set {
+        this._IsReadingStreamDataCanceled = value;
+      }
+    }
+    
+    /// <summary>
+    /// EventHandle for ListenFor... methods to indicate, that thread has been started
+    /// </summary>
+    /// <remarks>
+    /// Required, because starting and assigning task is not atomic,
+    /// it takes a few time
+    /// </remarks>
+    private ManualResetEvent IsListenThreadStarted_Event => this._IsListenThreadStarted_Event;
+
+    /// <summary>
+    /// EventHandle to wait for the async communication listener while stopping it
+    /// </summary>
+    private ManualResetEvent IsListenAsyncCommunicationInitializedEvent => this._IsListenAsyncCommunicationInitializedEvent;
+
+    #endregion
+
+    #region Handling Async Communication (MasterDevice)
+
+    /// <summary>
+    /// Flag to indicate that starting of listening for asynchronuous communication has been requested
+    /// ((Do not start updates during first steps with connected device!)
+    /// </summary>
+    protected bool StartingListenForAsyncCommunication { get; set; }
+
+    /// <summary>
+    /// Indicator whether thread is waiting for data permanently
+    /// </summary>
+    protected bool IsListeningForAsyncCommunication { get; set; }
+
+    /// <summary>
+    /// Indicates wheter the port shall listen for data
+    /// </summary>
+    protected bool ShallListeningAsyncCommunication { get; set; }
+
+    /// <summary>
+    /// Indicates whether the port shall stop listening for data
+    /// </summary>
+    protected bool ShallStopListeningAsyncCommunication { get; set; }
+
+    /// <summary>
+    /// Lock object to avoid multi usage of async communication
+    /// </summary>
+    protected object AsyncDefaultCommunicationLock {
+      get {
+        return this._AsyncDefaultCommunicationLock;
+      }
+    }
+
+    /// <summary>
+    /// Indicates wheter listenning async communication thread has been finished
+    /// </summary>
+    protected bool IsListenAsyncCommunicationThreadFinished { get; set; }    
+
+    /// <summary>
+    /// Stores the information whether listening for commands has canceled or finished correctly
+    /// The stored information is reset on for each sendCommand start
+    /// </summary>
+    public bool IsAsyncCommunicationCanceled {
+      get {
+        if (!this.IsAtLeastOneDeviceConnected)
+          return true;
+
+        return this._IsAsyncCommunicationCanceled;
+      }
+      set {
+        this._IsAsyncCommunicationCanceled = value;
+      }
+    }
+
+    /// <summary>
+    /// Used for cancellation on ListenForAsyncCommunication() method, e.g. closing port
+    /// </summary>
+    public CancellationTokenSource ListenToAsyncCommunicationCancellationTokenSource { get; set; }
+
+    /// <summary>
+    /// Checks whether the ListenForAsyncCommunication method has been requested for
+    /// cancellation
+    /// </summary>
+    public bool IsListenToAsyncCommunicationCancellationRequested {
+      get {
+        // Device not opening or already opened
+        if (this.ListenToAsyncCommunicationCancellationTokenSource == null)
+          return false;
+
+        return this.ListenToAsyncCommunicationCancellationTokenSource.IsCancellationRequested;
+      }
+    }
+
+    /// <summary>
+    /// Invoke cancellation request of infinite listening async communication process
+    /// </summary>
+    /// <returns>idicates wheter cancellation has been requested</returns>
+    public virtual bool CancelListeningAsyncCommunication()
+    {
+      if (this.ListenToAsyncCommunicationCancellationTokenSource != null) {
+        if (!this.ListenToAsyncCommunicationCancellationTokenSource.IsCancellationRequested) {
+          this.ListenToAsyncCommunicationCancellationTokenSource.Cancel();
+        }
+      }
+      // Send request for thread to stop       
+      this.StopAsyncCommunication();
+
+      // True only once the listener has cleared IsListeningForAsyncCommunication, which
+      // StopAsyncCommunication may not have waited long enough for.
+      return !this.IsListeningForAsyncCommunication && this.ShallStopListeningAsyncCommunication == true;
+    }
+
+    /// <summary>
+    /// Creates a new ListenToAsyncCommunicationCancellationTokenSource if port is open
+    /// </summary>
+    protected void ResetListenToAsyncCommunicationCancellationTokenSource()
+    {
+      if (this.ftdiDeviceCount == 0)
+        return;
+
+      // Do not set cancellation on closed port (e.g. terminated while connecting)
+      if (this.SharedDevicePort == null)
+        return;
+
+      this.ListenToAsyncCommunicationCancellationTokenSource
+              = new CancellationTokenSource();
+
+      // A new token source also clears the canceled state, so a restarted listener does not report
+      // the previous cancellation.
+      this.IsAsyncCommunicationCanceled = false;
+    }
+
+    /// <summary>
+    /// Start listening for asynchronuous responses
+    /// (Indicate listener to start listening, does not wait for startup of thread!)
+    /// </summary>
+    /// <returns></returns>
+    public bool StartAsyncCommunication()
+    {
+      return this.Start_ListenToAsyncCommunication();
+    }
+
+    /// <summary>
+    /// Invokes a request to stop listening for asynchronuous responses
+    /// </summary>
+    /// <returns>If listening for asynchronuous communication has been stopped or not</returns>
+    public virtual bool StopAsyncCommunication()
+    {
+      // Already stopped: returns true without touching the event and without waiting.
+      if (!this.ShallListeningAsyncCommunication && this.ShallStopListeningAsyncCommunication)
+      {
+        return true;
+      }
+
+      // Blocking lock until event is set before Reset
+      this.IsListenAsyncCommunicationInitializedEvent.Reset();
+      this.ShallListeningAsyncCommunication = false;
+      this.ShallStopListeningAsyncCommunication = true;
+
+      Helpers.EventHandling.WaitForEvent(this.IsListenAsyncCommunicationInitializedEvent, TimeSpan.FromMilliseconds(200));
+      return this.ShallStopListeningAsyncCommunication;
+    }
+    
+    /// <summary>
+    /// Start listening for asynchronuous responses
+    /// (Also starts Thread if thread has aborted or is not running!)
+    /// (Allows to restart thread after ready with waiting for async responses)
+    /// </summary>
+    /// <returns></returns>
+    public virtual bool Start_ListenToAsyncCommunication()
+    {
+      if (this.SharedDevicePort == null)
+        return false;
+
+      bool isNewThreadRequired = false;
+      if (this.ListenForAsyncCommunicationTask == null) {
+        isNewThreadRequired = true;
+      } else if (this.ListenForAsyncCommunicationTask.Status == TaskStatus.RanToCompletion) {
+        isNewThreadRequired = true;
+      }
+
+      if (isNewThreadRequired == true)
+      {
+        this.ResetListenToAsyncCommunicationCancellationTokenSource();
+        // StartNew with an async delegate returns Task<Task>, so the stored task completes when
+        // the inner task is first returned, not when listening ends.
+        this.ListenForAsyncCommunicationTask
+                 = Task.Factory.StartNew<Task>(() => this.ListenForAsyncCommunication(), this.ListenToAsyncCommunicationCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+      }
+
+      // Set after the task may have started, so the loop waits for this flag before it listens.
+      // The wait below gives the listener up to 1 second to signal that it started.
+      this.ShallListeningAsyncCommunication = true;
+      Helpers.EventHandling.WaitForEvent(IsListenThreadStarted_Event, TimeSpan.FromMilliseconds(1000));
+      return this.IsListeningForAsyncCommunication;
+    }
+
+    /// <summary>
+    /// Method that cares of listening for asynchronuous responses.
+    /// Used to updated record data values, blocking motors on motions etc...
+    /// </summary>
+    public virtual async Task<bool> ListenForAsyncCommunication()
+    {
+      return true;
+    }
+    #endregion
+
+    #region Handling Streaming (SloveMaster / SlaveDevice)
+
+    /// <summary>
+    /// Start reading even if sensor data reading has been deactivated at moment
+    /// (Indicate listener to start reading, does not wait for startup of thread!)
+    /// </summary>
+    /// <returns></returns>
+    public bool StartSensorDataReading()
+    {
+      return this.Start_ListenSharedSensorConnectionForLiveData(false);
+    }
+
+    /// <summary>
+    /// Start reading even if sensor data reading has been deactivated at moment
+    /// (Also starts Thread if thread has aborted or is not running!)
+    /// (Allows to restart thread after ready with waiting for async responses)
+    /// </summary>
+    /// <param name="pollData">Set IsPollingData to true or false before starting the thread (update mode)</param>
+    /// <returns></returns>
+    public virtual bool Start_ListenSharedSensorConnectionForLiveData(bool pollData = true)
+    {
+      if (this.SharedDevicePort == null)
+        return false;
+
+      bool isNewThreadRequired = false;
+      // Polling mode is set before the task may start, so a new loop sees the requested mode from
+      // its first pass.
+      this.IsPollingData = pollData;
+
+      // A task is only replaced once it is missing or has run to completion. A faulted or
+      // cancelled task is not restarted here.
+      if (this.ListenForLiveDataTask == null) {
+        isNewThreadRequired = true;
+      } else if (this.ListenForLiveDataTask.Status == TaskStatus.RanToCompletion) {
+        isNewThreadRequired = true;
+      }
+
+      if (isNewThreadRequired == true)
+      {
+        // A fresh token source is created before the task starts, because the new task is started
+        // with that source's token.
+        this.ResetListenCancellationTokenSource();
+        this.ListenForLiveDataTask
+                 = Task.Factory.StartNew<Task>(() => this.ListenForLiveData(), this.ListenToConnectionsCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+      }
+
+      // The live-data flag is only raised with a connected device, so with none connected the task
+      // can start but stays idle.
+      if (this.IsAtLeastOneDeviceConnected) {
+        this.ShallListeningData = true;
+      }
+      return this.IsListeningForData;
+    }
+    
+    /// <summary>
+    /// Keep track of alive signals to allow reconnecting to a device
+    /// </summary>
+    protected DateTime?[] LastAliveSignalsFromClients { get; set; } = new DateTime?[0];
+
+    /// <summary>
+    /// Method for listening of sensor data (steams) permanently
+    /// </summary>
+    public virtual async Task<bool> ListenForLiveData()
+    {
+      // Return true, due to is abstract and has no own implementation
+      return true;
+    }
+
+    #endregion
+
+    #region Methods for Record Data Handling
+
+    /// <summary>
+    /// Save received record data to temp data file to reduce RAM usage for 
+    /// received data (each data package)
+    /// </summary>
+    protected bool StreamRecordRawDataIntoTempFile { get; set; } = false;
+    
+    /// <summary>
+    /// Array of temp file names, each for one client
+    /// </summary>
+    protected string[] RecordRawDataTempFile { get; set; }
+
+    /// <summary>
+    /// Write a data part to respective client record file
+    /// </summary>
+    /// <param name="clientIdx"></param>
+    /// <param name="packageBytes"></param>
+    /// <param name="packageLength"></param>    
+    /// <returns>Has writing of downloaded file finished?</returns>
+    protected async Task<bool> WriteExpectedRecordDataPart(int clientIdx, byte[] packageBytes, uint packageOffset, ushort packageLength)
+    {
+      // Dereferences the token source without a null check, so
+      // ResetProcessingDownloadDataCancellationTokenSource must have run before any record data is
+      // written.
+      if (this.ProcessDownloadDataCancellationTokenSource.Token.IsCancellationRequested) {
+        return false;
+      }
+
+      if (ExpectedRecordData == null) {
+        var strMsg = $"WriteExpectedRecordDataPart() failed: ExpectedRecordData == null";
+        Logger.LogError(strMsg);
+        return false;
+      }
+
+      bool isFinished = false;
+      if (StreamRecordRawDataIntoTempFile) {
+
+        // The temp file name array is sized from ExpectedFileParts, one slot per client, so
+        // ExpectedFileParts must already be set.
+        if (RecordRawDataTempFile == null)
+          this.RecordRawDataTempFile = new string[ExpectedFileParts.Length];
+
+        var availableSpace = RecordRawDataTempFile.DorroRixFileUtilProvider().IsEnoughFreeSpaceAvailable(ExpectedRecordData[clientIdx]);
+
+        if (!availableSpace.Success) {
+          return false;
+        }
+
+        this.RecordRawDataTempFile[clientIdx] = availableSpace.OutFile;
+        var writeSuccess = RecordRawDataTempFile.DorroRixFileUtilProvider().WriteFilePart(this.RecordRawDataTempFile[clientIdx], clientIdx, packageOffset , packageBytes);
+
+        if (!writeSuccess) {
+          return false;
+        }
+
+        // clientIdx is used to index arrays above, so a negative index would already have thrown
+        // before this test is reached.
+        isFinished = (clientIdx > -1) == true && //*
+                      ExpectedFileParts[clientIdx].Count == 0;
+
+        if (isFinished) {
+          // save temp zip file to final destination
+          var fileWriteSuccess = RecordRawDataTempFile.DorroRixFileUtilProvider().WriteTempFile(this.RecordRawDataTempFile[clientIdx], clientIdx, ExpectedRecordData[clientIdx], Helpers.AppFileSystem.AppPath);
+          if (!fileWriteSuccess)
+            return false;
+        }
+      }
+      else {
+
+        // Re-Assemble Downloaded File on package offset (written packages not continous, has gaps because of repetitions)
+        Array.Copy(packageBytes, 0, ExpectedRecordData[clientIdx], packageOffset, packageLength);
+        // The byte count grows by every written package, repeats included, so it can exceed the
+        // actual file size.
+        ReadCountRecordDataByteLength[clientIdx] = ReadCountRecordDataByteLength[clientIdx] + packageLength;
+        isFinished = (clientIdx > -1) == true && //*
+                            ExpectedFileParts[clientIdx].Count == 0;
+      }
+
+      // *: Even if file transfer is only last record file, dummy 'all' records file with -1 has been used
+      
+      // Best effort for transfering data, even if record file last package has been lost requests repetitions are not longer required)
+      if (isFinished) {
+
+        // Clearing the part list and marking success even when parts were lost means no retries
+        // are requested once the finish condition is met.
+        ExpectedFileParts[clientIdx].Clear();
+        FlashStorageStatesOfClients[clientIdx] = FlashStorageStatus.DownloadRecordDataSucceeded; // Info: ProcessFileTransferDataOK() does NOT any longer set to FlashStorageStatus.DownloadRecordDataSucceeded
+      }
+
+      return isFinished;
+    }
+
+    #endregion
+
+    #region Handling of Universal File Transfer
+
+    /// <summary>
+    /// ExpectedRecordData and ExpectedRecordDataByteLength are used to define
+    /// requested bytes while download file from client, defined in ExpectedFileParts 
+    /// </summary>
+    public byte[][] ExpectedRecordData { get; set; } = null;
+
+    /// <summary>
+    /// Specifies a set of file and file parts to download, NULL for downloading whole file.
+    /// Because of limited size of control RAM data transfer is processed in packages.
+    /// Each downloaded package is deleted from the list.
+    /// </summary>
+    /// <remarks>
+    /// Download retries use list of missed parts to resend
+    /// </remarks>
+    public List<KeyValuePair<uint, ushort>>[] ExpectedFileParts { get; set; } = null;
+
+    /// <summary>
+    /// FlashStorageStatus is used to define status of flash storage on a client
+    /// </summary>
+    protected FlashStorageStatus[] FlashStorageStatesOfClients { get; set; } = null;
+
+    /// <summary>
+    /// ExpectedRecordData and ExpectedOverallRecordDataByteLength are used to define
+    /// overall requested file size while download it's file parts from client, defined in ExpectedFileParts 
+    /// </summary>
+    public long[] ExpectedOverallRecordDataByteLength { get; set; } = null;
+
+    /// <summary>
+    /// ExpectedRecordData and ReadCountRecordDataByteLength are used to count bytes
+    /// read while download it's file parts from client, defined in ExpectedFileParts 
+    /// </summary>
+    public long[] ReadCountRecordDataByteLength { get; set; } = null;
+
+    /// <summary>
+    /// Listen for record data, the update / dynamic process of getting selected data records
+    /// from client flash storage
+    /// </summary>
+    /// <param name="strRecordFileName">
+    /// Set strRecordFileName before starting the dynamic process if only a single file
+    /// of all needs to be downloaded, avoid this for download all files!
+    /// </param> 
+    /// <param name="progressEventHandler">Report collected downloaded data info to higher layer</param>
+    public virtual async Task<bool> ListenForRecordData(int clientIdx, string strRecordFileName = null, NotifyProgressFileTransferData progressEventHandler = null)
+    {
+      // Return true, due to is abstract and has no own implementation
+      return true;
+    }
+
+    /// <summary>
+    /// Universal file download from client (firmware bin file, solution json file)
+    /// </summary>
+    /// <param name="lstOnlySpecificFilePartsToDownload">Set only specific file parts to file (null = download entire file)</param>
+    /// <returns></returns>
+    public virtual async Task<byte[]> DoFileTransfer(
+      int nSensorConnectionIndex,
+      string strFileName,
+      List<KeyValuePair<uint, ushort>> lstOnlySpecificFilePartsToDownload = null,
+      NotifyProgressFileTransferData progressEventHandler = null,
+      bool compatibleClientsOnly = true
+    )
+    {
+      // Return null, due to is abstract and has no own implementation
+      return null;
+    }
+
+    /// <summary>
+    /// Converts byte array to device properties dictonary
+    /// </summary>
+    internal virtual Dictionary<ushort, byte[]> ConvertByteArrayToDevicePropertyDictonary(byte[] arrDeviceProperties)
+    {
+      var retVal = new Dictionary<ushort, byte[]>();
+
+      // Null or empty input gives an empty dictionary, the same result as a parse failure.
+      if (arrDeviceProperties == null || arrDeviceProperties.Length == 0) {
+        return retVal;
+      }
+
+      try {
+        bool isPackageConversionFinished = false;
+        int index = 0;
+
+        var sizeOfSize = 2; // sizeof(ushort);
+        var sizeOfType = 2; // sizeof(ushort);
+
+        while (!isPackageConversionFinished) {
+          ushort packageSize = ConvertBytesTo<ushort>(arrDeviceProperties, index);
+
+          // A zero size word ends parsing, so a zero-filled tail after the last record is ignored.
+          if (packageSize <= 0) {
+            break; // Dirty workaround for loop
+          }
+
+          index += sizeOfSize;
+          // Record layout: a 2-byte size, then size bytes made of a 2-byte type and the payload.
+          // Example: size 6 gives type 2 bytes plus payload 4 bytes, and the index moves on by 8.
+          byte[] currentPackageBuffer = new byte[packageSize];
+          Buffer.BlockCopy(arrDeviceProperties, index, currentPackageBuffer, 0, currentPackageBuffer.Length);
+          ushort packageType = ConvertBytesTo<ushort>(currentPackageBuffer, 0); // Type is defined by first 2 bytes, equals to Data Index 
+          // packageSize includes the 2 type bytes, so the payload is packageSize minus 2. A
+          // packageSize of 1 gives a negative length, which throws, and the catch then returns an
+          // empty dictionary.
+          byte[] payload = new byte[packageSize - sizeOfType];
+          Buffer.BlockCopy(currentPackageBuffer, sizeOfType, payload, 0, payload.Length); // Filter Type Information (is included in control byte length)
+
+          // Add throws on a repeated type, and the catch turns that into an empty result rather
+          // than a partial one.
+          retVal.Add(packageType, payload);
+          index += packageSize;
+
+          // Stops once the running index reaches or passes the array end. A buffer without a zero
+          // terminator therefore ends cleanly after its last package.
+          if (index >= arrDeviceProperties.Length) {
+            isPackageConversionFinished = true;
+          }
+        }
+      }
+      catch (Exception ex) {
+
+        Logger.LogException("ConvertByteArrayToDevicePropertyDictonary() failed unexpected!", ex);
+        return (new Dictionary<ushort, byte[]>());
+      }
+
+      return retVal;
+    }
+
+    /// <summary>
+    /// Registers the handler that is invoked after entire record file or single file has been downloaded from client
+    /// for the download state and the download finished notification.
+    /// </summary>
+    private void SendFileTransferProgressNotification()
+    {
+      NotifyFileDownloadState(new NotifyEndFirmwareUpdateTransferData(UpdateFileTransferFinishedState));
+
+      NotifyDownloadDataFinished(new NotifyEndFirmwareUpdateTransferData(UpdateFileTransferFinishedState));
+    }
+
+    /// <summary>
+    /// Registers the handler that is invoked after entire record file or single file has been downloaded from client
+    /// for the download state notification.
+    /// </summary>    
+    private void SendFileDownloadStateNotification()
+    {
+      NotifyFileDownloadState(new NotifyEndFirmwareUpdateTransferData(UpdateFileTransferFinishedState));
+    }
+
+    #endregion
+
+    #region Update Node
+
+    /// <summary>
+    /// Check master FU state and update UI, Wait for Clients until updated to latest version
+    /// </summary>
+    /// <param name="updateFilepathName"></param>
+    /// <param name="updateStateChangedCallback"></param>
+    /// <param name="percentProgressCallback"></param>
+    /// <param name="getStringResouceHandler"></param>
+    /// <returns>
+    /// returns  0 = Force FirmwareUpdate prozess inclusive USB Reset
+    ///          1 = IsUpdated / no update activities required
+    ///          2 = Wait until Master and all Slaves booted into OS
+    /// </returns>
+    public async Task<int> FirmwareUpdate(
+      string updateFilepathName,
+      UpdateStateChanged updateStateChangedCallback,
+      DorroRix.PercentProgressCallback percentProgressCallback,
+      GetPageStringResourceDelegate getStringResouceHandler)
+    {
+      // Set Callback Handler
+      if (updateStateChangedCallback != null)
+        FileDownloadStateChanged += updateStateChangedCallback;
+
+      if (percentProgressCallback != null)
+        Counted_NotifyFirmwareUpdateProgress += percentProgressCallback;
+
+      if (getStringResouceHandler != null)
+        GetPageStringResourceEvent += getStringResouceHandler;
+
+      {
+        // Hides the window titled "DorroRix Service" for the duration of the master update. The
+        // matching block after the master update shows it again. On the early returns in between,
+        // the window stays hidden.
+        var connectionManagerFTD = new ConnectionManagerFtdi();
+        var hWndBackground = connectionManagerFTD.FindWindowByTitle("DorroRix Service");
+        connectionManagerFTD.ShowWindow(hWndBackground, ConnectionManagerFtdi.ShowWindowCommands.SW_HIDE);
+        Debug.WriteLine($"{System.Threading.Thread.CurrentThread.ManagedThreadId}: DorroRix Service Window found?:{hWndBackground.ToInt32()}");
+      }
+
+      NotifyStartFirmwareUpdateTransferData notifyFwUpdateData = null;
+      notifyFwUpdateData = new NotifyStartFirmwareUpdateTransferData() { DownloadStateBeforeUpdate = FileDownloadState.FirmwareUpdate };
+      NotifyFileDownloadState(notifyFwUpdateData);
+
+      // Check Master and all Client device prerequesities
+      // Return 0 and break USB communication to FORCE check after restart of the update session
+      bool updatePre = await CheckServerClientDevicesBeforeFirmwareUpdate();
+      // Returns 0 before any further step, so the caller can force the complete update process
+      // again, including the USB reset.
+      if (updatePre == false) {
+        return 0;
+      }
+
+      // Check device SW and update dialog title with available version info
+      updatePre = await CheckMasterDeviceBeforeFirmwareUpdate();
+      if (updatePre == false) {
+        await UpdateFileTransferFinishedState(this, true);
+        return 1; // No update activities ( Update Success 'Already up to date!')
+      }
+
+      List<string> lstUpdateBinFiles = await ExtractFirmwareUpdatePackage(updateFilepathName);
+      if (lstUpdateBinFiles == null) {
+        await UpdateFileTransferFinishedState(this, false);
+        return 1; // No update activities ( Update Failure: Failed to extract update package)
+      }
+
+      UpdateOperations = new List<UpdateOperation>();
+      bool isUpdated = false;
+
+      string errorMsg = string.Empty;
+
+      // Master Device Update
+
+      string masterProcessorStatusStrResouceId = "MasterFirmwareProcessingText"; //"Starting Firmware update process for Master device";
+      var masterProcessorStatusMsg = await NotifyGetString(masterProcessorStatusStrResouceId);
+      NotifyUpdateProgress(this,
+       new NotifyFwUpdateProgress(masterProcessorStatusMsg, notifyFwUpdateData.Percent, notifyFwUpdateData.TotalPercent));
+
+      var success = await ProcessFirmwareUpdatePackage(lstUpdateBinFiles);
+      // A non-blank string from ProcessFirmwareUpdatePackage is an error message. In that case the
+      // master is not added to UpdateOperations and the method returns 1.
+      if (!string.IsNullOrWhiteSpace(success))
+      { // An error message and not the update result was returned
+        await UpdateFileTransferFinishedState(this, false);
+        return 1;
+      }
+      else {
+        UpdateOperations.Add(new UpdateOperation
+        { NodeAdress = this.McAddr, UpdateSuccessful = true, UpdateFilename = Path.GetFileName(lstUpdateBinFiles.FirstOrDefault((d) => d.EndsWith(".hex"))) });
+      }
+
+      {
+        var connectionManagerFTD = new ConnectionManagerFtdi();
+        var hWndBackground = connectionManagerFTD.FindWindowByTitle("DorroRix Service");
+        connectionManagerFTD.ShowWindow(hWndBackground, ConnectionManagerFtdi.ShowWindowCommands.SW_SHOW);
+        Debug.WriteLine($"{System.Threading.Thread.CurrentThread.ManagedThreadId}: After subordinated FW update DorroRix Service Window found?:{hWndBackground.ToInt32()}");
+      }
+
+      // Process FirmwareUpdate Of Other Nodes by Opened Device Port
+      ClientFirmwareUpdateProgress++;
+      this.CurrentUpdateOperationIndex = 0;
+
+      var FirmwareUpdateClients = await CheckClientDevicesBeforeFirmwareUpdate();
+      if (FirmwareUpdateClients == true)
+      {
+        // Walks every possible node index up to NODES_MAX_COUNT. Indexes for which
+        // NodeFirmwareUpdateDevice returns false are skipped without any notification.
+        for (var idx = 0; idx < this.NODES_MAX_COUNT; idx++)
+        {
+          if (NodeFirmwareUpdateDevice(idx) == false)
+            continue;
+
+          if (lstUpdateBinFiles.Count <= 0)
+            continue;
+
+          var seconds = 2;   // Max 2 Seconds per Node
+
+          var updateInfo = "::1000";
+          this.NotifyFirmwareUpdateConsoleMessage(idx, updateInfo);
+
+          notifyFwUpdateData = new NotifyStartFirmwareUpdateTransferData() { DownloadStateBeforeUpdate = FileDownloadState.FirmwareUpdate };
+          NotifyFileDownloadState(notifyFwUpdateData);
+
+          ClientFirmwareUpdateProgress++;
+
+          var isSent = await DoUpdateTransfer("", McAddr, null);
+          if (!isSent) {
+
+            // Terminate Process before State Update to avoid retries on error
+            CancelProcessingDownloadData();
+
+            string clientFirmwareUpdateFailed = $"FirmwareUpdateClientFailed{McAddr}";
+            var clientFirmwareUpdateFailedMsg = await NotifyGetString(clientFirmwareUpdateFailed);
+
+            NotifyUpdateProgress(this,
+       new NotifyFwUpdateProgress(clientFirmwareUpdateFailedMsg, notifyFwUpdateData.Percent, notifyFwUpdateData.TotalPercent));
+          }
+          else {
+
+            string clientProcessingStrResouceId = $"FirmwareUpdateStartMSG{McAddr}";
+            var clientProcessingMsg = await NotifyGetString(clientProcessingStrResouceId);
+
+            NotifyUpdateProgress(this,
+       new NotifyFwUpdateProgress(clientProcessingMsg, notifyFwUpdateData.Percent, notifyFwUpdateData.TotalPercent));
+          }
+
+          // Each handled node consumes the first extracted file, so the node loop ends its work
+          // once the list is empty, even if more nodes still qualify.
+          if (lstUpdateBinFiles.Count > 0)
+            lstUpdateBinFiles.RemoveAt(0);
+
+          // Wait until one client at instance reports success for restart process
+          await Task.Delay(Convert.ToInt32(seconds * 1000 + 600));
+        }
+      }
+
+      // if update finished (no operation reported, means no clients available)
+       var isAlreadyUpToDate = this.UpdateOperations.Count <= 0;
+       if (isAlreadyUpToDate) {
+         await UpdateFileTransferFinishedState(this, false);
+
+        // Server (Update) Finished even if no updatable devices are reported
+        NotifyServerFinishedUpdate(this, new NotifyErrorReceivedData("No server update required", string.Empty, errorMsg));
+      }
+
+      return success == null ? 2 : 1;
+    }
+
+    #region Client Update
+
+    /// <summary>
+    /// Check device prerequesites on server
+    /// </summary>    
+    /// <returns>Indicator wheter pre update operations success or not</returns>
+    protected async Task<bool> CheckClientDevicesBeforeFirmwareUpdate()
+    {
+      return true;
+    }
+
+    #endregion
+
+    #region Master Update
+
+    /// <summary>
+    /// Check device prerequesites on server
+    /// </summary>    
+    /// <returns>Indicator wheter pre update operations success or not</returns>
+    protected async Task<bool> CheckMasterDeviceBeforeFirmwareUpdate()
+    {
+      return true;
+    }
+
+    #endregion
+
+    public List<UpdateOperation> UpdateOperations { get; private set; }
+    public int CurrentUpdateOperationIndex { get; private set; }
+
+    /// <summary>
+    /// Processes the update operation with the given index and resets the connection afterwards
+    /// </summary>
+    /// <param name="updateOperationIndex">Index of the update operation in UpdateOperations</param>      
+    private async Task<bool> FirmwareUpdateServerClient(int updateOperationIndex)
+    {
+      var isUpdated = false; 
+      var mnAddr = this.BaseAddress;
+
+      this.CurrentUpdateOperationIndex = updateOperationIndex;
+      string ustage = "U3";
+
+      if (ustage == "U3") {
+        IsFirmwareUpgradable = true;
+      }
+
+      if (ustage == "U3")
+      {
+        isUpdated = true;
+      }
+
+      if (isUpdated != false)
+      {
+        // 0xffff is passed as the address for the reset after a successful update.
+        await ResetConnectionAfterFirmwareUpdate(addr: 0xffff);
+        this.UpdateOperations[CurrentUpdateOperationIndex].UpdateSuccessful = true;
+
+        return true;
+      }
+      else
+        return false;
+    }
+
+    /// <summary>
+    /// Start listening for update transfer messages of a client
+    /// (Also starts Thread if thread has aborted or is not running!)
+    /// </summary>
+    /// <param name="addr">Microcontroller address</param>
+    /// <param name="firmwareImageBinary">Firmware image to transfer</param>
+    /// <returns></returns>
+    public virtual bool Start_ListenSharedSensorConnectionForUpdateTransfer(ushort addr, byte[] firmwareImageBinary)
+    {
+      bool isNewThreadRequired = false;
+
+      if (this.ListenForLiveDataTask == null) {
+        isNewThreadRequired = true;
+      } else if (this.ListenForLiveDataTask.Status == TaskStatus.RanToCompletion) {
+        isNewThreadRequired = true;
+      }
+
+      if (isNewThreadRequired == true)
+      {
+        this.ResetListenCancellationTokenSource();
+        // Shares the live-data task slot and token source, so the update listener only starts
+        // while no live-data task is in progress.
+        this.ListenForLiveDataTask
+                 = Task.Factory.StartNew<Task>(() => this.ListenForUpdateTransferMessages(addr, firmwareImageBinary), this.ListenToConnectionsCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+      }
+
+      this.ShallListeningData = true;
+      return true;
+    }
+    #endregion
+
+    #region Buffer Handling
+
+    /// <summary>
+    /// Checks whether the shared device port reports an I/O error
+    /// </summary>
+    /// <returns>True if reading the available bytes failed with an I/O error</returns>
+    public bool CheckForIOError()
+    {
+      if (!this.IsSharedCommunicationInterfaceInitialized())
+        return false;
+
+      if (this.IsSharedConnectionOpen) {
+        uint rxBytesAvailable = 0;
+        // Only FT_IO_ERROR counts as an error here. Other failure statuses return false.
+        FTDI.FT_STATUS status = ((FTDI)this.SharedDevicePort).GetRxBytesAvailable(ref rxBytesAvailable);
+        if (status == FTDI.FT_STATUS.FT_IO_ERROR)
+          return true;
+      }
+      return false;
+    }
+
+    /// <summary>
+    /// Cleans the input buffer of the shared device port
+    /// </summary>
+    /// <returns>Number of bytes found in the buffer, -1 on failure</returns>
+    public int CleanInputBuffer()
+    {
+      if (this.SharedDevicePort == null)
+        return -1;
+
+      uint bytesInBuffer = 0;
+      // Reports -1 when the byte count cannot be read or no read delegate is set. 0 means the
+      // buffer was already empty and nothing was cleaned.
+      if (this.GetBufferSizeForRead != null && this.GetBufferSizeForRead(ref bytesInBuffer)) {
+        if (bytesInBuffer != 0) {
+          if (this.CleanBufferForRead == null)
+            return -1;
+
+          if (!this.CleanBufferForRead()) {
+            Logger.LogError("CleanBufferForRead() failed!");
+            return -1;
+          }
+          Logger.LogInfo("CleanInputBuffer(): Input buffer cleaned!");
+        }
+        return (int)bytesInBuffer;
+      }
+      return -1;
+    }
+
+    /// <summary>
+    /// Cleans the output buffer of the shared device port
+    /// </summary>
+    /// <returns>Number of bytes found in the buffer, -1 on failure</returns>
+    public int CleanOutputBuffer()
+    {
+      if (this.SharedDevicePort == null)
+        return -1;
+
+      uint bytesInBuffer = 0;
+      // Unlike CleanInputBuffer, this casts the port to FTDI directly and calls
+      // CleanBufferForWrite without a null check.
+      if (((FTDI)this.SharedDevicePort).GetTxBytesWaiting(ref bytesInBuffer) == FTDI.FT_STATUS.FT_OK) {
+        if (bytesInBuffer != 0) {
+          if (!this.CleanBufferForWrite()) {
+            Logger.LogError("CleanBufferForWrite() failed!");
+            return -1;
+          }
+          Logger.LogInfo("CleanOutputBuffer(): Output buffer cleaned!");
+        }
+        return (int)bytesInBuffer;
+      }
+      return -1;
+    }
+
+    #endregion
+
+    #endregion
+
+    #endregion
+  }
+}

@@ -1,0 +1,675 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using TT_FTD2XX_NET;
+using Helpers;
+using System.Runtime.Serialization.Json;
+using VisuPress.Logging;
+
+using FtdiCommunication.MatrixSensor.Pressure;
+using FtdiCommunication.MatrixSensor.Shared;
+using FtdiCommunication.MatrixSensor.IMU;
+using FtdiCommunication.MatrixSensor.Log;
+using VisuPress.CoreTypes;
+using FtdiCommunication.Utils;
+
+namespace FtdiCommunication.MatrixSensor
+{
+    public partial class MatrixConnectionManager<TMatrixDeviceSetInfo> : ConnectionManagerFtdiBase, IMatrixConnectionManagerEx, IConnectionManagerFtdiBase, IMatrixConnectionManager, IConnectionSession<TMatrixDeviceSetInfo>, IConnectionHandling, IConnectionControl, IMasterConnection, IClientConnection, ISensorConnection, IClientSetConfigurations, IMeasuring, IRecording, IFileHandling, IDeviceSetup, IDeviceUpdate, IMasterSetup, IClientSetup, ISensorSetup, IDisposable
+        where TMatrixDeviceSetInfo : MatrixDeviceSetInfo,new() 
+    {
+
+        #region ####################### Variables ##########################
+
+        #endregion ################# Variables ##########################
+
+        #region ####################### public functions ##########################
+
+        #endregion ################# public functions ##########################
+
+        #region ####################### support of dynamic request of type 'Static Client Device Configuration' ##########################
+        /// <summary>
+        /// Returns an empty array, never null, when the client is not found or the query fails, so
+        /// callers can test Length without a null check. It throws only when no sensor
+        /// DynamicCommandHandler is set.
+        /// </summary>
+        public async Task<byte[]> GetSensorDeviceProperty(string pnpDeviceId, ushort devAddr, ushort propId)
+        {
+            byte[] ret = new byte[0];
+
+            if( CurrentConnection.SensorConnections.DynamicCommandHandler == null )
+            {
+                throw new Exception(string.Format("GetSensorDeviceProperty(pnpDeviceId={0}, devAddr={1}, propId={2}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId, devAddr, propId));
+            }
+
+            DynamicPropertyRequest req = new DynamicPropertyRequest();
+            req.devAddr = devAddr;
+            req.propId = propId;
+
+            // A negative index means no client matches pnpDeviceId. This is logged as a warning
+            // and the empty result is returned without throwing.
+            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
+            if( nConnectionIndex < 0 )
+            {
+                Logger.LogWarning(string.Format("GetSensorDeviceProperty(pnpDeviceId={0}, devAddr={1}, propId={2}): GetFirstClientWith return invalid index {3}!", pnpDeviceId, devAddr, propId, nConnectionIndex));
+            }
+            else
+            {
+                // The handler fills req.response in place, so the result code is read from the
+                // same request object after the await.
+                await CurrentConnection.SensorConnections.DynamicCommandHandler(nConnectionIndex, req);
+                if( req.response.ResultCode == DynamicPropertyResponse.Result.SUCCESS)
+                {
+                    ret = req.response.Data;
+                }
+                else
+                {
+                    string sError = string.Format("GetSensorDeviceProperty(pnpDeviceId={0}, devAddr={1}, propId={2}): dynamic property query for client connection {3:D} failed with {4}!", pnpDeviceId, devAddr, propId, nConnectionIndex, req.response.ResultCode);
+                    Console.WriteLine(sError);
+                    Logger.LogWarning(sError);
+                }
+            }
+            return ret;
+        }
+        /// <summary>
+        /// Returns only the properties that came back with a valid size. An empty dictionary means
+        /// no property could be read, not that the device has none.
+        /// </summary>
+        public async Task<Dictionary<ushort, byte[]>> GetSensorDeviceProperties(string pnpDeviceId, ushort devAddr)
+        {
+            Dictionary<ushort, byte[]> ret = new Dictionary<ushort, byte[]>();
+
+            // A property is kept only when its payload has the expected width: PROP_VERSION must
+            // be 2 bytes (ushort) and PROP_APPSTART 4 bytes (uint). A failed query returns an
+            // empty array, so it fails this check and the key is left out instead of being added
+            // with no data.
+            if ( await GetSensorDeviceProperty(pnpDeviceId, devAddr, (ushort)PROP_VERSION) is var binPropVersion && (binPropVersion.Length == sizeof(ushort)) )
+            {
+                ret.Add(PROP_VERSION, binPropVersion);
+            }
+            if ( await GetSensorDeviceProperty(pnpDeviceId, devAddr, (ushort)PROP_APPSTART) is var binPropAppStart && (binPropAppStart.Length == sizeof(uint)) )
+            {
+                ret.Add(PROP_APPSTART, binPropAppStart);
+            }
+            return ret;
+        }
+        #endregion ################# support of dynamic request of type 'Static Client Device Configuration' ##########################
+
+
+        #region ############### support of IMU support #################
+        /// <summary>
+        /// Passes straight through to CurrentConnectedDeviceSet, so it must not be used while that
+        /// is null.
+        /// </summary>
+        public IMU.IMUDataRequest IMUDataRequestForStreaming
+        {
+            get
+            {
+                return CurrentConnectedDeviceSet.IMUDataRequestForStreaming;
+            }
+            protected set
+            {
+                CurrentConnectedDeviceSet.IMUDataRequestForStreaming = value;
+            }
+        }
+        #endregion  ############### support of IMU support #################
+
+        #region #################### support of ClientSetConfig #########################
+        /// <summary>
+        /// Returns the device set config for specified client (decoding no need in client, but read by client itself)
+        /// </summary>
+        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="deviceSetCfgId">identifier of wanted device set config. If not specified read the used device set config</param>
+        /// <returns>Device set as DeviceSetConfigCore</returns>
+        public async Task<DeviceSetConfigCore> GetClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
+        {
+            // Stays null when the client is not found, the command fails, or the returned id does
+            // not match. Callers must treat null as "not read".
+            DeviceSetConfigCore ret = null;
+            // return if no client support dynamic commands
+            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            {
+                throw new Exception(string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId, deviceSetCfgId));
+            }
+
+            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
+            if (string.IsNullOrEmpty(deviceSetCfgId))
+                req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.CUR_CFG;
+            else
+            {
+                // With a given id the request asks for all configs plus that id. The reply is then
+                // checked against the requested id below, because the client may answer with a
+                // different set.
+                req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.ALL_CFG;           // its was decided to read all configs!
+                req.deviceSetCfgId = deviceSetCfgId;
+            }
+
+            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
+            if (nConnectionIndex < 0)
+            {
+                Logger.LogWarning(string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): GetFirstClientWith return invalid index {2}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex));
+            }
+            else
+            {
+                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
+                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
+                {
+                    // allocate target device set
+                    TMatrixDeviceSetInfo deviceSet = new TMatrixDeviceSetInfo();
+                    // The JSON is parsed into TMatrixDeviceSetInfo, which is why the type needs
+                    // new(). A parse failure is not caught here and reaches the caller.
+                    deviceSet.SetDeviceSetFromJson(req.response.Data);
+                    if (string.IsNullOrEmpty(deviceSetCfgId))
+                    {
+                        ret = deviceSet;
+                    }
+                    else if (deviceSet.DeviceSetCfgId.ToLowerInvariant() == deviceSetCfgId.ToLowerInvariant())
+                    {   // hit and transfer to return value
+                        ret = deviceSet;
+                    }
+                    else
+                    {   // no hit 
+                        Logger.LogError(string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): returned deviceSetCfgId '{2}' not matched with request", pnpDeviceId, deviceSetCfgId, deviceSet.DeviceSetCfgId));
+                        return null;
+                    }
+                }
+                else
+                {
+                    string sError = string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): dynamic commnad for client connection {2:D} failed with {3}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex, req.response.ResultCode);
+                    Console.WriteLine(sError);
+                    Logger.LogWarning(sError);
+                }
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Saves a client set config (decodes device and stores in client)
+        /// </summary>
+        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="devSetCfgToSave">device set config to store in client</param>
+        /// <returns></returns>
+        public async Task<bool> SaveClientSetCfg(string pnpDeviceId, DeviceSetConfigCore devSetCfgToSave)
+        {
+            // Returns false both when the client is not found and when the client rejects the
+            // save. The two cases can only be told apart from the log.
+            var ret = false;
+            // return if no client support dynamic commands
+            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            {
+                throw new Exception(string.Format("SaveClientSetCfg(pnpDeviceId={0}, ...): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId));
+            }
+
+            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
+            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.ALL_CFG;
+            // devSetCfgToSave must not be null. Its id and JSON are read before any client lookup,
+            // so a null argument throws even when no client exists.
+            req.deviceSetCfgId = devSetCfgToSave.DeviceSetCfgId;
+            req.data = devSetCfgToSave.GetDeviceSetAsJson();
+
+            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
+            if (nConnectionIndex < 0)
+            {
+                Logger.LogWarning(string.Format("SaveClientSetCfg(pnpDeviceId={0}, ...): GetFirstClientWith return invalid index {1}!", pnpDeviceId, nConnectionIndex));
+            }
+            else
+            {
+                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
+                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
+                {
+                    ret = true;
+                }
+                else
+                {
+                    string sError = string.Format("SaveClientSetCfg(pnpDeviceId={0}, ...): dynamic commnad for client connection {1:D} failed with {2}!", pnpDeviceId, nConnectionIndex, req.response.ResultCode);
+                    Console.WriteLine(sError);
+                    Logger.LogWarning(sError);
+                }
+            }
+            return ret;
+        }
+        
+        /// <summary>
+        /// Activates the desired device set config in client
+        /// </summary>
+        /// <param name="pnpDeviceId">pnp device id of client to activate specified device set config (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="deviceSetCfgId">device set config id to activate</param>
+        public async Task<bool> ActivateClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
+        {
+            // Returns false both when the client is not found and when the client rejects the
+            // activation.
+            var ret = false;
+            // return if no client support dynamic commands
+            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            {
+                throw new Exception(string.Format("ActivateClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId, deviceSetCfgId));
+            }
+
+            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
+            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.ACTIVATE_CFG;
+            req.deviceSetCfgId = deviceSetCfgId;
+
+            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
+            if (nConnectionIndex < 0)
+            {
+                Logger.LogWarning(string.Format("ActivateClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): GetFirstClientWith return invalid index {2}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex));
+            }
+            else
+            {
+                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
+                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
+                {
+                    ret = true;
+                }
+                else
+                {
+                    string sError = string.Format("ActivateClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): dynamic commnad for client connection {2:D} failed with {3}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex, req.response.ResultCode);
+                    Console.WriteLine(sError);
+                    Logger.LogWarning(sError);
+                }
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Read all device set cfgs available in client
+        /// </summary>
+        /// <param name="pnpDeviceId"></param>
+        /// <returns></returns>
+        public async Task<List<string>> GetListOfClientSetCfgs(string pnpDeviceId)
+        {
+            // Returns null, not an empty list, when the client is not found or the command fails.
+            // An empty list means the client reported no configs.
+            List<string> lstDevSetCfgIds = null;
+
+            // return if no client support dynamic commands
+            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            {
+                throw new Exception(string.Format("GetListOfClientSetCfgs(pnpDeviceId={0}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId));
+            }
+
+            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
+            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.LIST_CFG;
+
+            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
+            if (nConnectionIndex < 0)
+            {
+                Logger.LogWarning(string.Format("GetListOfClientSetCfgs(pnpDeviceId={0}): GetFirstClientWith return invalid index {1}!", pnpDeviceId, nConnectionIndex));
+            }
+            else
+            {
+                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
+                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
+                {
+                    lstDevSetCfgIds = req.response.ListOfDevSetCfgIds;
+                }
+                else
+                {
+                    string sError = string.Format("GetListOfClientSetCfgs(pnpDeviceId={0}): dynamic commnad for client connection {1:D} failed with {2}!", pnpDeviceId, nConnectionIndex, req.response.ResultCode);
+                    Console.WriteLine(sError);
+                    Logger.LogWarning(sError);
+                }
+            }
+            return lstDevSetCfgIds;
+        }
+
+        /// <summary>
+        /// Delete a device set cfg in client
+        /// </summary>
+        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="deviceSetCfgId">device set config id to delete in client</param>
+        /// <returns></returns>
+        public async Task<bool> DeleteClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
+        {
+            bool ret = false;
+
+            // return if no client support dynamic commands
+            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            {
+                throw new Exception(string.Format("DeleteClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId, deviceSetCfgId));
+            }
+
+            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
+            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.DEL_CFG;
+            req.deviceSetCfgId = deviceSetCfgId;
+
+            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
+            if (nConnectionIndex < 0)
+            {
+                Logger.LogWarning(string.Format("DeleteClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): GetFirstClientWith return invalid index {2}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex));
+            }
+            else
+            {
+                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
+                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
+                {
+                    ret = true;
+                }
+                else
+                {
+                    string sError = string.Format("DeleteClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): dynamic commnad for client connection {2:D} failed with {3}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex, req.response.ResultCode);
+                    Console.WriteLine(sError);
+                    Logger.LogWarning(sError);
+                }
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Delete a list of device set cfgs in client
+        /// </summary>
+        /// <param name="pnpDeviceId"></param>
+        /// <param name="lstDeviceSetCfgIds"></param>
+        /// <returns></returns>
+        public async Task<bool> DeleteClientSetCfgs(string pnpDeviceId, List<string> lstDeviceSetCfgIds)
+        {
+            // The whole list goes in one DEL_CFGS request, so the result is all-or-nothing from
+            // this side. There is no per-id success report.
+            bool ret = false;
+
+            // return if no client support dynamic commands
+            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            {
+                throw new Exception(string.Format("DeleteClientSetCfgs(pnpDeviceId={0}, ...): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId));
+            }
+
+            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
+            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.DEL_CFGS;
+            req.listOfDevSetCfgIds = lstDeviceSetCfgIds;
+
+            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
+            if (nConnectionIndex < 0)
+            {
+                Logger.LogWarning(string.Format("DeleteClientSetCfg(pnpDeviceId={0}, ...): GetFirstClientWith return invalid index {1}!", pnpDeviceId, nConnectionIndex));
+            }
+            else
+            {
+                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
+                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
+                {
+                    ret = true;
+                }
+                else
+                {
+                    string sError = string.Format("DeleteClientSetCfg(pnpDeviceId={0}, ...): dynamic commnad for client connection {1:D} failed with {2}!", pnpDeviceId, nConnectionIndex, req.response.ResultCode);
+                    Console.WriteLine(sError);
+                    Logger.LogWarning(sError);
+                }
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// returns the active device set config id of client
+        /// </summary>
+        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <returns>The active client set config id</returns>
+        public async Task<string> GetActiveClientSetCfg(string pnpDeviceId)
+        {
+            // Returns null when the client is not found or the command fails.
+            string ret = null;
+
+            // return if no client support dynamic commands
+            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            {
+                throw new Exception(string.Format("GetActiveClientSetCfg(pnpDeviceId={0}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId));
+            }
+
+            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
+            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.ACT_CFG;
+
+            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
+            if (nConnectionIndex < 0)
+            {
+                Logger.LogWarning(string.Format("GetActiveClientSetCfg(pnpDeviceId={0}): GetFirstClientWith return invalid index {1}!", pnpDeviceId, nConnectionIndex));
+            }
+            else
+            {
+                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
+                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
+                {
+                    ret = req.response.ActiveDevSetCfgId;
+                }
+                else
+                {
+                    string sError = string.Format("GetActiveClientSetCfg(pnpDeviceId={0}): dynamic commnad for client connection {1:D} failed with {2}!", pnpDeviceId, nConnectionIndex, req.response.ResultCode);
+                    Console.WriteLine(sError);
+                    Logger.LogWarning(sError);
+                }
+            }
+            return ret;
+        }
+        #endregion #################### support of ClientSetConfig #########################
+
+        #region ######################## interface IMatrixConnectionManager #########################
+
+        #region ####### interface connectoin control ######
+        public IConnectionHandling Connection { get { return this; } }
+
+        public IConnectionControl ConnectionControl { get { return this; } }
+        #endregion ####### interface connectoin control ######
+
+
+        #region ###### connection handling ######
+        IMasterConnection IConnectionHandling.Master { get { return this; } }
+
+        IClientSetConfigurations IConnectionHandling.ClientSets { get { return this; } }
+
+        IClientConnection IConnectionHandling.Clients { get { return this; } }
+
+        ISensorConnection IConnectionHandling.Sensors { get { return this; } }
+        #endregion ###### connection handling ######
+
+
+        #region ###### support of measurment ##############
+        public IMeasuring Measure { get { return this; } }
+
+        public IRecording Record { get { return this; } }
+
+        public IFileHandling Files { get { return this; } }
+        #endregion ###### support of measurment ##############
+
+
+        #region ###### support of device setup ######
+        public IDeviceSetup DeviceSetup
+        {
+            get { return this; }
+        }
+
+        IMasterSetup IDeviceSetup.Master
+        {
+            get { return this; }
+        }
+
+        IClientSetup IDeviceSetup.Clients
+        {
+            get { return this; }
+        }
+
+        ISensorSetup IDeviceSetup.Sensors
+        {
+            get { return this; }
+        }
+
+        IDeviceUpdate IDeviceSetup.Update
+        {
+            get { return this; }
+        }
+        #endregion ###### support of device setup ######
+
+        /// <summary>
+        /// Both interfaces report the same API version. Keep them in step when either one changes.
+        /// </summary>
+        Version IMatrixConnectionManager.APIVersion { get { return new Version("1.0"); } }
+        Version IMatrixConnectionManagerEx.APIVersion { get { return new Version("1.0"); } }
+
+        #endregion ######################## interface IMatrixConnectionManager #########################
+
+
+        #region ####################### Session handling support ##########################
+
+        /// <summary>
+        /// -1 or any index outside SessionContainer means there is no active session. All the
+        /// CurrentActiveSession* getters below check this range and fall back to null or
+        /// Transparent.
+        /// </summary>
+        public int CurrentActiveSessionIndex { get { return KfveReLSlQ; } private set { KfveReLSlQ = value; NotifyPropertyChanged("CurrentActiveSessionIndex"); } }
+
+        public string CurrentActiveSessionId { get { return (CurrentActiveSessionIndex >= 0 && CurrentActiveSessionIndex < SessionContainer.Count) ? SessionContainer[CurrentActiveSessionIndex].SessionId : null; } }
+
+        public string CurrentActiveSessionLabel { get { return (CurrentActiveSessionIndex >= 0 && CurrentActiveSessionIndex < SessionContainer.Count) ? SessionContainer[CurrentActiveSessionIndex].SessionLabel : null; } }
+
+        public Color CurrentActiveSessionColor { get { return (CurrentActiveSessionIndex >= 0 && CurrentActiveSessionIndex < SessionContainer.Count) ? SessionContainer[CurrentActiveSessionIndex].SessionColor : Colors.Transparent; } }
+
+        /// <summary>
+        /// When there is no active session, a new transparent brush is created on every call. Do
+        /// not compare brushes by reference.
+        /// </summary>
+        public SolidColorBrush CurrentActiveSessionColorBrush { get { return (CurrentActiveSessionIndex >= 0 && CurrentActiveSessionIndex < SessionContainer.Count) ? SessionContainer[CurrentActiveSessionIndex].SessionColorBrush : new SolidColorBrush(Colors.Transparent); } }
+
+
+        /// <summary>
+        /// allows access to active session
+        /// </summary>
+        /// <returns>Active session or null</returns>
+        public async Task<SessionInfoCommunicationContainer> GetActiveSession()
+        {
+            // Awaiting GetSessionCommunicationContainer returns a communication view of the
+            // session rather than the SessionInfo itself.
+            if (CurrentActiveSessionIndex >= 0 && CurrentActiveSessionIndex < SessionContainer.Count)
+            {   // returns holding the COM LANs
+                return await GetSessionCommunicationContainer(CurrentActiveSessionIndex);
+            }
+            return null;
+        }
+
+        public async Task<bool> SetSessionActive(string sessionId, string sessionLabel = "", Color? sessionColor = null)
+        {
+            // first look if there is a session with that id
+            if (sessionId == null || sessionId == "")
+            {
+                return false;
+            }
+
+            try
+            {
+                // An existing session is only reactivated. Its label and colour are not
+                // overwritten by the arguments.
+                if (SessionContainer.Exists(session => session.SessionId == sessionId))
+                {   // found active session
+                    CurrentActiveSessionIndex = SessionContainer.FindIndex(session => session.SessionId == sessionId);
+                }
+                else
+                {   // no active session found so create new
+                    // create new 
+                    SessionInfo<TMatrixDeviceSetInfo> session = new SessionInfo<TMatrixDeviceSetInfo>();
+                    // and add to container
+                    SessionContainer.Add(session);
+                    // then the id has to prvoided
+                    session.SessionId = sessionId;
+                    // if provided the label is taken
+                    if (sessionLabel != null && sessionLabel != "") session.SessionLabel = sessionLabel;
+                    // same is valid 
+                    if (sessionColor != null) session.SessionColor = sessionColor.Value;
+                    // set as current session
+                    CurrentActiveSessionIndex = SessionContainer.Count - 1;
+                }
+
+                // Listeners are told on every call, even when the same session was already active.
+                await NotifyForSessionChanged(SessionInfoCommunicationContainer.CreateFromSessionInfo(SessionContainer[CurrentActiveSessionIndex]), SESSIONINFO_CHANGED.ACTIVATED);
+
+
+            }
+            catch (Exception e)
+            {
+                Logger.LogException(string.Format("SetSessionActive({0}): failed unexpected!", sessionId), e);
+            }
+
+            // Returns true even if an exception was caught above. The caller cannot see a failed
+            // activation.
+            return true;
+        }
+
+        /// <summary>
+        /// returns a session in thread safe mode or null
+        /// </summary>
+        /// <param name="sessionId">session id to search</param>
+        /// <returns></returns>
+        public SessionInfo<TMatrixDeviceSetInfo> GetSession(string sessionId)
+        {
+            if (sessionId == null || sessionId == "")
+                return null;
+
+            try
+            {
+                // Ids are matched exactly and case-sensitively, unlike the device set config ids.
+                // The first match wins if ids are duplicated.
+                SessionInfo<TMatrixDeviceSetInfo> session = SessionContainer.Find(session1 => session1.SessionId == sessionId);
+                if (session != null)
+                {
+                    return session;
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogException(string.Format("RemoveSession({0}): failed unexpected!", sessionId), e);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// removes existing session in repository
+        /// </summary>
+        /// <param name="sessionId"></param>
+        /// <returns></returns>
+        public async Task<bool> RemoveSession(string sessionId)
+        {
+            if (sessionId == null || sessionId == "")
+                return false;
+
+            try
+            {
+                // The session is not removed from SessionContainer here. Only a DELETED
+                // notification is sent, and CurrentActiveSessionIndex is left unchanged.
+                SessionInfo<TMatrixDeviceSetInfo> session = SessionContainer.Find(session1 => session1.SessionId == sessionId);
+                if (session != null)
+                {
+                    await NotifyForSessionChanged(SessionInfoCommunicationContainer.CreateFromSessionInfo(session), SESSIONINFO_CHANGED.DELETED);
+                    return true;
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogException(string.Format("RemoveSession({0}): failed unexpected!", sessionId), e);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// privides true if the desired session exists
+        /// </summary>
+        /// <param name="sessionId"></param>
+        /// <returns></returns>
+        public bool ExistSession(string sessionId)
+        {
+            if (sessionId == null || sessionId == "") return false;
+            try
+            {
+                // Exceptions are logged and reported as false, so false can also mean the lookup
+                // failed.
+                return SessionContainer.Exists(session => session.SessionId == sessionId);
+            }
+            catch (Exception e)
+            {
+                Logger.LogException(string.Format("ExistSession({0}): failed unexpected!", sessionId), e);
+            }
+            return false;
+        }
+
+        #endregion ####################### Session handling support ##########################
+    }
+}

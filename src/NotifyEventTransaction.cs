@@ -1,0 +1,7 @@
+using System.Threading.Tasks;
+
+namespace FtdiCommunication
+{
+    /// <summary> Notify when an event (pub) transaction has been received.</summary>
+    public delegate Task NotifyEventTransaction(ConnectionManagerFtdiBase sender, TransactionEvent evtTransaction);
+}
