@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using VisuPress.CoreTypes;
 
-using FTD2XX_NET;
-using static FTD2XX_NET.FTDI;
 
-using VisuPress.Capabilities;
 using VisuPress.Logging;
 using static VisuPress.CoreTypes.BaseConstants;
 
@@ -22,7 +18,7 @@ namespace FtdiCommunication
         /// <summary>
         /// Get all properties of a sensor device
         /// </summary>
-        public async Task<Dictionary<ushort, byte[]>> GetDeviceProperties(
+        public virtual async Task<Dictionary<ushort, byte[]>> GetDeviceProperties(
             string pnpDeviceId,
             ushort devAddr)
         {
@@ -601,71 +597,6 @@ namespace FtdiCommunication
 
         #region Protected
 
-        /// <summary>
-        /// Get one individual property of device
-        /// </summary>
-        protected async Task<byte[]> GetSensorProperty(
-            string pnpDeviceId,
-            ushort devAddr,
-            ushort propId)
-        {
-            // Returns the raw payload of one property, or null for every kind of failure except
-            // cancellation. Callers cannot tell "not supported" apart from a transport error.
-            try
-            {
-                if (CancelOperationTokenSource != null)
-                {
-                    CancelOperationTokenSource.Token.ThrowIfCancellationRequested();
-                }
-
-                // The request payload is the property id converted by
-                // ConvertToBytesFrom&lt;ushort&gt;. The reply payload is returned as it comes,
-                // without further checks.
-                TransactionResponse response = await ConnectionManager.DoTransaction(
-                    pnpDeviceId: pnpDeviceId,
-                    request: new TransactionRequest(
-                        devAddr: devAddr,
-                        cmd: CMD_GETDEVICEPROPERTY,
-                        msgId: this.MessageId,
-                        payloadData: ConvertToBytesFrom<ushort>(propId)
-                        ),
-                    maxWaitMillisecond: 0
-                    );
-                if (response != null && response.IsValid)
-                {
-                    if (response.IsCommunicationError)
-                    {
-                        Logger.LogInfo("GetSensorProperty() receiving property " + propId.ToString() + " from device " + devAddr.ToString() + " result is communication error!");
-                        return null;
-                    }
-                    if (!response.IsCorrectResponse)
-                    {
-                        Logger.LogInfo("GetSensorProperty() result is unexepected response!");
-                        return null;
-                    }
-                    // An accepted response with an empty payload is treated as a failure and ends
-                    // in null, the same as a missing payload.
-                    if (response.PayloadData != null && response.PayloadData.Length > 0)
-                    {
-                        Logger.LogInfo("GetSensorProperty() receiving property " + propId.ToString() + " ( " + PropertyIdToString(propId) + " ) from device " + devAddr.ToString() + " succeeded!");
-                        return response.PayloadData;
-                    }
-                    Logger.LogInfo("GetSensorProperty() receiving property from device " + devAddr.ToString() + " failed!" );
-                }// Response is valid
-            }
-            catch (OperationCanceledException exc)
-            {
-                Logger.LogInfo("GetSensorProperty() canceled!");
-                // Cancellation is passed on, so a loop that calls this method stops at the first
-                // cancelled property.
-                throw exc;
-            }
-            catch (Exception exc)
-            {
-                Logger.LogException("GetSensorProperty() throws unexpected exception!", exc);
-            }
-            return null;
-        }
 
         #endregion
 

@@ -1,11 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
-using System.Windows;
-using FT_DEVICE = TT_FTD2XX_NET.FT_DEVICE;
 
 namespace FtdiCommunication
 {

@@ -1,18 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using System.Windows;
-using Crc32NET;
-using FtdiCommunication;
-using GartaTor.Core;
-using VisuPress;
-using VisuPress.Complib.Datenverwaltung;
-using VisuPress.Complib.Files;
-using VisuPress.Complib.Messaging;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
-using VisuPress_Helpers;
 
 namespace FtdiCommunication
 {

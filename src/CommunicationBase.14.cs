@@ -11,7 +11,7 @@ namespace FtdiCommunication
   public abstract partial class CommunicationBase
   {
     #region FS Commands
-    protected async Task<bool> GetRecordFromFlashstorage(string pnpDeviceId, ushort devAddr, string recFilename)
+    public async Task<bool> GetRecordFromFlashstorage(string pnpDeviceId, ushort devAddr, string recFilename)
     {
       try
       {
@@ -106,7 +106,7 @@ namespace FtdiCommunication
       return false;
     }
 
-    protected async Task<bool> DeleteRecordFromFlashstorage(string pnpDeviceId, ushort devAddr, string recFilename)
+    public async Task<bool> DeleteRecordFromFlashstorage(string pnpDeviceId, ushort devAddr, string recFilename)
     {
       try
       {
@@ -378,7 +378,7 @@ namespace FtdiCommunication
       return false;
     }
 
-    protected async Task<bool> HandleUpdateTransfer(string pnpDeviceId, ushort devAddr, byte[] firmwareImageBinary)
+    public async Task<bool> HandleUpdateTransfer(string pnpDeviceId, ushort devAddr, byte[] firmwareImageBinary)
     {
       bool succeeded = false;
 
@@ -402,7 +402,7 @@ namespace FtdiCommunication
     }
     #endregion
     #region HMI File Transfer Commands
-    protected async Task<uint> BeginFileDownload(string pnpDeviceId, ushort devAddr, string filename)
+    public async Task<uint> BeginFileDownload(string pnpDeviceId, ushort devAddr, string filename)
     {
       try
       {

@@ -1,9 +1,7 @@
 using System;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
-using Helpers;
 using System.Threading.Tasks;
-using System.Linq;
 
 namespace FtdiCommunication
 {

@@ -1,10 +1,5 @@
 using System;
-using System.Windows;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using TT_FTD2XX_NET;
-using Crc32;
-using VisuPress;
 using VisuPress.Logging;
 using VisuPress.DataTransfer;
 

@@ -1,9 +1,3 @@
-using System.Runtime.CompilerServices;
-using TT_FTD2XX_NET;
-using Crc32;
-using VisuPress;
-using VisuPress.Logging;
-using VisuPress.DataTransfer;
 
 namespace FtdiCommunication
 {

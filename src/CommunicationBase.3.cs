@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
-using DorroRix.Analysis;
-using DorroRix.Framework;
 using DorroRix.Logging;
-using TT_FTD2XX_NET;
 using System.Threading;
 
 #pragma warning disable CA1416
@@ -38,17 +34,17 @@ namespace FtdiCommunication
             /// <summary>
             /// Error code, no client connected to gftd.
             /// </summary>
-            ERRORCODE_NOCLIENTCONNECTED = 0u;
+            ERRORCODE_NOCLIENTCONNECTED = 0;
 
             /// <summary>
             /// Error code, no sensor connected with client.
             /// </summary>
-            ERRORCODE_NOSENSORCONNECTED = 1u;
+            ERRORCODE_NOSENSORCONNECTED = 1;
 
             /// <summary>
             /// Error code, sensor has changed.
             /// </summary>
-            ERRORCODE_SENSORCHANGED = 2u;
+            ERRORCODE_SENSORCHANGED = 2;
 
 
             /// <summary>
@@ -518,93 +514,10 @@ namespace FtdiCommunication
             ARR_CLIENT_EVENTS = new ushort[]{ EVT_CLIENTCONNECTED, EVT_CLIENTDISCONNECTED };
             ARR_SENSOR_EVENTS = new ushort[] { EVT_SENSORCONNECTED, EVT_SENSORDISCONNECTED };
         }
-        public static readonly int PROTOCOLVERSION_MAJOR;
-        public static readonly int PROTOCOLVERSION_MINOR;
-        public static readonly uint CMD_ERRORCODE;
-        public static readonly uint ERRORCODE_NOCLIENTCONNECTED;
-        public static readonly uint ERRORCODE_NOSENSORCONNECTED;
-        public static readonly uint ERRORCODE_SENSORCHANGED;
-        public static readonly int STREAM_STARTED;
-        public static readonly int STREAM_STOPPED;
-        public static readonly int STREAM_LIVE_DATA;
-        public static readonly int STREAM_RECORD_DATA;
-        public static readonly int LAST_CUSTOM_TIMEOUT_KEY;
-        public static readonly ushort CMD_GETCONNECTEDCLIENTS;
-        public static readonly ushort CMD_GETKNOWNCLIENTS;
-        public static readonly ushort CMD_GETDEVICEPROPERTY;
-        public static readonly ushort CMD_SETDEVICEPROPERTY;
-        public static readonly ushort CMD_POLLDATA;
-        public static readonly ushort CMD_STARTSTREAMDATA;
-        public static readonly ushort CMD_STOPSTREAMDATA;
-        public static readonly ushort CMD_STARTRECORDDATA;
-        public static readonly ushort CMD_STOPRECORDDATA;
-        public static readonly ushort CMD_GETRECORDINFO;
-        public static readonly ushort CMD_GETRECORDDATA;
-        public static readonly ushort CMD_STOPGETRECORDDATA;
-        public static readonly ushort CMD_DELETERECORDDATA;
-        public static readonly ushort CMD_POLLDATACALIBRATION;
-        public static readonly ushort CMD_FACTORYRESET;
-        public static readonly ushort CMD_STARTSTREAMDATACALIBRATION;
-        public static readonly ushort CMD_SAVECONFIG;
-        public static readonly ushort CMD_SETGAINMODE;
-        public static readonly ushort CMD_GETGAINMODE;
-        public static readonly ushort CMD_SETTARAINFO;
-        public static readonly ushort CMD_GETTARAINFO;
-        public static readonly ushort CMD_SETADCTHRESHOLD;
-        public static readonly ushort CMD_GETADCTHRESHOLD;
-        public static readonly ushort CMD_GETSYSTIME;
-        public static readonly ushort CMD_SETSYSTIME;
-        public static readonly ushort CMD_GETUREF;
-        public static readonly ushort CMD_SETUREF;
-        public static readonly ushort CMD_GETSCANCYCLE;
-        public static readonly ushort CMD_SETSCANCYCLE;
-        public static readonly ushort CMD_GETFLASHSTORAGESTATUS;
-        public static readonly ushort CMD_GETSENSORPROPERTY;
-        public static readonly ushort CMD_SETSENSORPROPERTY;
-        public static readonly ushort CMD_GETADCCONVDELAY;
-        public static readonly ushort CMD_SETADCCONVDELAY;
-        public static readonly ushort CMD_SAVESENSORCONFIG;
-        public static readonly ushort CMD_GETCALIBRATIONMODE;
-        public static readonly ushort CMD_SETCALIBRATIONMODE;
-        public static readonly ushort CMD_GETSDLOGFLAG;
-        public static readonly ushort CMD_SETSDLOGFLAG;
-        public static readonly ushort CMD_BEGINUPDATETRANSFER;
-        public static readonly ushort CMD_GETUPDATETRANSFERDATA;
-        public static readonly ushort CMD_ENDUPDATETRANSFER;
-        public static readonly ushort CMD_BEGINFILEDOWNLOAD;
-        public static readonly ushort CMD_GETDOWNLOADTRANSFERDATA;
-        public static readonly ushort CMD_ENDFILEDOWNLOAD;
-        public static readonly ushort CMD_DELETEFILE;
-        public static readonly ushort CMD_GETNROFFILES;
-        public static readonly ushort CMD_GETFILENAMEBYINDEX;
-        public static readonly ushort CMD_GETNROFDIRECTORIES;
-        public static readonly ushort CMD_GETDIRNAMEBYINDEX;
-        public static readonly ushort CMD_SUBSCRIBEEVENTS;
-        public static readonly ushort CMD_UNSUBSCRIBEEVENTS;
-        public static readonly ushort CMD_GETEVENS;
         protected static readonly Dictionary<int, string> CMD_NAMES;
-        protected static readonly Dictionary<int, int> TIMEOUTS;
-        public static readonly ushort EVT_CLIENTCONNECTED;
 
-        /// <summary>
-        /// Internal response code for a disconnected Client event from the server.
-        /// Also stored to number in EventCodes List
-        /// </summary>
-        public static readonly ushort EVT_CLIENTDISCONNECTED;
 
-        /// <summary>
-        /// Internal response code for a connected Sensor event from the server.
-        /// Also stored to number in EventCodes List
-        /// </summary>
-        public static readonly ushort EVT_SENSORCONNECTED;
 
-        /// <summary>
-        /// Internal response code for a disconnected Sensor event from the server.
-        /// Also stored to number in EventCodes List
-        /// </summary>
-        public static readonly ushort EVT_SENSORDISCONNECTED;
-        public static readonly ushort EVT_HEARTBEAT;
-        public static readonly ushort EVT_HARDWARELOGMSG;
         protected static readonly Dictionary<int, string> EVT_NAMES;
         public static readonly ushort[] ARR_CLIENT_EVENTS;
         public static readonly ushort[] ARR_SENSOR_EVENTS;

@@ -1,8 +1,5 @@
 using System;
 using Crc32;
-using VisuPress;
-using VisuPress.Logging;
-using VisuPress.DataTransfer;
 
 namespace FtdiCommunication
 {

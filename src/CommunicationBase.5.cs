@@ -1,5 +1,3 @@
-using VisuPress;
-using VisuPress.Logging;
 
 namespace FtdiCommunication
 {

@@ -1,7 +1,3 @@
-using Crc32;
-using VisuPress;
-using VisuPress.DataTransfer;
-using VisuMed.Core;
 
 namespace FtdiCommunication
 {

@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using TT_FTD2XX_NET;
-using VisuPress;
-using VisuPress.Logging;
 
 namespace FtdiCommunication
 {

@@ -1,12 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.IO.Ports;
-using System.Windows;
-using System.Windows.Threading;
-using TT_FTD2XX_NET;
-using Crc32;
-using VisuPress;
-using VisuPress.Logging;
-using VisuPress.DataTransfer;
 
 namespace FtdiCommunication
 {

@@ -5,11 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using TT_FTD2XX_NET;
 using VisuPress;
 using VisuPress.Logging;
-using static FtdiCommunication.ConnectionManagerFtdiBase;
 
 namespace FtdiCommunication
 {
@@ -17,81 +15,6 @@ namespace FtdiCommunication
     {
         protected bool IsNotifyEndRecordTransferDataSubscribed => OnNotifyEndRecordTransferData != null;
 
-        protected virtual async Task NotifyForEndRecordTransferData(int nSensorConnectionIndex, bool finishedSuccessful)
-        {
-            if (OnNotifyEndRecordTransferData != null)
-            {
-                // The notification runs on a pool task under OnNotifyEndRecordTransferDataLock, so
-                // two end-of-transfer notifications never run their state change and listener
-                // calls at the same time.
-                this.NotifyForEndRecordTransferDataTask = Task.Factory.StartNew(() =>
-                {
-                    lock (OnNotifyEndRecordTransferDataLock)
-                    {
-                        try
-                        {
-                            try
-                            {
-                                try
-                                {
-                                    IsNotifyEndRecordTransferDataFinished = false;
-                                    StreamingStatus state = GetShallStreamingState(nSensorConnectionIndex);
-                                    // Only a client in TransferringRecordData moves to
-                                    // RecordEndingSuccessful or RecordEndingFailed and has its
-                                    // listeners invoked. In any other state only the property
-                                    // change below is raised.
-                                    if (state == StreamingStatus.TransferringRecordData)
-                                    {
-                                        if (finishedSuccessful)
-                                        {
-                                            Logger.LogInfo("The reading of the record-data has been finished.");
-                                            SetShallStreamingState(nSensorConnectionIndex, StreamingStatus.RecordEndingSuccessful);
-                                        }
-                                        else
-                                        {
-                                            Logger.LogInfo("The reading of the record-data has been finished by error.");
-                                            SetShallStreamingState(nSensorConnectionIndex, StreamingStatus.RecordEndingFailed);
-                                        }
-                                        var taskEndRecordTransferData = OnNotifyEndRecordTransferData(nSensorConnectionIndex, finishedSuccessful);
-                                        // Blocks the notification task until the listener's
-                                        // returned task completes, so the finished flag is not set
-                                        // while listeners are still working.
-                                        Task.WaitAll(taskEndRecordTransferData);
-                                        Logger.LogInfo("The task to inform the listeners for ending the reading of the record-data has been finished.");
-                                    }
-                                    // The property name is built from the index; for example,
-                                    // index 2 raises "StreamingState2".
-                                    NotifyPropertyChanged("StreamingState" + nSensorConnectionIndex);
-                                }
-                                finally
-                                {
-                                    // This is set in finally so the polling loop in the caller
-                                    // ends even when a listener or the state change throws.
-                                    IsNotifyEndRecordTransferDataFinished = true;
-                                }
-                            }
-                            catch (Exception e1)
-                            {
-                                // Exceptions are logged and swallowed, so a failing listener never
-                                // faults NotifyForEndRecordTransferDataTask.
-                                Logger.LogException("Exception during NotifyForEndRecordTransferData() -> ", e1);
-                            }
-                        }
-                        catch
-                        {
-
-                        }
-                    }
-                });
-                // The caller is blocked here, polling every 250 ms, until the notification task
-                // clears and then sets IsNotifyEndRecordTransferDataFinished. So although this
-                // method is async, it returns only after the listeners have been told and awaited.
-                while (!this.IsNotifyEndRecordTransferDataFinished && this.NotifyForEndRecordTransferDataTask != null)
-                {
-                    Task.Delay(250).Wait();
-                }
-            }
-        }
 
         /// <summary>
         /// Delegate.RemoveAll(d, d) removes every invocation of d from itself, so each subscribed

@@ -1,7 +1,5 @@
 #region
 
-using FtdiCommunication.Communication;
-using Helpers;
 
 #endregion
 

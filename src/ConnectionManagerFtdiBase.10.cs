@@ -1,24 +1,8 @@
-using FtdiCommunication;
-using FtdiCommunication.Connections;
-using FtdiCommunication.Data;
-using FtdiCommunication.Event;
 using FtdiCommunication.Properties;
-using FtdiCommunication.SolmeTia;
-using FtdiCommunication.UI;
-using Helpers.Annotations;
-using Helpers.UtilityExtensions;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Serialization;
-using TT_FTD2XX_NET;
-using VisuPress;
 using VisuPress.Logging;
 
 #pragma warning disable CS0169, CS8524, CS0164

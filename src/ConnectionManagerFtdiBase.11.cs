@@ -1,19 +1,11 @@
-using FtdiCommunication.FileTransferServer;
-using FtdiCommunication.FirmwareUpdateServer;
-using Helpers;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using TT_FTD2XX_NET;
-using TT_FTD2XX_NET.Device;
 using VisuPress.Logging;
 
 namespace FtdiCommunication
 {
-	[Guid("BC317B32-1A8E-4571-AAB7-ADDACFE31CB2")]
 	public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdiBase
 	{
 		/// <summary>

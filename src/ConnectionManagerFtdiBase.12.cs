@@ -4,26 +4,9 @@ namespace FtdiCommunication
 
     using System;
     using System.Collections.Generic;
-    using System.Linq;
-    using DorroRix.Logging;
     using System.Threading.Tasks;
-    using System.Security.Cryptography;
-    using Microsoft.Win32;
-    using System.Windows;
-    using FTD2XX_NET;
-    using System.Windows.Documents;
-    using System.IO.Compression;
-    using System.Security.Policy;
     using System.IO;
-    using System.Windows.Ink;
     using DorroRix;
-    using static FTD2XX_NET.FTDI;
-    using Crc32NET;
-    using Helpers.RepeatUntilSuccess;
-    using System.Windows.Media.Animation;
-    using Button = System.Windows.Controls.Button;
-    using TextBox = System.Windows.Controls.TextBox;
-    using static System.Net.Mime.MediaTypeNames;
 
     public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdiBase
     {

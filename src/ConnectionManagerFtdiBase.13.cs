@@ -15,16 +15,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Threading;
 using Helpers.Crc32;
 using System.IO.Compression;
-using System.Collections;
-using System.Diagnostics.Eventing.Reader;
 using VisuPress.Logging;
-using System.Windows.Threading;
-using static Helpers.xString.xString;
-using System.Security.Policy;
 using VisuPress.CoreTypes;
 using StbCommunicationComponents.Base.TcpIp;
 

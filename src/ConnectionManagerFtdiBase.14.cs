@@ -1,11 +1,8 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 
 using VisuPress.Logging;
-using VisuPress.ViewModels;
-using FtdiCommunication.FtdiApi;
 
 namespace FtdiCommunication
 {

@@ -262,7 +262,7 @@ namespace FtdiCommunication
         /// Polls for IO errors (USB disconnect) until ShallCheckIOError turns false or the token
         /// source is cancelled, sending one master handshake notification per error episode.
         /// </summary>
-        private async Task CheckIOErrorTask()
+        private async Task asyncCheckIOError()
         {
             int? tid = Task.CurrentId;
 

@@ -3,10 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using System.Windows.Controls;
 using System.Runtime.Serialization;
-using Helpers.Encoding;
-using Helpers.Generic;
 
 namespace FtdiCommunication
 {

@@ -1,21 +1,10 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using FtdiCommunication.dmodule.helpers;
 using TT_FTD2XX_NET;
 using VisuPress.Logging;
 using FTD2XX_NET;
 using System.Collections.Generic;
-using FtdiCommunication.common;
-using FtdiCommunication.deviceinfo;
-using System.Linq;
-using FtdiCommunication.protocols;
-using FtdiCommunication.transactionevents;
-using FtdiCommunication.transactionexecution;
-using VisuPress.Helpers;
-using VP_DialogManager;
-using FtdiCommunication.Properties;
 
 
 
@@ -110,10 +99,6 @@ namespace FtdiCommunication
             }
         }
 
-        public bool IsNotifyNewHandshakeStateSubscribed
-        {
-            get { return (tYHJuYgG84 != null); }
-        }
 
         //we want not the event handler fire and raise the event => but just this method from within our implemented event handler
         internal virtual async Task NotifyForNewHandshakeState(int deviceId, DeviceType devType, HandshakeState handshakeState)
@@ -149,10 +134,6 @@ namespace FtdiCommunication
             }
         }
 
-        public bool IsNotifyNewHandshakeInfoSubscribed
-        {
-            get { return (F6KJBZbnuK != null); }
-        }
 
         public virtual async Task NotifyForNewHandshakeInfo(DeviceType devType, int masterId, string clientKey, string sensorKey, bool bIsConnected, bool bIsCompatible)
         {
@@ -423,10 +404,6 @@ namespace FtdiCommunication
         }
 
 
-        public bool IsNotifyEndStreamLiveDataSubscribed
-        {
-            get { return (NDgJD8xRmV != null); }
-        }
 
         protected virtual async Task NotifyForEndStreamLiveData(int nSensorConnectionIndex, bool finishedSuccessful)
         {
@@ -543,10 +520,6 @@ namespace FtdiCommunication
             }
         }
 
-        public bool IsNotifyNewConnectionStateInfoSubscribed
-        {
-            get { return (xSqJdB9h3p != null); }
-        }
 
 
         /// <summary>
@@ -667,13 +640,6 @@ namespace FtdiCommunication
             x5dJz9lTud[nSensorConnectionIndex] = eInterruptionType;
         }
 
-        protected virtual async Task NotifyForDisturbedCommunication(int nSensorConnectionIndex, CommunicationInterruptionType eInterruptionType)
-        {
-            if (WDWJGNdYuW != null)
-            {
-                await WDWJGNdYuW(nSensorConnectionIndex, eInterruptionType);
-            }
-        }
         #endregion
 
 
@@ -743,13 +709,6 @@ namespace FtdiCommunication
             get { return (coL2jPoih7 != null); }
         }
 
-        protected virtual async Task NotifyForEndStreamRecordData(int nSensorConnectionIndex, bool finishedSuccessful)
-        {
-            if (coL2jPoih7 != null)
-            {
-                await coL2jPoih7(nSensorConnectionIndex, finishedSuccessful);
-            }
-        }
 
         protected event NotifyProgressFileTransferData OnProgressRecordTransferData
         {

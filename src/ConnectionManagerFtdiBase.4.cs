@@ -288,56 +288,6 @@ namespace FtdiCommunication
 
     #region Listen for Shared Connection Data Stream
     
-    /// <summary>
-    /// Used for cancellation of ListenForConnectionData() method, e.g. for closing port
-    /// Cancellation shall be set additional for client / sensor direct read commands
-    /// </summary>
-    /// <param name="cancelToken">Cancellation token to set close request for listen method</param>    
-    protected async Task<bool> DirectReadStreamFromClients
-      (CancellationToken cancelToken, CommunicationMode communicationMode)
-    {
-      if (this.IsAtLeastOneDeviceConnected == false)
-        return false;
-
-      // ProcessDownloadDataCancellationTokenSource must be set before this is called, or this line
-      // throws. A cancellation already requested throws before any polling.
-      var processCancelToken = ProcessDownloadDataCancellationTokenSource.Token;
-      processCancelToken.ThrowIfCancellationRequested();
-
-      bool bResult = true;
-
-      // Adding Task to avoid deadlock on  ClientDataReceivedEvent.WaitAndReset() for 
-      // the case that cancellation is requested and ClientDataReceivedEvent has 
-      // never been set
-      Task.Delay(1);
-
-      try
-      {
-        bool bOldState = IsReadingStreamDataCanceled;       
-        IsReadingStreamDataCanceled = !await PollSensorValuesFromClients();
-        
-        // Raises ConnectionStatesChanged only on a change of the canceled state, not on every
-        // poll.
-        if (IsReadingStreamDataCanceled != bOldState) {
-          // Trigger after state change
-          ConnectionStatesChanged(this, EventArgs.Empty); // Empty = No Data!
-        }
-      }
-      catch (Exception ex)
-      {
-        bResult = false;
-        this.IsReadingStreamDataCanceled = true;
-        // Any failure during polling stops listening for data until it is started again.
-        this.ShallListeningData = false;
-      }
-      finally {
-        // Runs after success and after a caught exception, so a cancelled download always leaves
-        // this method by throwing OperationCanceledException.
-        processCancelToken.ThrowIfCancellationRequested();
-      }
-
-      return bResult;
-    }
 
     /// <summary>
     /// Indicator whether thread is waiting for data permanently
@@ -560,14 +510,6 @@ namespace FtdiCommunication
       return this.IsListeningForAsyncCommunication;
     }
 
-    /// <summary>
-    /// Method that cares of listening for asynchronuous responses.
-    /// Used to updated record data values, blocking motors on motions etc...
-    /// </summary>
-    public virtual async Task<bool> ListenForAsyncCommunication()
-    {
-      return true;
-    }
     #endregion
 
     #region Handling Streaming (SloveMaster / SlaveDevice)
@@ -770,37 +712,7 @@ namespace FtdiCommunication
     /// </summary>
     public long[] ReadCountRecordDataByteLength { get; set; } = null;
 
-    /// <summary>
-    /// Listen for record data, the update / dynamic process of getting selected data records
-    /// from client flash storage
-    /// </summary>
-    /// <param name="strRecordFileName">
-    /// Set strRecordFileName before starting the dynamic process if only a single file
-    /// of all needs to be downloaded, avoid this for download all files!
-    /// </param> 
-    /// <param name="progressEventHandler">Report collected downloaded data info to higher layer</param>
-    public virtual async Task<bool> ListenForRecordData(int clientIdx, string strRecordFileName = null, NotifyProgressFileTransferData progressEventHandler = null)
-    {
-      // Return true, due to is abstract and has no own implementation
-      return true;
-    }
 
-    /// <summary>
-    /// Universal file download from client (firmware bin file, solution json file)
-    /// </summary>
-    /// <param name="lstOnlySpecificFilePartsToDownload">Set only specific file parts to file (null = download entire file)</param>
-    /// <returns></returns>
-    public virtual async Task<byte[]> DoFileTransfer(
-      int nSensorConnectionIndex,
-      string strFileName,
-      List<KeyValuePair<uint, ushort>> lstOnlySpecificFilePartsToDownload = null,
-      NotifyProgressFileTransferData progressEventHandler = null,
-      bool compatibleClientsOnly = true
-    )
-    {
-      // Return null, due to is abstract and has no own implementation
-      return null;
-    }
 
     /// <summary>
     /// Converts byte array to device properties dictonary

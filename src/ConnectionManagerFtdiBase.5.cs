@@ -1,9 +1,6 @@
 using FTD2XX_NET;
 using System;
 using System.ComponentModel;
-using System.IO.Compression;
-using System.IO.Ports;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;

@@ -8,8 +8,6 @@ namespace FtdiCommunication;
 /// Base interface for Ftdi communication managers.
 public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdiBase
 {
-    /// Represent this Version of FtdiCommunication.
-    public Version Version => VersionFtdiCommunication.Current;
 
     #region <====---- Abstract DeviceIDBase region ----====>
 

@@ -1,9 +1,7 @@
 using FtdiCommunication.Extensions;
-using System;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using VisuPress.Logging;
-using TTFTDI = FTD2XX_NET;
 
 namespace FtdiCommunication
 {
@@ -73,7 +71,7 @@ namespace FtdiCommunication
 		/// </summary>
 		/// <param name="nSensorConnectionIndex">Index of the sensor connection(-1 = all)</param>
 		/// <param name="eInterruptionType">Type of the e interruption.</param>
-		public async Task NotifyForDisturbedCommunication (int nSensorConnectionIndex, CommunicationInterruptionType eInterruptionType)
+		protected virtual async Task NotifyForDisturbedCommunication (int nSensorConnectionIndex, CommunicationInterruptionType eInterruptionType)
 		{
 			if (Logger.IsLoggedTrace)
 			{

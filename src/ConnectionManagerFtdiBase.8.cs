@@ -4,7 +4,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using FTD2XX_NET;
-using System.Windows.Threading;
 using VisuPress.Logging;
 using Helpers;
 
@@ -218,7 +217,7 @@ namespace FtdiCommunication
       }, System.Windows.Threading.DispatcherPriority.Normal);
     }
 
-    private async Task NotifyForEndRecordTransferData(int nSensorConnectionIndex, bool finishedSuccessful)
+    protected virtual async Task NotifyForEndRecordTransferData(int nSensorConnectionIndex, bool finishedSuccessful)
     {
       await CurrentAppDispatcher.InvokeAsync(async () =>
       {

@@ -1,11 +1,7 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using DorroRix.CoreTypes.DataTypes;
 using DorroRix.CoreTypes;
-using WelnoNexFtdiIO;
-using DorroRix.IO;
 using DorroRix.Logging;
 using FtdiCommunication.Extensions;
 

@@ -1,8 +1,6 @@
 using System;
-using UdpEndpoints;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
-using VisuPress.FormattedData;
 #nullable enable
 
 namespace FtdiCommunication

@@ -1,17 +1,10 @@
-using FtdiCommunication.Communication;
-using FtdiCommunication.Interfaces;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Threading;
 using Helpers;
 using TT_FTD2XX_NET;
-using VisuPress.CoreTypes;
-using VisuPressBaseComponents.Helpers;
-using VisuPress.Constants;
-using FtdiCommunication.Handler;
 
 namespace FtdiCommunication;
 

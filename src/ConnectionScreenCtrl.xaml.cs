@@ -1,4 +1,3 @@
-using FtdiCommunication.Properties;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

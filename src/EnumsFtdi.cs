@@ -89,4 +89,20 @@ namespace FtdiCommunication
         [EnumMember]
         Cable = 1
     }
+
+    [DataContract]
+    public enum Handshake : int
+    {
+        [Description("None")]
+        [EnumMember]
+        None = 0,
+
+        [Description("RequestToSend")]
+        [EnumMember]
+        Rts = 1,
+
+        [Description("XOnXOff")]
+        [EnumMember]
+        XOn = 2
+    }
 }

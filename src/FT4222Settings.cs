@@ -1,4 +1,3 @@
-using TT_FTD2XX_NET;
 using static TT_FTD2XX_NET.TT_FTDI;
 
 namespace FtdiCommunication

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using TT_FTD2XX_NET;
 using VisuPress;
 using VisuPress.DataTransfer;
-using VisuPress.FileSystem;
-using VisuPress.Properties;
 
 namespace FtdiCommunication
 {

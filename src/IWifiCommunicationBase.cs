@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using VisuPress.CoreTypes;
-using VisuPress.Properties;
 
 namespace FtdiCommunication
 {

@@ -1,9 +1,7 @@
-using FtdiCommunication.MatrixSensor.Pressure;
 using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
-using VisuPress.DataTransfer;
 
 namespace FtdiCommunication
 {

@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using System.Windows.Media;
-using VisuPress.Classes;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
 

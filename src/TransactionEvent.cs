@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Force.Crc32;
 using VisuPress.DataTransfer;
-using System.Dynamic;
-using Helpers;
 
 namespace FtdiCommunication
 {

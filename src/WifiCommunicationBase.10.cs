@@ -1,17 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel.Design;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Documents;
 
-using TTFtd;
 
-using VisuPress.Logging;
-using static TTFtd.FtdCommunication;
 
 namespace FtdiCommunication
 {

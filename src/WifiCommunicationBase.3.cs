@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Media;
 using VisuPress.Logging;
 
@@ -14,7 +13,7 @@ namespace FtdiCommunication
         /// Streaming is switched off for the whole call and turned back on in the finally block
         /// only if a client is still live streaming; it is never left on without one.
         /// </summary>
-        public sealed override async Task<bool> SetUSBDevice(FTDI_USBDeviceInfo device)
+        public async Task<bool> SetUSBDevice(FTDI_USBDeviceInfo device)
         {
             bool bResult = false;
             m_bStreamingEnabled = false;
@@ -134,7 +133,7 @@ namespace FtdiCommunication
             return bResult;
         }
 
-        public async Task<bool> HandleClientSensorHandshake()
+        public override async Task<bool> HandleClientSensorHandshake()
         {
             bool bResult = false;
             try

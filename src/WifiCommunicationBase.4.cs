@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using TTUSBNET.RealTime;
-using TTUSBNET.Sensor;
 using VisuPress.CoreTypes;
 using VisuPress.Logging;
 

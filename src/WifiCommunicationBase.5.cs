@@ -2,7 +2,6 @@ using System;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 
-using TTComponents;
 
 using VisuPress.Logging;
 

@@ -2,7 +2,6 @@ using System;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using VisuPress.CoreTypes;
-using VisuPress.CoreComponents.DataModel;
 using VisuPress.Logging;
 
 namespace FtdiCommunication
@@ -137,7 +136,7 @@ namespace FtdiCommunication
 		Command = eCmdGetConnectedClients
 		Payload = 2 bytes each address of connected device
 		 */
-		public async Task<System.Collections.Generic.List<ushort>> GetConnectedDevices(string pnpDeviceId)
+		public override async Task<System.Collections.Generic.List<ushort>> GetConnectedDevices(string pnpDeviceId)
 		{
 			try
 			{

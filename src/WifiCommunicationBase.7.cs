@@ -1,9 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Defines;
-using Feature;
-using VisuPress.Helper;
-using VisuPress.Exceptions;
 using VisuPress.Logging;
 
 namespace FtdiCommunication

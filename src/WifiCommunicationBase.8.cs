@@ -6,15 +6,13 @@ using VisuPress.Logging;
 
 using VisuPress.CoreTypes;
 
-using VisuPress.CoreTypes.VisuPressFlasher;
-using VisuPress.CoreTypes.VpProfilesModel;
 
 namespace FtdiCommunication
 {
 	/// <summary>
 	/// Communication base for wifi devices.
 	/// </summary>
-	public abstract class WifiCommunicationBase : CommunicationBase, IWifiCommunicationBase
+	public abstract partial class WifiCommunicationBase : CommunicationBase, IWifiCommunicationBase
 	{
 		#region Internal functions
 
@@ -24,7 +22,7 @@ namespace FtdiCommunication
 		/// <param name="pnpDeviceId"></param>
 		/// <param name="devAddr"></param>
 		/// <returns></returns>
-		public async Task<Dictionary<ushort, byte[]>> GetDeviceProperties(string pnpDeviceId, ushort devAddr)
+		public override async Task<Dictionary<ushort, byte[]>> GetDeviceProperties(string pnpDeviceId, ushort devAddr)
 		{
 			// The dictionary is keyed by property id and returned even when incomplete. Each
 			// successful property is added exactly once, so a missing key means that read failed

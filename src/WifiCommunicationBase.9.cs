@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using VisuPress.CoreTypes;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
-using VisuPressCommunicationBase.Automation.Main;
 
 namespace FtdiCommunication
 {

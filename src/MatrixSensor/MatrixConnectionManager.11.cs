@@ -1,18 +1,11 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
-using System.Collections.Concurrent;
-using System.Windows.Controls;
-using System.Windows;
 
-using Ftdi.CommunicationCommon;
-using Ftdi.CommunicationCommon.FileTransfer;
 using TransferData = VisuPress.DataTransfer.TransferData;
 using FtdiCommunication.MatrixSensor.Pressure;
 using FtdiCommunication.MatrixSensor.IMU;
 using Logger = VisuPress.Logging.Logger;
-using VisuPress.DataTransfer;
 
 namespace FtdiCommunication.MatrixSensor
 {

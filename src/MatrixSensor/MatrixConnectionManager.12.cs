@@ -1,11 +1,8 @@
 using FtdiCommunication.MatrixSensor.Pressure;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
-using TTAPI_NET;
 using VisuPress.Logging;
 
 namespace FtdiCommunication.MatrixSensor

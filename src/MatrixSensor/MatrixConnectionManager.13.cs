@@ -2,7 +2,6 @@ using FtdiCommunication.MatrixSensor.Pressure;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using VisuPress.Logging;

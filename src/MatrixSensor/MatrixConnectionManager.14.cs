@@ -1,11 +1,6 @@
-using System.Diagnostics.CodeAnalysis;
-using VisuPress;
-using VisuPress.Logging;
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using FtdiCommunication.MatrixSensor.Pressure;
-using System.Windows;
 using static VisuPress.Logging.Logger;
 
 namespace FtdiCommunication.MatrixSensor

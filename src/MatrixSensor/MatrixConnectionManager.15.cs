@@ -17,7 +17,7 @@ namespace FtdiCommunication.MatrixSensor
         /// finally block always resets the listening flags and restores the read timeout to 1000
         /// ms.
         /// </summary>
-        private async Task<bool> ListenForLiveData()
+        public override async Task<bool> ListenForLiveData()
         {
             const bool EntryListenForLiveData = true;
             // Find shared port for streaming

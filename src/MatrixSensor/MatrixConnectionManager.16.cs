@@ -1,11 +1,7 @@
 using System;
-using System.IO.Ports;
-using System.Linq;
 using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Timers;
 using FtdiCommunication.Properties;
 using VisuPress.DataCollector;
 using VisuPress.Filing;
@@ -22,7 +18,7 @@ namespace FtdiCommunication.MatrixSensor {
         /// Initialize sensor.
         /// Send addresses and parameters to sensor.
         /// </summary>
-        protected override async Task<bool> RunClientSensorHandshake(System.Threading.CancellationToken cancellationToken, NotifyNewHandshakeState callbackClientHandshakeState, NotifyNewHandshakeState callbackSensorHandshakeState) {
+        protected async Task<bool> RunClientSensorHandshake(System.Threading.CancellationToken cancellationToken, NotifyNewHandshakeState callbackClientHandshakeState, NotifyNewHandshakeState callbackSensorHandshakeState) {
 
             // Stops the base-station and sensor handshake steps when the caller's token is
             // cancelled. The registration is never disposed, so it stays tied to that token for
@@ -65,46 +61,12 @@ namespace FtdiCommunication.MatrixSensor {
         #endregion  //upload configurration
 
         #region -------------> Pairing <------------------------------------------------------------
-        /// <summary>
-        /// this function instructs the master to pair with a device any time later
-        /// The address isnt valid yet
-        /// </summary>
-        protected override async Task<bool> PairClient(int clientIdx, ushort clientAddr) {
 
-            //check if parameters are ok
-            if(clientIdx < 0 || clientIdx >= ConnectionCount ||
-               clientAddr <= 0) {
-                // Client indexes must fall in [0, ConnectionCount), and address 0 is refused, so
-                // bad input gives false without reaching the device.
-                return false;
-            }
-
-            // Only the pairing request is sent here. The address is not yet valid after this call,
-            // and pairing finishes later.
-            return await DeviceApi.PairClient(clientIdx, clientAddr);
-        }
-
-        /// <summary>
-        /// this function instructs the master to pair with a device any time later
-        /// The address isnt valid yet
-        /// </summary>
-        protected override async Task<PhysicalAddress> PairClientEx(int clientIdx, ushort clientAddr) {
-            //check if parameters are ok
-            if (clientIdx < 0 || clientIdx >= ConnectionCount ||
-               clientAddr <= 0) {
-                // Invalid input gives PhysicalAddress.None instead of throwing, so callers must
-                // check for None.
-                return PhysicalAddress.None;
-            }
-
-            //return hardwareaddress or none
-            return await DeviceApi.PairClientEx(clientIdx, clientAddr);
-        }
 
         /// <summary>
         /// Checks whether the client address is connected to the master
         /// </summary>
-        protected override async Task<bool> IsClientConnected(string pnpDeviceId, ushort clientAddr) {
+        protected async Task<bool> IsClientConnected(string pnpDeviceId, ushort clientAddr) {
             //check if parameters are ok
             if (StrHelper.IsNullOrEmpty(pnpDeviceId) || clientAddr <= 0 ) {
                 // A missing device id or address 0 counts as not connected. No device query is
@@ -128,7 +90,7 @@ namespace FtdiCommunication.MatrixSensor {
         /// <summary>
         /// Subscribe for transferring new events.
         /// </summary>
-        protected override async Task<ushort[]> SubscribeEvents(ushort[] arrEventsToSubscribe) {
+        protected async Task<ushort[]> SubscribeEvents(ushort[] arrEventsToSubscribe) {
             // These overloads without an address always act on the master address of the current
             // USB base station.
             return await DeviceApi.SubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, arrEventsToSubscribe);
@@ -137,7 +99,7 @@ namespace FtdiCommunication.MatrixSensor {
         /// <summary>
         /// Unsubscribe events on source address 
         /// </summary>
-        protected override async Task<ushort[]> UnsubscribeEvents(ushort[] arrEventsToUnsubscribe) {
+        protected async Task<ushort[]> UnsubscribeEvents(ushort[] arrEventsToUnsubscribe) {
             // Only events on the master address are unsubscribed. Use the overload that takes an
             // address for a device.
             return await DeviceApi.UnsubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, arrEventsToUnsubscribe);
@@ -146,7 +108,7 @@ namespace FtdiCommunication.MatrixSensor {
         /// <summary>
         /// Get Events of addr which are already transferred 
         /// </summary>
-        protected override async Task<ushort[]> GetEvents(EGetEventsFilter requestedEvents) {
+        protected async Task<ushort[]> GetEvents(EGetEventsFilter requestedEvents) {
             // Reads events already transferred to the master, filtered by requestedEvents.
             return await DeviceApi.GetEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, requestedEvents);
         }
@@ -155,21 +117,21 @@ namespace FtdiCommunication.MatrixSensor {
         /// Same as the master overload, but acts on the given device address through the current
         /// base station.
         /// </summary>
-        protected override async Task<ushort[]> SubscribeEvents(ushort devAddr, ushort[] arrEventsToSubscribe) {
+        protected async Task<ushort[]> SubscribeEvents(ushort devAddr, ushort[] arrEventsToSubscribe) {
             return await DeviceApi.SubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, arrEventsToSubscribe);
         }
 
         /// <summary>
         /// Unsubscribe events on source address 
         /// </summary>
-        protected override async Task<ushort[]> UnsubscribeEvents(ushort devAddr, ushort[] arrEventsToUnsubscribe) {
+        protected async Task<ushort[]> UnsubscribeEvents(ushort devAddr, ushort[] arrEventsToUnsubscribe) {
             return await DeviceApi.UnsubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, arrEventsToUnsubscribe);
         }
 
         /// <summary>
         /// Get Events of addr which are already transferred 
         /// </summary>
-        protected override async Task<ushort[]> GetEvents(ushort devAddr, EGetEventsFilter requestedEvents) {
+        protected async Task<ushort[]> GetEvents(ushort devAddr, EGetEventsFilter requestedEvents) {
             return await DeviceApi.GetEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, requestedEvents);
         }
         #endregion //Subscribe/Unsubscribe Events
@@ -178,7 +140,7 @@ namespace FtdiCommunication.MatrixSensor {
         /// <summary>
         /// Connects a compatible client.
         /// </summary>
-        protected override async Task<bool> TryConnectCompatibleClient(ushort clientAdress, CancellationToken cancelToken) {
+        protected async Task<bool> TryConnectCompatibleClient(ushort clientAdress, CancellationToken cancelToken) {
             // The cancel token is passed to the device layer, so cancellation is handled there and
             // not in this method.
             return await DeviceApi.TryConnectCompatibleClient( CurrentUSBMasterInfo.PnPDeviceId , clientAdress, cancelToken );
@@ -187,7 +149,7 @@ namespace FtdiCommunication.MatrixSensor {
         /// <summary>
         /// Connects a compatible sensor.
         /// </summary>
-        protected override async Task<bool> TryConnectCompatibleSensor(ushort clientAdress, CancellationToken cancelToken) {
+        protected async Task<bool> TryConnectCompatibleSensor(ushort clientAdress, CancellationToken cancelToken) {
             // Sensor variant of the compatible-client connect. It uses the same base station id
             // and token handling.
             return await DeviceApi.TryConnectCompatibleSensor( CurrentUSBMasterInfo.PnPDeviceId , clientAdress, cancelToken);
@@ -200,7 +162,7 @@ namespace FtdiCommunication.MatrixSensor {
         /// Transfers a recorded file from the device to the master, in the right-to-left
         /// (massmerge) direction.
         /// </summary>
-        protected override async Task<byte[]> DoFileTransferClientToMaster(ushort devAddr, string filePath, NotifyProgressFileTransferData progressEventHandler) {
+        protected async Task<byte[]> DoFileTransferClientToMaster(ushort devAddr, string filePath, NotifyProgressFileTransferData progressEventHandler) {
             // The device address is mapped to a client index, because DoFileTransfer works by
             // index.
             int iClientIdx = ClientIndexFromAddress(devAddr);

@@ -1,16 +1,10 @@
-using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using TT_FTD2XX_NET;
 
-using Helpers;
 
-using Comm2PC;
 using VisuPress.CoreTypes;
-using ClientMessagesLib;
 using FtdiCommunication.MatrixSensor.Pressure;
 
-using VisuPressBaseComponents;
 
 namespace FtdiCommunication.MatrixSensor
 {

@@ -1,22 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Linq;
 using System.Threading.Tasks;
 
-using VisuPress.Helpers;
 using VisuPress.CoreTypes;
 using VisuPress.Logging;
 
-using VisuPress.SensorTypes;
 
-using System.Diagnostics;
 
 using System.Windows.Media;
 
-using FtdiCommunication.UsbService;
 using FtdiCommunication.MatrixSensor.Pressure;
-using FtdiCommunication.MatrixSensor.Sensor;
 
 
 namespace FtdiCommunication.MatrixSensor
@@ -31,7 +24,7 @@ namespace FtdiCommunication.MatrixSensor
         /// <summary>
         /// Activates a session of the SessionContainer instance member, adding a new one if needed.
         /// </summary>
-        async Task<bool> SetSessionActive(string sessionId, string sessionLabel, Color? sessionColor)
+        public async Task<bool> SetSessionActive(string sessionId, string sessionLabel, Color? sessionColor)
         {
             // An empty or null id is rejected before any lookup, so no session is created or
             // activated for it.
@@ -253,7 +246,7 @@ namespace FtdiCommunication.MatrixSensor
             return returnValue;
         }
 
-        async Task<bool> RemoveSession(string sessionId)
+        public async Task<bool> RemoveSession(string sessionId)
         {
             // A null or empty id is treated as a failure, not as "nothing to remove".
             if ((sessionId == null) || (sessionId == ""))

@@ -3,15 +3,12 @@ using FtdiCommunication.MatrixSensor.Pressure;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using VisuPress.CoreTypes;
 using VisuPress.DataRecorder;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
 using VisuPress.Math.LinearView;
-using static VisuPress.Compression.CompressionManager;
 
 namespace FtdiCommunication.MatrixSensor
 {
@@ -154,19 +151,6 @@ namespace FtdiCommunication.MatrixSensor
             return false;
         }
 
-        protected async Task<bool> IsSensorClientRecordingToSdCard(int clientIdx)
-        {
-            int[] parameters = new int[1] { clientIdx };
-            var result = await SendRequest(CBUSClientFunctionErweitert.CHECK_IF_RECORDING, parameters, null, false);
-
-            if (result != null && result.bDataOk && result.data != null)
-            {
-                if (result.data[0] > 0)
-                    return true;
-            }
-
-            return false;
-        }
 
         #endregion
 
@@ -303,26 +287,6 @@ namespace FtdiCommunication.MatrixSensor
             return bResult;
         }
 
-        public async Task<bool[]> SetIMUDataRequestForDeviceSet(MatrixDeviceSetInfo matrixDeviceSet, string supportedIMUVersion, IMUDataRequest imuDataRequest)
-        {
-            if (matrixDeviceSet == null || matrixDeviceSet.IsValidDeviceSet == false)
-                return default;
-
-            ushort imuDataRequestValue = IMUDataRequestConverter.ConvertFrom(DeviceTypeName, supportedIMUVersion, imuDataRequest);
-
-            if (imuDataRequestValue == ushort.MaxValue)
-            {
-                Logger.LogWarning($"SetIMUDataRequestForDeviceSet({supportedIMUVersion}) cancelled because SensorConnectivityIssues!");
-                return default;
-            }
-
-            bool[] bResult = new bool[matrixDeviceSet.SensorCount];
-
-            for (int i = 0; i < matrixDeviceSet.SensorCount; i++)
-                bResult[i] = await ComService_SetIMUDataMode(-1, imuDataRequestValue, matrixDeviceSet);
-
-            return bResult;
-        }
 
         public async Task<bool[]> SetScanRate(int newScanFrequencyInHz)
         {
@@ -341,25 +305,6 @@ namespace FtdiCommunication.MatrixSensor
             return bResult;
         }
 
-        public async Task<bool[]> SetScanRateForDeviceSet(int newScanFrequencyInHz, MatrixDeviceSetInfo matrixDeviceSet, bool bSetAlsoForCurrentConnectedDeviceSet = false)
-        {
-            if (matrixDeviceSet == null || matrixDeviceSet.IsValidDeviceSet == false)
-                return default;
-
-            bool[] bResult = new bool[matrixDeviceSet.SensorCount];
-
-            Task<bool> task;
-            for (int i = 0; i < matrixDeviceSet.SensorCount; i++)
-                task = ComService_SetScanRate(i, (ushort)newScanFrequencyInHz, matrixDeviceSet);
-
-            if (bSetAlsoForCurrentConnectedDeviceSet)
-                for (int i = 0; i < matrixDeviceSet.SensorCount; i++)
-                {
-                    bResult[i] &= await ComService_SetScanRate(i, (ushort)newScanFrequencyInHz, matrixDeviceSet);
-                }
-
-            return bResult;
-        }
 
         public bool TryGetScanFrequenciesFromWiFiComClientProperties(int clientIdx, out int desiredFreq, out int usedFreq)
         {
@@ -677,36 +622,7 @@ namespace FtdiCommunication.MatrixSensor
         /// </summary>
         public SortedDictionary<DateTime, MatrixIMUData>[] NewDownloadedRecordIMUData { get { return z0EeP8gyfD; } }
 
-        protected async Task Handle_OnProgressRecordTransferData(ConnectionManagerFtdiBase sender, int nSensorConnectionIndex, string filename, int percentDone)
-        {
-            // Update OnDownloadProgress
-            FireOnProgressDownloadRecordData(nSensorConnectionIndex, percentDone);
-        }
 
-        protected async Task Handle_OnEndRecordTransferData(ConnectionManagerFtdiBase sender, int nSensorConnectionIndex, bool finishedSuccessful)
-        {
-            var errorOrCancelReceived = false;
-
-            if (DidReceiveFileTransferErrorWhileGetFileContent(out string strFileName, out ushort lError))
-            {
-                Logger.LogError($"Client transfer record OnEnd error occured! {strFileName}=[{lError}]");
-                errorOrCancelReceived = true;
-            }
-            if (DidReceiveFileTransferCancelWhileGetFileContent(out strFileName, out lError))
-            {
-                Logger.LogDebug($"Client transfer record OnEnd cancel received {strFileName}=[{lError}]");
-
-                // cleanup new temp create file by download in error case
-                if (File.Exists(NewDownloadedTmpRecordFilePath[nSensorConnectionIndex]))
-                    File.Delete(NewDownloadedTmpRecordFilePath[nSensorConnectionIndex]);
-
-                errorOrCancelReceived = true;
-            }
-
-            var bSuccess = finishedSuccessful && errorOrCancelReceived == false;
-
-            FireOnEndDownloadRecordData(nSensorConnectionIndex, bSuccess);
-        }
 
         /// <summary>
         /// Download and import the record data from a record file on SD card of the client
@@ -956,37 +872,7 @@ namespace FtdiCommunication.MatrixSensor
 
         #region Tara handling
 
-        public async Task<KeyValuePair<string, float[]>?> GetTaraInfoFromClient(int clientIdx)
-        {
-            var lTaraVal = await DownloadTaraValuesFromClient(clientIdx);
 
-            if (null == lTaraVal || lTaraVal.Length == 0)
-                return null;
-
-            var bTaraFactorIsMultied = await IsTaraFactorMultipliedOnClient(clientIdx);
-
-            NewDownloadedSensorTara[clientIdx] = lTaraVal;
-
-            return new KeyValuePair<string, float[]>(bTaraFactorIsMultied ? BaseConstants.Tara_FACTORS_MULTIPLYED : BaseConstants.Tara_FACTORS_ADDED, lTaraVal);
-        }
-
-        /// <summary>
-        /// Try to upload default tara configuration to selected host
-        /// </summary>
-        /// <param name="clientIdx"></param>
-        /// <param name="newTaraValues"></param>
-        /// <returns>true - is successful uploaded to selected host, false - selected host does not support a save task</returns>
-        public async Task<bool> SaveTaraToClient(int clientIdx, float[] newTaraValues)
-        {
-            if (this.HasValidConnectionSetup == false)
-                return false;
-
-            if (clientIdx < 0 || clientIdx >= ConnectionCount)
-                return false;
-
-            // support all clients
-            return await UploadTaraValuesToClient(newTaraValues);
-        }
         #endregion
     }
 }

@@ -40,27 +40,6 @@ namespace FtdiCommunication.MatrixSensor
             return DeviceProxyExInstances?[result - 1]?.IsIdentValid == true;
         }
 
-        /// <summary>
-        /// Sends time sync to both antennas of the base station. Returns false when there is no
-        /// communication instance.
-        /// </summary>
-        public async Task<bool> SynchronizeTime()
-        {
-            if (CommunicationInstanceMasterToClientData == null) return false;
-
-            if (ConnectedDeviceCount > 0)
-            {
-                // Right is synchronized before left, one after the other. Each waits on the shared
-                // cancel token, while the outer wait takes none, so only that token stops them.
-                var rightSynchronized = await AwaitWithCancellation(SendTimeSyncToAntenna(EAntennaType.Right, CancelOperationTokenSource.Token), default(CancellationToken));
-                var leftSynchronized = await AwaitWithCancellation(SendTimeSyncToAntenna(EAntennaType.Left, CancelOperationTokenSource.Token), default(CancellationToken));
-                // Success from either antenna is enough; only both failing, or no connected
-                // device, returns false.
-                if (rightSynchronized || leftSynchronized) return true;
-            }
-
-            return false;
-        }
 
         private async Task<bool[]> HandleHandshakeAllConnectedClients()
         {
@@ -84,24 +63,6 @@ namespace FtdiCommunication.MatrixSensor
             return result;
         }
 
-        /// <summary>
-        /// Waits until a LIVE_DATA_REQUEST opcode arrives or the timeout passes; the result reports
-        /// which came first.
-        /// </summary>
-        public override async Task<bool> ListenForLiveData()
-        {
-            if (CommunicationInstanceMasterToClientData == null) return false;
-
-            var ct = CancelOperationTokenSource.Token;
-            // An already-cancelled token ends the call with false before any wait starts.
-            if (ct.IsCancellationRequested) return await Task<bool>.Run(() => false);
-
-            // During data sync preparation the live-data wait is doubled, 6000 ms instead of 3000
-            // ms.
-            int timeoutTimeInMs = CommunicationSessionDataSyncPreparation ? 6000 : 3000;
-            return await CommunicationInstanceMasterToClientData.WaitForOpcodeOrTimeout(ct, null, null,
-                Pressure.MatrixDeviceOpcodeBase.LIVE_DATA_REQUEST, timeoutTimeInMs);
-        }
 
         //------------------------------------------------------------------
         public async Task<byte[]> GetDeviceProperty(string pnpDeviceId, ushort devAddr, ushort propId)

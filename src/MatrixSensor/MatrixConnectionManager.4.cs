@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Media;
 using TT_FTD2XX_NET;
 using Helpers;
-using System.Runtime.Serialization.Json;
 using VisuPress.Logging;
 
 using FtdiCommunication.MatrixSensor.Pressure;
 using FtdiCommunication.MatrixSensor.Shared;
-using FtdiCommunication.MatrixSensor.IMU;
 using FtdiCommunication.MatrixSensor.Log;
 using VisuPress.CoreTypes;
 using FtdiCommunication.Utils;
@@ -547,52 +542,6 @@ namespace FtdiCommunication.MatrixSensor
             return null;
         }
 
-        public async Task<bool> SetSessionActive(string sessionId, string sessionLabel = "", Color? sessionColor = null)
-        {
-            // first look if there is a session with that id
-            if (sessionId == null || sessionId == "")
-            {
-                return false;
-            }
-
-            try
-            {
-                // An existing session is only reactivated. Its label and colour are not
-                // overwritten by the arguments.
-                if (SessionContainer.Exists(session => session.SessionId == sessionId))
-                {   // found active session
-                    CurrentActiveSessionIndex = SessionContainer.FindIndex(session => session.SessionId == sessionId);
-                }
-                else
-                {   // no active session found so create new
-                    // create new 
-                    SessionInfo<TMatrixDeviceSetInfo> session = new SessionInfo<TMatrixDeviceSetInfo>();
-                    // and add to container
-                    SessionContainer.Add(session);
-                    // then the id has to prvoided
-                    session.SessionId = sessionId;
-                    // if provided the label is taken
-                    if (sessionLabel != null && sessionLabel != "") session.SessionLabel = sessionLabel;
-                    // same is valid 
-                    if (sessionColor != null) session.SessionColor = sessionColor.Value;
-                    // set as current session
-                    CurrentActiveSessionIndex = SessionContainer.Count - 1;
-                }
-
-                // Listeners are told on every call, even when the same session was already active.
-                await NotifyForSessionChanged(SessionInfoCommunicationContainer.CreateFromSessionInfo(SessionContainer[CurrentActiveSessionIndex]), SESSIONINFO_CHANGED.ACTIVATED);
-
-
-            }
-            catch (Exception e)
-            {
-                Logger.LogException(string.Format("SetSessionActive({0}): failed unexpected!", sessionId), e);
-            }
-
-            // Returns true even if an exception was caught above. The caller cannot see a failed
-            // activation.
-            return true;
-        }
 
         /// <summary>
         /// returns a session in thread safe mode or null
@@ -621,33 +570,6 @@ namespace FtdiCommunication.MatrixSensor
             return null;
         }
 
-        /// <summary>
-        /// removes existing session in repository
-        /// </summary>
-        /// <param name="sessionId"></param>
-        /// <returns></returns>
-        public async Task<bool> RemoveSession(string sessionId)
-        {
-            if (sessionId == null || sessionId == "")
-                return false;
-
-            try
-            {
-                // The session is not removed from SessionContainer here. Only a DELETED
-                // notification is sent, and CurrentActiveSessionIndex is left unchanged.
-                SessionInfo<TMatrixDeviceSetInfo> session = SessionContainer.Find(session1 => session1.SessionId == sessionId);
-                if (session != null)
-                {
-                    await NotifyForSessionChanged(SessionInfoCommunicationContainer.CreateFromSessionInfo(session), SESSIONINFO_CHANGED.DELETED);
-                    return true;
-                }
-            }
-            catch (Exception e)
-            {
-                Logger.LogException(string.Format("RemoveSession({0}): failed unexpected!", sessionId), e);
-            }
-            return false;
-        }
 
         /// <summary>
         /// privides true if the desired session exists

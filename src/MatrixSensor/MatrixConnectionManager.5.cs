@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using FtdiCommunication.MatrixSensor.IMU;

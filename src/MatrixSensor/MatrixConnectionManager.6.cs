@@ -1,16 +1,9 @@
-using FtdiCommunication.Config;
-using FtdiCommunication.Messages.Base;
 using FtdiCommunication.MatrixSensor.Pressure;
-using FtdiCommunication.Messages;
 using Helpers;
-using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using VisuPress;
-using VisuPress.Communication.CommunicationBase;
 using VisuPress.Logging;
-using TTComponents = FtdiCommunication.Components;
 
 namespace FtdiCommunication.MatrixSensor
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Linq;
 using System.Threading.Tasks;
 using FtdiCommunication.MatrixSensor.Pressure;
 using FtdiCommunication.Properties;

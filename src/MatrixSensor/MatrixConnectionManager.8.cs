@@ -5,14 +5,9 @@ using Helpers;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 using VisuPress.CoreTypes;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
-using VisuPress.ThreadBasics;
-using static FtdiCommunication.MatrixSensor.Crc;
 
 namespace FtdiCommunication.MatrixSensor
 {
@@ -24,7 +19,7 @@ namespace FtdiCommunication.MatrixSensor
         where TMatrixDeviceSetInfo : MatrixDeviceSetInfo, new()
     {
 
-        public override async Task<bool[]> SetIMUDataRequestForDeviceSet(string supportedIMUVersion, IMUDataRequest imuDataRequest)
+        public async Task<bool[]> SetIMUDataRequestForDeviceSet(string supportedIMUVersion, IMUDataRequest imuDataRequest)
         {
             return await SetIMUDataRequestForDeviceSet(CurrentConnectedDeviceSet, supportedIMUVersion, imuDataRequest);
         }
@@ -102,7 +97,7 @@ namespace FtdiCommunication.MatrixSensor
         }
 
 
-        public override async Task<bool[]> SetScanRateForDeviceSet(int newScanFrequencyInHz, bool bSetAlsoForCurrentConnectedDeviceSet)
+        public async Task<bool[]> SetScanRateForDeviceSet(int newScanFrequencyInHz, bool bSetAlsoForCurrentConnectedDeviceSet)
         {
             // This ignores the passed flag and always also updates the current connected device
             // set.

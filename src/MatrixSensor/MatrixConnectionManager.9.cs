@@ -1,12 +1,9 @@
 using FTD2XX_NET;
 using FtdiCommunication.MatrixSensor.Pressure;
 using IoHelper;
-using Microsoft.Win32;
 using Pressure.Matrix.Extensions;
 using Pressure.Matrix.Helpers;
 using System;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using TT.FtdiIoTransaction;
 

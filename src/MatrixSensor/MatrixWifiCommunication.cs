@@ -3,11 +3,9 @@ using Helpers;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -18,7 +16,6 @@ using FtdiCommunication.MatrixSensor.IMU;
 using FtdiCommunication.SCARA;
 using FtdiCommunication.MatrixSensor.Pressure;
 using FtdiCommunication.Properties;
-using System.Runtime.ExceptionServices;
 using DorroRix.DataTransfer;
 
 namespace FtdiCommunication.MatrixSensor

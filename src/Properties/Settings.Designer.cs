@@ -1,6 +1,6 @@
 namespace FtdiCommunication.Properties
 {
-  [global.System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.10.0.0")]
+  [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.10.0.0")]
   public sealed class Settings : global::System.Configuration.ApplicationSettingsBase
   {
 

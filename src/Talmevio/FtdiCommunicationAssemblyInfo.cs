@@ -1,4 +1,3 @@
-using Talmevio;
 
 //This is the only place where these informations shall be changed 
 

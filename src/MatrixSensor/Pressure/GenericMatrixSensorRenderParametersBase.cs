@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.IO.Ports;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Xml.Serialization;
 using VisuPress.CoreTypes;
 using VisuPress.DataTransfer;
-using VisuPress.DataTransfer.FileInfo;
 using VisuPress.Logging;
 
 namespace FtdiCommunication.MatrixSensor.Pressure

@@ -2,19 +2,13 @@ using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using System.Windows.Markup;
-using System.Runtime.InteropServices;
 using System.Collections.Specialized;
 
 
 using VisuPress.Logging;
 using VisuPress.CoreTypes;
 using VisuPress.DataTransfer;
-using VisuPress.DataStructure;
-using VisuPress.Helper;
 using System.Runtime.CompilerServices;
-using System.Xml.Serialization;
-using VisuPress.Reflection;
 
 namespace FtdiCommunication.MatrixSensor.Pressure
 {
@@ -210,7 +204,7 @@ namespace FtdiCommunication.MatrixSensor.Pressure
 
                     if (!bFromSerializedData)
                     {
-                        m_SensorThresholdParameters.ResetDefaultThresholds();
+                        m_SensorThresholdParameters.ResetDefaultThresholds(m_SensorThresholdParameters.TaraDefaultTreshold, m_SensorThresholdParameters.LowDefaultTreshold, m_SensorThresholdParameters.HighDefaultTreshold, m_SensorThresholdParameters.NeutralDefaultTreshold);
                     }
 
 

@@ -1,8 +1,7 @@
-using FtdiCommunication.MatrixSensor.IMU;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
-using System.Security.Cryptography;
-using VisuPress.CoreTypes;
+using System.Runtime.Serialization;
 
 namespace FtdiCommunication.MatrixSensor.Pressure
 {

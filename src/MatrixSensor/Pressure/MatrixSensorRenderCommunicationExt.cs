@@ -1,4 +1,3 @@
-using FtdiCommunication.MatrixSensor.IMU;
 
 namespace FtdiCommunication.MatrixSensor.Pressure
 {

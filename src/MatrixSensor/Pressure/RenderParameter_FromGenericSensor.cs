@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Windows;
 
 namespace FtdiCommunication.MatrixSensor.Pressure
 {
