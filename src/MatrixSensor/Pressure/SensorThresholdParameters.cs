@@ -415,7 +415,9 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             lowDefaultTreshold = lowTreshold;
             highDefaultTreshold = highTreshold;
             neutralDefaultTreshold = neutralTreshold;
-
+            // The arrays are replaced below, so the cached calibration flags are read anew.
+            wasCalibrated = null;
+            wasReCalibrated = null;
 
             // Tara-Thresholds
             taraThresholds = new float[this.MatrixSize];
