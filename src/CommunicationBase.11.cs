@@ -58,7 +58,7 @@ namespace FtdiCommunication
                             msgId: this.MessageId,
                             payloadData: ConvertToBytesFrom<ushort>(BaseConstants.PROP_DEVICE_TYPE)
                             ),
-                        maxWaitMillisecond: 0
+                        responseTimeoutInMs: 0
                         );
                     // A null or invalid response takes the else branch and returns the empty
                     // dictionary.
@@ -108,7 +108,7 @@ namespace FtdiCommunication
                             msgId: this.MessageId,
                             payloadData: ConvertToBytesFrom<ushort>(BaseConstants.PROP_DEVICE_SUBTYPE)
                             ),
-                        maxWaitMillisecond: 0
+                        responseTimeoutInMs: 0
                         );
                     if (response2 != null && response2.IsValid && !response2.IsCommunicationError && response2.IsCorrectResponse)
                     {
@@ -126,7 +126,7 @@ namespace FtdiCommunication
                     if (devAddr > 0)
                     {
                         int idx = (int)(devAddr - 1);
-                        this.m_FlatfishA_TSensorUS_TSensorCC_IsDeviceConnected[idx] = response2.SensorConnectedFlag;
+                        this.PluggedSensors[idx] = response2.SensorConnectedFlag;
                     }
 
                     TransactionResponse response3 = await ConnectionManager.DoTransaction(
@@ -137,7 +137,7 @@ namespace FtdiCommunication
                             msgId: this.MessageId,
                             payloadData: ConvertToBytesFrom<ushort>(BaseConstants.PROP_DEVICE_PRODUCTVERSION)
                             ),
-                        maxWaitMillisecond: 0
+                        responseTimeoutInMs: 0
                         );
                     if (response3 != null && response3.IsValid && !response3.IsCommunicationError && response3.IsCorrectResponse)
                     {
@@ -158,7 +158,7 @@ namespace FtdiCommunication
                             msgId: this.MessageId,
                             payloadData: ConvertToBytesFrom<ushort>(BaseConstants.PROP_DEVICE_HWVERSION)
                             ),
-                        maxWaitMillisecond: 0
+                        responseTimeoutInMs: 0
                         );
                     if (response4 != null && response4.IsValid && !response4.IsCommunicationError && response4.IsCorrectResponse)
                     {
@@ -179,7 +179,7 @@ namespace FtdiCommunication
                             msgId: this.MessageId,
                             payloadData: ConvertToBytesFrom<ushort>(BaseConstants.PROP_DEVICE_SERIALNUMBER)
                             ),
-                        maxWaitMillisecond: 0
+                        responseTimeoutInMs: 0
                         );
                     if (response5 != null && response5.IsValid && !response5.IsCommunicationError && response5.IsCorrectResponse)
                     {
@@ -234,11 +234,11 @@ namespace FtdiCommunication
                 int idx = (int)(devAddr - 1);
 
                 byte[] fileData = await ConnectionManager.DoFileTransfer(
-                    deviceAddress: idx,
-                    remoteFilePath: infoFileNameOnly + infoFileExtension,
-                    localSourceFilePath: null,
-                    localDestinationFilePath: null,
-                    compatibleClientsOnly
+                    nSensorConnectionIndex: idx,
+                    strFileName: infoFileNameOnly + infoFileExtension,
+                    lstOnlySpecificFilePartsToDownload: null,
+                    progressEventHandler: null,
+                    compatibleClientsOnly: compatibleClientsOnly
                     );
                     bool convertError = false;
                     // If the file is null or empty, retDict stays empty. The mandatory-property
@@ -407,7 +407,7 @@ namespace FtdiCommunication
                         msgId: this.MessageId,
                         payloadData: null
                         ),
-                    maxWaitMillisecond: 0
+                    responseTimeoutInMs: 0
                     );
                 if (response != null && response.IsValid)
                 {
@@ -477,7 +477,7 @@ namespace FtdiCommunication
                         msgId: this.MessageId,
                         payloadData: null
                         ),
-                    maxWaitMillisecond: 0
+                    responseTimeoutInMs: 0
                     );
                 if (response != null && response.IsValid)
                 {
@@ -549,7 +549,7 @@ namespace FtdiCommunication
                         msgId: this.MessageId,
                         payloadData: arrPayloadData
                         ),
-                    maxWaitMillisecond: 0
+                    responseTimeoutInMs: 0
                     );
                 // A null or invalid response skips the logging below and returns false.
                 if (response != null && response.IsValid)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using DorroRix.CrcHelper;
 
 namespace FtdiCommunication
 {
@@ -44,7 +43,7 @@ namespace FtdiCommunication
 
 		public async Task<ushort[]> SubscribeEvents(string pnpDeviceId, ushort devAddr, ushort[] arrEventsToSubscribe)
 		{
-			return await ConnectionManager.SubscribeEvents(pnpDeviceId, devAddr, arrEventsToSubscribe);
+			return await SubscribeEvent(pnpDeviceId, devAddr, arrEventsToSubscribe);
 		}
 
 
@@ -69,7 +68,7 @@ namespace FtdiCommunication
 		/// </summary>
 		public async Task<bool> StopGetRecordFromFlashstorage(string pnpDeviceId, ushort devAddr, bool fireAndForget = false)
 		{
-			return await ConnectionManager.StopGetRecordFromFlashstorage(pnpDeviceId, devAddr);//Blocking!
+			return await StopGetRecordFromFlashstorage(pnpDeviceId, devAddr);//Blocking!
 		}
 
 
@@ -86,7 +85,7 @@ namespace FtdiCommunication
 		//Download File from Address
 		public async Task<byte[]> GetFileTransferData(string pnpDeviceId, ushort devAddr, uint byteOffset, ushort dataByteLength)
 		{
-			return await ConnectionManager.GetFileTransferData(pnpDeviceId, devAddr, byteOffset, dataByteLength);
+			return await GetDownloadTransferData(pnpDeviceId, devAddr, byteOffset, dataByteLength);
 		}
 
 

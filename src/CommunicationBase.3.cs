@@ -554,7 +554,7 @@ namespace FtdiCommunication
                 }
 
                 properties = await GetDeviceProperties(pnpDeviceId, clientAdress);
-                CheckClientCompatibility(pnpDeviceId, clientAdress, ref properties, out isCompatible, out isProtocolSupported);
+                CheckClientCompatibility(pnpDeviceId, clientAdress, ref properties, out isProtocolSupported, out isCompatible);
                 if (isCompatible && isProtocolSupported)
                 {
                     // The flag is set to false before subscribing, so a true left over from an
@@ -674,7 +674,7 @@ namespace FtdiCommunication
                     properties = await GetSensorProperties(pnpDeviceId, clientAdress, true);
                     // The properties are passed by reference, so the compatibility check can
                     // change the dictionary that the finally block stores.
-                    CheckSensorCompatibility(pnpDeviceId, clientAdress, ref properties, out isCompatible, out isProtocolSupported);
+                    CheckSensorCompatibility(pnpDeviceId, clientAdress, ref properties, out isProtocolSupported, out isCompatible);
                 }
 
                 if (isCompatible && isProtocolSupported)

@@ -5,6 +5,48 @@ namespace FtdiCommunication
 {
     public partial class CommunicationBase
     {
+        #region Query command constants
+        /// <summary>
+        /// Bytes of a query frame before its CRC8: 2-byte length, command byte, 2-byte message id.
+        /// </summary>
+        private const int CMD_COMMON_QUERYLEN = 5;
+        /// <summary>
+        /// Value of the length field: the length of a query frame, CRC8 included.
+        /// </summary>
+        private const int DataLength = CMD_COMMON_QUERYLEN + 1;
+        private const byte ENABLE_FLAG = 0x01;
+        private const byte DISABLE_FLAG = 0x00;
+
+        private static readonly byte[] CMD_CLEARUSERDATA = { 0x01 };
+        private static readonly byte[] CMD_LOADUSERDATA = { 0x02 };
+        private static readonly byte[] CMD_SAVEUSERDATA = { 0x03 };
+        private static readonly byte[] CMD_OVERWRITEFACTORYDEFAULTS = { 0x04 };
+        private static readonly byte[] CMD_READSENSORAVG = { 0x05 };
+        private static readonly byte[] CMD_READSENSORRAW = { 0x06 };
+        private static readonly byte[] CMD_SETVOLTAGE = { 0x07 };
+        private static readonly byte[] CMD_SETDISPLAYBRIGHTNESS = { 0x08 };
+        private static readonly byte[] CMD_GETDISPLAYBRIGHTNESS = { 0x09 };
+        private static readonly byte[] CMD_READAMBIENTSENSORRAW = { 0x0A };
+        private static readonly byte[] CMD_SETBLUETOOTH = { 0x0B };
+        private static readonly byte[] CMD_GETBLUETOOTH = { 0x0C };
+        private static readonly byte[] CMD_SETDEBUG = { 0x0D };
+        private static readonly byte[] CMD_GETDEBUG = { 0x0E };
+
+        private ushort _nFrameMessageId;
+        /// <summary>
+        /// Takes the next message id for a frame and gives its low byte; MessageIdHighByte then
+        /// gives the high byte of the same id, so the low byte must be read first.
+        /// </summary>
+        private byte MessageIdLowByte
+        {
+            get { _nFrameMessageId = MessageId; return (byte)_nFrameMessageId; }
+        }
+        private byte MessageIdHighByte
+        {
+            get { return (byte)(_nFrameMessageId >> 8); }
+        }
+        #endregion
+
         #region Query command methods
         /// <summary>
         /// Frame layout: 2-byte length (low byte first), command byte, 2-byte message id (low byte
@@ -57,7 +99,7 @@ namespace FtdiCommunication
             var cmdData = new byte[CMD_COMMON_QUERYLEN + 1];
             cmdData[0] = (byte)DataLength;
             cmdData[1] = (byte)(DataLength >> 8);
-            cmdData[2] = CMD_GETFLASHSTORAGESTATUS[0];
+            cmdData[2] = (byte)CMD_GETFLASHSTORAGESTATUS;
             cmdData[3] = MessageIdLowByte;
             cmdData[4] = MessageIdHighByte;
             cmdData[5] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdData.Length - 1)[0];

@@ -491,7 +491,7 @@ namespace FtdiCommunication
         //              Power cycle problems can be managed by using the flash storage status command.
         //              If the command returns non zero value user application might choose to reset the single storage area.
         //              The particular area may be reset by a single command enabling quick recovery.
-        public async Task<FlashStorageStatus> GetFlashStorageStatus(string pnpDeviceId, ushort devAddr)
+        public async Task<FlashStorageStatusInfo> GetFlashStorageStatus(string pnpDeviceId, ushort devAddr)
         {
             try
             {
@@ -526,7 +526,7 @@ namespace FtdiCommunication
                         else if ((response.PayloadData != null) && ((response.PayloadData.Length == 16) || (response.PayloadData.Length == 20)))
                         {
                             Logger.LogInfo("GetFlashStorageStatus() succeeded!");
-                            FlashStorageStatus result = new FlashStorageStatus();
+                            FlashStorageStatusInfo result = new FlashStorageStatusInfo();
                             // Byte 0 is a status flag for the application data area, and only zero
                             // counts as valid; any other value marks that area as invalid. Bytes 2
                             // and 3 of the payload are never read here.
@@ -542,7 +542,7 @@ namespace FtdiCommunication
                             result.ApplicationCodeSize = this.ConvertBytesTo<UInt32>(response.PayloadData, 12);
                             // FlashErrorCode is set only from a 20-byte payload. With a 16-byte
                             // payload this method never assigns it, so it keeps whatever value a
-                            // new FlashStorageStatus starts with.
+                            // new FlashStorageStatusInfo starts with.
                             if (response.PayloadData.Length == 20)
                             {
                                 result.FlashErrorCode = this.ConvertBytesTo<UInt32>(response.PayloadData, 16);

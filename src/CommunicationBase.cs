@@ -212,6 +212,37 @@ namespace FtdiCommunication
         public static ushort EVT_SENSORDISCONNECTED = 0x0107;
         public static ushort EVT_HEARTBEAT = 0x010B;
         public static ushort EVT_HARDWARELOGMSG = 0x0109;
+        /// <summary>
+        /// Internal event code of a transaction that starts; no device sends it.
+        /// </summary>
+        public static ushort EVT_TRANSACTIONSTART = 0x0E06;
+        /// <summary>
+        /// Status word (first two reply bytes, low byte first) of a master reply that carries data.
+        /// </summary>
+        public static ushort MASTERHANDSHAKE_EVENT = 0x0E07;
+        /// <summary>
+        /// Sets the active state of a device (SetActive).
+        /// </summary>
+        public static ushort CMD_SETENABLED = 0x00CB;
+
+        /// <summary>
+        /// Address of the USB master (the gateway, address 0) and the byte offset of the 2-byte
+        /// address in the request and reply header (after the 2-byte token).
+        /// </summary>
+        public const ushort MASTERUSB_ADDR_REQUEST = 0;
+        public const int MASTERUSB_ADDR_REQUEST_POS = 2;
+        public const int MASTERUSB_ADDR_RETURN_POS = 2;
+        /// <summary>
+        /// Index of the first reply byte after the 2-byte status word.
+        /// </summary>
+        public const int POS_UINT16_VALUE = sizeof(ushort);
+        /// <summary>
+        /// Non-zero error codes of a command result (0 = success).
+        /// </summary>
+        public const int ERROR_TASK_ST_TIMEOUT = 1;
+        public const int USER_ABORT_OPERATION = 2;
+        public const int DATA_TRANSMISSION_CANCELED = 3;
+        public const int DATA_TRANSMISSION_FAILED = 4;
 
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -341,6 +372,9 @@ namespace FtdiCommunication
             FoundClients = new bool[connCount];
             FoundSensorSerials = new string[connCount];
             SignalEvents_StreamStarted = new ManualResetEvent[connCount];
+            SignalEvents_StreamTerminated = new ManualResetEvent[connCount];
+            ClientProtocolSupported = new bool[connCount];
+            SensorProtocolSupported = new bool[connCount];
             ClientPropertyDictionaries = new Dictionary<ushort, byte[]>[connCount];
             SensorPropertyDictionaries = new Dictionary<ushort, byte[]>[connCount];
             for (int i = 0; i < connCount; i++)
@@ -355,6 +389,7 @@ namespace FtdiCommunication
                 // One unsignalled event per connection, so a stream start can be waited on per
                 // slot.
                 SignalEvents_StreamStarted[i] = new ManualResetEvent(false);
+                SignalEvents_StreamTerminated[i] = new ManualResetEvent(false);
                 ClientPropertyDictionaries[i] = new Dictionary<ushort, byte[]>();
                 SensorPropertyDictionaries[i] = new Dictionary<ushort, byte[]>();
             }
@@ -413,8 +448,8 @@ namespace FtdiCommunication
         {
             string strClientDisplayName = ClientKeyFromIndex(0);
             bool bResult = false;
-            ShowDescription(string.Format(ResourceManager.GetString(Properties.Resources.str_waitingforclientconn), strClientDisplayName));
-            await Task.Run(() =>
+            ShowDescription(string.Format(GetResourceString("str_waitingforclientconn"), strClientDisplayName));
+            await Task.Run(async () =>
             {
                 const int nMaxRetrys = 10;
                 int nRetryCnt = 0;
@@ -423,7 +458,7 @@ namespace FtdiCommunication
                 while (nRetryCnt < nMaxRetrys && !ReadyClients[0] && !cancelToken.IsCancellationRequested && !CancelOperationTokenSource.IsCancellationRequested)
                 {
                     Logger.LogDebug("CheckClientCompatibility in try " + (nRetryCnt + 1) + " of " + nMaxRetrys);
-                    Dictionary<ushort, byte[]> clientProperties = new Dictionary<ushort, byte[]>();
+                    Dictionary<ushort, byte[]> clientProperties = await GetDeviceProperties(pnpDeviceId, clientAdress);
                     bResult = CheckClientCompatibility(pnpDeviceId, clientAdress, ref clientProperties, out bool bIsReadable, out bool bClientIsCompatible);
                     // A readable but incompatible client counts as a failed try and is retried; it
                     // is never stored as ready.
@@ -449,7 +484,7 @@ namespace FtdiCommunication
                 {
                     Logger.LogDebug("prcConnectClientTask cancelled 3");
                     CancelOperationTokenSource.Cancel();
-                    ShowDescription(string.Format(ResourceManager.GetString(Properties.Resources.str_clientconn_cancelled), strClientDisplayName), Icons.GetRedBrush());
+                    ShowDescription(string.Format(GetResourceString("str_clientconn_cancelled"), strClientDisplayName), Icons.GetRedBrush());
                     // Only the cancelled path resets device infos; the failed path below reports a
                     // disconnected client instead.
                     ResetDeviceSetInfos();
@@ -459,7 +494,7 @@ namespace FtdiCommunication
                 {
                     Logger.LogDebug("prcConnectClientTask failed!");
                     CancelOperationTokenSource.Cancel();
-                    ShowDescription(string.Format(ResourceManager.GetString(Properties.Resources.str_clientconn_failed), strClientDisplayName), Icons.GetRedBrush());
+                    ShowDescription(string.Format(GetResourceString("str_clientconn_failed"), strClientDisplayName), Icons.GetRedBrush());
                     HandleClientConnectionMessage(false, GetUSBDevice(ClientIndexFromAddress(clientAdress)));
                     return false;
                 }
@@ -473,7 +508,7 @@ namespace FtdiCommunication
             string strSensorKey = SensorKeyFromIndex(nClientIndex);
 
             bool bResult = false;
-            ShowDescription(string.Format(ResourceManager.GetString(Properties.Resources.str_waitingforsensorconn), strSensorKey));
+            ShowDescription(string.Format(GetResourceString("str_waitingforsensorconn"), strSensorKey));
             await Task.Run(() =>
             {
                 const int nMaxRetrys = 20;
@@ -541,7 +576,7 @@ namespace FtdiCommunication
                     // CancelOperationTokenSource, so one failed sensor ends the whole connection
                     // attempt. A new source must be assigned before trying again.
                     CancelOperationTokenSource.Cancel();
-                    ShowDescription(string.Format(ResourceManager.GetString(Properties.Resources.str_sensorconn_cancelled), strSensorKey), Icons.GetRedBrush());
+                    ShowDescription(string.Format(GetResourceString("str_sensorconn_cancelled"), strSensorKey), Icons.GetRedBrush());
                     ResetDeviceSetInfos();
                     return false;
                 }
@@ -551,7 +586,7 @@ namespace FtdiCommunication
                     // A plain failure also cancels the shared source, but it leaves the device
                     // infos intact and reports the sensor as disconnected.
                     CancelOperationTokenSource.Cancel();
-                    ShowDescription(string.Format(ResourceManager.GetString(Properties.Resources.str_sensorconn_failed), strSensorKey), Icons.GetRedBrush());
+                    ShowDescription(string.Format(GetResourceString("str_sensorconn_failed"), strSensorKey), Icons.GetRedBrush());
                     HandleSensorConnectionMessage(false, GetUSBDevice(nClientIndex));
                     return false;
                 }
@@ -561,6 +596,22 @@ namespace FtdiCommunication
 
         public virtual void RemoveEventHandler()
         {
+        }
+
+        /// <summary>
+        /// Logs the outcome of a client connection attempt behind the given USB master.
+        /// </summary>
+        protected void HandleClientConnectionMessage(bool bIsConnected, FTDI_USBDeviceInfo usbDevice, bool bIsCompatible = false)
+        {
+            Logger.LogInfo("Client on USB master " + usbDevice?.SerialNumber + (bIsConnected ? " connected, compatible: " + bIsCompatible : " not connected") + "!");
+        }
+
+        /// <summary>
+        /// Logs the outcome of a sensor connection attempt behind the given USB master.
+        /// </summary>
+        protected void HandleSensorConnectionMessage(bool bIsConnected, FTDI_USBDeviceInfo usbDevice, bool bIsCompatible = false)
+        {
+            Logger.LogInfo("Sensor on USB master " + usbDevice?.SerialNumber + (bIsConnected ? " connected, compatible: " + bIsCompatible : " not connected") + "!");
         }
 
         public bool[] ReadyClients { get; }
@@ -587,6 +638,14 @@ namespace FtdiCommunication
         protected string[] FoundSensorSerials { get; set; }
 
         public ManualResetEvent[] SignalEvents_StreamStarted { get; }
+        public ManualResetEvent[] SignalEvents_StreamTerminated { get; }
+
+        /// <summary>
+        /// Per connection: the client or sensor was readable (speaks the protocol), whether or not
+        /// it is compatible.
+        /// </summary>
+        public bool[] ClientProtocolSupported { get; }
+        public bool[] SensorProtocolSupported { get; }
 
         public Dictionary<ushort, byte[]>[] ClientPropertyDictionaries { get; protected set; }
         public Dictionary<ushort, byte[]>[] SensorPropertyDictionaries { get; protected set; }
@@ -754,7 +813,9 @@ namespace FtdiCommunication
                 // the UI thread is waiting on can deadlock.
                 System.Windows.Application.Current?.Dispatcher?.Invoke(delegate
                 {
-                    ConnectionScreenCtrl.ShowDescription(newDescription, newDescriptionColor);
+                    // Without a colour the text is shown in the screen's default black.
+                    ConnectionScreenCtrl.Description = newDescription;
+                    ConnectionScreenCtrl.DescriptionColor = newDescriptionColor ?? System.Windows.Media.Brushes.Black;
                 }, System.Windows.Threading.DispatcherPriority.Render);
             }
         }

@@ -1,4 +1,3 @@
-using FT4222;
 using FTD2XX_NET;
 using Helpers;
 using System;
@@ -15,6 +14,28 @@ namespace FtdiCommunication
     {
         protected bool IsNotifyEndRecordTransferDataSubscribed => OnNotifyEndRecordTransferData != null;
 
+        private bool _isSharedDeviceConnecting = false;
+        private bool _isSharedDeviceDisconnecting = false;
+        private bool _isSharedDeviceAborting = false;
+        private bool _isSharedDeviceDisposed = false;
+        private bool _startingListenForData = false;
+        private object m_SensorSimulation = null;
+
+        /// <summary> Set once InitSharedCommunicationInterface has got through every configuration step. </summary>
+        protected bool IsSharedCommunicationInterfaceSet { get; set; } = false;
+
+        /// <summary> Source of the token that cancels the running IO-check loop (asyncCheckIOError). </summary>
+        protected CancellationTokenSource TokenSourceForCheckIOErrorTask { get; set; } = null;
+
+        /// <summary> Streaming status reported per client by the responses (the requested one is ShallStreamingState). </summary>
+        protected StreamingStatus[] ClientStreamingStatus => _streamingStatus;
+
+        /// <summary> Checks that the shared interface is set up, its connection open and the USB master still plugged without IO error. </summary>
+        protected bool ValidateSharedDevice()
+        {
+            return this.IsSharedCommunicationInterfaceInitialized() && this.IsSharedConnectionOpen && this.IsCurrentUSBDeviceReadyToUse;
+        }
+
 
         /// <summary>
         /// Delegate.RemoveAll(d, d) removes every invocation of d from itself, so each subscribed
@@ -29,13 +50,13 @@ namespace FtdiCommunication
             }
             if (IsNotifyEndStreamLiveDataSubscribed)
             {
-                var list = this.OnNotifyEndStreamLiveData.GetInvocationList();
-                this.OnNotifyEndStreamLiveData = (NotifyEndStreamLiveData)Delegate.RemoveAll(this.OnNotifyEndStreamLiveData, this.OnNotifyEndStreamLiveData);
+                var list = this.NotifyEndStreamLiveData.GetInvocationList();
+                this.NotifyEndStreamLiveData = (NotifyEndStreamLiveData)Delegate.RemoveAll(this.NotifyEndStreamLiveData, this.NotifyEndStreamLiveData);
             }
             if (IsNotifyNewConnectionStateInfoSubscribed)
             {
-                var list = this.OnNotifyNewConnectionStateInfo.GetInvocationList();
-                this.OnNotifyNewConnectionStateInfo = (NotifyNewConnectionStateInfo)Delegate.RemoveAll(this.OnNotifyNewConnectionStateInfo, this.OnNotifyNewConnectionStateInfo);
+                var list = this.NotifyNewConnectionStateInfo.GetInvocationList();
+                this.NotifyNewConnectionStateInfo = (NotifyNewConnectionStateInfo)Delegate.RemoveAll(this.NotifyNewConnectionStateInfo, this.NotifyNewConnectionStateInfo);
             }
             if (IsNotifyDisturbedCommunicationSubscribed)
             {
@@ -52,7 +73,7 @@ namespace FtdiCommunication
                 var list = this.OnNotifyEndStreamRecordData.GetInvocationList();
                 this.OnNotifyEndStreamRecordData = (NotifyEndStreamRecordData)Delegate.RemoveAll(this.OnNotifyEndStreamRecordData, this.OnNotifyEndStreamRecordData);
             }
-            if (IsNotifyEndFirmwareUpdateTransferDataSubscribed())
+            if (IsNotifyEndFirmwareUpdateTransferDataSubscribed)
             {
                 var list = this.OnNotifyEndFirmwareUpdateTransferData.GetInvocationList();
                 this.OnNotifyEndFirmwareUpdateTransferData = (NotifyEndFirmwareUpdateTransferData)Delegate.RemoveAll(this.OnNotifyEndFirmwareUpdateTransferData, this.OnNotifyEndFirmwareUpdateTransferData);
@@ -69,13 +90,13 @@ namespace FtdiCommunication
             }
             if(IsNotifyNewHandshakeStateSubscribed)
             {
-                var list = this.OnNotifyNewHandshakeState.GetInvocationList();
-                this.OnNotifyNewHandshakeState = (NotifyNewHandshakeState)Delegate.RemoveAll(this.OnNotifyNewHandshakeState, this.OnNotifyNewHandshakeState);
+                var list = this.NotifyNewHandshakeState.GetInvocationList();
+                this.NotifyNewHandshakeState = (NotifyNewHandshakeState)Delegate.RemoveAll(this.NotifyNewHandshakeState, this.NotifyNewHandshakeState);
             }
             if (IsNotifyNewHandshakeInfoSubscribed)
             {
-                var list = this.OnNotifyNewHandshakeInfo.GetInvocationList();
-                this.OnNotifyNewHandshakeInfo = (HandshakeInfoEventHandler)Delegate.RemoveAll(this.OnNotifyNewHandshakeInfo, this.OnNotifyNewHandshakeInfo);
+                var list = this.NotifyNewHandshakeInfo.GetInvocationList();
+                this.NotifyNewHandshakeInfo = (HandshakeInfoEventHandler)Delegate.RemoveAll(this.NotifyNewHandshakeInfo, this.NotifyNewHandshakeInfo);
             }
         }
 
@@ -280,30 +301,30 @@ namespace FtdiCommunication
 
         public PortSettings CurrentPortSettings
         {
-            get { return _currentPortSettings; }
+            get { return m_SerialPortSettings; }
             set
             {
-                _currentPortSettings = value;
+                m_SerialPortSettings = value;
                 this.NotifyPropertyChanged(nameof(this.CurrentPortSettings));
             }
         }
 
         public FTDI_USBDeviceInfo CurrentUSBMasterInfo
         {
-            get => ConnectionManagerFtdiBase._currentUSBMasterInfo;
+            get => ConnectionManagerFtdiBase._currentDevice;
             set
             {
-                ConnectionManagerFtdiBase._currentUSBMasterInfo = value;
+                ConnectionManagerFtdiBase._currentDevice = value;
                 this.NotifyPropertyChanged(nameof(this.CurrentUSBMasterInfo));
             }
         }
 
         public TT_FTDI SharedDevicePort
         {
-            get => ConnectionManagerFtdiBase._sharedDevicePort;
+            get => ConnectionManagerFtdiBase._ftdiDevice;
             protected set
             {
-                ConnectionManagerFtdiBase._sharedDevicePort = value;
+                ConnectionManagerFtdiBase._ftdiDevice = value;
             }
         }
         /// <summary>
@@ -320,10 +341,10 @@ namespace FtdiCommunication
         }
         public TT_FTDI SharedFTDIDevice_FT4222_B
         {
-            get => ConnectionManagerFtdiBase._sharedFTDIDevice_FT4222_B;
+            get => ConnectionManagerFtdiBase._ftdiDeviceSecondary;
             protected set
             {
-                ConnectionManagerFtdiBase._sharedFTDIDevice_FT4222_B = value;
+                ConnectionManagerFtdiBase._ftdiDeviceSecondary = value;
             }
         }
         public IFT4222_GPIO SharedFTDIDevice_GPIO
@@ -333,10 +354,10 @@ namespace FtdiCommunication
 
         public FT4222Settings CurrentFT4222Settings
         {
-            get => _currentFT4222Settings;
+            get => m_FT4222Settings;
             set
             {
-                _currentFT4222Settings = value;
+                m_FT4222Settings = value;
                 this.NotifyPropertyChanged(nameof(this.CurrentFT4222Settings));
             }
         }
@@ -520,12 +541,12 @@ namespace FtdiCommunication
 
         /// <summary>
         /// Initialization runs only when no shared interface is set up yet; an already initialized
-        /// device is just validated. New connections default to 921600 baud and the 397 kHz SPI
-        /// preset. The connecting flag is cleared in finally, even when an exception is thrown.
+        /// device is just validated. New connections default to 921600 baud and a copy of the
+        /// default FT4222 settings. The connecting flag is cleared in finally, even when an exception is thrown.
         /// </summary>
         public async Task<bool> ConnectSharedDevice(string pnpDeviceId)
         {
-            FTDI_USBDeviceInfo foundInfo = this.FindUSBDeviceForSpezificPnP(pnpDeviceId);
+            FTDI_USBDeviceInfo foundInfo = this.GetPluggedUSBDevice(pnpDeviceId);
             if(foundInfo == null)
             {
                 return await Task.FromResult(false);
@@ -538,11 +559,10 @@ namespace FtdiCommunication
                 {
                     this.CurrentUSBMasterInfo = foundInfo;
                     this.CurrentPortSettings = new PortSettings(this.CurrentUSBMasterInfo.ComPort, 921600);
-                    this.CurrentFT4222Settings = FT4222SettingsPreset.SPI_Protocoll_397kHz;
+                    this.CurrentFT4222Settings = new FT4222Settings(this.DefaultFT4222Settings);
                     this.InitSharedCommunicationInterface();
                 }
-                this.ValidateSharedDevice();
-                await Task.FromResult(true);
+                return await Task.FromResult(this.ValidateSharedDevice());
             }
             finally
             {
@@ -629,8 +649,8 @@ namespace FtdiCommunication
             {
                 if (this.IsSharedCommunicationInterfaceInitialized())
                 {
-                    _sharedDevicePort = null;
-                    _sharedFTDIDevice_FT4222_B = null;
+                    _ftdiDevice = null;
+                    _ftdiDeviceSecondary = null;
                     CurrentUSBMasterInfo = null;
                     CurrentPortSettings = null;
                     CurrentFT4222Settings = null;
@@ -671,7 +691,7 @@ namespace FtdiCommunication
         protected bool ShallCheckIOError { get; set; } = false;
         protected bool CheckIOErrorNotificationSent { get; set; } = false;
         protected object AsyncCheckIOErrorTaskLock { get; } = new object();
-        protected bool IsCheckIOErrorTaskFinished { get; set; } = false;
+        protected bool IsCheckIOErrorTaskFinished { get; set; } = true;
 
         public virtual void CancelCheckIOErrorTask()
         {
@@ -898,7 +918,7 @@ namespace FtdiCommunication
             }
         }
 
-        protected StreamingStatus[] ShallStreamingState { get => _shallStreamingState; set => _shallStreamingState = value; }
+        protected StreamingStatus[] ShallStreamingState { get => _requestedStreamingStatus; set => _requestedStreamingStatus = value; }
 
         /// <summary>
         /// Returns Unknown for an invalid index or before the state array exists.
@@ -907,9 +927,9 @@ namespace FtdiCommunication
         {
             if (!this.IsValidConnectionIndex(nConnectionIndex))
                 return StreamingStatus.Unknown;
-            if (_shallStreamingState == null)
+            if (_requestedStreamingStatus == null)
                 return StreamingStatus.Unknown;
-            return _shallStreamingState[nConnectionIndex];
+            return _requestedStreamingStatus[nConnectionIndex];
         }
 
         public StreamingStatus IsStreamingStateClient(int nConnectionIndex)
@@ -974,7 +994,7 @@ namespace FtdiCommunication
 
         protected bool IsListeningForData
         {
-            get => _isListeningForData;
+            get => _isListening;
             set
             {
                 if (value)
@@ -983,7 +1003,7 @@ namespace FtdiCommunication
                     // stops async communication.
                     this.StartingListenForData = false;
                 }
-                _isListeningForData = value;
+                _isListening = value;
             }
         }
     }

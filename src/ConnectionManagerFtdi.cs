@@ -8,6 +8,9 @@ namespace FtdiCommunication;
 /// <summary>
 ///     Klasse verwaltet den Gerätezugriff per FTDI FT4222H und mehreren Sensoren oder Clients
 /// </summary>
-public partial class ConnectionManagerFtdi : ConnectionManagerFtdiBase
+public abstract partial class ConnectionManagerFtdi : ConnectionManagerFtdiBase
 {
+    protected ConnectionManagerFtdi(uint nConnectionCount) : base(nConnectionCount)
+    {
+    }
 } // public class ConnectionManagerFtdi : ConnectionManagerFtdiBase 

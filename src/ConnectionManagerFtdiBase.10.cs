@@ -15,6 +15,35 @@ namespace FtdiCommunication;
 
 public abstract partial class ConnectionManagerFtdiBase
 {
+    /// <summary>
+    /// Number of connections with a compatible client connected
+    /// </summary>
+    protected int ConnectedDevicesCount
+    {
+        get
+        {
+            int count = 0;
+            for (int clientIndex = 0; clientIndex < ConnectionCount; clientIndex++)
+            {
+                if (IsCompatibleClientConnected(clientIndex))
+                {
+                    count++;
+                }
+            }
+            return count;
+        }
+    }
+
+    /// <summary>
+    /// Sends the start-streaming command to a client and records in connected and
+    /// DataStreamingStarted whether the client accepted it.
+    /// </summary>
+    private async Task StartDataStreamingForClient(bool[] connected, short clientIndex, ushort clientAddress)
+    {
+        connected[clientIndex] = await Communication.StartStreamData(CurrentUSBMasterInfo.PnPDeviceId, clientAddress);
+        DataStreamingStarted[clientIndex] = connected[clientIndex];
+    }
+
     private async Task<bool> ListenForLiveDataAsync()
     {
         if (SharedDevicePort == null)

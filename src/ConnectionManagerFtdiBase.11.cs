@@ -157,6 +157,29 @@ namespace FtdiCommunication
 			return true;
 		}
 
+		/// <summary>
+		/// Size of one file part read by DownloadFilesContinously
+		/// </summary>
+		private const ushort FileTransferClientFilePartByteSize = 2048;
+
+		/// <summary>
+		/// Reads files in big-file mode (mode 3 of DownloadFilesContinously)
+		/// </summary>
+		protected bool BigFileTransfer { get; set; } = false;
+
+		/// <summary>
+		/// Runs a file part read until it returns a result, at most 15 times
+		/// </summary>
+		private async Task<T> BlockReadFileTransferWithRetries<T>(Func<Task<T>> readFilePart) where T : class
+		{
+			T result = null;
+			for (int retry = 0; retry < 15 && result == null; retry++)
+			{
+				result = await readFilePart();
+			}
+			return result;
+		}
+
 		public async Task<byte[]> DownloadFilesContinously(int nSensorConnectionIndex,
 			string strFileName,
 			List<KeyValuePair<uint, ushort>> lstOnlySpecificFilePartsToDownload,
@@ -167,7 +190,7 @@ namespace FtdiCommunication
 
 			// Poll file size if not available
 			{
-				unFileSizeInBytes = await FileTransferClient_GetContinousFileInfo(nSensorConnectionIndex);
+				unFileSizeInBytes = await Communication.BeginFileDownload(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), strFileName);
 				// A size of zero means no file info was available, so there is nothing to
 				// download.
 				if (unFileSizeInBytes == 0)
@@ -212,9 +235,9 @@ namespace FtdiCommunication
 						switch (nModeFileParts)
 						{
 							case 1:
-								return await FileTransferClient_ReadContinousFile(nSensorConnectionIndex, (uint)j, FileTransferClientFilePartByteSize);
+								return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), (uint)j * FileTransferClientFilePartByteSize, FileTransferClientFilePartByteSize);
 							case 3:
-								return await FileTransferClient_BigFile_ReadFile(nSensorConnectionIndex, (uint)j);
+								return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), (uint)j * FileTransferClientFilePartByteSize, FileTransferClientFilePartByteSize);
 							default:
 								{
 									// Mode 2 indexes the list by j, so the list must hold at least
@@ -222,7 +245,7 @@ namespace FtdiCommunication
 									var nGlobalPageIndex = lstOnlySpecificFilePartsToDownload[j].Key;
 									var nPartIndex = lstOnlySpecificFilePartsToDownload[j].Value;
 
-									return await FileTransferClient_ReadContinousFilePartInPage(nSensorConnectionIndex, nGlobalPageIndex, nPartIndex);
+									return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), nGlobalPageIndex, nPartIndex);
 								}
 						}
 					});

@@ -13,15 +13,15 @@ namespace FtdiCommunication
 
         public async Task<int> ExecuteFirmwareUpdateAsync(string updateFilepathName, UpdateStateChanged updateStateChangedCallback, PercentProgressCallback percentProgressCallback, GetPageStringResourceDelegate getStringResouceHandler)
         {
-            updateStateChangedHandler = updateStateChangedCallback;
-            percentProgressHandler = percentProgressCallback;
-            getStringResourceHandler = getStringResouceHandler;
+            _updateStateChanged = updateStateChangedCallback;
+            _percentProgressCallback = percentProgressCallback == null ? null : new VisuPress.PercentProgressCallback(percentProgressCallback);
+            _getPageStringResource = getStringResouceHandler;
             SignalEvent_FirmwareUpdateFinished.Reset();
 
             // Negative results mean no step ran. -2 means a missing callback or a failed stage,
             // and -1 means the callback declined to continue. Zero or more is the failed step
             // count.
-            if (updateStateChangedHandler == null)
+            if (_updateStateChanged == null)
                 return -2;
 
             try
@@ -30,58 +30,58 @@ namespace FtdiCommunication
                 UpdateOperations = new List<UpdateOperation>();
                 CurrentUpdateOperationIndex = 0;
                 failedUpdateOperationsCount = 0;
-                UpdateExtractedDirectoryPath = "";
+                _firmwareUpdateFilePath = "";
 
                 // Returning false from a Start state callback stops the update before that stage
                 // runs. Master check and client check completions are not checked this way.
-                if (!await updateStateChangedHandler(UpdateState.StartExtractUpdatePackage, true, null))
+                if (!await _updateStateChanged(UpdateState.StartExtractUpdatePackage, true, null))
                     return -1;
 
-                List<string> extractedFiles = await ExtractFirmwareUpdatePackage(updateFilepathName);
+                List<string> extractedFiles = await ExtractFirmwareZip(updateFilepathName);
                 if (extractedFiles == null || extractedFiles.Count == 0)
                 {
-                    await updateStateChangedHandler(UpdateState.FinishExtractUpdatePackage, false, null);
+                    await _updateStateChanged(UpdateState.FinishExtractUpdatePackage, false, null);
                     return -2;
                 }
-                await updateStateChangedHandler(UpdateState.FinishExtractUpdatePackage, true, null);
+                await _updateStateChanged(UpdateState.FinishExtractUpdatePackage, true, null);
 
-                if (!await updateStateChangedHandler(UpdateState.StartProcessUpdatePackage, true, null))
+                if (!await _updateStateChanged(UpdateState.StartProcessUpdatePackage, true, null))
                     return -1;
 
-                string processResult = await ProcessFirmwareUpdatePackage(extractedFiles);
+                string processResult = await ReadFirmwareUpdate(extractedFiles);
                 if (processResult == null)
                 {
-                    await updateStateChangedHandler(UpdateState.FinishProcessUpdatePackage, false, null);
+                    await _updateStateChanged(UpdateState.FinishProcessUpdatePackage, false, null);
                     return -2;
                 }
-                if (!await updateStateChangedHandler(UpdateState.FinishProcessUpdatePackage, true, processResult))
+                if (!await _updateStateChanged(UpdateState.FinishProcessUpdatePackage, true, processResult))
                     return -1;
 
-                await updateStateChangedHandler(UpdateState.StartMasterDeviceCheck, true, null);
+                await _updateStateChanged(UpdateState.StartMasterDeviceCheck, true, null);
                 bool masterDeviceReady = await CheckMasterDeviceBeforeFirmwareUpdate();
                 if (!masterDeviceReady)
                 {
-                    await updateStateChangedHandler(UpdateState.FinishMasterDeviceCheck, false, null);
+                    await _updateStateChanged(UpdateState.FinishMasterDeviceCheck, false, null);
                     return -2;
                 }
-                await updateStateChangedHandler(UpdateState.FinishMasterDeviceCheck, true, null);
+                await _updateStateChanged(UpdateState.FinishMasterDeviceCheck, true, null);
 
-                if (!await updateStateChangedHandler(UpdateState.StartClientDeviceCheck, true, null))
+                if (!await _updateStateChanged(UpdateState.StartClientDeviceCheck, true, null))
                     return -1;
 
                 bool clientDevicesReady = await CheckClientDevicesBeforeFirmwareUpdate();
                 if (!clientDevicesReady)
                 {
-                    await updateStateChangedHandler(UpdateState.FinishClientDeviceCheck, false, null);
+                    await _updateStateChanged(UpdateState.FinishClientDeviceCheck, false, null);
                     return -2;
                 }
-                await updateStateChangedHandler(UpdateState.FinishClientDeviceCheck, true, null);
+                await _updateStateChanged(UpdateState.FinishClientDeviceCheck, true, null);
 
                 // Inform state about current operation!
-                await updateStateChangedHandler(UpdateState.StartUpdateOperation, true, CurrentUpdateOperationIndex.ToString());
+                await _updateStateChanged(UpdateState.StartUpdateOperation, true, CurrentUpdateOperationIndex.ToString());
                 // This is not awaited. The first step runs on the thread pool while this thread
                 // waits on the event below.
-                Task.Run(ExecuteFirstUpdateOperationAsync);
+                Task.Run(() => DoFirmwareUpdate(CurrentUpdateOperationIndex));
                 // Blocks with no timeout until a transfer handler sets the event. If no step ever
                 // reports its end, this call never returns and the finally block never runs.
                 EventHandling.WaitForEvent(SignalEvent_FirmwareUpdateFinished, TimeSpan.FromMilliseconds(-1));
@@ -93,8 +93,8 @@ namespace FtdiCommunication
             {
                 // The directory may already be gone because the end handler also removes it. The
                 // Exists check keeps that from throwing here.
-                if (Directory.Exists(UpdateExtractedDirectoryPath))
-                    Directory.Delete(UpdateExtractedDirectoryPath, true);
+                if (Directory.Exists(_firmwareUpdateFilePath))
+                    Directory.Delete(_firmwareUpdateFilePath, true);
                 FinishFirmwareUpdate();
             }
 
@@ -102,6 +102,25 @@ namespace FtdiCommunication
             // That can be 0 even though no step finished.
             return failedUpdateOperationsCount;
         }
+
+        /// <summary>
+        /// Attaches the handler that continues the update after each transfer step.
+        /// </summary>
+        private void PrepareFirmwareUpdate()
+        {
+            OnEndFirmwareUpdateTransferData -= ConnectionManager_OnEndUpdateTransferData;
+            OnEndFirmwareUpdateTransferData += ConnectionManager_OnEndUpdateTransferData;
+        }
+
+        /// <summary>
+        /// Detaches the handler attached by PrepareFirmwareUpdate.
+        /// </summary>
+        private void FinishFirmwareUpdate()
+        {
+            OnEndFirmwareUpdateTransferData -= ConnectionManager_OnEndUpdateTransferData;
+        }
+
+        private int failedUpdateOperationsCount = 0;
 
         /// <summary>
         /// Runs when a step's data transfer ends. Each success starts the next step on a new task,
@@ -114,8 +133,8 @@ namespace FtdiCommunication
             {
                 if (UpdateOperations[CurrentUpdateOperationIndex] != null)
                 {
-                    if (percentProgressHandler != null)
-                        await percentProgressHandler(100);
+                    if (_percentProgressCallback != null)
+                        await _percentProgressCallback(100);
 
                     if (finishedSuccessful)
                     {
@@ -124,7 +143,7 @@ namespace FtdiCommunication
                         // applied before the next step starts.
                         int updateDelay = UpdateOperations[CurrentUpdateOperationIndex].AfterFinishDelay;
                         // Inform state about current operation!
-                        await updateStateChangedHandler(UpdateState.ContinueUpdateOperation, true, CurrentUpdateOperationIndex.ToString());
+                        await _updateStateChanged(UpdateState.RunningUpdateOperation, true, CurrentUpdateOperationIndex.ToString());
                         await Task.Delay(updateDelay);
 
                         // The index moves forward before the next step starts, because that step
@@ -134,13 +153,13 @@ namespace FtdiCommunication
                         if (++CurrentUpdateOperationIndex < UpdateOperations.Count)
                         {
                             // Inform state about current operation!
-                            await updateStateChangedHandler(UpdateState.StartUpdateOperation, true, CurrentUpdateOperationIndex.ToString());
-                            Task.Run(ExecuteNextUpdateOperationAsync);
+                            await _updateStateChanged(UpdateState.StartUpdateOperation, true, CurrentUpdateOperationIndex.ToString());
+                            Task.Run(() => DoFirmwareUpdate(CurrentUpdateOperationIndex));
                         }
                         else
                         {
-                            if (Directory.Exists(UpdateExtractedDirectoryPath))
-                                Directory.Delete(UpdateExtractedDirectoryPath, true);
+                            if (Directory.Exists(_firmwareUpdateFilePath))
+                                Directory.Delete(_firmwareUpdateFilePath, true);
                             SignalEvent_FirmwareUpdateFinished.Set();
                         }
                     }
@@ -154,7 +173,7 @@ namespace FtdiCommunication
                         }
                         ++failedUpdateOperationsCount;
                         // Inform state about current operation!
-                        await updateStateChangedHandler(UpdateState.ContinueUpdateOperation, false, CurrentUpdateOperationIndex.ToString());
+                        await _updateStateChanged(UpdateState.RunningUpdateOperation, false, CurrentUpdateOperationIndex.ToString());
 
                         // No write operations after failed operation without any error! Finish!
                         int finishedIndex = CurrentUpdateOperationIndex + 1;
@@ -167,8 +186,8 @@ namespace FtdiCommunication
                             CurrentUpdateOperationIndex++;
                         }
                
-                        if (Directory.Exists(UpdateExtractedDirectoryPath))
-                            Directory.Delete(UpdateExtractedDirectoryPath, true);
+                        if (Directory.Exists(_firmwareUpdateFilePath))
+                            Directory.Delete(_firmwareUpdateFilePath, true);
                         SignalEvent_FirmwareUpdateFinished.Set();
                     }
                 }
@@ -186,8 +205,8 @@ namespace FtdiCommunication
                 // meaning the update ended or an error occurred.
                 if (CurrentUpdateOperationIndex < 0 || CurrentUpdateOperationIndex >= UpdateOperations.Count)
                 {
-                    if (Directory.Exists(UpdateExtractedDirectoryPath))
-                        Directory.Delete(UpdateExtractedDirectoryPath, true);
+                    if (Directory.Exists(_firmwareUpdateFilePath))
+                        Directory.Delete(_firmwareUpdateFilePath, true);
                 }
             }
         }

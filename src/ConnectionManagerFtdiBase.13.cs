@@ -6,20 +6,15 @@
 #pragma warning disable IDE0019 // Musterabgleich verwenden.
 #pragma warning disable IDE0305 // Sammlungsinitialisierung vereinfachen
 
-using StbCommunicationComponents;
-using StbCommunicationComponents.Base;
-using Helpers.FTDI;
 using Helpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Helpers.Crc32;
 using System.IO.Compression;
 using VisuPress.Logging;
 using VisuPress.CoreTypes;
-using StbCommunicationComponents.Base.TcpIp;
 
 namespace FtdiCommunication
 {
@@ -58,7 +53,7 @@ namespace FtdiCommunication
                 // When the handler returns true, the whole check starts again after the pause.
                 // When it returns false, this mismatch falls through to the per-client check
                 // instead of returning false.
-                if (await IOpStateFunkc(UpdateState.CheckingClientDevice, false, "Not all needed clients found"))
+                if (await _updateStateChanged(UpdateState.CheckingClientDevice, false, "Not all needed clients found"))
                 {
                     // The pause keeps the message on the terminal long enough to be read before
                     // the retry.
@@ -68,7 +63,7 @@ namespace FtdiCommunication
             }
             else if (uOpAddresses.Count < clientAddresses.Count)           // Zu viele Geräte gefunden
             {
-                if (await IOpStateFunkc(UpdateState.CheckingClientDevice, false, "To many clients found"))
+                if (await _updateStateChanged(UpdateState.CheckingClientDevice, false, "To many clients found"))
                 {
                     await Task.Delay(5000);                                         // Das auf dem Terminal angezeigt wird, erstmal eine Pause einlegen.
                     return await CheckClients();
@@ -101,7 +96,7 @@ namespace FtdiCommunication
                 // been replaced by the one client found.
                 if (!doBroadcast && !clientAddresses.Contains((ushort)address))            // Client mit der Adresse nicht vorhanden
                 {
-                    if (await IOpStateFunkc(UpdateState.CheckingClientDevice, false, "No client found with address: " + address))
+                    if (await _updateStateChanged(UpdateState.CheckingClientDevice, false, "No client found with address: " + address))
                     {
                         await Task.Delay(5000);                                     // Das auf dem Terminal angezeigt wird, erstmal eine Pause einlegen.
                         return await CheckClients();
@@ -141,7 +136,7 @@ namespace FtdiCommunication
                         sAdr += ClientAddressFromIndex(i).ToString();
                     }
 
-                    if (await IOpStateFunkc(UpdateState.CheckingClientDevice, false, "Error on clients with address: " + sAdr))
+                    if (await _updateStateChanged(UpdateState.CheckingClientDevice, false, "Error on clients with address: " + sAdr))
                     {
                         await Task.Delay(5000);                                     // Das auf dem Terminal angezeigt wird, erstmal eine Pause einlegen.
                         return await CheckClients();
@@ -164,7 +159,7 @@ namespace FtdiCommunication
                         sAdr += ClientAddressFromIndex(i).ToString();
                     }
 
-                    if (await IOpStateFunkc(UpdateState.CheckingClientDevice, false, "Battery to low on clients with address: " + sAdr))
+                    if (await _updateStateChanged(UpdateState.CheckingClientDevice, false, "Battery to low on clients with address: " + sAdr))
                     {
                         await Task.Delay(5000);                                     // Das auf dem Terminal angezeigt wird, erstmal eine Pause einlegen.
                         return await CheckClients();
@@ -178,7 +173,7 @@ namespace FtdiCommunication
 
         private async Task<bool> CheckMaster()
         {
-            if (IOpStateFunkc is null) return false;
+            if (_updateStateChanged is null) return false;
 
             DisposeCurrentUSBMaster();
             var lst = GetFTDIUSBDevices();
@@ -187,7 +182,7 @@ namespace FtdiCommunication
             // confirmation the current master is disposed again and the device list is rebuilt.
             if (lst.Count != 1)
             {
-                if (await IOpStateFunkc(UpdateState.CheckingMasterDevice, false, null))
+                if (await _updateStateChanged(UpdateState.CheckingMasterDevice, false, null))
                 {
                     return await CheckMaster();
                 }
@@ -196,7 +191,7 @@ namespace FtdiCommunication
 
             if (!await SetUSBDevice(lst[0]))
             {
-                if (await IOpStateFunkc(UpdateState.CheckingMasterDevice, false, null))
+                if (await _updateStateChanged(UpdateState.CheckingMasterDevice, false, null))
                 {
                     return await CheckMaster();
                 }
@@ -210,14 +205,14 @@ namespace FtdiCommunication
         {
             // Without a state handler, nothing is reported and null is returned, the same as for
             // an empty list or a bad file name.
-            if (IOpStateFunkc is null) return null;
+            if (_updateStateChanged is null) return null;
             if (lstUpdateBinFiles is null || lstUpdateBinFiles.Count <= 0) return null;
             int progressOld = 0;
             var numberOfUpdates = lstUpdateBinFiles.Count;
             // Sorting orders the files by name, so the sequence numbers c + 1 follow file-name
             // order rather than archive order.
             lstUpdateBinFiles.Sort();
-            await IOpStateFunkc(UpdateState.ProcessingUpdatePackage, true, null);
+            await _updateStateChanged(UpdateState.ProcessingUpdatePackage, true, null);
 
             for (int c = 0; c < lstUpdateBinFiles.Count; c++)
             {
@@ -275,7 +270,7 @@ namespace FtdiCommunication
 
                 UpdateOperations.Add(uOP);
 
-                if (ProgressFunkc != null)
+                if (_percentProgressCallback != null)
                 {
                     // For example, with 4 files the steps report (0+1)/4=0, 101/4=25, 201/4=50 and
                     // 301/4=75. 100 is never reached here.
@@ -284,7 +279,7 @@ namespace FtdiCommunication
                     // Mit der Fortschrittsanzeige sparen ....
                     if (progress > progressOld)
                     {
-                        await ProgressFunkc(progress);
+                        await _percentProgressCallback(progress);
                     }
 
                     progressOld = progress;
@@ -294,7 +289,7 @@ namespace FtdiCommunication
             var msg = "";
             for(var n = 0; n < UpdateOperations.Count; n++)
             {
-                msg = msg + UpdateOperations[n].GetInfoString(Setting_ActiveBoard) + System.Environment.NewLine + System.Environment.NewLine;
+                msg = msg + UpdateOperations[n].GetInfoString(_getPageStringResource) + System.Environment.NewLine + System.Environment.NewLine;
             }
 
             return msg;
@@ -307,11 +302,11 @@ namespace FtdiCommunication
         /// <returns>Liste<string> von gefunden Firmwaredateien.</returns>
         private async Task<List<string>> ExtractFirmwareZip(string updateFilepathName)
         {
-            if (IOpStateFunkc is null) return null;
+            if (_updateStateChanged is null) return null;
 
             List<string> lstUpdateBinFiles = new List<string>();
 
-            await IOpStateFunkc(UpdateState.ExtractingUpdatePackage, true, null);
+            await _updateStateChanged(UpdateState.ExtractingUpdatePackage, true, null);
 
             try
             {
@@ -339,7 +334,7 @@ namespace FtdiCommunication
 
                 // The setting now points to the extraction folder, not to the archive path that
                 // was passed in.
-                Setting_UpdateFilepathName = tempDirFullPath;
+                _firmwareUpdateFilePath = tempDirFullPath;
 
                 using (ZipArchive archive = System.IO.Compression.ZipFile.OpenRead(updateFilepathName))
                 {
@@ -372,7 +367,7 @@ namespace FtdiCommunication
                         }
 
                         // Fortschrittsanzeige
-                        if (ProgressFunkc != null)
+                        if (_percentProgressCallback != null)
                         {
                             // Progress is computed before current is incremented, so it reaches at
                             // most (count-1)/count. For example, 10 entries report 0 to 90.
@@ -381,7 +376,7 @@ namespace FtdiCommunication
                             // Mit der Fortschrittsanzeige sparen ....
                             if (progress > progressOld)
                             {
-                                await ProgressFunkc(progress);
+                                await _percentProgressCallback(progress);
                             }
 
                             progressOld = progress;

@@ -14,7 +14,7 @@ namespace FtdiCommunication
             bool retValue = false;
 
             // A null or empty list, or an index outside 0..Count-1, returns false without changing
-            // any state or calling FinishUpdateOperation.
+            // any state or calling notifyEndFirmwareUpdateTransferDataAsync.
             if (UpdateOperations == null || UpdateOperations.Count == 0)
                 return false;
 
@@ -34,7 +34,7 @@ namespace FtdiCommunication
                 {
                     /// 0. Exclusive UpdateOperation
 
-                    await CommunicationStateChanged(UpdateState.RunningUpdateOperation, true, updateOperationIndex.ToString());
+                    await _updateStateChanged(UpdateState.RunningUpdateOperation, true, updateOperationIndex.ToString());
                     // The operation is marked as Processing after the communication state has been
                     // switched. The state is set even if the image file turns out to be absent.
                     updateOperation.State = UpdateOperation.OperationState.Processing;
@@ -61,7 +61,7 @@ namespace FtdiCommunication
                             {
                                 /// 4. HandleUpdateTransfer
 
-                                OnCommunicationProgressChanged(0);
+                                _percentProgressCallback?.Invoke(0);
 
                                 retValue = await Communication.HandleUpdateTransfer(
                                     CurrentUSBMasterInfo.PnPDeviceId,
@@ -98,7 +98,7 @@ namespace FtdiCommunication
                 // case where the file is missing or empty and retValue stays false. An early
                 // return before the outer try skips this reset.
                 if (!retValue)
-                    await FinishUpdateOperation(false);
+                    await notifyEndFirmwareUpdateTransferDataAsync(false);
             }
 
             return retValue;
@@ -161,13 +161,13 @@ namespace FtdiCommunication
                     // Without a shared port the update is finished as failed straight away.
                     if (SharedDevicePort == null)
                     {
-                        await FinishUpdateOperation(false);
+                        await notifyEndFirmwareUpdateTransferDataAsync(false);
                         return;
                     }
 
                     bool ret = await ListenForUpdateTransferMessages(addr, firmwareImageBinary);
 
-                    await FinishUpdateOperation(ret);
+                    await notifyEndFirmwareUpdateTransferDataAsync(ret);
                 }
                 finally
                 {

@@ -78,7 +78,7 @@ namespace FtdiCommunication
                             // Writing while a sensor is downloading recorded data is allowed but
                             // logged, because it interleaves with the record stream. The length
                             // checks guard the first two slots only.
-                            if (sxc2W4BmTQ != null && ( sxc2W4BmTQ.Length > 0 && 1 < sxc2W4BmTQ.Length) && (sxc2W4BmTQ[0] == StreamingStatus.StreamingRecordData || (sxc2W4BmTQ[1] == StreamingStatus.StreamingRecordData)))
+                            if (ShallStreamingState != null && ( ShallStreamingState.Length > 0 && 1 < ShallStreamingState.Length) && (ShallStreamingState[0] == StreamingStatus.StreamingRecordData || (ShallStreamingState[1] == StreamingStatus.StreamingRecordData)))
                             {
                                 await wauw.LogWarnAsync(string.Format("WriteToDevice(...) while StreamingStatus == StreamingRecordData with :{0}", request.Descriptor));
                             }
@@ -189,11 +189,11 @@ namespace FtdiCommunication
                                             // record streaming.
                                             if (response.Command == CommunicationBase.CMD_STARTSTREAMDATA || response.LiveStreamActiveFlag)
                                             {
-                                                Ye8299deRv[index] = StreamingStatus.StreamingLiveData;
+                                                ClientStreamingStatus[index] = StreamingStatus.StreamingLiveData;
                                             }
                                             if (response.Command == CommunicationBase.CMD_GETRECORDDATA || response.RecordStreamActiveFlag)
                                             {
-                                                Ye8299deRv[index] = StreamingStatus.StreamingRecordData;
+                                                ClientStreamingStatus[index] = StreamingStatus.StreamingRecordData;
                                             }
                                         }
                                         else if (response.Address != 0 && response.IsCommunicationError)
@@ -234,8 +234,8 @@ namespace FtdiCommunication
                     await Task.Delay(100);
 
                     int index = ClientIndexFromAddress(response.Address);
-                    sxc2W4BmTQ[index] = StreamingStatus.NotStreaming;
-                    Ye8299deRv[index] = StreamingStatus.NotStreaming;
+                    ShallStreamingState[index] = StreamingStatus.NotStreaming;
+                    ClientStreamingStatus[index] = StreamingStatus.NotStreaming;
                 }
             }
 
@@ -287,9 +287,9 @@ namespace FtdiCommunication
                 
                 while (ShallCheckIOError == true)
                 {
-                    if (hGx2tX0DGp != null)
+                    if (TokenSourceForCheckIOErrorTask != null)
                     {
-                        hGx2tX0DGp.Token.ThrowIfCancellationRequested();
+                        TokenSourceForCheckIOErrorTask.Token.ThrowIfCancellationRequested();
                     }
                     
                     if (CheckForIOError())
@@ -361,8 +361,8 @@ namespace FtdiCommunication
                 }
 
 
-                FXAJNiAXQ0().Reset();
-                CWvJ6OCGOg().Reset();
+                IsListenThreadStarted_Event.Reset();
+                IsListenAsyncCommunicationInitializedEvent.Reset();
 
                 bool result = await ListenForAsyncCommunication();
             }

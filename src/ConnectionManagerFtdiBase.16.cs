@@ -18,6 +18,12 @@ namespace FtdiCommunication
     /// <summary>
     /// Sorted dictionaries hold the downloaded samples in timestamp order, one entry per timestamp.
     /// </summary>
+    public delegate bool CleanReadBuffer();
+    public delegate bool CleanWriteBuffer();
+    public delegate bool GetBufferSize(ref UInt32 bufferSize);
+    public delegate bool ReadBytesFromBuffer(ref byte[] buffer, UInt32 bytesToRead, ref UInt32 bytesRead);
+    public delegate bool WriteBytesToBuffer(byte[] buffer, ref UInt32 bytesWritten);
+
     public delegate Task FinishedDownloadRecordData(ConnectionManagerFtdiBase sender, int nSensorConnectionIndex, SortedDictionary<DateTime, float[]> newDownloadedRecordPressureData, SortedDictionary<DateTime, MatrixIMUData> newDownloadedRecordIMUData, Dictionary<string, string> newDownloadedRecordInfo, Dictionary<ushort, byte[]> newDownloadedSensorInfo, float[] newDownloadedSensorTara, bool finishedSuccessful);
 
     /// <summary>
@@ -82,7 +88,9 @@ namespace FtdiCommunication
         [EnumMember, Description("SDCARD_ERROR")]
         SDCARD_ERROR = 4,
         [EnumMember, Description("SDCARD_FULL")]
-        SDCARD_FULL = 5
+        SDCARD_FULL = 5,
+        [EnumMember, Description("DownloadRecordDataSucceeded")]
+        DownloadRecordDataSucceeded = 6
     }
 
     /// <summary>
@@ -143,5 +151,20 @@ namespace FtdiCommunication
         AllClientsDisconnected,
         [EnumMember, Description("MasterDisconnected")]
         MasterDisconnected
+    }
+
+    public enum DeviceIDBase : byte
+    {
+        SensorColor_Red_Plate_Green_Laser_Or_Master = 0
+    }
+
+    public enum SensorState
+    {
+        Unknown = 0
+    }
+
+    public enum ReturnOpenUSB
+    {
+        Unknown = 0
     }
 }

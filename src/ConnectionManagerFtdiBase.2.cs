@@ -12,6 +12,16 @@ namespace FtdiCommunication
 {
     public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdiBase
     {
+        /// <summary> Backing fields of the events below; RemoveEventHandler clears them. </summary>
+        private NotifyEventTransaction OnNotifyEventTransaction;
+        private NotifyNewLiveData OnNotifyListeningLiveDataResult;
+        private NotifyDisturbedCommunication OnNotifyDisturbedCommunication;
+        private NotifyNewRecordData OnNotifyNewRecordData;
+        private NotifyEndStreamRecordData OnNotifyEndStreamRecordData;
+        private NotifyProgressFileTransferData OnNotifyProgressRecordTransferData;
+        private NotifyEndRecordTransferData OnNotifyEndRecordTransferData;
+        private NotifyEndFirmwareUpdateTransferData OnNotifyEndFirmwareUpdateTransferData;
+
         #region public raised event to inform about changed states e.g. new transaction event, handshake changed or new handshake info
         /// <summary>
         /// Lock-free add: take a snapshot of the delegate, combine, and retry if another thread
@@ -26,9 +36,9 @@ namespace FtdiCommunication
                 NotifyEventTransaction newHandler;
                 do
                 {
-                    handler = tahJP0nCT6;
+                    handler = OnNotifyEventTransaction;
                     newHandler = (NotifyEventTransaction)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref tahJP0nCT6, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyEventTransaction, newHandler, handler) != handler);
             }
             // Removal uses the same compare-and-swap retry; removing a handler that is not
             // subscribed leaves the field unchanged.
@@ -38,9 +48,9 @@ namespace FtdiCommunication
                 NotifyEventTransaction newHandler;
                 do
                 {
-                    handler = tahJP0nCT6;
+                    handler = OnNotifyEventTransaction;
                     newHandler = (NotifyEventTransaction)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref tahJP0nCT6, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyEventTransaction, newHandler, handler) != handler);
             }
         }
 
@@ -50,7 +60,7 @@ namespace FtdiCommunication
         /// </summary>
         public bool IsNotifyEventTransactionSubscribed
         {
-            get { return (tahJP0nCT6 != null); }
+            get { return (OnNotifyEventTransaction != null); }
         }
 
         /// <summary>
@@ -60,9 +70,9 @@ namespace FtdiCommunication
         /// </summary>
         protected virtual async Task NotifyForEventTransaction(TransactionEvent evtTransaction)
         {
-            if (tahJP0nCT6 != null)
+            if (OnNotifyEventTransaction != null)
             {
-                await tahJP0nCT6(this, evtTransaction);
+                await OnNotifyEventTransaction(this, evtTransaction);
             }
         }
 
@@ -83,9 +93,9 @@ namespace FtdiCommunication
                 NotifyNewHandshakeState newHandler;
                 do
                 {
-                    handler = tYHJuYgG84;
+                    handler = NotifyNewHandshakeState;
                     newHandler = (NotifyNewHandshakeState)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref tYHJuYgG84, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref NotifyNewHandshakeState, newHandler, handler) != handler);
             }
             remove
             {
@@ -93,9 +103,9 @@ namespace FtdiCommunication
                 NotifyNewHandshakeState newHandler;
                 do
                 {
-                    handler = tYHJuYgG84;
+                    handler = NotifyNewHandshakeState;
                     newHandler = (NotifyNewHandshakeState)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref tYHJuYgG84, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref NotifyNewHandshakeState, newHandler, handler) != handler);
             }
         }
 
@@ -103,9 +113,9 @@ namespace FtdiCommunication
         //we want not the event handler fire and raise the event => but just this method from within our implemented event handler
         internal virtual async Task NotifyForNewHandshakeState(int deviceId, DeviceType devType, HandshakeState handshakeState)
         {
-            if (tYHJuYgG84 != null)
+            if (NotifyNewHandshakeState != null)
             {
-                await tYHJuYgG84(this, deviceId, devType, handshakeState);
+                await NotifyNewHandshakeState(deviceId, devType, handshakeState);
             }
         }
 
@@ -118,9 +128,9 @@ namespace FtdiCommunication
                 HandshakeInfoEventHandler newHandler;
                 do
                 {
-                    handler = F6KJBZbnuK;
+                    handler = NotifyNewHandshakeInfo;
                     newHandler = (HandshakeInfoEventHandler)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref F6KJBZbnuK, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref NotifyNewHandshakeInfo, newHandler, handler) != handler);
             }
             remove
             {
@@ -128,18 +138,18 @@ namespace FtdiCommunication
                 HandshakeInfoEventHandler newHandler;
                 do
                 {
-                    handler = F6KJBZbnuK;
+                    handler = NotifyNewHandshakeInfo;
                     newHandler = (HandshakeInfoEventHandler)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref F6KJBZbnuK, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref NotifyNewHandshakeInfo, newHandler, handler) != handler);
             }
         }
 
 
         public virtual async Task NotifyForNewHandshakeInfo(DeviceType devType, int masterId, string clientKey, string sensorKey, bool bIsConnected, bool bIsCompatible)
         {
-            if (F6KJBZbnuK != null)
+            if (NotifyNewHandshakeInfo != null)
             {
-                await F6KJBZbnuK(this, devType, masterId, clientKey, sensorKey, bIsConnected, bIsCompatible);
+                await NotifyNewHandshakeInfo(devType, masterId, clientKey, sensorKey, bIsConnected, bIsCompatible);
             }
         }
         #endregion
@@ -358,9 +368,9 @@ namespace FtdiCommunication
                 NotifyNewLiveData newHandler;
                 do
                 {
-                    handler = rFyJRJpL7Q;
+                    handler = OnNotifyListeningLiveDataResult;
                     newHandler = (NotifyNewLiveData)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref rFyJRJpL7Q, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyListeningLiveDataResult, newHandler, handler) != handler);
             }
             remove
             {
@@ -368,15 +378,15 @@ namespace FtdiCommunication
                 NotifyNewLiveData newHandler;
                 do
                 {
-                    handler = rFyJRJpL7Q;
+                    handler = OnNotifyListeningLiveDataResult;
                     newHandler = (NotifyNewLiveData)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref rFyJRJpL7Q, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyListeningLiveDataResult, newHandler, handler) != handler);
             }
         }
 
         protected bool IsNotifyListeningLiveDataResultSubscribed
         {
-            get { return (rFyJRJpL7Q != null); }
+            get { return (OnNotifyListeningLiveDataResult != null); }
         }
 
         public event NotifyEndStreamLiveData OnEndStreamLiveData
@@ -387,9 +397,9 @@ namespace FtdiCommunication
                 NotifyEndStreamLiveData newHandler;
                 do
                 {
-                    handler = NDgJD8xRmV;
+                    handler = NotifyEndStreamLiveData;
                     newHandler = (NotifyEndStreamLiveData)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref NDgJD8xRmV, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref NotifyEndStreamLiveData, newHandler, handler) != handler);
             }
             remove
             {
@@ -397,9 +407,9 @@ namespace FtdiCommunication
                 NotifyEndStreamLiveData newHandler;
                 do
                 {
-                    handler = NDgJD8xRmV;
+                    handler = NotifyEndStreamLiveData;
                     newHandler = (NotifyEndStreamLiveData)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref NDgJD8xRmV, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref NotifyEndStreamLiveData, newHandler, handler) != handler);
             }
         }
 
@@ -407,9 +417,9 @@ namespace FtdiCommunication
 
         protected virtual async Task NotifyForEndStreamLiveData(int nSensorConnectionIndex, bool finishedSuccessful)
         {
-            if (NDgJD8xRmV != null)
+            if (NotifyEndStreamLiveData != null)
             {
-                await NDgJD8xRmV(nSensorConnectionIndex, finishedSuccessful);
+                await NotifyEndStreamLiveData(this, nSensorConnectionIndex, finishedSuccessful);
             }
         }
         #endregion
@@ -426,7 +436,7 @@ namespace FtdiCommunication
 
             // RSSI is kept per connection index; 127 marks "no value", as set by
             // ResetConnectionStateInfos.
-            return w27JasE8DG[nSensorConnectionIndex];
+            return _diagnosticEventValues[nSensorConnectionIndex];
 
         }
 
@@ -438,21 +448,21 @@ namespace FtdiCommunication
             if (!IsValidConnectionIndex(nSensorConnectionIndex))
                 return Byte.MaxValue;
 
-            return Uq5JfwyJBH[nSensorConnectionIndex];
+            return _currentSaps[nSensorConnectionIndex];
 
         }
 
         /// <summary>
-        /// Restores the "no value" markers (127 for RSSI, 255 for SOCI) for the first HDuJiJMXsi
+        /// Restores the "no value" markers (127 for RSSI, 255 for SOCI) for all ConnectionCount
         /// connections, so later readers do not see stale values.
         /// </summary>
         public void ResetConnectionStateInfos()
         {
             //reset all connection states, e.g. for measurement update, configuration update we do not want to have old rssi or soci values
-            for (int i = 0; i < HDuJiJMXsi; i++)
+            for (int i = 0; i < ConnectionCount; i++)
             {
-                w27JasE8DG[i] = 127;
-                Uq5JfwyJBH[i] = 255;
+                _diagnosticEventValues[i] = 127;
+                _currentSaps[i] = 255;
             }
         }
 
@@ -472,17 +482,17 @@ namespace FtdiCommunication
                 {
                     // A non-negative buffer size is stored in one shared field rather than per
                     // connection, and values above uint.MaxValue wrap when cast.
-                    bXmJXGccWZ = (uint)inputBufferSize;
+                    _inputBufferSize = (uint)inputBufferSize;
                 }
 
                 if (rssi != 127)
                 {
-                    w27JasE8DG[nSensorConnectionIndex] = rssi;
+                    _diagnosticEventValues[nSensorConnectionIndex] = rssi;
                 }
 
                 if (soci != 255)
                 {
-                    Uq5JfwyJBH[nSensorConnectionIndex] = soci;
+                    _currentSaps[nSensorConnectionIndex] = soci;
                 }
             }
             catch (Exception)
@@ -504,9 +514,9 @@ namespace FtdiCommunication
                 NotifyNewConnectionStateInfo newHandler;
                 do
                 {
-                    handler = xSqJdB9h3p;
+                    handler = NotifyNewConnectionStateInfo;
                     newHandler = (NotifyNewConnectionStateInfo)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref xSqJdB9h3p, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref NotifyNewConnectionStateInfo, newHandler, handler) != handler);
             }
             remove
             {
@@ -514,9 +524,9 @@ namespace FtdiCommunication
                 NotifyNewConnectionStateInfo newHandler;
                 do
                 {
-                    handler = xSqJdB9h3p;
+                    handler = NotifyNewConnectionStateInfo;
                     newHandler = (NotifyNewConnectionStateInfo)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref xSqJdB9h3p, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref NotifyNewConnectionStateInfo, newHandler, handler) != handler);
             }
         }
 
@@ -528,9 +538,9 @@ namespace FtdiCommunication
         /// </summary>
         protected virtual async Task NotifyForNewConnectionStateInfo(int nSensorConnectionIndex, long inputBufferSize = -1, sbyte rssi = -128, byte soci = 255)
         {
-            if (xSqJdB9h3p != null)
+            if (NotifyNewConnectionStateInfo != null)
             {
-                await xSqJdB9h3p(nSensorConnectionIndex, inputBufferSize, rssi, soci);
+                await NotifyNewConnectionStateInfo(this, nSensorConnectionIndex, inputBufferSize, rssi, soci);
             }
         }
 
@@ -543,9 +553,9 @@ namespace FtdiCommunication
                 NotifyDisturbedCommunication newHandler;
                 do
                 {
-                    handler = WDWJGNdYuW;
+                    handler = OnNotifyDisturbedCommunication;
                     newHandler = (NotifyDisturbedCommunication)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref WDWJGNdYuW, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyDisturbedCommunication, newHandler, handler) != handler);
             }
             remove
             {
@@ -553,20 +563,20 @@ namespace FtdiCommunication
                 NotifyDisturbedCommunication newHandler;
                 do
                 {
-                    handler = WDWJGNdYuW;
+                    handler = OnNotifyDisturbedCommunication;
                     newHandler = (NotifyDisturbedCommunication)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref WDWJGNdYuW, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyDisturbedCommunication, newHandler, handler) != handler);
             }
         }
 
         public bool IsNotifyDisturbedCommunicationSubscribed
         {
-            get { return (WDWJGNdYuW != null); }
+            get { return (OnNotifyDisturbedCommunication != null); }
         }
 
         protected CommunicationInterruptionType[] CurrentCommunicationInterruptionType
         {
-            get { return x5dJz9lTud; }
+            get { return _communicationInterruptions; }
         }
 
         /// <summary>
@@ -585,7 +595,7 @@ namespace FtdiCommunication
                         continue;
 
                     //else = IsReading == true, so connection is enabled
-                    if (x5dJz9lTud[i] != CommunicationInterruptionType.NoError)
+                    if (_communicationInterruptions[i] != CommunicationInterruptionType.NotDisturbed)
                         return true;
                 }
 
@@ -604,7 +614,7 @@ namespace FtdiCommunication
                 return false;
 
             //else = IsReading == true, so connection is enabled
-            if (x5dJz9lTud[nSensorConnectionIndex] != CommunicationInterruptionType.NoError)
+            if (_communicationInterruptions[nSensorConnectionIndex] != CommunicationInterruptionType.NotDisturbed)
                 return true;
 
             else return false;
@@ -619,7 +629,7 @@ namespace FtdiCommunication
             if (!IsValidConnectionIndex(nSensorConnectionIndex))
                 return false;
 
-            if (x5dJz9lTud[nSensorConnectionIndex] != eInterruptionType)
+            if (_communicationInterruptions[nSensorConnectionIndex] != eInterruptionType)
                 return true;
 
             else return false;
@@ -629,15 +639,15 @@ namespace FtdiCommunication
         {
             // Any index outside the array, including a negative one, applies the type to every
             // connection; this is how all links are set at once.
-            if(nSensorConnectionIndex < 0 || x5dJz9lTud.Length - 1 < nSensorConnectionIndex)
+            if(nSensorConnectionIndex < 0 || _communicationInterruptions.Length - 1 < nSensorConnectionIndex)
             {
-                for (int i = 0; i < x5dJz9lTud.Length; i++)
+                for (int i = 0; i < _communicationInterruptions.Length; i++)
                 {
-                    x5dJz9lTud[i] = eInterruptionType;
+                    _communicationInterruptions[i] = eInterruptionType;
                 }
             }
             else
-            x5dJz9lTud[nSensorConnectionIndex] = eInterruptionType;
+            _communicationInterruptions[nSensorConnectionIndex] = eInterruptionType;
         }
 
         #endregion
@@ -653,9 +663,9 @@ namespace FtdiCommunication
                 NotifyNewRecordData newHandler;
                 do
                 {
-                    handler = j8y2qXfwXT;
+                    handler = OnNotifyNewRecordData;
                     newHandler = (NotifyNewRecordData)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref j8y2qXfwXT, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyNewRecordData, newHandler, handler) != handler);
             }
             remove
             {
@@ -663,21 +673,21 @@ namespace FtdiCommunication
                 NotifyNewRecordData newHandler;
                 do
                 {
-                    handler = j8y2qXfwXT;
+                    handler = OnNotifyNewRecordData;
                     newHandler = (NotifyNewRecordData)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref j8y2qXfwXT, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyNewRecordData, newHandler, handler) != handler);
             }
         }
         public bool IsNotifyNewRecordDataSubscribed
         {
-            get { return (j8y2qXfwXT != null); }
+            get { return (OnNotifyNewRecordData != null); }
         }
 
         protected virtual async Task NotifyForNewRecordSensorResult(int nSensorConnectionIndex, byte[] buffer)
         {
-            if (j8y2qXfwXT != null)
+            if (OnNotifyNewRecordData != null)
             {
-                await j8y2qXfwXT(nSensorConnectionIndex, buffer);
+                await OnNotifyNewRecordData(this, nSensorConnectionIndex, buffer);
             }
         }
 
@@ -689,9 +699,9 @@ namespace FtdiCommunication
                 NotifyEndStreamRecordData newHandler;
                 do
                 {
-                    handler = coL2jPoih7;
+                    handler = OnNotifyEndStreamRecordData;
                     newHandler = (NotifyEndStreamRecordData)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref coL2jPoih7, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyEndStreamRecordData, newHandler, handler) != handler);
             }
             remove
             {
@@ -699,14 +709,14 @@ namespace FtdiCommunication
                 NotifyEndStreamRecordData newHandler;
                 do
                 {
-                    handler = coL2jPoih7;
+                    handler = OnNotifyEndStreamRecordData;
                     newHandler = (NotifyEndStreamRecordData)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref coL2jPoih7, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyEndStreamRecordData, newHandler, handler) != handler);
             }
         }
         public bool IsNotifyEndStreamRecordDataSubscribed
         {
-            get { return (coL2jPoih7 != null); }
+            get { return (OnNotifyEndStreamRecordData != null); }
         }
 
 
@@ -718,9 +728,9 @@ namespace FtdiCommunication
                 NotifyProgressFileTransferData newHandler;
                 do
                 {
-                    handler = rnA2FmEsFD;
+                    handler = OnNotifyProgressRecordTransferData;
                     newHandler = (NotifyProgressFileTransferData)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref rnA2FmEsFD, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyProgressRecordTransferData, newHandler, handler) != handler);
             }
             remove
             {
@@ -728,22 +738,22 @@ namespace FtdiCommunication
                 NotifyProgressFileTransferData newHandler;
                 do
                 {
-                    handler = rnA2FmEsFD;
+                    handler = OnNotifyProgressRecordTransferData;
                     newHandler = (NotifyProgressFileTransferData)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref rnA2FmEsFD, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyProgressRecordTransferData, newHandler, handler) != handler);
             }
         }
 
         protected bool IsNotifyProgressRecordTransferDataSubscribed
         {
-            get { return (rnA2FmEsFD != null); }
+            get { return (OnNotifyProgressRecordTransferData != null); }
         }
 
         protected virtual async Task NotifyForProgressRecordTransferData(ConnectionManagerFtdiBase sender, int nSensorConnectionIndex, string filename, int percent)
         {
-            if (rnA2FmEsFD != null)
+            if (OnNotifyProgressRecordTransferData != null)
             {
-                await rnA2FmEsFD(sender, nSensorConnectionIndex, filename, percent);
+                await OnNotifyProgressRecordTransferData(sender, nSensorConnectionIndex, filename, percent);
             }
         }
 
@@ -755,9 +765,9 @@ namespace FtdiCommunication
                 NotifyEndRecordTransferData newHandler;
                 do
                 {
-                    handler = jrT2JJgJG2;
+                    handler = OnNotifyEndRecordTransferData;
                     newHandler = (NotifyEndRecordTransferData)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref jrT2JJgJG2, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyEndRecordTransferData, newHandler, handler) != handler);
             }
             remove
             {
@@ -765,9 +775,9 @@ namespace FtdiCommunication
                 NotifyEndRecordTransferData newHandler;
                 do
                 {
-                    handler = jrT2JJgJG2;
+                    handler = OnNotifyEndRecordTransferData;
                     newHandler = (NotifyEndRecordTransferData)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref jrT2JJgJG2, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyEndRecordTransferData, newHandler, handler) != handler);
             }
         }
 
@@ -779,9 +789,9 @@ namespace FtdiCommunication
                 NotifyEndFirmwareUpdateTransferData newHandler;
                 do
                 {
-                    handler = sWt27iibSV;
+                    handler = OnNotifyEndFirmwareUpdateTransferData;
                     newHandler = (NotifyEndFirmwareUpdateTransferData)Delegate.Combine(handler, value);
-                } while (Interlocked.CompareExchange(ref sWt27iibSV, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyEndFirmwareUpdateTransferData, newHandler, handler) != handler);
             }
             remove
             {
@@ -789,15 +799,15 @@ namespace FtdiCommunication
                 NotifyEndFirmwareUpdateTransferData newHandler;
                 do
                 {
-                    handler = sWt27iibSV;
+                    handler = OnNotifyEndFirmwareUpdateTransferData;
                     newHandler = (NotifyEndFirmwareUpdateTransferData)Delegate.Remove(handler, value);
-                } while (Interlocked.CompareExchange(ref sWt27iibSV, newHandler, handler) != handler);
+                } while (Interlocked.CompareExchange(ref OnNotifyEndFirmwareUpdateTransferData, newHandler, handler) != handler);
             }
         }
 
         private bool IsNotifyEndFirmwareUpdateTransferDataSubscribed
         {
-            get { return (sWt27iibSV != null); }
+            get { return (OnNotifyEndFirmwareUpdateTransferData != null); }
         }
 
         /// <summary>
@@ -806,9 +816,9 @@ namespace FtdiCommunication
         /// </summary>
         private async Task notifyEndFirmwareUpdateTransferDataAsync(bool finishedSuccessful)
         {
-            if (sWt27iibSV != null)
+            if (OnNotifyEndFirmwareUpdateTransferData != null)
             {
-                await sWt27iibSV(finishedSuccessful);
+                await OnNotifyEndFirmwareUpdateTransferData(this, finishedSuccessful);
             }
         }
         #endregion

@@ -190,7 +190,7 @@ namespace FtdiCommunication
     {
       // No source is created without devices or with a closed port, so callers that use .Token
       // right after this call need a source left from earlier.
-      if (this.ftdiDeviceCount == 0)
+      if (this._deviceCounter == 0)
         return;
 
       // Do not set cancellation on closed port (e.g. terminated while
@@ -251,7 +251,7 @@ namespace FtdiCommunication
     /// </summary>
     protected void ResetProcessingDownloadDataCancellationTokenSource()
     {
-      if (this.ftdiDeviceCount == 0)
+      if (this._deviceCounter == 0)
         return;
 
       // Do not set cancellation on closed port (e.g. terminated while connecting)
@@ -283,7 +283,25 @@ namespace FtdiCommunication
       }
 
       // Sync mode: each call reads one data set per client.
-      return await CheckNewPackagesFromClient(CommunicationMode.Sync);
+      return await DirectReadStreamFromClients(this.ListenToConnectionsCancellationTokenSource?.Token ?? CancellationToken.None, CommunicationMode.SyncRead);
+    }
+
+    /// <summary>
+    /// Starts data streaming on every compatible client that has not started it yet
+    /// </summary>
+    /// <returns>True if at least one client streams data</returns>
+    protected bool StartDataReadingForAllClients()
+    {
+      if (this.DataStreamingStarted == null)
+        this.DataStreamingStarted = new bool[ConnectionCount];
+
+      bool[] connected = new bool[ConnectionCount];
+      for (short clientIndex = 0; clientIndex < ConnectionCount; clientIndex++)
+      {
+        if (!this.DataStreamingStarted[clientIndex] && IsCompatibleClientAndSensorConnected(clientIndex))
+          StartDataStreamingForClient(connected, clientIndex, ClientAddressFromIndex(clientIndex)).Wait();
+      }
+      return this.DataStreamingStarted.Any(x => x);
     }
 
     #region Listen for Shared Connection Data Stream
@@ -332,6 +350,10 @@ namespace FtdiCommunication
     /// </summary>
     private ManualResetEvent IsListenAsyncCommunicationInitializedEvent => this._IsListenAsyncCommunicationInitializedEvent;
 
+    private bool _IsReadingStreamDataCanceled = false;
+    private readonly ManualResetEvent _IsListenThreadStarted_Event = new ManualResetEvent(false);
+    private readonly ManualResetEvent _IsListenAsyncCommunicationInitializedEvent = new ManualResetEvent(false);
+
     #endregion
 
     #region Handling Async Communication (MasterDevice)
@@ -365,11 +387,17 @@ namespace FtdiCommunication
         return this._AsyncDefaultCommunicationLock;
       }
     }
+    private readonly object _AsyncDefaultCommunicationLock = new object();
+
+    /// <summary>
+    /// Task of the listener for asynchronuous communication
+    /// </summary>
+    protected Task ListenForAsyncCommunicationTask { get; set; }
 
     /// <summary>
     /// Indicates wheter listenning async communication thread has been finished
     /// </summary>
-    protected bool IsListenAsyncCommunicationThreadFinished { get; set; }    
+    protected bool IsListenAsyncCommunicationThreadFinished { get; set; } = true;
 
     /// <summary>
     /// Stores the information whether listening for commands has canceled or finished correctly
@@ -386,6 +414,7 @@ namespace FtdiCommunication
         this._IsAsyncCommunicationCanceled = value;
       }
     }
+    private bool _IsAsyncCommunicationCanceled = false;
 
     /// <summary>
     /// Used for cancellation on ListenForAsyncCommunication() method, e.g. closing port
@@ -430,7 +459,7 @@ namespace FtdiCommunication
     /// </summary>
     protected void ResetListenToAsyncCommunicationCancellationTokenSource()
     {
-      if (this.ftdiDeviceCount == 0)
+      if (this._deviceCounter == 0)
         return;
 
       // Do not set cancellation on closed port (e.g. terminated while connecting)
@@ -500,7 +529,7 @@ namespace FtdiCommunication
         // StartNew with an async delegate returns Task<Task>, so the stored task completes when
         // the inner task is first returned, not when listening ends.
         this.ListenForAsyncCommunicationTask
-                 = Task.Factory.StartNew<Task>(() => this.ListenForAsyncCommunication(), this.ListenToAsyncCommunicationCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+                 = Task.Factory.StartNew<Task>(() => this.ListenAsyncCommunicationTask(), this.ListenToAsyncCommunicationCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
       }
 
       // Set after the task may have started, so the loop waits for this flag before it listens.
@@ -543,9 +572,9 @@ namespace FtdiCommunication
 
       // A task is only replaced once it is missing or has run to completion. A faulted or
       // cancelled task is not restarted here.
-      if (this.ListenForLiveDataTask == null) {
+      if (this._streamingTask == null) {
         isNewThreadRequired = true;
-      } else if (this.ListenForLiveDataTask.Status == TaskStatus.RanToCompletion) {
+      } else if (this._streamingTask.Status == TaskStatus.RanToCompletion) {
         isNewThreadRequired = true;
       }
 
@@ -554,7 +583,7 @@ namespace FtdiCommunication
         // A fresh token source is created before the task starts, because the new task is started
         // with that source's token.
         this.ResetListenCancellationTokenSource();
-        this.ListenForLiveDataTask
+        this._streamingTask
                  = Task.Factory.StartNew<Task>(() => this.ListenForLiveData(), this.ListenToConnectionsCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
       }
 
@@ -813,24 +842,24 @@ namespace FtdiCommunication
     public async Task<int> FirmwareUpdate(
       string updateFilepathName,
       UpdateStateChanged updateStateChangedCallback,
-      DorroRix.PercentProgressCallback percentProgressCallback,
+      VisuPress.PercentProgressCallback percentProgressCallback,
       GetPageStringResourceDelegate getStringResouceHandler)
     {
       // Set Callback Handler
       if (updateStateChangedCallback != null)
-        FileDownloadStateChanged += updateStateChangedCallback;
+        _updateStateChanged = updateStateChangedCallback;
 
       if (percentProgressCallback != null)
-        Counted_NotifyFirmwareUpdateProgress += percentProgressCallback;
+        _percentProgressCallback = percentProgressCallback;
 
       if (getStringResouceHandler != null)
-        GetPageStringResourceEvent += getStringResouceHandler;
+        _getPageStringResource = getStringResouceHandler;
 
       {
         // Hides the window titled "DorroRix Service" for the duration of the master update. The
         // matching block after the master update shows it again. On the early returns in between,
         // the window stays hidden.
-        var connectionManagerFTD = new ConnectionManagerFtdi();
+        var connectionManagerFTD = this;
         var hWndBackground = connectionManagerFTD.FindWindowByTitle("DorroRix Service");
         connectionManagerFTD.ShowWindow(hWndBackground, ConnectionManagerFtdi.ShowWindowCommands.SW_HIDE);
         Debug.WriteLine($"{System.Threading.Thread.CurrentThread.ManagedThreadId}: DorroRix Service Window found?:{hWndBackground.ToInt32()}");
@@ -856,7 +885,7 @@ namespace FtdiCommunication
         return 1; // No update activities ( Update Success 'Already up to date!')
       }
 
-      List<string> lstUpdateBinFiles = await ExtractFirmwareUpdatePackage(updateFilepathName);
+      List<string> lstUpdateBinFiles = await ExtractFirmwareZip(updateFilepathName);
       if (lstUpdateBinFiles == null) {
         await UpdateFileTransferFinishedState(this, false);
         return 1; // No update activities ( Update Failure: Failed to extract update package)
@@ -874,28 +903,30 @@ namespace FtdiCommunication
       NotifyUpdateProgress(this,
        new NotifyFwUpdateProgress(masterProcessorStatusMsg, notifyFwUpdateData.Percent, notifyFwUpdateData.TotalPercent));
 
-      var success = await ProcessFirmwareUpdatePackage(lstUpdateBinFiles);
-      // A non-blank string from ProcessFirmwareUpdatePackage is an error message. In that case the
-      // master is not added to UpdateOperations and the method returns 1.
-      if (!string.IsNullOrWhiteSpace(success))
-      { // An error message and not the update result was returned
+      var success = await ReadFirmwareUpdate(lstUpdateBinFiles);
+      // ReadFirmwareUpdate returns the info text of the read update operations, or null when the
+      // package could not be read. In that case the master is not added to UpdateOperations and
+      // the method returns 1.
+      if (success == null)
+      { // No update result was returned
         await UpdateFileTransferFinishedState(this, false);
         return 1;
       }
       else {
-        UpdateOperations.Add(new UpdateOperation
-        { NodeAdress = this.McAddr, UpdateSuccessful = true, UpdateFilename = Path.GetFileName(lstUpdateBinFiles.FirstOrDefault((d) => d.EndsWith(".hex"))) });
+        var masterUpdateFile = lstUpdateBinFiles.FirstOrDefault((d) => d.EndsWith(".hex"));
+        UpdateOperations.Add(new UpdateOperation(UpdateOperations.Count, 0, Path.GetFileName(masterUpdateFile), masterUpdateFile == null ? 0 : new FileInfo(masterUpdateFile).Length, this.McAddr, "uC", string.Empty, 0, string.Empty)
+        { State = UpdateOperation.OperationState.Done });
       }
 
       {
-        var connectionManagerFTD = new ConnectionManagerFtdi();
+        var connectionManagerFTD = this;
         var hWndBackground = connectionManagerFTD.FindWindowByTitle("DorroRix Service");
         connectionManagerFTD.ShowWindow(hWndBackground, ConnectionManagerFtdi.ShowWindowCommands.SW_SHOW);
         Debug.WriteLine($"{System.Threading.Thread.CurrentThread.ManagedThreadId}: After subordinated FW update DorroRix Service Window found?:{hWndBackground.ToInt32()}");
       }
 
       // Process FirmwareUpdate Of Other Nodes by Opened Device Port
-      ClientFirmwareUpdateProgress++;
+      _firmwareUpdateProgress++;
       this.CurrentUpdateOperationIndex = 0;
 
       var FirmwareUpdateClients = await CheckClientDevicesBeforeFirmwareUpdate();
@@ -903,7 +934,7 @@ namespace FtdiCommunication
       {
         // Walks every possible node index up to NODES_MAX_COUNT. Indexes for which
         // NodeFirmwareUpdateDevice returns false are skipped without any notification.
-        for (var idx = 0; idx < this.NODES_MAX_COUNT; idx++)
+        for (var idx = 0; idx < this.ConnectionCount; idx++)
         {
           if (NodeFirmwareUpdateDevice(idx) == false)
             continue;
@@ -919,7 +950,7 @@ namespace FtdiCommunication
           notifyFwUpdateData = new NotifyStartFirmwareUpdateTransferData() { DownloadStateBeforeUpdate = FileDownloadState.FirmwareUpdate };
           NotifyFileDownloadState(notifyFwUpdateData);
 
-          ClientFirmwareUpdateProgress++;
+          _firmwareUpdateProgress++;
 
           var isSent = await DoUpdateTransfer("", McAddr, null);
           if (!isSent) {
@@ -961,8 +992,164 @@ namespace FtdiCommunication
         NotifyServerFinishedUpdate(this, new NotifyErrorReceivedData("No server update required", string.Empty, errorMsg));
       }
 
-      return success == null ? 2 : 1;
+      return success != null ? 2 : 1;
     }
+
+    #region Window handling
+
+    /// <summary>
+    /// Commands for ShowWindow (user32)
+    /// </summary>
+    public enum ShowWindowCommands
+    {
+      SW_HIDE = 0,
+      SW_SHOW = 5
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "FindWindowW", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern IntPtr NativeFindWindow(string lpClassName, string lpWindowName);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "ShowWindow")]
+    private static extern bool NativeShowWindow(IntPtr hWnd, ShowWindowCommands nCmdShow);
+
+    /// <summary>
+    /// Finds the top-level window with the given title, IntPtr.Zero if there is none
+    /// </summary>
+    public IntPtr FindWindowByTitle(string windowTitle)
+    {
+      return NativeFindWindow(null, windowTitle);
+    }
+
+    /// <summary>
+    /// Shows or hides the given window
+    /// </summary>
+    public bool ShowWindow(IntPtr hWnd, ShowWindowCommands nCmdShow)
+    {
+      return NativeShowWindow(hWnd, nCmdShow);
+    }
+
+    #endregion
+
+    #region Firmware update notifications
+
+    /// <summary>
+    /// Address of the device node (microcontroller) the firmware update currently addresses, 0 for the master
+    /// </summary>
+    protected ushort McAddr { get; set; } = 0;
+
+    /// <summary>
+    /// Indicates whether the firmware of the device can be upgraded
+    /// </summary>
+    public bool IsFirmwareUpgradable { get; protected set; } = false;
+
+    /// <summary>
+    /// Selects the client node with the given index for the firmware update
+    /// </summary>
+    /// <param name="nodeIndex">Connection index of the client</param>
+    /// <returns>True if a compatible client is connected at this index</returns>
+    protected bool NodeFirmwareUpdateDevice(int nodeIndex)
+    {
+      if (!IsCompatibleClientConnected(nodeIndex))
+        return false;
+
+      this.McAddr = ClientAddressFromIndex(nodeIndex);
+      return true;
+    }
+
+    /// <summary>
+    /// Check master and client device prerequesites on server: the master port must be open and usable
+    /// </summary>
+    /// <returns>Indicator wheter pre update operations success or not</returns>
+    protected async Task<bool> CheckServerClientDevicesBeforeFirmwareUpdate()
+    {
+      if (this.CurrentUSBMasterInfo == null)
+        return false;
+
+      return await PrepareCommunication(-1);
+    }
+
+    /// <summary>
+    /// Reopens the shared connection after a firmware update, once the updated devices have restarted
+    /// </summary>
+    /// <param name="addr">Address of the updated device, 0xffff for all devices</param>
+    protected async Task<bool> ResetConnectionAfterFirmwareUpdate(ushort addr)
+    {
+      Logger.LogInfo($"ResetConnectionAfterFirmwareUpdate(): reset connection after update of address {addr}");
+      if (this.CurrentUSBMasterInfo == null)
+        return false;
+
+      return await PrepareCommunication(this.CurrentUSBMasterInfo.PnPDeviceId, addr);
+    }
+
+    /// <summary>
+    /// Gets a text of the host for the given resource id, null if the host gave no string resource handler
+    /// </summary>
+    protected Task<string> NotifyGetString(string resourceId)
+    {
+      return Task.FromResult(_getPageStringResource?.Invoke(resourceId));
+    }
+
+    /// <summary>
+    /// Reports the progress of the firmware update to the host
+    /// </summary>
+    protected void NotifyUpdateProgress(ConnectionManagerFtdiBase sender, NotifyFwUpdateProgress progress)
+    {
+      Logger.LogInfo($"Firmware update: {progress.Message} ({progress.Percent}%, total {progress.TotalPercent}%)");
+      _percentProgressCallback?.Invoke(progress.Percent);
+    }
+
+    /// <summary>
+    /// Reports the start of a firmware update transfer to the host
+    /// </summary>
+    protected void NotifyFileDownloadState(NotifyStartFirmwareUpdateTransferData startData)
+    {
+      _updateStateChanged?.Invoke(UpdateState.StartUpdateOperation, true, startData.DownloadStateBeforeUpdate.ToString());
+    }
+
+    /// <summary>
+    /// Registers the handler that is invoked when a transfer has ended
+    /// </summary>
+    protected void NotifyFileDownloadState(NotifyEndFirmwareUpdateTransferData endHandler)
+    {
+      OnEndFirmwareUpdateTransferData -= endHandler;
+      OnEndFirmwareUpdateTransferData += endHandler;
+    }
+
+    /// <summary>
+    /// Registers the handler that is invoked when a download has finished
+    /// </summary>
+    protected void NotifyDownloadDataFinished(NotifyEndFirmwareUpdateTransferData finishedHandler)
+    {
+      NotifyFileDownloadState(finishedHandler);
+    }
+
+    /// <summary>
+    /// Reports the end state of a transfer to the host
+    /// </summary>
+    protected async Task UpdateFileTransferFinishedState(ConnectionManagerFtdiBase sender, bool finishedSuccessful)
+    {
+      if (_updateStateChanged != null)
+        await _updateStateChanged(UpdateState.FinishUpdateOperation, finishedSuccessful, null);
+    }
+
+    /// <summary>
+    /// Writes a firmware update message of a device node to the log
+    /// </summary>
+    protected void NotifyFirmwareUpdateConsoleMessage(int nodeIndex, string message)
+    {
+      Logger.LogInfo($"Firmware update node {nodeIndex}: {message}");
+    }
+
+    /// <summary>
+    /// Reports that the server finished the firmware update and releases those waiting for it
+    /// </summary>
+    protected void NotifyServerFinishedUpdate(ConnectionManagerFtdiBase sender, NotifyErrorReceivedData result)
+    {
+      Logger.LogInfo($"Firmware update finished: {result.Message} {result.Details} {result.ErrorMessage}");
+      SignalEvent_FirmwareUpdateFinished.Set();
+    }
+
+    #endregion
 
     #region Client Update
 
@@ -972,7 +1159,7 @@ namespace FtdiCommunication
     /// <returns>Indicator wheter pre update operations success or not</returns>
     protected async Task<bool> CheckClientDevicesBeforeFirmwareUpdate()
     {
-      return true;
+      return await CheckClients();
     }
 
     #endregion
@@ -985,7 +1172,7 @@ namespace FtdiCommunication
     /// <returns>Indicator wheter pre update operations success or not</returns>
     protected async Task<bool> CheckMasterDeviceBeforeFirmwareUpdate()
     {
-      return true;
+      return await CheckMaster();
     }
 
     #endregion
@@ -1000,7 +1187,7 @@ namespace FtdiCommunication
     private async Task<bool> FirmwareUpdateServerClient(int updateOperationIndex)
     {
       var isUpdated = false; 
-      var mnAddr = this.BaseAddress;
+      var mnAddr = this.McAddr;
 
       this.CurrentUpdateOperationIndex = updateOperationIndex;
       string ustage = "U3";
@@ -1018,7 +1205,7 @@ namespace FtdiCommunication
       {
         // 0xffff is passed as the address for the reset after a successful update.
         await ResetConnectionAfterFirmwareUpdate(addr: 0xffff);
-        this.UpdateOperations[CurrentUpdateOperationIndex].UpdateSuccessful = true;
+        this.UpdateOperations[CurrentUpdateOperationIndex].State = UpdateOperation.OperationState.Done;
 
         return true;
       }
@@ -1037,9 +1224,9 @@ namespace FtdiCommunication
     {
       bool isNewThreadRequired = false;
 
-      if (this.ListenForLiveDataTask == null) {
+      if (this._streamingTask == null) {
         isNewThreadRequired = true;
-      } else if (this.ListenForLiveDataTask.Status == TaskStatus.RanToCompletion) {
+      } else if (this._streamingTask.Status == TaskStatus.RanToCompletion) {
         isNewThreadRequired = true;
       }
 
@@ -1048,8 +1235,8 @@ namespace FtdiCommunication
         this.ResetListenCancellationTokenSource();
         // Shares the live-data task slot and token source, so the update listener only starts
         // while no live-data task is in progress.
-        this.ListenForLiveDataTask
-                 = Task.Factory.StartNew<Task>(() => this.ListenForUpdateTransferMessages(addr, firmwareImageBinary), this.ListenToConnectionsCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+        this._streamingTask
+                 = Task.Factory.StartNew<Task>(() => this.Listen_SharedSensorConnectionForUpdateTransfer(addr, firmwareImageBinary), this.ListenToConnectionsCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
       }
 
       this.ShallListeningData = true;

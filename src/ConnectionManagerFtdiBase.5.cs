@@ -19,8 +19,8 @@ namespace FtdiCommunication
 
         /// <summary>
         /// Sends one request over whichever link is open (serial, SPI or both) and records the
-        /// outcome on the shared transaction object; the response itself is collected by the reader
-        /// started in ReadAsyncWrapper. Errors are reported through TransactionSuccess and
+        /// outcome on the shared transaction object; the response frame is collected by the reader
+        /// started in ReadAsyncWrapper and stored in the transaction before the response is built. Errors are reported through TransactionSuccess and
         /// TransactionError, not thrown, except for a null result.
         /// </summary>
         protected internal async Task<TransactionResponse> DoTransaction(string pnpDeviceId, TransactionRequest request, int responseTimeoutInMs = 0, bool waitForCorrectResponse = false)
@@ -32,7 +32,7 @@ namespace FtdiCommunication
                 // active per instance at a time.
                 mobjTransaction = trcl ?? throw new Exception("ConnectionManagerFtdiBase.DoTransaction() failed string to create transaction object for request!");
 
-                await Task.Run(async () => OnTransactionChange(new TransactionEvent(this, CommunicationBase.EVT_TRANSACTIONSTART, pnpDeviceId)));
+                await Task.Run(async () => NotifyForEventTransaction(new TransactionEvent(request.Address, CommunicationBase.EVT_TRANSACTIONSTART, request.MessageId)));
 
                 try
                 {
@@ -116,6 +116,11 @@ namespace FtdiCommunication
                             return;
                         }
                     }
+
+                    // The receiver reads only now that the request is out, so the purges above
+                    // cannot drop the reply.
+                    _requestWrittenSignal.TrySetResult(true);
+                    mobjTransaction.ResponseData = await _responseReceiverTask;
                 }
                 catch (Exception ex)
                 {
@@ -158,6 +163,72 @@ namespace FtdiCommunication
 
         #region -- transaction handling ------------
 
+        private Transaction mobjTransaction = null;
+        private int iEffectiveResponseTimeout = 0;
+        private CancellationTokenSource CancelTokenSource = new CancellationTokenSource();
+        private volatile bool mbIsCycling = false;
+        private readonly object _readLock = new object();
+        private bool m_CommunicationIsBigEndian = false;
+        private TaskCompletionSource<bool> _requestWrittenSignal = null;
+        private Task<byte[]> _responseReceiverTask = null;
+
+        /// <summary>
+        /// Starts the receiver of the current transaction; false when the port has no read
+        /// functions bound. While a listener runs on the port (streaming bypass or async default
+        /// communication) the receiver takes the response the listener hands to
+        /// AsyncTransactionHandler; otherwise it waits until the request is written and reads the
+        /// response frame from the input buffer. The task started yields the frame (empty on timeout).
+        /// </summary>
+        private Task<bool> ReadAsyncWrapper(ref CancellationTokenSource cancelTokenSource)
+        {
+            if (ReadFromDevice == null || GetBufferSizeForRead == null)
+                return Task.FromResult(false);
+
+            Transaction transaction = mobjTransaction;
+            CancellationToken cancelToken = cancelTokenSource.Token;
+            TaskCompletionSource<bool> requestWritten = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            bool useListener = UsingStreamingBypass || UsingAsyncDefaultCommunication;
+            _requestWrittenSignal = requestWritten;
+            _responseReceiverTask = Task.Run(async () =>
+            {
+                // Zero means the default: the per-command table first, then the port's read timeout.
+                int timeOut = iEffectiveResponseTimeout;
+                if (timeOut == 0)
+                {
+                    CommunicationBase.TIMEOUTS.TryGetValue(transaction.Request.Command, out timeOut);
+                    if (timeOut == 0)
+                        timeOut = (int)CurrentPortSettings.ReadAccessTimeoutInMs;
+                }
+
+                // The listener owns the input buffer; waiting starts before the write so the
+                // response cannot be signalled before the wait is armed.
+                if (useListener)
+                    return AsyncTransactionHandler.WaitForResponse(transaction.Request, timeOut)?.Transaction ?? new byte[0];
+
+                await requestWritten.Task.WaitAsync(cancelToken);
+                mbIsCycling = true;
+                try
+                {
+                    byte[] frame;
+                    TransactionResponse response;
+                    // Stale answers to earlier requests (lower message id) are skipped when the
+                    // transaction waits for its own response.
+                    do
+                    {
+                        frame = ReadTransactionFromBuffer(timeOut, ReadFromDevice, GetBufferSizeForRead, cancelToken, CommunicationMode.SyncRead);
+                        response = new TransactionResponse(frame, transaction.Request, CommunicationIsBigEndian, BaseConstants.UseCRC32ForTransactions);
+                    }
+                    while (transaction.WaitForCorrectResponse && response.IsValid && !response.IsCorrectResponse && response.MessageId < transaction.Request.MessageId);
+                    return frame;
+                }
+                finally
+                {
+                    mbIsCycling = false;
+                }
+            }, cancelToken);
+            return Task.FromResult(true);
+        }
+
         /// <summary>
         /// Reads one framed response byte by byte: a token, then the rest of the header whose last
         /// two bytes are the payload length, then the payload (plus four CRC bytes when CRC32 is
@@ -168,7 +239,7 @@ namespace FtdiCommunication
         {
             // Serialises readers so two callers never interleave bytes taken from the same input
             // buffer.
-            lock (Ha2eearN8y)
+            lock (_readLock)
             {
                 bool stop = false;
                 byte[] buffer = new byte[0];
@@ -624,11 +695,11 @@ namespace FtdiCommunication
         public virtual bool CommunicationIsBigEndian {
             get 
             {
-                return GTQep4eLOg;
+                return m_CommunicationIsBigEndian;
             }
             set
             {
-                GTQep4eLOg = value;
+                m_CommunicationIsBigEndian = value;
             }
         }
 
@@ -703,7 +774,7 @@ namespace FtdiCommunication
         {
             // Repeats the last request with its original timeout and the same
             // wait-for-correct-response flag.
-            await Task.Run(async () => await DoTransaction(this.SharedDeviceId, this.LastRPC.RPC.TransactionInfo.RequestedFunction, this.LastRPC.RPC.TransactionInfo.ResponseTimeout, this.LastRPC.RPC.TransactionInfo.RepeatWhileNoToMeMessagesReceived));
+            await Task.Run(async () => await DoTransaction(this.CurrentUSBMasterInfo.PnPDeviceId, mobjTransaction.Request, mobjTransaction.ResponseTimeout, mobjTransaction.WaitForCorrectResponse));
         }
 
         private async Task onInitAsyncReceiver()
@@ -761,7 +832,7 @@ namespace FtdiCommunication
             await Helpers.CurrentAppDispatcher.InvokeAsync<Task>(async () =>
             {
                 if (IsNotifyEventTransactionSubscribed)
-                    await NotifyEventTransaction?.Invoke(this, evtTransaction);
+                    await OnNotifyEventTransaction?.Invoke(this, evtTransaction);
             }, DispatcherPriority.Normal);
 
             // Hardware log messages are also written to the log, prefixed with the sender address

@@ -47,7 +47,7 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
     #region <====---- IConnectionManagerFtdiBase region ----====>
 
     /// use 'BaseMgr.NotifyNewHandshakeState' to get the notification 
-    public event NotifyNewHandshakeStateHandler NotifyNewHandshakeState;
+    public event NotifyNewHandshakeState NotifyNewHandshakeState;
     /// <summary>
     /// Raises one handshake state change on the UI thread: first to event subscribers, then to the
     /// callback that matches devType.
@@ -102,8 +102,19 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
         return SetCallSignToSensorDevice(nSensorConnectionIndex, newCallsignBuffer, waitForMsgRespond);
     }
 
+    /// <summary>
+    /// Writes the callsign buffer to the sensor device; an invalid connection index sends nothing
+    /// and returns false.
+    /// </summary>
+    public bool SetCallSignToSensorDevice(int nSensorConnectionIndex, byte[] newCallSign, bool waitForMsgRespond)
+    {
+        if (!IsValidConnectionIndex(nSensorConnectionIndex))
+            return false;
+        return WriteMessageTo(newCallSign, DeviceType.Sensor, waitForMsgRespond);
+    }
+
     /// use 'BaseMgr.NotifyEndStreamLiveData' to get the notification
-    public event NotifyEndStreamLiveDataHandler NotifyEndStreamLiveData;
+    public event NotifyEndStreamLiveData NotifyEndStreamLiveData;
     /// <summary>
     /// Reports the end of a live data stream for one sensor connection. An invalid index raises
     /// nothing.
@@ -127,7 +138,7 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
     public bool IsNotifyEndStreamLiveDataSubscribed => NotifyEndStreamLiveData is not null;
 
     /// use 'BaseMgr.NotifyNewConnectionStateInfo' to get the notification
-    public event NotifyNewConnectionStateInfoHandler NotifyNewConnectionStateInfo;
+    public event NotifyNewConnectionStateInfo NotifyNewConnectionStateInfo;
     /// <summary>
     /// eOnHaveData and bOnSpecialType are passed through unchanged, so their meaning is set by the
     /// caller.
@@ -147,7 +158,7 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
     public bool IsNotifyNewConnectionStateInfoSubscribed => NotifyNewConnectionStateInfo is not null;
 
     /// use 'BaseMgr.NotifyNewHandshakeInfo' to get the notification
-    public event NotifyNewHandshakeInfoStateHandler NotifyNewHandshakeInfo;
+    public event HandshakeInfoEventHandler NotifyNewHandshakeInfo;
     /// <summary>
     /// Forwards the handshake info, including connection and compatibility flags, to subscribers on
     /// the UI thread.

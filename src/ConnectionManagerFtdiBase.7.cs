@@ -56,11 +56,11 @@ namespace FtdiCommunication
 			await Helpers.CurrentAppDispatcher.InvokeAsync (async () =>
 			{
 				// 100 % handled for all callers
-				if (IsNotifyConnectionStateInfoSubscribed)
+				if (IsNotifyNewConnectionStateInfoSubscribed)
 				{
 					// The subscription flag is read on the dispatcher thread; the null-conditional
 					// call still guards a handler removed after the flag was checked.
-					await ConnectionStateInfo?.Invoke (this, nSensorConnectionIndex, inputBufferSize, rssi, soci);
+					await NotifyNewConnectionStateInfo?.Invoke (this, nSensorConnectionIndex, inputBufferSize, rssi, soci);
 				}
 			}, DispatcherPriority.Normal);
 		}
@@ -106,7 +106,7 @@ namespace FtdiCommunication
 				//100 % handled for all callers
 				if (IsNotifyDisturbedCommunicationSubscribed)
 				{
-					await DisturbedCommunication?.Invoke (this, nSensorConnectionIndex, eInterruptionType);
+					await OnNotifyDisturbedCommunication?.Invoke (this, nSensorConnectionIndex, eInterruptionType);
 				}
 			}, DispatcherPriority.Normal);
 
@@ -180,7 +180,7 @@ namespace FtdiCommunication
 				{
 					// The buffer is passed to subscribers as is, after this method may already
 					// have been called again with the next chunk.
-					await NewRecordData?.Invoke (this, nSensorConnectionIndex, buffer);
+					await OnNotifyNewRecordData?.Invoke (this, nSensorConnectionIndex, buffer);
 				}
 			}, DispatcherPriority.Normal);
 		}
@@ -207,11 +207,17 @@ namespace FtdiCommunication
 				// 100 % handled for all callers
 				if (IsNotifyEndStreamRecordDataSubscribed)
 				{
-					await EndStreamRecordData?.Invoke (this, nSensorConnectionIndex, finishedSuccessful);
+					await OnNotifyEndStreamRecordData?.Invoke (this, nSensorConnectionIndex, finishedSuccessful);
 				}
 			}, DispatcherPriority.Normal);
 		}
 
+
+		/// <summary> Raised by NotifyForCommunicationResult with the outcome of a communication. </summary>
+		public event NotifyCommunicationResult CommunicationResult;
+
+		/// <summary> True when at least one handler is subscribed to CommunicationResult. </summary>
+		public bool IsCommunicationResultSubscribed () => CommunicationResult != null;
 
 		/// <summary>
 		/// Notifies the communication result.

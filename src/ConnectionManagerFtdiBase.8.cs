@@ -25,7 +25,7 @@ namespace FtdiCommunication
 
       // Flag is set for the whole attempt and is reset in the finally block on every return path,
       // including early returns and exceptions.
-      SuppressSharedDevicePort = true;
+      _isSharedDeviceConnecting = true;
       try
       {
         FTDI.FT_STATUS ft = FTDI.FT_STATUS.FT_SUCCESS;
@@ -143,7 +143,7 @@ namespace FtdiCommunication
       }
       finally
       {
-        SuppressSharedDevicePort = false;
+        _isSharedDeviceConnecting = false;
       }
     }
     #endregion
@@ -162,7 +162,7 @@ namespace FtdiCommunication
 
       try
       {
-        for (short nDeviceIndex = 0; nDeviceIndex < NumberOfSensorClients; nDeviceIndex++)
+        for (short nDeviceIndex = 0; nDeviceIndex < ConnectionCount; nDeviceIndex++)
         {
           if (!IsSensorClientReadyToStream(nDeviceIndex))
           {
@@ -212,7 +212,7 @@ namespace FtdiCommunication
         {
           // The returned task is awaited inside the dispatcher callback. The outer await ends once
           // that callback's first await yields.
-          await NotifyProgressRecordTransferData?.Invoke(sender, nSensorConnectionIndex, filename, percent);
+          await OnNotifyProgressRecordTransferData?.Invoke(sender, nSensorConnectionIndex, filename, percent);
         }
       }, System.Windows.Threading.DispatcherPriority.Normal);
     }
@@ -225,7 +225,7 @@ namespace FtdiCommunication
         {
           // The end notification always passes this manager as sender, unlike the progress
           // notification, which takes the sender as a parameter.
-          await NotifyEndRecordTransferData?.Invoke(this, nSensorConnectionIndex, finishedSuccessful);
+          await OnNotifyEndRecordTransferData?.Invoke(this, nSensorConnectionIndex, finishedSuccessful);
         }
       }, System.Windows.Threading.DispatcherPriority.Normal);
     }

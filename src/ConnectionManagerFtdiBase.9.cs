@@ -238,9 +238,9 @@ namespace FtdiCommunication
                                                     // and is not range checked here. A mapping shorter
                                                     // than the client index would throw, and the outer
                                                     // catch would swallow that.
-                                                    if (StreamingStatusMapping != null)
+                                                    if (ClientStreamingStatus != null)
                                                     {
-                                                        StreamingStatusMapping[clientIndex] = StreamingStatus.StreamingLiveData;
+                                                        ClientStreamingStatus[clientIndex] = StreamingStatus.StreamingLiveData;
                                                     }
                                                 }
 
@@ -250,9 +250,9 @@ namespace FtdiCommunication
                                                 if (transactionResponse.Command == CommunicationBase.CMD_GETRECORDDATA ||
                                                     transactionResponse.RecordStreamActiveFlag)
                                                 {
-                                                    if (StreamingStatusMapping != null)
+                                                    if (ClientStreamingStatus != null)
                                                     {
-                                                        StreamingStatusMapping[clientIndex] = StreamingStatus.StreamingRecordData;
+                                                        ClientStreamingStatus[clientIndex] = StreamingStatus.StreamingRecordData;
                                                     }
                                                 }
 
@@ -526,7 +526,7 @@ namespace FtdiCommunication
                         // only on the first one.
                         IsListeningForAsyncCommunication = true;
                         // set event to startup communication async listen loop
-                        GetAsyncListenStartedEvent().Set();
+                        IsListenThreadStarted_Event.Set();
 
                         bool result = await DirectReadStreamFromClients(ListenToAsyncCommunicationCancellationTokenSource.Token, CommunicationMode.AsyncListen);
                     }
@@ -562,7 +562,7 @@ namespace FtdiCommunication
                 IsListenAsyncCommunicationThreadFinished = true;
 
                 // set event to signal async listen loop stopped
-                GetAsyncListenStoppedEvent().Set();
+                IsListenAsyncCommunicationInitializedEvent.Set();
             }
 
             // Reached when ShallStopListeningAsyncCommunication ends the loop without

@@ -60,13 +60,14 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
     private sbyte[] _diagnosticEventValues = null;
     private byte[] _currentSaps = null;
     private uint _deviceCounter = 0u;
+    private uint _inputBufferSize = 0u;
     private CommunicationInterruptionType[] _communicationInterruptions = null;
 
     private bool _isPortOpen = false;
     private PortSettings m_SerialPortSettings = null;
-    private FTDI_USBDeviceInfo _currentDevice = null;
-    private TT_FTDI _ftdiDevice = null;
-    private TT_FTDI _ftdiDeviceSecondary = null;
+    private static FTDI_USBDeviceInfo _currentDevice = null;
+    private static TT_FTDI _ftdiDevice = null;
+    private static TT_FTDI _ftdiDeviceSecondary = null;
     private FT4222Settings m_FT4222Settings = null;
 
     private List<string> _supportedMasterFirmwareVersions = new List<string>();
@@ -321,7 +322,7 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
         set
         {
             this._datasetId = value;
-            NotifyPropertyChangedDispatched();
+            NotifyPropertyChanged();
         }
     }
 
@@ -334,7 +335,7 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
         set
         {
             this._version = value;
-            NotifyPropertyChangedDispatched();
+            NotifyPropertyChanged();
         }
     }
     #endregion Versioning
@@ -421,7 +422,7 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
         set
         {
             _defaultPortSettings = value;
-            NotifyPropertyChangedDispatched();
+            NotifyPropertyChanged();
         }
     }
 
@@ -463,7 +464,7 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
         set
         {
             _defaultFT4222Settings = value;
-            NotifyPropertyChangedDispatched();
+            NotifyPropertyChanged();
         }
     }
 

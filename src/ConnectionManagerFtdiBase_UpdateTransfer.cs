@@ -31,8 +31,8 @@ namespace FtdiCommunication
                         {
                             // With the device gone, all sensor states drop to Unknown before the
                             // removal is reported.
-                            this.SensorBootStates[i] = StreamingStatus.Unknown;
-                            this.SensorRunningStates[i] = StreamingStatus.Unknown;
+                            this._requestedStreamingStatus[i] = StreamingStatus.Unknown;
+                            this._streamingStatus[i] = StreamingStatus.Unknown;
                         }
                         await this.Communication.HandleUsbDeviceRemoved(pnpDeviceId);
                         return false;

@@ -167,7 +167,7 @@ namespace FtdiCommunication
                       UpdateError = true;
                     }
 
-                    this.UpdateProgressCallback.Invoke(progressValue);
+                    this._percentProgressCallback?.Invoke(progressValue);
 
                     response = null;
                 }

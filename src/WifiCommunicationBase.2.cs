@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Resources;
 using System.Threading.Tasks;
 using System.Windows;
@@ -10,6 +11,7 @@ using FTD2XX_NET;
 using Helpers;
 
 using VisuPress.CoreTypes;
+using VisuPress.DataTransfer;
 using VisuPress.Logging;
 
 namespace FtdiCommunication
@@ -63,7 +65,7 @@ namespace FtdiCommunication
 
                 // Check if "captured memory" is taken by another (then current) user; Show message box (appropriate) if necessary!
                 // e.g. if User is not "Auto-Configuration-User" like in "VDCRemote"...
-                if (this.DidCurrentUserCaptureMemory() == false)
+                if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == false)
                 {
                     // If memory is not yet held by the current user, it is captured before any
                     // command is sent. If the capture fails, the method returns the initial null
@@ -99,27 +101,27 @@ namespace FtdiCommunication
                     }
                 }
 
-                // A bulk-in event loop is started for this device if none is registered for it
-                // yet. This happens every time, before the command is executed.
-                if (this.BulkInEndpointEventMessageLoopIdPerUsbMasterSlaveDevice.ContainsValue(pnpDeviceId) == false)
+                // The listener for the master's asynchronous events is started if it is not running
+                // yet. This is checked every time, before the command is executed.
+                if (this.ConnectionManager.UsingAsyncDefaultCommunication == false)
                 {
-                    if (this.WriteLogFileDetails)
+                    if (Logger.IsLoggedTrace)
                     {
                         await Logger.LogInfoAsync("BulkInEndpointEventMessageLoop was not running!").ConfigureAwait(false);
                     }
 
-                    this.StartBulkInEndpointEventMessageLoop(pnpDeviceId);
+                    this.ConnectionManager.StartAsyncCommunication();
                 }
 
                 // The id is converted to the 16-byte form that the command expects.
-                devSetCfgId = CrcTools.ConvertStringTo16ByteArray(deviceSetCfgId);
+                devSetCfgId = new DeviceSetConfigCore() { DeviceSetCfgId = deviceSetCfgId }.Id_AnsiStringAsByteArray;
 
                 try
                 {
                     // The 16-byte id is the whole payload of the request.
                     cmdResult = await this.ExecuteCommandOnDeviceAsync(pnpDeviceId, CommunicationBase.MASTERUSB_ADDR_REQUEST, CommunicationBase.MASTERUSB_ADDR_REQUEST_POS, CommunicationBase.MASTERUSB_ADDR_RETURN_POS, WifiCommunicationBase.CMD_GETCLIENTSETCFG, devSetCfgId).ConfigureAwait(false);
 
-                    if (this.WriteLogFileDetails)
+                    if (Logger.IsLoggedTrace)
                     {
                         await Logger.LogInfoAsync("CMD_GETCLIENTSETCFG was executed!").ConfigureAwait(false);
 
@@ -153,21 +155,21 @@ namespace FtdiCommunication
                                 // are only logged.
                                 case CommunicationBase.ERROR_TASK_ST_TIMEOUT:
                                     {
-                                        if (this.WriteLogFileDetails)
+                                        if (Logger.IsLoggedTrace)
                                         {
                                             await Logger.LogInfoAsync("CMD_GETCLIENTSETCFG result indicates: PINGREQUEST timed-out (no PINGRESPONSE as expected)!").ConfigureAwait(false);
                                         }
 
                                         #region General Timeout Handling: Disconnect Communication + raise OnCommunicationFailed event
 
-                                        if (this.ConnectionManager.IsConnected(0) == true)
+                                        if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == true)
                                         {
-                                            if (this.WriteLogFileDetails == true)
+                                            if (Logger.IsLoggedTrace == true)
                                             {
-                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.GetPortNameWithHostAdapterAlias(this.GetPnpDeviceIdForCurrentConnection()), ")\")!")).ConfigureAwait(false);
+                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.ConnectionManager.CurrentUSBMasterInfo?.ComPort, ")\")!")).ConfigureAwait(false);
                                             }
 
-                                            int disconnectResult = this.ConnectionManager.Disconnect(0);
+                                            bool disconnectResult = this.ConnectionManager.DisconnectSharedDevice();
                                         }
 
                                         this.OnCommunicationFailed(EventArgs.Empty);
@@ -179,7 +181,7 @@ namespace FtdiCommunication
                                 case CommunicationBase.DATA_TRANSMISSION_CANCELED:
                                     {
                                         // Exit loop, transmission has been canceled !!
-                                        if (this.WriteLogFileDetails == true)
+                                        if (Logger.IsLoggedTrace == true)
                                         {
                                             await Logger.LogInfoAsync("CMD_GETCLIENTSETCFG result indicates: operation was canceled!").ConfigureAwait(false);
 
@@ -190,7 +192,7 @@ namespace FtdiCommunication
                                 case CommunicationBase.DATA_TRANSMISSION_FAILED:
                                     {
                                         // Exit loop, data transmission has been failed
-                                        if (this.WriteLogFileDetails == true)
+                                        if (Logger.IsLoggedTrace == true)
                                         {
                                             await Logger.LogInfoAsync("Exit loop DATA_TRANSMISSION_FAILED == " + cmdResult.ErrorCode).ConfigureAwait(false);
                                         }
@@ -231,9 +233,9 @@ namespace FtdiCommunication
 
                                 Array.Copy(cmdResult.CmdData, (CommunicationBase.POS_UINT16_VALUE + 1 + 1 + 1), arrSettingsData, 0, (cmdResult.CmdData.Length - (CommunicationBase.POS_UINT16_VALUE + 1 + 1 + 1)));
 
-                                deviceSetCfg.Settings = this.DeserializeClientSettingCoreList(arrSettingsData);
+                                deviceSetCfg.Settings = TransferData.GetStringDictionaryFromBytes(arrSettingsData, this.CommunicationIsBigEndian);
 
-                                if (this.WriteLogFileDetails)
+                                if (Logger.IsLoggedTrace)
                                 {
                                     await Logger.LogInfoAsync("CMD_GETCLIENTSETCFG: deviceSetCfg.Settings.Count == " + deviceSetCfg.Settings.Count).ConfigureAwait(false);
                                 }
@@ -291,7 +293,7 @@ namespace FtdiCommunication
                 // offsets below still hold.
                 if (arrDevSetCfgAnsiStringIdBytes == null)
                 {
-                    arrDevSetCfgAnsiStringIdBytes = CrcTools.ConvertStringTo16ByteArray(string.Empty);
+                    arrDevSetCfgAnsiStringIdBytes = new DeviceSetConfigCore() { DeviceSetCfgId = string.Empty }.Id_AnsiStringAsByteArray;
                 }
 
                 // An empty device id returns false without capturing or starting the event loop.
@@ -302,7 +304,7 @@ namespace FtdiCommunication
 
                 // Check if "captured memory" is taken by another (then current) user; Show message box (appropriate) if necessary!
                 // e.g. if User is not "Auto-Configuration-User" like in "VDCRemote"...
-                if (this.DidCurrentUserCaptureMemory() == false)
+                if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == false)
                 {
                     bool blnCaptured = await this.CaptureAsync(pnpDeviceId).ConfigureAwait(false);
 
@@ -330,18 +332,18 @@ namespace FtdiCommunication
                     }
                 }
 
-                if (this.BulkInEndpointEventMessageLoopIdPerUsbMasterSlaveDevice.ContainsValue(pnpDeviceId) == false)
+                if (this.ConnectionManager.UsingAsyncDefaultCommunication == false)
                 {
-                    if (this.WriteLogFileDetails)
+                    if (Logger.IsLoggedTrace)
                     {
                         await Logger.LogInfoAsync("BulkInEndpointEventMessageLoop was not running!").ConfigureAwait(false);
                     }
 
-                    this.StartBulkInEndpointEventMessageLoop(pnpDeviceId);
+                    this.ConnectionManager.StartAsyncCommunication();
                 }
 
                 // Command-Size will be set by "MasterUsbDeviceConnectionManager"...
-                byte[] arrSettingsData = this.SerializeClientSettingCoreList(devSetCfgToSave.Id_AnsiStringAsByteArray, 0x0000, devSetCfgToSave.Settings);
+                byte[] arrSettingsData = TransferData.Utf8StringToByteArray(string.Join(";", devSetCfgToSave.Settings.Select(s => s.Key + ";" + s.Value)), this.CommunicationIsBigEndian);
 
                 // Payload layout: id bytes, active flag, lock state, data type, 8 bytes that stay
                 // zero, then the settings blob. For a 16-byte id and a 10-byte settings blob, the
@@ -358,8 +360,8 @@ namespace FtdiCommunication
                 // Active-Flag ...
                 arrData2[arrDevSetCfgAnsiStringIdBytes.Length + 0] = (byte) ((devSetCfgToSave.IsActive) ? 0x01 : 0x00);
 
-                // LockState ...
-                arrData2[arrDevSetCfgAnsiStringIdBytes.Length + 1] = (byte) this.CachedDeviceSetConfigCores[pnpDeviceId].LockState;
+                // LockState ... (the device keeps the lock state of its cached set; a device without one takes the set's own)
+                arrData2[arrDevSetCfgAnsiStringIdBytes.Length + 1] = (byte) (this.CachedDeviceSetConfigCores.TryGetValue(pnpDeviceId, out DeviceSetConfigCore cachedDevSetCfg) ? cachedDevSetCfg : devSetCfgToSave).LockState;
 
                 // DataType ...
                 arrData2[arrDevSetCfgAnsiStringIdBytes.Length + 2] = (byte) DataType.BYTE_ARRAY;
@@ -389,21 +391,21 @@ namespace FtdiCommunication
                             {
                                 case CommunicationBase.ERROR_TASK_ST_TIMEOUT:
                                     {
-                                        if (this.WriteLogFileDetails)
+                                        if (Logger.IsLoggedTrace)
                                         {
                                             await Logger.LogInfoAsync("CMD_SAVECLIENTSETCFG result indicates: PINGREQUEST timed-out (no PINGRESPONSE as expected)!").ConfigureAwait(false);
                                         }
 
                                         #region General Timeout Handling: Disconnect Communication + raise OnCommunicationFailed event
 
-                                        if (this.ConnectionManager.IsConnected(0) == true)
+                                        if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == true)
                                         {
-                                            if (this.WriteLogFileDetails == true)
+                                            if (Logger.IsLoggedTrace == true)
                                             {
-                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.GetPortNameWithHostAdapterAlias(this.GetPnpDeviceIdForCurrentConnection()), ")\")!")).ConfigureAwait(false);
+                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.ConnectionManager.CurrentUSBMasterInfo?.ComPort, ")\")!")).ConfigureAwait(false);
                                             }
 
-                                            int disconnectResult = this.ConnectionManager.Disconnect(0);
+                                            bool disconnectResult = this.ConnectionManager.DisconnectSharedDevice();
                                         }
 
                                         this.OnCommunicationFailed(EventArgs.Empty);
@@ -414,7 +416,7 @@ namespace FtdiCommunication
                                 case CommunicationBase.USER_ABORT_OPERATION:
                                 case CommunicationBase.DATA_TRANSMISSION_CANCELED:
                                     {
-                                        if (this.WriteLogFileDetails == true)
+                                        if (Logger.IsLoggedTrace == true)
                                         {
                                             await Logger.LogInfoAsync("SaveClientSetCfg result indicates: operation was canceled!").ConfigureAwait(false);
                                         }
@@ -438,6 +440,11 @@ namespace FtdiCommunication
                             if (CommunicationBase.MASTERHANDSHAKE_EVENT != (ushort) (((ushort) cmdResult.CmdData[1] << 8) | (ushort) cmdResult.CmdData[0]))
                             {
                                 result = false;
+                            }
+                            else
+                            {
+                                // The saved set is what the device now holds; GetClientSetCfg builds on it.
+                                this.CachedDeviceSetConfigCores[pnpDeviceId] = devSetCfgToSave;
                             }
                         }
                     }
@@ -487,7 +494,7 @@ namespace FtdiCommunication
                 // Executing function to activate specified "ClientSetConfiguration object" on Device!
                 //
 
-                byte[] arrDeviceSetCfgIdNullTerminatedString16Byte = CrcTools.ConvertStringTo16ByteArray(deviceSetCfgId);
+                byte[] arrDeviceSetCfgIdNullTerminatedString16Byte = new DeviceSetConfigCore() { DeviceSetCfgId = deviceSetCfgId }.Id_AnsiStringAsByteArray;
 
                 // The converted id must be exactly 16 bytes long. Otherwise the method returns
                 // false before capturing or sending anything.
@@ -498,7 +505,7 @@ namespace FtdiCommunication
 
                 // Check if "captured memory" is taken by another (then current) user; Show message box (appropriate) if necessary!
                 // e.g. if User is not "Auto-Configuration-User" like in "VDCRemote"...
-                if (this.DidCurrentUserCaptureMemory() == false)
+                if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == false)
                 {
                     bool blnCaptured = await this.CaptureAsync(pnpDeviceId).ConfigureAwait(false);
 
@@ -526,14 +533,14 @@ namespace FtdiCommunication
                     }
                 }
 
-                if (this.BulkInEndpointEventMessageLoopIdPerUsbMasterSlaveDevice.ContainsValue(pnpDeviceId) == false)
+                if (this.ConnectionManager.UsingAsyncDefaultCommunication == false)
                 {
-                    if (this.WriteLogFileDetails)
+                    if (Logger.IsLoggedTrace)
                     {
                         await Logger.LogInfoAsync("BulkInEndpointEventMessageLoop was not running!").ConfigureAwait(false);
                     }
 
-                    this.StartBulkInEndpointEventMessageLoop(pnpDeviceId);
+                    this.ConnectionManager.StartAsyncCommunication();
                 }
 
                 try
@@ -553,21 +560,21 @@ namespace FtdiCommunication
                             {
                                 case CommunicationBase.ERROR_TASK_ST_TIMEOUT:
                                     {
-                                        if (this.WriteLogFileDetails)
+                                        if (Logger.IsLoggedTrace)
                                         {
                                             await Logger.LogInfoAsync("CMD_ACTIVATECLIENTSETCFG result indicates: PINGREQUEST timed-out (no PINGRESPONSE as expected)!").ConfigureAwait(false);
                                         }
 
                                         #region General Timeout Handling: Disconnect Communication + raise OnCommunicationFailed event
 
-                                        if (this.ConnectionManager.IsConnected(0) == true)
+                                        if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == true)
                                         {
-                                            if (this.WriteLogFileDetails == true)
+                                            if (Logger.IsLoggedTrace == true)
                                             {
-                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.GetPortNameWithHostAdapterAlias(this.GetPnpDeviceIdForCurrentConnection()), ")\")!")).ConfigureAwait(false);
+                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.ConnectionManager.CurrentUSBMasterInfo?.ComPort, ")\")!")).ConfigureAwait(false);
                                             }
 
-                                            int disconnectResult = this.ConnectionManager.Disconnect(0);
+                                            bool disconnectResult = this.ConnectionManager.DisconnectSharedDevice();
                                         }
 
                                         this.OnCommunicationFailed(EventArgs.Empty);
@@ -578,7 +585,7 @@ namespace FtdiCommunication
                                 case CommunicationBase.USER_ABORT_OPERATION:
                                 case CommunicationBase.DATA_TRANSMISSION_CANCELED:
                                     {
-                                        if (this.WriteLogFileDetails == true)
+                                        if (Logger.IsLoggedTrace == true)
                                         {
                                             await Logger.LogInfoAsync("CMD_ACTIVATECLIENTSETCFG result indicates: operation was canceled!").ConfigureAwait(false);
                                         }
@@ -661,7 +668,7 @@ namespace FtdiCommunication
 
                 // Check if "captured memory" is taken by another (then current) user; Show message box (appropriate) if necessary!
                 // e.g. if User is not "Auto-Configuration-User" like in "VDCRemote"...
-                if (this.DidCurrentUserCaptureMemory() == false)
+                if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == false)
                 {
                     bool blnCaptured = await this.CaptureAsync(pnpDeviceId).ConfigureAwait(false);
 
@@ -689,14 +696,14 @@ namespace FtdiCommunication
                     }
                 }
 
-                if (this.BulkInEndpointEventMessageLoopIdPerUsbMasterSlaveDevice.ContainsValue(pnpDeviceId) == false)
+                if (this.ConnectionManager.UsingAsyncDefaultCommunication == false)
                 {
-                    if (this.WriteLogFileDetails)
+                    if (Logger.IsLoggedTrace)
                     {
                         await Logger.LogInfoAsync("BulkInEndpointEventMessageLoop was not running!").ConfigureAwait(false);
                     }
 
-                    this.StartBulkInEndpointEventMessageLoop(pnpDeviceId);
+                    this.ConnectionManager.StartAsyncCommunication();
                 }
 
                 try
@@ -715,21 +722,21 @@ namespace FtdiCommunication
                             {
                                 case CommunicationBase.ERROR_TASK_ST_TIMEOUT:
                                     {
-                                        if (this.WriteLogFileDetails)
+                                        if (Logger.IsLoggedTrace)
                                         {
                                             await Logger.LogInfoAsync("GetListOfClientSetCfgs result indicates: PINGREQUEST timed-out (no PINGRESPONSE as expected)!").ConfigureAwait(false);
                                         }
 
                                         #region General Timeout Handling: Disconnect Communication + raise OnCommunicationFailed event
 
-                                        if (this.ConnectionManager.IsConnected(0) == true)
+                                        if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == true)
                                         {
-                                            if (this.WriteLogFileDetails == true)
+                                            if (Logger.IsLoggedTrace == true)
                                             {
-                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.GetPortNameWithHostAdapterAlias(this.GetPnpDeviceIdForCurrentConnection()), ")\")!")).ConfigureAwait(false);
+                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.ConnectionManager.CurrentUSBMasterInfo?.ComPort, ")\")!")).ConfigureAwait(false);
                                             }
 
-                                            int disconnectResult = this.ConnectionManager.Disconnect(0);
+                                            bool disconnectResult = this.ConnectionManager.DisconnectSharedDevice();
                                         }
 
                                         this.OnCommunicationFailed(EventArgs.Empty);
@@ -741,7 +748,7 @@ namespace FtdiCommunication
                                 case CommunicationBase.DATA_TRANSMISSION_CANCELED:
                                     {
                                         // Exit loop, transmission has been canceled !!
-                                        if (this.WriteLogFileDetails == true)
+                                        if (Logger.IsLoggedTrace == true)
                                         {
                                             await Logger.LogInfoAsync("GetListOfClientSetCfgs result indicates: operation was canceled!").ConfigureAwait(false);
 
@@ -752,7 +759,7 @@ namespace FtdiCommunication
                                 case CommunicationBase.DATA_TRANSMISSION_FAILED:
                                     {
                                         // Exit loop, data transmission has been failed
-                                        if (this.WriteLogFileDetails == true)
+                                        if (Logger.IsLoggedTrace == true)
                                         {
                                             await Logger.LogInfoAsync("Exit loop DATA_TRANSMISSION_FAILED == " + cmdResult.ErrorCode).ConfigureAwait(false);
                                         }
@@ -801,7 +808,7 @@ namespace FtdiCommunication
                                 }
                                 else
                                 {
-                                    result = this.BlobToClientSetNamesList(arrNames);
+                                    result = this.ByteArrayToString(arrNames, true).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                                 }
                             }
                         }
@@ -879,7 +886,7 @@ namespace FtdiCommunication
 
                 // Check if "captured memory" is taken by another (then current) user; Show message box (appropriate) if necessary!
                 // e.g. if User is not "Auto-Configuration-User" like in "VDCRemote"...
-                if (this.DidCurrentUserCaptureMemory() == false)
+                if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == false)
                 {
                     bool blnCaptured = await this.CaptureAsync(pnpDeviceId).ConfigureAwait(false);
 
@@ -907,14 +914,14 @@ namespace FtdiCommunication
                     }
                 }
 
-                if (this.BulkInEndpointEventMessageLoopIdPerUsbMasterSlaveDevice.ContainsValue(pnpDeviceId) == false)
+                if (this.ConnectionManager.UsingAsyncDefaultCommunication == false)
                 {
-                    if (this.WriteLogFileDetails)
+                    if (Logger.IsLoggedTrace)
                     {
                         await Logger.LogInfoAsync("BulkInEndpointEventMessageLoop was not running!").ConfigureAwait(false);
                     }
 
-                    this.StartBulkInEndpointEventMessageLoop(pnpDeviceId);
+                    this.ConnectionManager.StartAsyncCommunication();
                 }
 
                 try
@@ -934,21 +941,21 @@ namespace FtdiCommunication
                             {
                                 case CommunicationBase.ERROR_TASK_ST_TIMEOUT:
                                     {
-                                        if (this.WriteLogFileDetails)
+                                        if (Logger.IsLoggedTrace)
                                         {
                                             await Logger.LogInfoAsync("CMD_DELETECLIENTSETCFG result indicates: PINGREQUEST timed-out (no PINGRESPONSE as expected)!").ConfigureAwait(false);
                                         }
 
                                         #region General Timeout Handling: Disconnect Communication + raise OnCommunicationFailed event
 
-                                        if (this.ConnectionManager.IsConnected(0) == true)
+                                        if (this.ConnectionManager.IsSharedCommunicationInterfaceInitialized() == true)
                                         {
-                                            if (this.WriteLogFileDetails == true)
+                                            if (Logger.IsLoggedTrace == true)
                                             {
-                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.GetPortNameWithHostAdapterAlias(this.GetPnpDeviceIdForCurrentConnection()), ")\")!")).ConfigureAwait(false);
+                                                await Logger.LogInfoAsync(string.Concat("Disconnecting USB device \"", pnpDeviceId, " (ComPort: ", this.ConnectionManager.CurrentUSBMasterInfo?.ComPort, ")\")!")).ConfigureAwait(false);
                                             }
 
-                                            int disconnectResult = this.ConnectionManager.Disconnect(0);
+                                            bool disconnectResult = this.ConnectionManager.DisconnectSharedDevice();
                                         }
 
                                         this.OnCommunicationFailed(EventArgs.Empty);
@@ -959,7 +966,7 @@ namespace FtdiCommunication
                                 case CommunicationBase.USER_ABORT_OPERATION:
                                 case CommunicationBase.DATA_TRANSMISSION_CANCELED:
                                     {
-                                        if (this.WriteLogFileDetails == true)
+                                        if (Logger.IsLoggedTrace == true)
                                         {
                                             await Logger.LogInfoAsync("CMD_DELETECLIENTSETCFG result indicates: operation was canceled!").ConfigureAwait(false);
                                         }
@@ -1022,6 +1029,88 @@ namespace FtdiCommunication
         #endregion //Public methods
 
         #endregion //Public members
+
+        #region DeviceSetCfg helpers
+
+        /// <summary>
+        /// Last client set saved to each device (key: PnP device id); a reply of CMD_GETCLIENTSETCFG carries only flags and settings, the rest comes from here.
+        /// </summary>
+        protected Dictionary<string, DeviceSetConfigCore> CachedDeviceSetConfigCores { get; } = new Dictionary<string, DeviceSetConfigCore>();
+
+        /// <summary>
+        /// The user whose process holds the USB master, recorded when this process captures it (null before).
+        /// </summary>
+        public MasterUser CurrentMasterUser { get; private set; }
+
+        /// <summary>
+        /// Raised when a command timed out and the USB master was disconnected.
+        /// </summary>
+        public event EventHandler CommunicationFailed;
+
+        protected virtual void OnCommunicationFailed(EventArgs e)
+        {
+            this.CommunicationFailed?.Invoke(this, e);
+        }
+
+        /// <summary>
+        /// Opens the USB master for this process (the D2XX driver opens a device for one process only) and
+        /// records the current user as its holder. Returns whether this process holds the master afterwards.
+        /// </summary>
+        private async Task<bool> CaptureAsync(string pnpDeviceId)
+        {
+            await this.ConnectionManager.ConnectSharedDevice(pnpDeviceId).ConfigureAwait(false);
+
+            bool captured = this.ConnectionManager.IsSharedCommunicationInterfaceInitialized();
+
+            if (captured)
+            {
+                this.CurrentMasterUser = new MasterUser(Environment.UserDomainName, Environment.UserName);
+            }
+
+            return captured;
+        }
+
+        /// <summary>
+        /// Sends one command to the device at the address and returns the reply payload with error code 0, or an
+        /// error code: USER_ABORT_OPERATION when the operation was canceled, DATA_TRANSMISSION_CANCELED when the
+        /// master is being disconnected, ERROR_TASK_ST_TIMEOUT without a valid reply, DATA_TRANSMISSION_FAILED on a
+        /// communication error or a reply that does not answer the request (the address word at addressReturnPos
+        /// of the reply frame must equal the one at addressRequestPos of the request frame).
+        /// </summary>
+        protected async Task<CommandResultData> ExecuteCommandOnDeviceAsync(string pnpDeviceId, ushort address, int addressRequestPos, int addressReturnPos, ushort cmd, byte[] payloadData = null)
+        {
+            TransactionRequest request = new TransactionRequest(address, cmd, MessageId, payloadData);
+
+            TransactionResponse response = await this.ConnectionManager.DoTransaction(pnpDeviceId, request).ConfigureAwait(false);
+
+            CommandResultData cmdResult = new CommandResultData();
+
+            if (this.CancelOperationTokenSource != null && this.CancelOperationTokenSource.IsCancellationRequested)
+            {
+                cmdResult.ErrorCode = CommunicationBase.USER_ABORT_OPERATION;
+            }
+            else if (this.ConnectionManager.IsSharedDeviceDisconnecting || this.ConnectionManager.IsSharedDeviceAborting)
+            {
+                cmdResult.ErrorCode = CommunicationBase.DATA_TRANSMISSION_CANCELED;
+            }
+            else if (response == null || response.IsValid == false)
+            {
+                cmdResult.ErrorCode = CommunicationBase.ERROR_TASK_ST_TIMEOUT;
+            }
+            else if (response.IsCommunicationError || response.IsCorrectResponse == false
+                || TransferData.ConvertBytesTo<ushort>(response.Transaction, addressReturnPos, this.CommunicationIsBigEndian) != TransferData.ConvertBytesTo<ushort>(request.Transaction, addressRequestPos, this.CommunicationIsBigEndian))
+            {
+                cmdResult.ErrorCode = CommunicationBase.DATA_TRANSMISSION_FAILED;
+            }
+            else
+            {
+                cmdResult.CmdData = response.PayloadData;
+            }
+
+            return cmdResult;
+        }
+
+        #endregion //DeviceSetCfg helpers
     }
 
 }

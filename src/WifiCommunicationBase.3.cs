@@ -9,6 +9,9 @@ namespace FtdiCommunication
 {
     public abstract partial class WifiCommunicationBase : CommunicationBase, IWifiCommunicationBase
     {
+        /// <summary> Whether streaming may run: off while SetUSBDevice sets up a master. </summary>
+        private bool m_bStreamingEnabled = true;
+
         /// <summary>
         /// Streaming is switched off for the whole call and turned back on in the finally block
         /// only if a client is still live streaming; it is never left on without one.
@@ -38,10 +41,10 @@ namespace FtdiCommunication
                     MasterPropertyDictionary = dictMasterProperties;
                     string strNetworkSSID = await GetSSID(device.PnPDeviceId);
                     // When the SSID read returns null the method still goes on to read the channel
-                    // and accept the device, with m_strCurrentSSID left unchanged.
+                    // and accept the device, with _currentSSID left unchanged.
                     if (strNetworkSSID != null)
                     {
-                        m_strCurrentSSID = strNetworkSSID;
+                        _currentSSID = strNetworkSSID;
 
                         // If Master SSID = UNINITIALIZED_SSID, then device is new and SSID was never set => configure it ...
                         if (CurrentSSID == UNINITIALIZED_SSID)
@@ -50,7 +53,7 @@ namespace FtdiCommunication
 
                             bool bSSIDSetupSuccess = await SetSSID(device.PnPDeviceId, strDesiredSSID);
                             if (bSSIDSetupSuccess == true)
-                                m_strCurrentSSID = strDesiredSSID;
+                                _currentSSID = strDesiredSSID;
                         }
                     }
                 }
@@ -85,7 +88,7 @@ namespace FtdiCommunication
                         // the master.
                         await Task.Delay(2000);
 
-                        m_strCurrentSSID = "";
+                        _currentSSID = "";
                         bDataRateSettingsMatching = false;
                         masterOK = false;
                         return false;
@@ -93,7 +96,7 @@ namespace FtdiCommunication
                     else
                     {
                         ShowDescription(GetResourceString("ConnectionScreen_InitUsbDeviceFailedText"), new SolidColorBrush(Colors.Red));
-                        m_strCurrentSSID = "";
+                        _currentSSID = "";
                         bDataRateSettingsMatching = false;
                         masterOK = false;
                     }
@@ -107,7 +110,7 @@ namespace FtdiCommunication
                     // The channel is read and CurrentUSBDevice is assigned only after both the
                     // master check and the data rate check pass, so a rejected master never
                     // becomes the current device.
-                    m_uCurrentChannel = await GetChannel(device.PnPDeviceId);
+                    _currentChannel = await GetChannel(device.PnPDeviceId);
                     CurrentUSBDevice = device;
 
                     bResult = true;

@@ -26,7 +26,7 @@ namespace FtdiCommunication
             }
 
             // Check if currently busy, if it is then do nothing here.
-            if (ClientPairingBusy[clientIdx])
+            if (_devPairingStateArr[clientIdx])
             {
                 // A second stop for a client that is already busy returns false at once. The
                 // running operation keeps its flag and will set the pairing event itself.
@@ -40,7 +40,7 @@ namespace FtdiCommunication
                 // here on, including cancellation.
                 SignalEvent_DevicePairingFinished.Reset();
                 NumberOfCurrentlyBusyDevices++;
-                ClientPairingBusy[clientIdx] = true;
+                _devPairingStateArr[clientIdx] = true;
 
                 // This inner finally undoes only this call's own increment and flag. The outer
                 // finally then forces both to their idle state anyway.
@@ -53,14 +53,14 @@ namespace FtdiCommunication
                     ReadyClients[clientIdx] = false;
 
                     // Set client to not paired pending service info server communication!
-                    bool mblResult = await DisablePairingOnServiceInfoServer((ushort)(clientIdx + 1));
+                    bool mblResult = await AbortPairing((ushort)(clientIdx + 1));
                     // Client index 0 is sent as address 1, so the address is always the index plus
                     // one.
                     return mblResult;
                 }
                 finally
                 {
-                    ClientPairingBusy[clientIdx] = false;
+                    _devPairingStateArr[clientIdx] = false;
                     NumberOfCurrentlyBusyDevices--;
                 }
             }
@@ -80,7 +80,7 @@ namespace FtdiCommunication
                 // The counter is set to 0 rather than decremented. After any stop, no device
                 // counts as busy, whatever other clients were doing.
                 NumberOfCurrentlyBusyDevices = 0;
-                ClientPairingBusy[clientIdx] = false;
+                _devPairingStateArr[clientIdx] = false;
                 SignalEvent_DevicePairingFinished.Set();
             }
 
@@ -104,7 +104,7 @@ namespace FtdiCommunication
             }
 
             // Check if currently busy, if it is then do nothing here.
-            if (ClientPairingBusy[clientIdx])
+            if (_devPairingStateArr[clientIdx])
             {
                 return PhysicalAddress.None;
             }
@@ -115,7 +115,7 @@ namespace FtdiCommunication
                 // it again, so waiters are not left blocked.
                 SignalEvent_DevicePairingFinished.Reset();
                 NumberOfCurrentlyBusyDevices++;
-                ClientPairingBusy[clientIdx] = true;
+                _devPairingStateArr[clientIdx] = true;
 
                 try
                 {
@@ -126,14 +126,14 @@ namespace FtdiCommunication
                     ReadyClients[clientIdx] = false;
 
                     // Set client to not paired pending service info server communication! Result is infromation about the old client (version 4!).
-                    mneNewClientAddr = await QueryPairingEx((ushort)(clientIdx + 1));
+                    mneNewClientAddr = await StartPairingEx((ushort)(clientIdx + 1));
                     // QueryPairingEx receives the address, which is the index plus one, e.g. index
                     // 2 gives address 3.
                     return mneNewClientAddr;
                 }
                 finally
                 {
-                    ClientPairingBusy[clientIdx] = false;
+                    _devPairingStateArr[clientIdx] = false;
                     NumberOfCurrentlyBusyDevices--;
                 }
             }
@@ -151,7 +151,7 @@ namespace FtdiCommunication
             {
                 // This forces the busy count to 0 for all clients, not just this one.
                 NumberOfCurrentlyBusyDevices = 0;
-                ClientPairingBusy[clientIdx] = false;
+                _devPairingStateArr[clientIdx] = false;
                 SignalEvent_DevicePairingFinished.Set();
             }
 
@@ -165,7 +165,7 @@ namespace FtdiCommunication
         /// <returns>True if pairing was successful else false.</returns>
         public async Task<bool> StartPairingNamed(string displayElementName, bool isActive, bool isBlinking)
         {
-            int mintNumberOfClients = ClientPairingBusy.Length;
+            int mintNumberOfClients = _devPairingStateArr.Length;
             bool mblResult = false;
             // The display name is resolved to a client index. -1 means no match, and nothing is
             // shown to the user in that case.
@@ -177,7 +177,7 @@ namespace FtdiCommunication
             }
 
             // Check if already busy!
-            if (ClientPairingBusy[mintClientIdx])
+            if (_devPairingStateArr[mintClientIdx])
             {
                 // A client that is already pairing is left alone, and no status message is shown.
                 return false;

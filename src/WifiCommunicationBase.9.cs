@@ -32,7 +32,7 @@ namespace FtdiCommunication
                         msgId: MessageId,
                         isWrite: false,
                         isEndTransaction: true),
-                    additionalDelayMs: 0);
+                    responseTimeoutInMs: 0);
                 // A null or invalid response skips all the checks below and ends as "failed" with
                 // a null result. Communication errors and wrong responses are only inspected once
                 // the response is valid.
@@ -103,7 +103,7 @@ namespace FtdiCommunication
                         payloadData: payload,
                         isWrite: false,
                         isEndTransaction: true),
-                    additionalDelayMs: 0);
+                    responseTimeoutInMs: 0);
                 if (null != transactionResponse && transactionResponse.IsValid)
                 {
                     if (transactionResponse.IsCommunicationError)
@@ -178,7 +178,7 @@ namespace FtdiCommunication
                         payloadData: payload,
                         isWrite: false,
                         isEndTransaction: true),
-                    additionalDelayMs: 0);
+                    responseTimeoutInMs: 0);
                 if (null != transactionResponse && transactionResponse.IsValid)
                 {
                     if (transactionResponse.IsCommunicationError)
@@ -275,7 +275,7 @@ namespace FtdiCommunication
                         payloadData: payload,
                         isWrite: false,
                         isEndTransaction: true),
-                    additionalDelayMs: 0);
+                    responseTimeoutInMs: 0);
                 if (null != transactionResponse && transactionResponse.IsValid)
                 {
                     if (transactionResponse.IsCommunicationError)
@@ -344,7 +344,7 @@ namespace FtdiCommunication
                         payloadData: payload,
                         isWrite: false,
                         isEndTransaction: true),
-                    additionalDelayMs: 0);
+                    responseTimeoutInMs: 0);
                 if (null != transactionResponse && transactionResponse.IsValid)
                 {
                     if (transactionResponse.IsCommunicationError)
@@ -399,7 +399,7 @@ namespace FtdiCommunication
                         msgId: MessageId,
                         isWrite: false,
                         isEndTransaction: true),
-                    additionalDelayMs: 0);
+                    responseTimeoutInMs: 0);
                 if (null != transactionResponse && transactionResponse.IsValid)
                 {
                     if (transactionResponse.IsCommunicationError)

@@ -3,12 +3,10 @@ using FtdiCommunication.Properties;
 using Helpers;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using VisuPressBaseComponentsNS;
 
 namespace FtdiCommunication
@@ -18,12 +16,22 @@ namespace FtdiCommunication
         #region Global public static members for WIFI CardioControl
 
         /// <summary>
+        /// Base start value that START_WIFIMASTER scales for a WiFi master.
+        /// </summary>
+        public static int START_MASTER = 0;
+
+        /// <summary>
         /// Scaled from the base start value; RECONNECT_CLIENTS on the next line reads its own field
         /// during static initialisation, so it gets its default value of 0 times 4 rather than the
         /// base value.
         /// </summary>
         public static int START_WIFIMASTER = 4 * START_MASTER;
         public static int RECONNECT_CLIENTS = 4 * RECONNECT_CLIENTS;
+        /// <summary>
+        /// Address 0: the master, which controls the session (UpdateOperation shows address 0 as
+        /// the master device).
+        /// </summary>
+        public static ushort ADDR_SESSION_CTRL = 0x0000;
         public static ushort ADDR_MASTER = ADDR_SESSION_CTRL;
         public static ushort MASTER_COUNT = 1;
 
@@ -163,7 +171,7 @@ namespace FtdiCommunication
 
             // One pairing flag per connection, all false at start; IsClientPairing returns false
             // for any index beyond this length.
-            int n = ConnectionManager.ConnectionCount;
+            int n = (int)ConnectionManager.ConnectionCount;
             _devPairingStateArr = new bool[n];
             for (int i = 0; i < n; i++)
             {
@@ -291,7 +299,8 @@ namespace FtdiCommunication
             if (pnpDeviceId == null)
                 return false;
 
-            int nDevIndex = ConnectionManager.GetConnectionIndexFromDevId(pnpDeviceId);
+            // The master's single stored device sits at index ADDR_MASTER, as for CurrentUSBDevice.
+            int nDevIndex = (int)ADDR_MASTER;
             FTDI_USBDeviceInfo device = GetUSBDevice(nDevIndex);
 
             if (device != null)
@@ -299,56 +308,31 @@ namespace FtdiCommunication
                 bRet = true;
                 // Only a connection that was opened earlier is probed again; otherwise the device
                 // counts as removed at once.
-                if (ConnectionManager.GetWasPreviousConnectionOpened(device.USBLocationId))
+                if (ConnectionManager.CurrentUSBMasterInfo != null &&
+                    ConnectionManager.CurrentUSBMasterInfo.LocationID == device.LocationID)
                 {
                     // Only the part before the first '&' of both IDs is compared,
                     // case-insensitively, so IDs that differ only in later segments count as the
                     // same device.
-                    if ((device.PnpDeviceID != null) &&
+                    if ((device.PnPDeviceId != null) &&
                         (0 == string.Compare(
                                 pnpDeviceId.Split(new string[] { "&" }, StringSplitOptions.RemoveEmptyEntries)[0],
-                                device.PnpDeviceID.Split(new string[] { "&" }, StringSplitOptions.RemoveEmptyEntries)[0],
+                                device.PnPDeviceId.Split(new string[] { "&" }, StringSplitOptions.RemoveEmptyEntries)[0],
                                 true)))
                     {
-                        // A default Version means no handshake has set it yet, so no probe is sent
-                        // and the device is reported removed.
-                        if (Version != new Version())
+                        // No master properties mean no handshake has read them yet, so no probe
+                        // is sent and the device is reported removed.
+                        if (MasterPropertyDictionary != null)
                         {
                             Logging.OutputDebug("Checking if device is still connected: " + pnpDeviceId);
-                            Version tmpVersion = Version;
-                            string tmpPnpDeviceId = device.PnpDeviceID;
+                            string tmpPnpDeviceId = device.PnPDeviceId;
 
-                            FTDI_COMMAND_PARAM paramGetAddress = new FTDI_COMMAND_PARAM(WifiCommunicationBase.ADDR_MASTER);
-                            FTDI_COMMAND_PARAM paramGetVersion = new FTDI_COMMAND_PARAM(CMD_GETVERSION);
-
-                            List<FTDI_COMMAND_PARAM> parms = new List<FTDI_COMMAND_PARAM>
+                            // A firmware version read back from ADDR_MASTER means the adapter still
+                            // answers and removal is rejected (false).
+                            if (await GetDeviceProperty(device.PnPDeviceId, ADDR_MASTER, VisuPress.CoreTypes.BaseConstants.PROP_DEVICE_FWVERSION_COMMMODULE) != null)
                             {
-                                paramGetAddress,
-                                paramGetVersion
-                            };
-
-                            // The timeout is doubled for this probe; a reply from ADDR_MASTER
-                            // means the adapter still answers and removal is rejected (false).
-                            if (await SendCommand(
-                                (int)BluetoothCmd.HANDSHAKE,
-                                parms,
-                                (int)VisualStatesCmd.GotData,
-                                (int)VisualStatesCmd.GotNothing,
-                                FirmwareSpecs.RETRYCOUNTONHANDSHAKE,
-                                GetTimeOutInMs(CMD_GETVERSION) * 2,
-                                FUNCTIONNAMESTRING(GetCurrentMethod(), (int)BluetoothCmd.HANDSHAKE),
-                                device.PnpDeviceID))
-                            {
-                                ushort retAddr = CommunicationResult.Parameter[0].ReadUIntFromBuffer();
-                                ushort devType = CommunicationResult.Parameter[1].ReadUIntFromBuffer();
-                                ushort devVersion = devType < APPDEVICETYPE.Length ? CommunicationResult.Parameter[2].ReadUIntFromBuffer() : (ushort)0;
-
-                                int nCurrDevId = ConnectionManager.GetConnectionIndexFromDevId(device.PnpDeviceID);
-                                if (retAddr == ADDR_MASTER)
-                                {
-                                    Logging.OutputDebug("Device is still connected");
-                                    bRet = false;
-                                }
+                                Logging.OutputDebug("Device is still connected");
+                                bRet = false;
                             }
                         }
                         else
@@ -413,7 +397,7 @@ namespace FtdiCommunication
                         // waitTimeoutToken is cancelled only after a success or inside the loop,
                         // so this wait runs until at least one master is found.
                         List<FTDI_USBDeviceInfo> masterDevVec = await WaitForConnectedMaster(
-                            waitTimeoutToken, strIncludeFilter, arrExcludeDevIdsFilter);
+                            strIncludeFilter, arrExcludeDevIdsFilter, waitTimeoutToken);
 
                         if (masterDevVec.Count == 0)
                         {
@@ -425,7 +409,7 @@ namespace FtdiCommunication
 
                             foreach (FTDI_USBDeviceInfo masterDev in masterDevVec)
                             {
-                                tmpDeviceId = masterDev.PnpDeviceID;
+                                tmpDeviceId = masterDev.PnPDeviceId;
                                 device = masterDev;
                                 if (device != null)
                                 {
@@ -484,10 +468,10 @@ namespace FtdiCommunication
                                                 //send CMD_GETVERSION to master devices (in case they are from an older FW that does not support CMD_HANDSHAKE properly) and check FW version to know the reason 
                                                 for (int i = 0; i < nCheckGetVersion; i++)
                                                 {
-                                                    if ((await GetMasterFwVersion(masterDev.PnpDeviceID)).Item1 == 4)
+                                                    if ((await GetMasterFwVersion(masterDev.PnPDeviceId)).Item1 == 4)
                                                     {
                                                         SetUSBDevice(masterDev, 0);
-                                                        MasterCompatibilityCheckResult = new Dictionary<ushort, byte[]> { { CMD_HANDSHAKE, this.HwCompatibilityResultForOldApplication.HANDSHAKE_UNKNOWN } };
+                                                        MasterPropertyDictionary = new Dictionary<ushort, byte[]>();
                                                         nRetVal = masterDevVec.IndexOf(device);
                                                         waitTimeoutTokenSource.Cancel();
                                                         break;
@@ -530,6 +514,48 @@ namespace FtdiCommunication
             _deviceVerificationFlag = false; // un-lock via flag...
             Logging.OutputDebug("End-Rep() unlocked!");
             return nRetVal;
+        }
+
+        /// <summary>
+        /// Reads the master's properties (up to retryCount tries) and checks its compatibility; the
+        /// SSID is added under CMD_GETSSID. Gives the master's index 0 with its properties, 0 with
+        /// null when it answers with properties that cannot be read, and -1 when it does not answer
+        /// or is not compatible.
+        /// </summary>
+        private async Task<(int, Dictionary<ushort, byte[]>)> SendHandshake(CancellationToken cancelToken, string pnpDeviceId, long retryCount)
+        {
+            for (long i = 0; i < retryCount; i++)
+            {
+                cancelToken.ThrowIfCancellationRequested();
+                Dictionary<ushort, byte[]> masterProperties = await GetDeviceProperties(pnpDeviceId, ADDR_MASTER);
+                if (masterProperties == null || masterProperties.Count == 0)
+                    continue;
+
+                CheckMasterCompatibility(pnpDeviceId, MASTERID, ref masterProperties, out bool isReadable, out bool isCompatible);
+                if (!isReadable)
+                    return (0, null);
+                if (!isCompatible)
+                    return (-1, masterProperties);
+
+                string ssid = await GetSSID(pnpDeviceId);
+                if (ssid != null)
+                    masterProperties[CMD_GETSSID] = ASCIIEncoding.ASCII.GetBytes(ssid);
+                return (0, masterProperties);
+            }
+            return (-1, null);
+        }
+
+        /// <summary>
+        /// Major and minor number of the master's firmware (the comm-module version property), or
+        /// (-1, -1) when it cannot be read.
+        /// </summary>
+        private async Task<(int, int)> GetMasterFwVersion(string pnpDeviceId)
+        {
+            byte[] fwVersion = await GetDeviceProperty(pnpDeviceId, ADDR_MASTER, VisuPress.CoreTypes.BaseConstants.PROP_DEVICE_FWVERSION_COMMMODULE);
+            Version parsedVersion;
+            if (fwVersion != null && Version.TryParse(ByteArrayToString(fwVersion, true), out parsedVersion))
+                return (parsedVersion.Major, parsedVersion.Minor);
+            return (-1, -1);
         }
 
         protected int NumberOfCurrentlyBusyDevices
@@ -625,139 +651,12 @@ namespace FtdiCommunication
             {
                 // Properties are loaded before the device is published, so readers of
                 // CurrentUSBDevice see a loaded device.
-                await device.LoadDevicePropertiesAsync();
+                MasterPropertyDictionary = await GetDeviceProperties(device.PnPDeviceId, ADDR_MASTER);
             }
             CurrentUSBDevice = device;
             return true;
         }
         #endregion  User Found and Control Panel Confirm Updates
-
-        /// <summary>
-        /// Search for master device connected to the system
-        /// </summary>
-        /// <param name="cancelToken"></param>
-        /// <param name="strIncludeFilterForDevDescription"></param>
-        /// <param name="arrExcludeDevIdsFilter"></param>
-        /// <returns></returns>
-        protected async Task<List<FTDI_USBDeviceInfo>> WaitForConnectedMaster(
-            CancellationToken cancelToken,
-            string strIncludeFilterForDevDescription = null, string[] arrExcludeDevIdsFilter = null)
-        {
-            List<FTDI_USBDeviceInfo> masterDevVec = new List<FTDI_USBDeviceInfo>();
-            Logging.OutputDebug("Start searching for master devices... Track ID: " + cancelToken.GetHashCode().ToString());
-            // Polls every 200 ms until a master is found, the adapter disappears after a change,
-            // or the token is cancelled; exceptions are logged and the loop goes on.
-            while (true)
-            {
-                // Cancel request set?
-                if (cancelToken.IsCancellationRequested)
-                {
-                    Logging.OutputDebug("Successfully cancelled: " + cancelToken.GetHashCode().ToString());
-                    return masterDevVec;
-                }
-
-                try
-                {
-                    // No, obviously not, repeat Check...
-                    if (masterDevVec.Count == 0)
-                    {
-                        if (IsTypeMaster(strIncludeFilterForDevDescription, arrExcludeDevIdsFilter))
-                        {
-                            for (int i = 0; i < ConnectionCount; i++)
-                            {
-                                FTDI_USBDeviceInfo masterDev = GetUSBDevice(GetMasterParentIndexByAddr(ADDR_MASTER));
-                                if (masterDev != null && masterDev.PnpDeviceID != null)
-                                {
-                                    ushort parentPort = masterDev.ParentPortNo;
-                                    if (IsCorrectParentPort(parentPort, i))
-                                    {
-                                        string name = GetClientPairingElementNameForPortNo(parentPort);
-                                        
-                                        // pairing successfully terminated?
-                                        if (!IsClientPairing((ushort)i))
-                                            continue;
-                                        
-                                        // Reset device
-#pragma warning disable CS4014 // No wait needed
-                                        MainWindow.CurrentUiDisp.InvokeAsync(
-                                            async () =>
-                                            {
-                                                await ConnectionManager.CloseConnTargets(masterDev.PnpDeviceID);
-                                            });
-#pragma warning restore CS4014 // No wait needed
-
-                                        // Closing runs on the UI thread without waiting; this wait
-                                        // for the USB reset event is what orders the close before
-                                        // the reopen.
-                                        await ConnectionManager.WaitForUsbResetEvent(masterDev.PnpDeviceID);
-                                        
-                                        // Blocking trigger...
-                                        bool bDevChanged = await await MainWindow.CurrentUiDisp.InvokeAsync(
-                                            async () =>
-                                            {
-                                                await ConnectionManager.OpenConnTargets(masterDev.PnpDeviceID);
-                                                return await ConnectionManager.DeviceTriggerChangedAsync(LASTUSBDEVICES);
-                                            });
-
-                                        if (bDevChanged)
-                                        {
-                                            masterDev = GetUSBDevice(GetMasterParentIndexByAddr(ADDR_MASTER));
-                                            if (
-                                                (masterDev != null) &&
-                                                masterDev.PnpDeviceID != null
-                                                )
-                                            {
-                                                masterDevVec.Add(masterDev);
-                                            }
-                                            else
-                                            {
-                                                Logging.OutputDebug("Adapter not found");
-                                                return masterDevVec;
-                                            }
-
-                                            string strNotify =
-                                                await GetDeviceTypeString(masterDev.PnpDeviceID);
-
-                                            // The message box is shown without waiting, so the
-                                            // search returns without waiting for the user.
-                                            MainWindow.CurrentUiDisp.InvokeAsync(
-                                                async () =>
-                                                {
-                                                if (MainWindow.CurrentWindow != null)
-                                                {
-                                                    await
-                                                        MainWindow.CurrentWindow.VisuPressMsgBox.Show(
-                                                            "Adapter detected",
-                                                            strNotify,
-                                                            MessageType.OK);
-                                                }
-                                            });
-                                        }
-
-                                        Logging.OutputDebug("Usb-dev. change: triggered");
-                                    }
-                                }
-                            }
-                        }
-                    }
-
-                    if (masterDevVec.Count > 0)
-                    {
-                        return masterDevVec;
-                    }
-                }
-                catch (Exception e)
-                {
-                    Logging.OutputError("Failed to receive Master device ... cont' loop!", e);
-                    if (e.InnerException != null)
-                    {
-                        Logging.OutputError("Failed to receive Master device ...Inner exception: " + e.InnerException.Message, e.InnerException);
-                    }
-                }
-                await Task.Delay(200);
-            }
-
-        }
 
         #region Client / Sensor Update
 
@@ -767,8 +666,8 @@ namespace FtdiCommunication
         {
             bool bRet = false;
 
-            var mainDev = GetUSBDevice(GetMasterParentIndexByAddr(ADDR_MASTER));
-            string tmpDeviceId = mainDev == null ? "mainDev is null" : mainDev.PnpDeviceID;
+            var mainDev = GetUSBDevice((int)ADDR_MASTER);
+            string tmpDeviceId = mainDev == null ? "mainDev is null" : mainDev.PnPDeviceId;
             FTDI_USBDeviceInfo target = GetUSBDevice(clientIdx);
 
             _deviceVerificationFlag = true; // lock via flag...
@@ -779,22 +678,8 @@ namespace FtdiCommunication
 
                 if (target != null)
                 {
-                    FTDI_COMMAND_PARAM paramStartPairing = new FTDI_COMMAND_PARAM(clientAddr);
-                    List<FTDI_COMMAND_PARAM> parms = new List<FTDI_COMMAND_PARAM>
-                    {
-                        paramStartPairing
-                    };
                     // Throws if mainDev is null; the catch logs it and false is returned.
-                    bRet =
-                        await SendCommand(
-                            (int)BluetoothCmd.STARTPAIRING,
-                            parms,
-                            (int)VisualStatesCmd.GotData,
-                            (int)VisualStatesCmd.GotNothing,
-                            RETRYCOUNT,
-                            WifiCommunicationBase.GetCmdTimeOutInMs(WifiCommunicationBase.CMD_STARTPAIRING),
-                            FUNCTIONNAMESTRING(GetCurrentMethod(), (int)BluetoothCmd.STARTPAIRING),
-                            mainDev.PnpDeviceID);
+                    bRet = await StartPairing(mainDev.PnPDeviceId, clientAddr);
                 }
                 else
                 {
@@ -821,8 +706,8 @@ namespace FtdiCommunication
         public async Task<PhysicalAddress> PairClientEx(int clientIdx, ushort clientAddr)
         {
             PhysicalAddress bRet = null;
-            var mainDev = GetUSBDevice(GetMasterParentIndexByAddr(ADDR_MASTER));
-            string tmpDeviceId = mainDev == null ? "mainDev is null" : mainDev.PnpDeviceID;
+            var mainDev = GetUSBDevice((int)ADDR_MASTER);
+            string tmpDeviceId = mainDev == null ? "mainDev is null" : mainDev.PnPDeviceId;
             FTDI_USBDeviceInfo target = GetUSBDevice(clientIdx);
 
             _deviceVerificationFlag = true; // lock via flag...
@@ -832,35 +717,12 @@ namespace FtdiCommunication
             {
                 if (target != null)
                 {
-                    FTDI_COMMAND_PARAM paramStartPairing = new FTDI_COMMAND_PARAM(clientAddr);
-                    List<FTDI_COMMAND_PARAM> parms = new List<FTDI_COMMAND_PARAM>
-                    {
-                        paramStartPairing
-                    };
-                    bool bRetInt =
-                        await SendCommand(
-                            (int)BluetoothCmd.STARTPAIRING_EX,
-                            parms,
-                            (int)VisualStatesCmd.GotData,
-                            (int)VisualStatesCmd.GotNothing,
-                            RETRYCOUNT,
-                            WifiCommunicationBase.GetCmdTimeOutInMs(WifiCommunicationBase.CMD_STARTPAIRINGEX),
-                            FUNCTIONNAMESTRING(GetCurrentMethod(), (int)BluetoothCmd.STARTPAIRING_EX),
-                            mainDev.PnpDeviceID);
+                    PhysicalAddress physicalAddr = await StartPairingEx(mainDev.PnPDeviceId, clientAddr);
 
-                    if (bRetInt)
+                    // A failed pairing (PhysicalAddress.None) returns null.
+                    if (!PhysicalAddress.None.Equals(physicalAddr))
                     {
-                        try
-                        {
-                            // The 6-byte hardware address is in the second reply parameter; a
-                            // short or missing reply is logged and null is returned.
-                            byte[] physicalAddr = CommunicationResult.Parameter[1].ReadUByteFromBuffer(6);
-                            bRet = new PhysicalAddress(physicalAddr);
-                        }
-                        catch (Exception e) 
-                        {
-                            Logging.OutputError(e.Message, e);
-                        }
+                        bRet = physicalAddr;
                     }
                 }
                 else
@@ -893,11 +755,9 @@ namespace FtdiCommunication
             // No Pairing HW LED response
             if (isActive)
             {
-                // Both paths pass a command and LED-function byte pair with the address parsed
-                // from the display name.
-                bDevUsbRetState = await CommunicationOperations.PairClient(
-                    new byte[] { TranslationOf.Devices.Received.Instrument.Command.SET, userData.SetDevicesData.LEDFunctions.PairingHw },
-                    translateDeviceAddressFromName(displayElementName));
+                // Both paths use the client address of the display name's client index.
+                bDevUsbRetState = await StartPairing(
+                    ClientAddressFromIndex(GetClientIndexByDisplayName(displayElementName)));
             }
             else
             {
@@ -910,9 +770,8 @@ namespace FtdiCommunication
                 }
                 else
                 {
-                    bDevUsbRetState = await CommunicationOperations.PairClient(
-                        new byte[] { TranslationOf.Devices.Received.Instrument.Command.CLEAR, userData.SetDevicesData.LEDFunctions.PairingHw },
-                        translateDeviceAddressFromName(displayElementName));
+                    bDevUsbRetState = await AbortPairing(
+                        ClientAddressFromIndex(GetClientIndexByDisplayName(displayElementName)));
                     if (bDevUsbRetState)
                     {
                         DevicePairingsScreenCtrl.IsUsePairedDeviceEnabled = true;
@@ -927,10 +786,13 @@ namespace FtdiCommunication
             // Confirm setting after HW change
             if (bDevUsbRetState)
             {
-                if (MatchFrontendInstrument(displayElementName) != null)
+                if (ConnectionScreenCtrl != null)
                 {
-                    MatchFrontendInstrument(displayElementName).SetSensorQualityState(isActive ? VisualState.Ok : VisualState.NotAvailable);
-                    MatchFrontendInstrument(displayElementName).SetBlinkState(false);
+                    if (isActive)
+                        ConnectionScreenCtrl.ActivateClient(displayElementName);
+                    else
+                        ConnectionScreenCtrl.DeactivateClient(displayElementName);
+                    ConnectionScreenCtrl.StopClientBlink(displayElementName);
                 }
             }
             else
@@ -977,71 +839,14 @@ namespace FtdiCommunication
         {
             List<ushort> pKnowDevices = null;
 
-            var masterDev = GetUSBDevice(GetMasterParentIndexByAddr(ADDR_MASTER));
-            string tmpDeviceId = masterDev == null ? "masterDev is null" : masterDev.PnpDeviceID;
+            var masterDev = GetUSBDevice((int)ADDR_MASTER);
+            string tmpDeviceId = masterDev == null ? "masterDev is null" : masterDev.PnPDeviceId;
 
-            FTDI_COMMAND_PARAM paramGetAddress = new FTDI_COMMAND_PARAM(ADDR_MASTER);
-            FTDI_COMMAND_PARAM parmGetKownDev = new FTDI_COMMAND_PARAM(CMD_GETLISTOFPAIREDCLIENTS);
+            // Reads the paired (known) clients from the master.
+            pKnowDevices = await GetKnownClients(tmpDeviceId);
 
-            List<FTDI_COMMAND_PARAM> parms = new List<FTDI_COMMAND_PARAM>
-            {
-                paramGetAddress,
-                parmGetKownDev
-            };
-
-            bool bRet =
-                await SendCommand(
-                    (int)BluetoothCmd.HANDSHAKE,
-                    parms,
-                    (int)VisualStatesCmd.GotData,
-                    (int)VisualStatesCmd.GotNothing,
-                    RETRYCOUNTONHANDSHAKE,
-                    WifiCommunicationBase.GetCmdTimeOutInMs(WifiCommunicationBase.CMD_HANDSHAKE),
-                    FUNCTIONNAMESTRING(GetCurrentMethod(), (int)BluetoothCmd.HANDSHAKE),
-                    tmpDeviceId);
-
-            if (bRet)
-            {
-                ushort masterId = CommunicationResult.Parameter[0].ReadUIntFromBuffer();
-                ushort nDeviceType = CommunicationResult.Parameter[1].ReadUIntFromBuffer();
-                ushort mainVersion = CommunicationResult.Parameter[2].ReadUIntFromBuffer();
-                ushort subVersion =
-                    nDeviceType == 0xFF
-                    ? CommunicationResult.Parameter[3].ReadUIntFromBuffer() : (ushort)0;
-                ushort cmd_index =
-                        (ushort)(nDeviceType == 0xFF ? 4 : 3);
-                if (this.ProvidedDeviceType == MASTER && CommunicationResult.Parameter.Count > cmd_index + 2)
-                {
-                    if (CommunicationResult.Parameter[cmd_index].ReadUIntFromBuffer() == CMD_GETLISTOFPAIREDCLIENTS)
-                    {
-                        if (MasterCompatibilityCheckResult == null)
-                        {
-                            MasterCompatibilityCheckResult = new Dictionary<ushort, byte[]>();
-                            MasterCompatibilityCheckResult.Add(CMD_GETLISTOFPAIREDCLIENTS,
-                                CommunicationResult.Parameter[cmd_index + 2]);
-                        }
-
-                        // Same layout as the connected list: byte 1 of the buffer is the count,
-                        // and addresses follow at cmd_index+4 in steps of two parameters.
-                        ushort nDevAmount = CommunicationResult.Parameter[cmd_index + 2].Length > 1 ? CommunicationResult.Parameter[cmd_index + 2][1] : (ushort)0;
-                        if (nDevAmount > 0)
-                        {
-                            pKnowDevices = new List<ushort>();
-                            for (int i = 0; i < nDevAmount; i++)
-                            {
-                                var clientAddress = ((int)cmd_index + 4 + i * 2 < CommunicationResult.Parameter.Count)
-                                      ? CommunicationResult.Parameter[(int)cmd_index + 4 + i * 2].ReadUIntFromBuffer() : (ushort)0;
-                                if (clientAddress != 0)
-                                {
-                                    pKnowDevices.Add(clientAddress);
-                                }
-                            }
-                        }
-                    }
-                }
-            }
             // Returns null both on failure and when no paired clients were reported.
-            return bRet ? pKnowDevices : null;
+            return pKnowDevices.Count > 0 ? pKnowDevices : null;
         }
 
 

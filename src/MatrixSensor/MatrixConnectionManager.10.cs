@@ -32,11 +32,11 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="callbackDownloadProgessInfo">This method will be executed repeatedly while the downloads are in progress</param>
         /// <param name="deviceFileInfo">the file info source to use in case of offline download</param>
         /// <remarks> Because of the large amount of data, the downloaded data are processed in parallel</remarks>
-        public async Task<bool> HandleRecordDataReading(DelegateMatrix_CallBackFinishedDownload? callBackFinishedDownload = null, DelegateMatrix_CallBackDownloadProcessInfo? callbackDownloadProgessInfo = null,
-            MatrixDeviceSetFile? deviceFileInfo = null)
+        public async Task<bool> HandleRecordDataReading(FinishedDownloadRecordData? callBackFinishedDownload = null, NotifyProgressFileTransferData? callbackDownloadProgessInfo = null,
+            DeviceFileInfo? deviceFileInfo = null)
         {
-            this.callBackFinishedDownload = callBackFinishedDownload;
-            this.callbackDownloadProgessInfo = callbackDownloadProgessInfo;
+            this.p_FinishedDownloadRecordData = callBackFinishedDownload;
+            this.p_ProgressFileTransferData = callbackDownloadProgessInfo;
             // Removing the handler before adding it keeps exactly one subscription when this
             // method is called repeatedly.
             this.OnProgressRecordTransferData -= Handle_OnProgressRecordTransferData;

@@ -105,7 +105,7 @@ namespace FtdiCommunication.MatrixSensor
                         {
                             ListenToConnectionsCancellationTokenSource.Token.ThrowIfCancellationRequested();
                         }
-                        responseErrorDictionary = await ruUetRB3xS().GetRecordInfo(ruUetRB3xS().CurrentUSBDevice.PnPDeviceId, ClientAddressFromIndex(clientIdx), strRecordFileName);
+                        responseErrorDictionary = await WifiCommunication.GetRecordInfo(WifiCommunication.CurrentUSBDevice.PnPDeviceId, ClientAddressFromIndex(clientIdx), strRecordFileName);
                         if (responseErrorDictionary != null && responseErrorDictionary.Count > 0)
                         {
                             var recordDataLength = "";

@@ -56,7 +56,7 @@ namespace FtdiCommunication.MatrixSensor
                                     // callers can tell an abort from an error.
                                     ListenToConnectionsCancellationTokenSource.Token.ThrowIfCancellationRequested();
                                 }
-                                Dictionary<string, string> dict = await GetPartialUsbDevice().GetRecordInfo(GetPartialUsbDevice().CurrentUSBDevice.PnPDeviceId, ClientAddressFromIndex(clientIdx), strRecordFileName);
+                                Dictionary<string, string> dict = await WifiCommunication.GetRecordInfo(WifiCommunication.CurrentUSBDevice.PnPDeviceId, ClientAddressFromIndex(clientIdx), strRecordFileName);
                                 if (dict != null && dict.Count > 0)
                                 {
                                     string value = "";
@@ -281,7 +281,7 @@ namespace FtdiCommunication.MatrixSensor
                 // triggers another attempt.
                 while (nTryCount < nRetryLimit)
                 {
-                    KeyValuePair<string, float[]>? tempNullable = await GetPartialUsbDevice().GetTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx));
+                    KeyValuePair<string, float[]>? tempNullable = await WifiCommunication.GetTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx));
                     if (tempNullable.HasValue)
                     {
                         taraInfo = tempNullable.Value;
@@ -324,7 +324,7 @@ namespace FtdiCommunication.MatrixSensor
 
                 while (attempt < maxAttemps)
                 {
-                    bytesWritten = await GetPartialUsbDevice().WriteTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), newTaraValues);
+                    bytesWritten = await WifiCommunication.WriteTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), newTaraValues);
 
                     // A write counts only if every byte of the float array went out. For example,
                     // 4 values need 16 bytes.

@@ -52,7 +52,7 @@ namespace FtdiCommunication.MatrixSensor
                 int tries = 0; int triesMax = Properties.Settings.Default.SyncTimeCheckRetryLimit; double syncTimeTolerance = Properties.Settings.Default.SyncTimeAllowedToleranceInMs;
                 // A retry limit of zero or less skips the check entirely. The time is set once and
                 // that call's result is returned.
-                if (triesMax <= 0) return bSuccessful = await GetMatrixProtocol().SetSysTime(CurrentConnectedDeviceSet.PnPDeviceId, ClientAddressFromIndex(clientIdx), DateTime.UtcNow);
+                if (triesMax <= 0) return bSuccessful = await WifiCommunication.SetSysTime(CurrentConnectedDeviceSet.PnPDeviceId, ClientAddressFromIndex(clientIdx), DateTime.UtcNow);
                 while (tries < triesMax)
                 {
                     // Each outer pass reads the client time, compares it with the host, and if
@@ -61,7 +61,7 @@ namespace FtdiCommunication.MatrixSensor
                     DateTime? dtMasterBefore = null, dtClient = null, dtMasterAfter = null, dtMasterTransferStop = null; TimeSpan? tsTransport = TimeSpan.FromMilliseconds(0); bool bSyncDone = false; int tries2 = 0, triesMax2 = 5;
                     while (tries2 < triesMax2)
                     {
-                        dtMasterBefore = DateTime.UtcNow; dtClient = await GetMatrixProtocol().GetSysTime(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx));
+                        dtMasterBefore = DateTime.UtcNow; dtClient = await WifiCommunication.GetSysTime(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx));
                         dtMasterTransferStop = DateTime.UtcNow;
                         if (dtClient != null && dtClient != DateTime.MinValue)
                         {
@@ -96,7 +96,7 @@ namespace FtdiCommunication.MatrixSensor
                         // client's clock should match the host's clock when the command arrives.
                         // It is then checked again in the next outer pass.
                         DateTime dtClient2 = DateTime.UtcNow + tsTransport.GetValueOrDefault();
-                        bSyncTimeDone = await GetMatrixProtocol().SetSysTime(CurrentConnectedDeviceSet.PnPDeviceId, ClientAddressFromIndex(clientIdx), dtClient2);
+                        bSyncTimeDone = await WifiCommunication.SetSysTime(CurrentConnectedDeviceSet.PnPDeviceId, ClientAddressFromIndex(clientIdx), dtClient2);
                         if (bSyncTimeDone) break;
                         tries2++;
                         await Task.Delay(100);
@@ -128,7 +128,7 @@ namespace FtdiCommunication.MatrixSensor
                 while (tries < triesMax)
                 {
                     #region Try
-                    var retVal = await GetMatrixProtocol().SetTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), newTaraValues);
+                    var retVal = await WifiCommunication.SetTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), newTaraValues);
                     switch (retVal)
                     {
                         // A status of zero means stored, a negative status is a final failure, and
@@ -174,7 +174,7 @@ namespace FtdiCommunication.MatrixSensor
                 await Task.Run(async () =>
                 {
                     bool[] bArrBeforeExecution = DataStreamingStarted;
-                    bool bExecSuccessful = await GetMatrixProtocol().StartStreamDataWithIMUData(CurrentUSBMasterInfo.PnPDeviceId, addr, GetMatrixProtocol().IMUDataRequestForStreaming);
+                    bool bExecSuccessful = await WifiCommunication.StartStreamDataWithIMUData(CurrentUSBMasterInfo.PnPDeviceId, addr, WifiCommunication.IMUDataRequestForStreaming);
                     bArrBeforeExecution[idx] = bExecSuccessful;
                     ShallStreamingState[idx] = StreamingStatus.StreamingLiveData;
                     bArrStartStreamCommandoTransmitted[idx] = true;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using TT_ENUM;
 using VisuPress.Logging;
 
 namespace FtdiCommunication.MatrixSensor
@@ -49,8 +48,8 @@ namespace FtdiCommunication.MatrixSensor
                 ShallStopListeningData = false;
                 IsListeningForData = false;
 
-                long StreamingTimeOutInMs = CurrentMasterImplementation.TimeOutStreamingLiveDataInMs;
-                long StreamingKeepAliveTestTimeOutInMs = CurrentMasterImplementation.TimeOutStreamingKeepAliveSignalInMs;
+                long StreamingTimeOutInMs = WifiCommunication.TimeOutStreamingLiveDataInMs;
+                long StreamingKeepAliveTestTimeOutInMs = WifiCommunication.TimeOutStreamingKeepAliveSignalInMs;
                 sbyte RSSIThreshold = Properties.Settings.Default.RSSIThresholdStreaming;
                 long BadSignalCounter = 0;
                 long ReadAccessErrorCounter = 0;
@@ -218,7 +217,7 @@ namespace FtdiCommunication.MatrixSensor
                             IsListeningForData = false;
 
                             // Check if any client is connected .....
-                            List<ushort> clientsConnected = await CurrentMasterImplementation.GetConnectedDevices(CurrentUSBMasterInfo.PnPDeviceId);
+                            List<ushort> clientsConnected = await WifiCommunication.GetConnectedDevices(CurrentUSBMasterInfo.PnPDeviceId);
                             int notifiedDisturbedCommunicationSensorCount = 0;
                             if (clientsConnected != null)
                             {
@@ -296,16 +295,16 @@ namespace FtdiCommunication.MatrixSensor
         }
 
         public async Task<byte[]> GetMasterDeviceProperty(string pnpDeviceId, ushort devAddr, ushort propId) =>
-            await CurrentMasterImplementation.GetDeviceProperty(pnpDeviceId, devAddr, propId);
+            await WifiCommunication.GetDeviceProperty(pnpDeviceId, devAddr, propId);
 
         public async Task<Dictionary<ushort, byte[]>> GetMasterDeviceProperties(string pnpDeviceId, ushort devAddr) =>
-            await CurrentMasterImplementation.GetDeviceProperties(CurrentUSBMasterInfo.PnPDeviceId, devAddr);
+            await WifiCommunication.GetDeviceProperties(CurrentUSBMasterInfo.PnPDeviceId, devAddr);
 
         public async Task<byte[]> GetMasterSensorProperty(string pnpDeviceId, ushort devAddr, ushort propId) =>
-            await CurrentMasterImplementation.GetSensorProperty(pnpDeviceId, devAddr, propId);
+            await WifiCommunication.GetSensorProperty(pnpDeviceId, devAddr, propId);
 
         public async Task<Dictionary<ushort, byte[]>> GetMasterSensorProperties(string pnpDeviceId, ushort devAddr, bool compatibleClientsOnly = true) =>
-            await ((ICommunicationBase)CurrentMasterImplementation).GetSensorProperties(pnpDeviceId, devAddr, compatibleClientsOnly);
+            await WifiCommunication.GetSensorProperties(pnpDeviceId, devAddr, compatibleClientsOnly);
 
         /// <summary>
         /// Returns the master's handshake result, or -1 after logging any failure other than
@@ -320,7 +319,7 @@ namespace FtdiCommunication.MatrixSensor
                 CallbackMasterHandshakeState = callbackMasterHandshakeState;
                 // The write and read callback parameters are not forwarded; the master
                 // implementation receives null for both.
-                int handshakeResult = await ((IWifiCommunicationBase)CurrentMasterImplementation).HandleMasterHandshake(null, null);
+                int handshakeResult = await WifiCommunication.HandleMasterHandshake(null, null);
                 return handshakeResult;
             }
             catch (OperationCanceledException ocex)
@@ -335,6 +334,35 @@ namespace FtdiCommunication.MatrixSensor
                 await Logger.LogExceptionAsync($"HandleMasterHandshake(...) failed unexpected!", ex);
             }
             return -1;
+        }
+
+        /// <summary>
+        /// Address of the sensor to pair, recorded while polling.
+        /// </summary>
+        protected ushort SensorAddressToPair { get; set; }
+
+        /// <summary>
+        /// Type of the sensor to pair, recorded while polling.
+        /// </summary>
+        protected SensorType SensorTypeToPair { get; set; }
+
+        /// <summary>
+        /// What the manager is doing with the devices, e.g. pairing a client.
+        /// </summary>
+        protected DeviceState DeviceState { get; set; }
+
+        /// <summary>
+        /// Marks every client without a compatible client and sensor to stop listening, and returns
+        /// a snapshot of the per-client stop flags.
+        /// </summary>
+        private Task<bool[]> TellClientsShallStopManualDataCommunication()
+        {
+            for (int i = 0; i < ConnectionCount; i++)
+            {
+                if (!IsCompatibleClientAndSensorConnected(i))
+                    ShallStopListeningDataFromClient[i] = true;
+            }
+            return Task.FromResult((bool[])ShallStopListeningDataFromClient.Clone());
         }
 
         /// <summary>
@@ -361,7 +389,10 @@ namespace FtdiCommunication.MatrixSensor
                     return isPairingTested;
                 }
                 // Handle forced handshake, all changes are saved to Settings
-                await CurrentMasterImplementation.HandleClientHandshake(sensorAddress, CallbackClientWriteDataBlock, CallbackClientReadDataBlock, CallbackSensorWriteDataBlock, CallbackSensorReadDataBlock, callbackClientHandshakeState, callbackSensorHandshakeState);
+                CallbackClientHandshakeState = callbackClientHandshakeState;
+                CallbackSensorHandshakeState = callbackSensorHandshakeState;
+                if (await TryConnectCompatibleClient(sensorAddress, cancellationToken))
+                    await TryConnectCompatibleSensor(sensorAddress, cancellationToken);
                 return true;
             }
             catch (OperationCanceledException ocex)

@@ -3,9 +3,6 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using FtdiCommunication.Properties;
-using VisuPress.DataCollector;
-using VisuPress.Filing;
-using VisuPress.Helpers;
 using VisuPress.Logging;
 
 namespace FtdiCommunication.MatrixSensor {
@@ -43,7 +40,7 @@ namespace FtdiCommunication.MatrixSensor {
             try {
                 // The handshake result is returned as is. Any exception other than cancellation is
                 // logged and turned into false.
-                bool bHandshakeResult = await DeviceApi.HandleClientSensorHandshake();
+                bool bHandshakeResult = await WifiCommunication.HandleClientSensorHandshake();
 
                 return bHandshakeResult;
             } catch(OperationCanceledException ) {
@@ -68,14 +65,14 @@ namespace FtdiCommunication.MatrixSensor {
         /// </summary>
         protected async Task<bool> IsClientConnected(string pnpDeviceId, ushort clientAddr) {
             //check if parameters are ok
-            if (StrHelper.IsNullOrEmpty(pnpDeviceId) || clientAddr <= 0 ) {
+            if (string.IsNullOrEmpty(pnpDeviceId) || clientAddr <= 0 ) {
                 // A missing device id or address 0 counts as not connected. No device query is
                 // made.
                 return false;
             }
 
             //get connected devices
-            var lstConnectedDevices = await DeviceApi.GetConnectedDevices(pnpDeviceId);
+            var lstConnectedDevices = await WifiCommunication.GetConnectedDevices(pnpDeviceId);
 
             // does the list exist?
             //is not empty?
@@ -93,7 +90,7 @@ namespace FtdiCommunication.MatrixSensor {
         protected async Task<ushort[]> SubscribeEvents(ushort[] arrEventsToSubscribe) {
             // These overloads without an address always act on the master address of the current
             // USB base station.
-            return await DeviceApi.SubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, arrEventsToSubscribe);
+            return await WifiCommunication.SubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, arrEventsToSubscribe);
         }
 
         /// <summary>
@@ -102,7 +99,7 @@ namespace FtdiCommunication.MatrixSensor {
         protected async Task<ushort[]> UnsubscribeEvents(ushort[] arrEventsToUnsubscribe) {
             // Only events on the master address are unsubscribed. Use the overload that takes an
             // address for a device.
-            return await DeviceApi.UnsubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, arrEventsToUnsubscribe);
+            return await WifiCommunication.UnsubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, arrEventsToUnsubscribe);
         }
 
         /// <summary>
@@ -110,7 +107,7 @@ namespace FtdiCommunication.MatrixSensor {
         /// </summary>
         protected async Task<ushort[]> GetEvents(EGetEventsFilter requestedEvents) {
             // Reads events already transferred to the master, filtered by requestedEvents.
-            return await DeviceApi.GetEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, requestedEvents);
+            return await WifiCommunication.GetEvents(CurrentUSBMasterInfo.PnPDeviceId, WifiCommunicationBase.ADDR_MASTER, requestedEvents);
         }
 
         /// <summary>
@@ -118,21 +115,21 @@ namespace FtdiCommunication.MatrixSensor {
         /// base station.
         /// </summary>
         protected async Task<ushort[]> SubscribeEvents(ushort devAddr, ushort[] arrEventsToSubscribe) {
-            return await DeviceApi.SubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, arrEventsToSubscribe);
+            return await WifiCommunication.SubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, arrEventsToSubscribe);
         }
 
         /// <summary>
         /// Unsubscribe events on source address 
         /// </summary>
         protected async Task<ushort[]> UnsubscribeEvents(ushort devAddr, ushort[] arrEventsToUnsubscribe) {
-            return await DeviceApi.UnsubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, arrEventsToUnsubscribe);
+            return await WifiCommunication.UnsubscribeEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, arrEventsToUnsubscribe);
         }
 
         /// <summary>
         /// Get Events of addr which are already transferred 
         /// </summary>
         protected async Task<ushort[]> GetEvents(ushort devAddr, EGetEventsFilter requestedEvents) {
-            return await DeviceApi.GetEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, requestedEvents);
+            return await WifiCommunication.GetEvents(CurrentUSBMasterInfo.PnPDeviceId, devAddr, requestedEvents);
         }
         #endregion //Subscribe/Unsubscribe Events
 
@@ -143,7 +140,7 @@ namespace FtdiCommunication.MatrixSensor {
         protected async Task<bool> TryConnectCompatibleClient(ushort clientAdress, CancellationToken cancelToken) {
             // The cancel token is passed to the device layer, so cancellation is handled there and
             // not in this method.
-            return await DeviceApi.TryConnectCompatibleClient( CurrentUSBMasterInfo.PnPDeviceId , clientAdress, cancelToken );
+            return await WifiCommunication.TryConnectCompatibleClient( CurrentUSBMasterInfo.PnPDeviceId , clientAdress, cancelToken );
         }
 
         /// <summary>
@@ -152,7 +149,7 @@ namespace FtdiCommunication.MatrixSensor {
         protected async Task<bool> TryConnectCompatibleSensor(ushort clientAdress, CancellationToken cancelToken) {
             // Sensor variant of the compatible-client connect. It uses the same base station id
             // and token handling.
-            return await DeviceApi.TryConnectCompatibleSensor( CurrentUSBMasterInfo.PnPDeviceId , clientAdress, cancelToken);
+            return await WifiCommunication.TryConnectCompatibleSensor( CurrentUSBMasterInfo.PnPDeviceId , clientAdress, cancelToken);
 
         }
         #endregion //Connect

@@ -31,7 +31,7 @@ namespace FtdiCommunication.MatrixSensor
                                                          devAddr, filePath); 
             
             // Deletion goes through Communication, while every other file member here goes through
-            // IfProtocol.
+            // WifiCommunication.
             return result;
         }
 
@@ -46,7 +46,7 @@ namespace FtdiCommunication.MatrixSensor
         {
             // File and folder members take the USB device from CurrentUSBMasterInfo rather than a
             // parameter, so they act on whichever master is current when called.
-            int result = await IfProtocol.GetNumberOfFiles(CurrentUSBMasterInfo.PnPDeviceId,
+            int result = await WifiCommunication.GetNumberOfFiles(CurrentUSBMasterInfo.PnPDeviceId,
                                                            devAddr, path);
 
             return result;
@@ -58,13 +58,13 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="devAddr">Daughter address</param>
         /// <param name="path">Destination path in daughter</param>
         /// <param name="fileIndex">File index</param>
-        async Task<string> IFileHandling.GetFileName(ushort devAddr,
+        async Task<string> IFileHandling.GetFilenameByIndex(ushort devAddr,
                                                      string path,
                                                      int fileIndex)
         {
             // Index-based lookup; the valid range is expected to come from GetNumberOfFiles for
             // the same path, and both calls should see an unchanged folder.
-            string result = await IfProtocol.GetFilenameByIndex(CurrentUSBMasterInfo.PnPDeviceId,
+            string result = await WifiCommunication.GetFilenameByIndex(CurrentUSBMasterInfo.PnPDeviceId,
                                                                 devAddr, path, fileIndex);
 
             return result;
@@ -80,7 +80,7 @@ namespace FtdiCommunication.MatrixSensor
         {
             // Counterpart of GetNumberOfFiles for subfolders; its result bounds the dirIndex
             // passed to GetDirName.
-            int result = await IfProtocol.GetNumberOfDirectories(CurrentUSBMasterInfo.PnPDeviceId,
+            int result = await WifiCommunication.GetNumberOfDirectories(CurrentUSBMasterInfo.PnPDeviceId,
                                                                  devAddr, path);
 
             return result;
@@ -91,13 +91,13 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="devAddr">Daughter address</param>
         /// <param name="path">Destination path in daughter</param>
         /// <param name="dirIndex">Directory index</param>
-        async Task<string> IFileHandling.GetDirName(ushort devAddr,
+        async Task<string> IFileHandling.GetDirectoryNameByIndex(ushort devAddr,
                                                     string path,
                                                     int dirIndex)
         {
             // Like GetFileName, relies on the index lying within the count returned for the same
             // path and daughter.
-            string result = await IfProtocol.GetDirectoryNameByIndex(CurrentUSBMasterInfo.PnPDeviceId,
+            string result = await WifiCommunication.GetDirectoryNameByIndex(CurrentUSBMasterInfo.PnPDeviceId,
                                                                      devAddr, path, dirIndex);
 
             return result;  
@@ -111,12 +111,12 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="pnpDeviceId">USB device id</param>
         /// <param name="propId">Property ID (GetPropID.PROPERTY_NAME)</param>
         /// <returns>Array of property data</returns>
-        async Task<byte[]> IDeviceSetup.GetDeviceProperty(string pnpDeviceId,
+        async Task<byte[]> IMasterSetup.GetMasterDeviceProperty(string pnpDeviceId,
                                                            ushort propId)
         {
             // Master-level reads always target ADDR_MASTER; the pnpDeviceId passed in picks the
             // USB master, which may differ from CurrentUSBMasterInfo used by the file members.
-            return await IfProtocol.GetDeviceProperty(pnpDeviceId,
+            return await WifiCommunication.GetDeviceProperty(pnpDeviceId,
                                                       WifiCommunicationBase.ADDR_MASTER, 
                                                       propId);
         }
@@ -125,11 +125,11 @@ namespace FtdiCommunication.MatrixSensor
         /// Get all property data for master device
         /// </summary>
         /// <param name="pnpDeviceId">USB device id</param>
-        async Task<Dictionary<ushort, byte[]>> IDeviceSetup.GetDeviceProperties(string pnpDeviceId)
+        async Task<Dictionary<ushort, byte[]>> IMasterSetup.GetMasterDeviceProperties(string pnpDeviceId)
         {
             // Returns the full property map of the master, keyed by property ID, with the raw
             // bytes of each property as value.
-            var properties = await IfProtocol.GetDeviceProperties(pnpDeviceId,
+            var properties = await WifiCommunication.GetDeviceProperties(pnpDeviceId,
                                                                   WifiCommunicationBase.ADDR_MASTER);
 
             return properties;
@@ -144,7 +144,7 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="devAddr">Client address</param>
         /// <param name="propId">Property ID (GetPropID.PROPERTY_NAME)</param>
         /// <returns>Client property data, null for address 0</returns>
-        async Task<byte[]> IClientSetup.GetClientProperty(string pnpDeviceId,
+        async Task<byte[]> IClientSetup.GetClientDeviceProperty(string pnpDeviceId,
                                                            ushort devAddr,
                                                            ushort propId)
         {
@@ -157,7 +157,7 @@ namespace FtdiCommunication.MatrixSensor
 
             // Client properties go through the same GetDeviceProperty call as the master, only
             // with the client address in place of ADDR_MASTER.
-            return await IfProtocol.GetDeviceProperty(pnpDeviceId,
+            return await WifiCommunication.GetDeviceProperty(pnpDeviceId,
                                                       devAddr,
                                                       propId);
         }
@@ -168,7 +168,7 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="pnpDeviceId">USB device id</param>
         /// <param name="devAddr">Client address</param>
         /// <returns>Client properties, null for address 0</returns>
-        async Task<Dictionary<ushort, byte[]>> IClientSetup.GetClientProperties(string pnpDeviceId,
+        async Task<Dictionary<ushort, byte[]>> IClientSetup.GetClientDeviceProperties(string pnpDeviceId,
                                                                                  ushort devAddr)
         {
             // Same guard as the single-property read: address 0 yields null instead of a
@@ -180,7 +180,7 @@ namespace FtdiCommunication.MatrixSensor
 
             // Uses the device-level bulk read with the client address, unlike the sensor members,
             // which call the sensor-specific reads.
-            return await IfProtocol.GetDeviceProperties(pnpDeviceId, devAddr);
+            return await WifiCommunication.GetDeviceProperties(pnpDeviceId, devAddr);
         }
 
         /// <summary>
@@ -190,13 +190,13 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="devAddr">Daughter address</param>
         /// <param name="propId">Property ID (GetPropID.PROPERTY_NAME)</param>
         /// <returns>daughter property data</returns>
-        async Task<byte[]> ISensorSetup.GetSensorProperty(string pnpDeviceId,
+        async Task<byte[]> ISensorSetup.GetSensorDeviceProperty(string pnpDeviceId,
                                                            ushort devAddr,
                                                            ushort propId)
         {
             // No address-0 guard here, unlike the client and logging members, so address 0 is
             // passed through to the protocol as is.
-            return await IfProtocol.GetSensorProperty(pnpDeviceId,
+            return await WifiCommunication.GetSensorProperty(pnpDeviceId,
                                                       devAddr,
                                                       propId);
         }
@@ -206,11 +206,11 @@ namespace FtdiCommunication.MatrixSensor
         /// </summary>
         /// <param name="pnpDeviceId">USB device id</param>
         /// <param name="devAddr">Daughter address</param>
-        async Task<Dictionary<ushort, byte[]>> ISensorSetup.GetSensorProperties(string pnpDeviceId,
+        async Task<Dictionary<ushort, byte[]>> ISensorSetup.GetSensorDeviceProperties(string pnpDeviceId,
                                                                                  ushort devAddr)
         {
             // get all properties
-            return await (IfProtocol as ICommunicationBase).GetSensorProperties(pnpDeviceId, devAddr, false);
+            return await WifiCommunication.GetSensorProperties(pnpDeviceId, devAddr, false);
         }
         #endregion
 
@@ -226,7 +226,7 @@ namespace FtdiCommunication.MatrixSensor
         {
             // Reads the set configuration by id only; no daughter address is involved, the whole
             // set belongs to the given USB device.
-            DeviceSetConfigCore result = await IfProtocol.GetClientSetCfg(pnpDeviceId,
+            DeviceSetConfigCore result = await WifiCommunication.GetClientSetCfg(pnpDeviceId,
                                                                           deviceSetCfgId);
             
             return result;
@@ -240,7 +240,7 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="pnpDeviceId">USB device id</param>
         /// <param name="devAddr">Daughter address</param>
         /// <param name="enabledState">Logging enabled state</param>
-        async Task<bool> IRecording.SetSDLogFlag(string pnpDeviceId,
+        async Task<bool> IClientSetup.SetSDLogFlagOnClient(string pnpDeviceId,
                                                   ushort devAddr,
                                                   bool enabledState)
         {
@@ -251,7 +251,7 @@ namespace FtdiCommunication.MatrixSensor
                 return false;
             }
 
-            bool result = await IfProtocol.SetSDLogFlag(pnpDeviceId,
+            bool result = await WifiCommunication.SetSDLogFlag(pnpDeviceId,
                                                         devAddr,
                                                         enabledState);
 
@@ -264,7 +264,7 @@ namespace FtdiCommunication.MatrixSensor
         /// <param name="pnpDeviceId">USB device id</param>
         /// <param name="devAddr">Daughter address</param>
         /// <returns>Logging flag, -1 for address 0</returns>
-        async Task<short> IRecording.GetSDLogFlag(string pnpDeviceId,
+        async Task<short> IClientSetup.GetSDLogFlagFromClient(string pnpDeviceId,
                                                    ushort devAddr)
         {
             // Address 0 short-circuits to -1 without touching the device; any other value comes
@@ -275,7 +275,7 @@ namespace FtdiCommunication.MatrixSensor
                 return -1;
             }
 
-            short result = await IfProtocol.GetSDLogFlag(pnpDeviceId,
+            short result = await WifiCommunication.GetSDLogFlag(pnpDeviceId,
                                                          devAddr);
 
             return result;

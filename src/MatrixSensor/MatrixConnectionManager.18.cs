@@ -287,9 +287,9 @@ namespace FtdiCommunication.MatrixSensor
         /// <remarks>
         /// Task is required for the async case of this class.
         /// Method might be used to save the current process of a measurement.
-        /// Implements <see cref="VisuPress.CoreTypes.IConnectionControl"/>.
+        /// Implements <see cref="IConnectionSession{TMatrixDeviceSetInfo}"/>.
         /// </remarks>
-        async Task<SessionInfoCommunicationContainer> IConnectionControl.GetActiveSession()
+        async Task<SessionInfoCommunicationContainer> IConnectionSession<TMatrixDeviceSetInfo>.GetActiveSession()
         {
             SessionInfoCommunicationContainer returnValue = null;
 
@@ -299,7 +299,7 @@ namespace FtdiCommunication.MatrixSensor
                 // taken from SessionContainer, so it can differ from the entry at
                 // CurrentActiveSessionIndex. A failure, including a missing current device, is
                 // logged and yields null.
-                returnValue = await (this as IMatrixConnectionManagerEx).MasterDevice.GetSession((this as IMatrixConnectionManagerEx).MasterDevice.CurrentUSBDevice.PnPDeviceId);
+                returnValue = await WifiCommunication.GetSession(WifiCommunication.CurrentUSBDevice.PnPDeviceId);
             }
             catch (Exception _ex)
             {
@@ -318,55 +318,55 @@ namespace FtdiCommunication.MatrixSensor
         /// </summary>
         /// <param name="pnpDeviceId"></param>
         /// <returns></returns>
-        /// <remarks>Implements <see cref="IMatrixConnectionManagerEx"/>.</remarks>
-        async Task<string> IMatrixConnectionManagerEx.GetActiveClientSetCfg(string pnpDeviceId)
+        /// <remarks>Implements <see cref="IClientSetConfigurations"/>.</remarks>
+        async Task<string> IClientSetConfigurations.GetActiveClientSetCfg(string pnpDeviceId)
         {
             // Passed straight to the master device; a null or empty result is returned to the
             // caller as it is.
-            var returnValue = await (this as IMatrixConnectionManagerEx).MasterDevice.GetActiveClientSetCfg(pnpDeviceId);
+            var returnValue = await WifiCommunication.GetActiveClientSetCfg(pnpDeviceId);
 
             return returnValue;
         }
 
-        /// <remarks>Implements <see cref="IMatrixConnectionManagerEx"/>.</remarks>
-        async Task<bool> IMatrixConnectionManagerEx.ActivateClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
+        /// <remarks>Implements <see cref="IClientSetConfigurations"/>.</remarks>
+        async Task<bool> IClientSetConfigurations.ActivateClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
         {
             // Like the other set configuration calls below, this passes the request straight on;
             // exceptions from the master device are not caught here.
-            var returnValue = await (this as IMatrixConnectionManagerEx).MasterDevice.ActivateClientSetCfg(pnpDeviceId, deviceSetCfgId);
+            var returnValue = await WifiCommunication.ActivateClientSetCfg(pnpDeviceId, deviceSetCfgId);
 
             return returnValue;
         }
 
-        /// <remarks>Implements <see cref="IMatrixConnectionManagerEx"/>.</remarks>
-        async Task<bool> IMatrixConnectionManagerEx.SaveClientSetCfg(string pnpDeviceId, DeviceSetConfigCore devSetCfgToSave)
+        /// <remarks>Implements <see cref="IClientSetConfigurations"/>.</remarks>
+        async Task<bool> IClientSetConfigurations.SaveClientSetCfg(string pnpDeviceId, DeviceSetConfigCore devSetCfgToSave)
         {
-            var returnValue = await (this as IMatrixConnectionManagerEx).MasterDevice.SaveClientSetCfg(pnpDeviceId, devSetCfgToSave);
+            var returnValue = await WifiCommunication.SaveClientSetCfg(pnpDeviceId, devSetCfgToSave);
 
             return returnValue;
         }
 
-        /// <remarks>Implements <see cref="IMatrixConnectionManagerEx"/>.</remarks>
-        async Task<bool> IMatrixConnectionManagerEx.DeleteClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
+        /// <remarks>Implements <see cref="IClientSetConfigurations"/>.</remarks>
+        async Task<bool> IClientSetConfigurations.DeleteClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
         {
-            var returnValue = await (this as IMatrixConnectionManagerEx).MasterDevice.DeleteClientSetCfg(pnpDeviceId, deviceSetCfgId);
+            var returnValue = await WifiCommunication.DeleteClientSetCfg(pnpDeviceId, deviceSetCfgId);
 
             return returnValue;
         }
 
-        /// <remarks>Implements <see cref="IMatrixConnectionManagerEx"/>.</remarks>
-        async Task<bool> IMatrixConnectionManagerEx.DeleteClientSetCfgs(string pnpDeviceId, List<string> lstDeviceSetCfgIds)
+        /// <remarks>Implements <see cref="IClientSetConfigurations"/>.</remarks>
+        async Task<bool> IClientSetConfigurations.DeleteClientSetCfgs(string pnpDeviceId, List<string> lstDeviceSetCfgIds)
         {
             // The whole list is handed over in one call, and one bool is returned for all ids.
-            var returnValue = await (this as IMatrixConnectionManagerEx).MasterDevice.DeleteClientSetCfgs(pnpDeviceId, lstDeviceSetCfgIds);
+            var returnValue = await WifiCommunication.DeleteClientSetCfgs(pnpDeviceId, lstDeviceSetCfgIds);
 
             return returnValue;
         }
 
-        /// <remarks>Implements <see cref="IMatrixConnectionManagerEx"/>.</remarks>
-        async Task<List<string>> IMatrixConnectionManagerEx.GetListOfClientSetCfgs(string pnpDeviceId)
+        /// <remarks>Implements <see cref="IClientSetConfigurations"/>.</remarks>
+        async Task<List<string>> IClientSetConfigurations.GetListOfClientSetCfgs(string pnpDeviceId)
         {
-            var returnValue = await (this as IMatrixConnectionManagerEx).MasterDevice.GetListOfClientSetCfgs(pnpDeviceId);
+            var returnValue = await WifiCommunication.GetListOfClientSetCfgs(pnpDeviceId);
 
             return returnValue;
         }

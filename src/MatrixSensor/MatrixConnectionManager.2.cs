@@ -5,10 +5,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using VisuPress.CoreTypes;
-using VisuPress.DataRecorder;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
-using VisuPress.Math.LinearView;
 
 namespace FtdiCommunication.MatrixSensor
 {
@@ -36,7 +34,7 @@ namespace FtdiCommunication.MatrixSensor
 
             if (bResult == false)
             {
-                bResult = ruUetRB3xS().CompatibleClients[clientIdx];
+                bResult = WifiCommunication.CompatibleClients[clientIdx];
             }
 
             return bResult;
@@ -278,7 +276,7 @@ namespace FtdiCommunication.MatrixSensor
             bool[] bResult = new bool[ConnectionCount];
 
             // update record config setting in memory
-            ruUetRB3xS().UpdateRecordConfigInMemory(imuDataRequestValue);
+            WifiCommunication.UpdateRecordConfigInMemory(imuDataRequestValue);
 
             for (int i = 0; i < ConnectionCount; i++)
                 if (IsCompatibleClientConnected(i))
@@ -296,7 +294,7 @@ namespace FtdiCommunication.MatrixSensor
             bool[] bResult = new bool[ConnectionCount];
 
             // storr as new default in record settings
-            ruUetRB3xS().UpdateRecordConfigInMemory((ushort)newScanFrequencyInHz);
+            WifiCommunication.UpdateRecordConfigInMemory((ushort)newScanFrequencyInHz);
 
             for (int i = 0; i < ConnectionCount; i++)
                 if (IsCompatibleClientConnected(i))
@@ -315,12 +313,12 @@ namespace FtdiCommunication.MatrixSensor
             // update configuration from host properties
             try
             {
-                if (ruUetRB3xS().ClientPropertyDictionaries[clientIdx].TryGetValue(BaseConstants.PROP_DEVICE_DESIREDSCANFREQ, out byte[] desiredFreqBytes))
+                if (WifiCommunication.ClientPropertyDictionaries[clientIdx].TryGetValue(BaseConstants.PROP_DEVICE_DESIREDSCANFREQ, out byte[] desiredFreqBytes))
                 {
                     desiredFreq = TransferData.ConvertBytesTo<ushort>(desiredFreqBytes, 0, CommunicationIsBigEndian);
                 }
 
-                if (ruUetRB3xS().ClientPropertyDictionaries[clientIdx].TryGetValue(BaseConstants.PROP_DEVICE_USEDSCANFREQ, out byte[] usedFreqBytes))
+                if (WifiCommunication.ClientPropertyDictionaries[clientIdx].TryGetValue(BaseConstants.PROP_DEVICE_USEDSCANFREQ, out byte[] usedFreqBytes))
                 {
                     usedFreq = TransferData.ConvertBytesTo<ushort>(usedFreqBytes, 0, CommunicationIsBigEndian);
                 }
@@ -343,25 +341,25 @@ namespace FtdiCommunication.MatrixSensor
             // update configuration from host properties
             try
             {
-                if (ruUetRB3xS().ClientPropertyDictionaries != null &&
-                    ruUetRB3xS().ClientPropertyDictionaries[clientIdx] != null)
+                if (WifiCommunication.ClientPropertyDictionaries != null &&
+                    WifiCommunication.ClientPropertyDictionaries[clientIdx] != null)
                 {
-                    if (ruUetRB3xS().ClientPropertyDictionaries[clientIdx].ContainsKey(BaseConstants.PROP_DEVICE_USEDSCANFREQ))
+                    if (WifiCommunication.ClientPropertyDictionaries[clientIdx].ContainsKey(BaseConstants.PROP_DEVICE_USEDSCANFREQ))
                     {
-                        ruUetRB3xS().ClientPropertyDictionaries[clientIdx][BaseConstants.PROP_DEVICE_USEDSCANFREQ] = TransferData.ConvertToBytesFrom<ushort>(usedFreq, CommunicationIsBigEndian);
+                        WifiCommunication.ClientPropertyDictionaries[clientIdx][BaseConstants.PROP_DEVICE_USEDSCANFREQ] = TransferData.ConvertToBytesFrom<ushort>(usedFreq, CommunicationIsBigEndian);
                     }
                     else
                     {
-                        ruUetRB3xS().ClientPropertyDictionaries[clientIdx].Add(BaseConstants.PROP_DEVICE_USEDSCANFREQ, TransferData.ConvertToBytesFrom<ushort>(usedFreq, CommunicationIsBigEndian));
+                        WifiCommunication.ClientPropertyDictionaries[clientIdx].Add(BaseConstants.PROP_DEVICE_USEDSCANFREQ, TransferData.ConvertToBytesFrom<ushort>(usedFreq, CommunicationIsBigEndian));
                     }
 
-                    if (ruUetRB3xS().ClientPropertyDictionaries[clientIdx].ContainsKey(BaseConstants.PROP_DEVICE_DESIREDSCANFREQ))
+                    if (WifiCommunication.ClientPropertyDictionaries[clientIdx].ContainsKey(BaseConstants.PROP_DEVICE_DESIREDSCANFREQ))
                     {
-                        ruUetRB3xS().ClientPropertyDictionaries[clientIdx][BaseConstants.PROP_DEVICE_DESIREDSCANFREQ] = TransferData.ConvertToBytesFrom<ushort>(desiredFreq, CommunicationIsBigEndian);
+                        WifiCommunication.ClientPropertyDictionaries[clientIdx][BaseConstants.PROP_DEVICE_DESIREDSCANFREQ] = TransferData.ConvertToBytesFrom<ushort>(desiredFreq, CommunicationIsBigEndian);
                     }
                     else
                     {
-                        ruUetRB3xS().ClientPropertyDictionaries[clientIdx].Add(BaseConstants.PROP_DEVICE_DESIREDSCANFREQ, TransferData.ConvertToBytesFrom<ushort>(desiredFreq, CommunicationIsBigEndian));
+                        WifiCommunication.ClientPropertyDictionaries[clientIdx].Add(BaseConstants.PROP_DEVICE_DESIREDSCANFREQ, TransferData.ConvertToBytesFrom<ushort>(desiredFreq, CommunicationIsBigEndian));
                     }
 
                     bResult = true;
@@ -472,13 +470,13 @@ namespace FtdiCommunication.MatrixSensor
                     Logger.LogDebug($"New Data File length for client {clientIdx} = {arrClientRecordDataFile.Length}");
 
                     // fetch all required matrix value calibration parameters
-                    float[] sensorCalibParameters_C0 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[0] ?? ruUetRB3xS().SensorCalibParameters[0];
-                    float[] sensorCalibParameters_C1 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[1] ?? ruUetRB3xS().SensorCalibParameters[1];
-                    float[] sensorCalibParameters_C2 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[2] ?? ruUetRB3xS().SensorCalibParameters[2];
-                    float[] sensorCalibParameters_C3 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[3] ?? ruUetRB3xS().SensorCalibParameters[3];
-                    float[] sensorCalibParameters_C4 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[4] ?? ruUetRB3xS().SensorCalibParameters[4];
-                    float[] sensorGainFactors = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorGainFactors ?? ruUetRB3xS().SensorGainFactors;
-                    float[] sensorGainOffsets = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorGainOffsets ?? ruUetRB3xS().SensorGainOffsets;
+                    float[] sensorCalibParameters_C0 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[0] ?? WifiCommunication.SensorCalibParameters[0];
+                    float[] sensorCalibParameters_C1 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[1] ?? WifiCommunication.SensorCalibParameters[1];
+                    float[] sensorCalibParameters_C2 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[2] ?? WifiCommunication.SensorCalibParameters[2];
+                    float[] sensorCalibParameters_C3 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[3] ?? WifiCommunication.SensorCalibParameters[3];
+                    float[] sensorCalibParameters_C4 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[4] ?? WifiCommunication.SensorCalibParameters[4];
+                    float[] sensorGainFactors = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorGainFactors ?? WifiCommunication.SensorGainFactors;
+                    float[] sensorGainOffsets = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorGainOffsets ?? WifiCommunication.SensorGainOffsets;
 
                     var bResult = await DecodeRecordDataFile(clientIdx, arrClientRecordDataFile, ushort.Parse(recordInfo["MatrixSize"]), true,
                         sensorCalibParameters_C0, sensorCalibParameters_C1, sensorCalibParameters_C2, sensorCalibParameters_C3, sensorCalibParameters_C4,

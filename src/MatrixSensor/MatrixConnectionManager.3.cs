@@ -9,50 +9,37 @@ namespace FtdiCommunication.MatrixSensor
     {
 
         /// <summary>
-        /// Wakes one connected client by index and reports whether it answered the awake probe
-        /// within 1500 ms and has a valid identity.
+        /// Connects one client by index and reports whether it answered and is compatible.
         /// </summary>
         private async Task<bool> TryConnectCompatibleClient(int clientIdx)
         {
             // A slot with no connected device counts as not connected; no command is sent for it.
-            if (GetConnectedDevice(clientIdx) == null) return false;
+            if (GetUSBDevice(clientIdx) == null) return false;
 
             int result;
-            uint deviceIndex = (uint)clientIdx;
-            // deviceIndex is passed by ref and may be rewritten by the address lookup; the
-            // adjusted value, not clientIdx, is what the awake command is sent to.
-            ushort devAddr = CheckClientAddressByPhysicalAddress(ref deviceIndex);
+            ushort devAddr = ClientAddressFromIndex(clientIdx);
 
-            // While the awake command is pending, cancelling the shared operation token pushes an
-            // OperationCanceledException through SetException. Disposing the registration right
-            // after the await stops a later cancel from raising it against a finished call.
-            using (var registration = CancelOperationTokenSource.Token.Register(() =>
-                    SetException(new System.OperationCanceledException("CancelOperationTokenSource canceled ...", CancelOperationTokenSource.Token))))
-                result = await CommunicationInstanceMasterToClientData.SendCommandIsAwake(deviceIndex: deviceIndex, devAddr: devAddr, timeOutTimeInMs: 1500) ? 1 : 0;
+            // Cancelling the shared operation token cancels the pending connect.
+            result = await TryConnectCompatibleClient(devAddr, WifiCommunication.CancelOperationTokenSource.Token) ? 1 : 0;
 
             if (result == 0) return false;
-            // Fixed 100 ms pause after a successful wake reply, before the identity flag is read;
-            // removing it changes when IsIdentValid is sampled relative to the awake response.
+            // Fixed 100 ms pause after a successful reply, before the compatibility state is read.
             await Task.Delay(100);
 
-            // result is only 1 here, so this always checks the first proxy entry, whatever
-            // clientIdx was. A null proxy array or entry yields false instead of throwing.
-            return DeviceProxyExInstances?[result - 1]?.IsIdentValid == true;
+            return IsCompatibleClientConnected(clientIdx);
         }
 
 
         private async Task<bool[]> HandleHandshakeAllConnectedClients()
         {
-            // Always CLIENT_SET_LENGTH entries, even when nothing could be checked, so callers can
+            // Always ConnectionCount entries, even when nothing could be checked, so callers can
             // index any slot; unused slots stay false.
-            bool[] result = new bool[CLIENT_SET_LENGTH];
-            for (int i = 0; i < CLIENT_SET_LENGTH; i++) result[i] = false;
-            if (CommunicationInstanceMasterToClientData == null) return result;
+            bool[] result = new bool[ConnectionCount];
+            for (int i = 0; i < ConnectionCount; i++) result[i] = false;
+            if (WifiCommunication == null) return result;
 
-            // Clients are handshaked in order, one awaited at a time. This assumes
-            // ConnectedDeviceCount never exceeds CLIENT_SET_LENGTH, or the result array index
-            // overflows.
-            int len = ConnectedDeviceCount;
+            // Clients are handshaked in order, one awaited at a time.
+            int len = (int)ConnectionCount;
             if (len > 0)
             {
                 for (int i = 0; i < len; i++)
@@ -69,29 +56,29 @@ namespace FtdiCommunication.MatrixSensor
         {
             // Every property and file accessor below returns its neutral value (null, false, 0 or
             // -1) when there is no communication instance, instead of throwing.
-            if (CommunicationInstanceMasterToClientData == null) return null;
-            return await CommunicationInstanceMasterToClientData.GetDeviceProperty(pnpDeviceId, devAddr, propId);
+            if (WifiCommunication == null) return null;
+            return await WifiCommunication.GetDeviceProperty(pnpDeviceId, devAddr, propId);
         }
 
         public virtual async Task<Dictionary<ushort, byte[]>> GetDeviceProperties(string pnpDeviceId, ushort devAddr)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
+            if (WifiCommunication == null) return null;
 
-            Dictionary<ushort, byte[]> comProperties = await CommunicationInstanceMasterToClientData.GetDeviceProperties(pnpDeviceId, devAddr);
+            Dictionary<ushort, byte[]> comProperties = await WifiCommunication.GetDeviceProperties(pnpDeviceId, devAddr);
             return comProperties;
         }
 
         public async Task<byte[]> GetSensorProperty(string pnpDeviceId, ushort devAddr, ushort propId)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
-            return await CommunicationInstanceMasterToClientData.GetSensorProperty(pnpDeviceId, devAddr, propId);
+            if (WifiCommunication == null) return null;
+            return await WifiCommunication.GetSensorProperty(pnpDeviceId, devAddr, propId);
         }
 
         public async Task<Dictionary<ushort, byte[]>> GetSensorProperties(string pnpDeviceId, ushort devAddr, bool compatibleClientsOnly = true)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
+            if (WifiCommunication == null) return null;
 
-            Dictionary<ushort, byte[]> comProperties = await CommunicationInstanceMasterToClientData.GetSensorProperties(pnpDeviceId, devAddr, compatibleClientsOnly);
+            Dictionary<ushort, byte[]> comProperties = await WifiCommunication.GetSensorProperties(pnpDeviceId, devAddr, compatibleClientsOnly);
             return comProperties;
         }
 
@@ -100,38 +87,38 @@ namespace FtdiCommunication.MatrixSensor
         {
             // Unlike the guarded methods, these pass-through members assume the communication
             // instance exists and throw if it is null.
-            get { return CommunicationInstanceMasterToClientData.ClientPropertyDictionaries; }
+            get { return WifiCommunication.ClientPropertyDictionaries; }
         }
 
         public override Dictionary<ushort, byte[]>[] FoundSensorPropertyDictionaries
         {
-            get { return CommunicationInstanceMasterToClientData.SensorPropertyDictionaries; }
+            get { return WifiCommunication.SensorPropertyDictionaries; }
         }
 
         public override void InitConnectionProcessControl(ConnectionScreenCtrl connScreenCtrl)
         {
-            CommunicationInstanceMasterToClientData.InitConnectionProcessControl(connScreenCtrl);
+            WifiCommunication.InitConnectionProcessControl(connScreenCtrl);
         }
 
         public override void InitDeviceConnectionTopology(bool resetDescription = true)
         {
-            ((ICommunicationBase)CommunicationInstanceMasterToClientData).InitDeviceConnectionTopology(resetDescription);
+            WifiCommunication.InitDeviceConnectionTopology(resetDescription);
         }
 
         public override bool ShowConnectionViewForRecordDownload
         {
-            get { return CommunicationInstanceMasterToClientData.ShowConnectionViewForRecordDownload; }
-            set { CommunicationInstanceMasterToClientData.ShowConnectionViewForRecordDownload = value; }
+            get { return WifiCommunication.ShowConnectionViewForRecordDownload; }
+            set { WifiCommunication.ShowConnectionViewForRecordDownload = value; }
         }
 
         public override async Task<int> HandleMasterHandshake(CancellationToken cancellationToken, NotifyNewHandshakeState callbackMasterHandshakeState = null)
         {
-            return await CommunicationInstanceMasterToClientData.HandleMasterHandshake(cancellationToken, callbackMasterHandshakeState);
+            return await HandleMasterHandshake(null, null, cancellationToken, callbackMasterHandshakeState);
         }
 
         public override async Task<bool> HandleClientSensorHandshake(CancellationToken cancellationToken, NotifyNewHandshakeState callbackClientHandshakeState = null, NotifyNewHandshakeState callbackSensorHandshakeState = null)
         {
-            return await CommunicationInstanceMasterToClientData.HandleClientSensorHandshake(cancellationToken, callbackClientHandshakeState, callbackSensorHandshakeState);
+            return await RunClientSensorHandshake(cancellationToken, callbackClientHandshakeState, callbackSensorHandshakeState);
         }
 
         // *********************************************************
@@ -141,11 +128,10 @@ namespace FtdiCommunication.MatrixSensor
         {
             try
             {
-                var either = GetConnectedDevice(clientIdx); if (either == null) return false;
-                // Pairing gets 4000 ms and the shared cancel token. Any exception, cancellation
-                // included, ends up as false.
-                return await CommunicationInstanceMasterToClientData.TryPairClientWithMaster(either.UniqueID,
-                    clientAddr, CancelOperationTokenSource.Token, timeOutTimeInMs: 4000) ? true : false;
+                var either = GetUSBDevice(clientIdx); if (either == null) return false;
+                // Any exception, cancellation included, ends up as false.
+                return await WifiCommunication.StartPairing(either.PnPDeviceId,
+                    clientAddr) ? true : false;
             }
             catch (System.Exception)
             {
@@ -157,12 +143,12 @@ namespace FtdiCommunication.MatrixSensor
         {
             try
             {
-                var either = GetConnectedDevice(clientIdx);
+                var either = GetUSBDevice(clientIdx);
                 // Returns the paired client's physical address, or null when the slot is empty or
                 // pairing throws.
                 return either == null ? default(System.Net.NetworkInformation.PhysicalAddress) :
-                    await CommunicationInstanceMasterToClientData.TryPairClientExWithMaster(either.UniqueID,
-                        clientAddr, CancelOperationTokenSource.Token);
+                    await WifiCommunication.StartPairingEx(either.PnPDeviceId,
+                        clientAddr);
             }
             catch (System.Exception)
             {
@@ -172,16 +158,16 @@ namespace FtdiCommunication.MatrixSensor
 
         public bool IsClientPairing(ushort clientAddr)
         {
-            return CommunicationInstanceMasterToClientData.IsClientPairing(clientAddr);
+            return WifiCommunication.IsClientPairing(clientAddr);
         }
 
         public async Task<bool> IsClientPairedAndPhysicalConnected(string pnpDeviceId, ushort clientAddr)
         {
-            // With no physically connected client addresses known, the client counts as not
-            // paired, and no device query is made.
-            if (CommunicationInstanceMasterToClientData == null || CommunicationInstanceMasterToClientData?.ConnectedClientPhysicalAddresses?.Count == 0) return false;
+            // Without a communication instance the client counts as not paired, and no device
+            // query is made.
+            if (WifiCommunication == null) return false;
 
-            return await CommunicationInstanceMasterToClientData.IsClientPairedWithMasterAndIsPhysicallyConnected(
+            return await IsClientConnected(
             pnpDeviceId, clientAddr);
         }
 
@@ -191,8 +177,8 @@ namespace FtdiCommunication.MatrixSensor
         /// </summary>
         public override CancellationTokenSource CancelAllOperationToken
         {
-            get { return CommunicationInstanceMasterToClientData.CancelOperationTokenSource; }
-            set { CommunicationInstanceMasterToClientData.CancelOperationTokenSource = value; }
+            get { return WifiCommunication.CancelOperationTokenSource; }
+            set { WifiCommunication.CancelOperationTokenSource = value; }
         }
 
         // ********************************************************************
@@ -200,7 +186,7 @@ namespace FtdiCommunication.MatrixSensor
         // ********************************************************************
         public override bool GetSensorIdentifiersFromSensorProperties(ref Dictionary<ushort, byte[]> sensorProperties, out ushort sensorTypeId, out ushort sensorSubTypeId, out ushort sensorVariantId, out ushort sensorCellCount, out string sensorHWdVersion)
         {
-            return ((ICommunicationBase)CommunicationInstanceMasterToClientData).GetSensorIdentifiersFromSensorProperties(ref sensorProperties, out sensorTypeId, out sensorSubTypeId, out sensorVariantId, out sensorCellCount, out sensorHWdVersion);
+            return WifiCommunication.GetSensorIdentifiersFromSensorProperties(ref sensorProperties, out sensorTypeId, out sensorSubTypeId, out sensorVariantId, out sensorCellCount, out sensorHWdVersion);
         }
 
         // ********************************************************************
@@ -210,52 +196,52 @@ namespace FtdiCommunication.MatrixSensor
         {
             // Pauses or resumes background handshake operations, for example during a device
             // update. The timeout bounds the wait for the pause to take effect.
-            return ((IWifiCommunicationBase)CommunicationInstanceMasterToClientData).SetHandshakeOperationsPauseState(isBusy,
+            return WifiCommunication.SetHandshakeOperationsPauseState(isBusy,
                 timeoutTimeForHandshakeOperationIsPausedInMs);
         }
 
         public bool GetHandshakeOperationsPauseState(bool externalSetStateOnly = true)
         {
-            return ((IWifiCommunicationBase)CommunicationInstanceMasterToClientData).GetHandshakeOperationsPauseState(externalSetStateOnly);
+            return WifiCommunication.GetHandshakeOperationsPauseState(externalSetStateOnly);
         }
 
         // ------------------------------------------------------------------------
         public bool AreHandshakeEventsSubscribed(ushort devAddr)
         {
-            return CommunicationInstanceMasterToClientData.AreHandshakeEventsSubscribed(devAddr);
+            return WifiCommunication.AreHandshakeEventsSubscribed(devAddr);
         }
 
         // Subscribe client/sensor events on master
         // -------------------------------------------------------------------
         async Task<ushort[]> IMasterConnection.SubscribeEvents(ushort[] arrEventsToSubscribe)
         {
-            return await CommunicationInstanceMasterToClientData.SubscribeEvents(arrEventsToSubscribe);
+            return await SubscribeEvents(arrEventsToSubscribe);
         }
 
         async Task<ushort[]> IMasterConnection.UnubscribeEvents(ushort[] arrEventsToUnsubscribe)
         {
-            return await CommunicationInstanceMasterToClientData.UnsubscribeEvents(arrEventsToUnsubscribe);
+            return await UnsubscribeEvents(arrEventsToUnsubscribe);
         }
 
-        async Task<ushort[]> IMasterConnection.GetEvents(Pressure.EGetEventsFilter requestedEvents)
+        async Task<ushort[]> IMasterConnection.GetEvents(EGetEventsFilter requestedEvents)
         {
-            return await CommunicationInstanceMasterToClientData.GetEvents((int)requestedEvents);
+            return await GetEvents(requestedEvents);
         }
 
         // ------------------------------------------------------------------
         async Task<ushort[]> IClientConnection.SubscribeEvents(ushort devAddr, ushort[] arrEventsToSubscribe)
         {
-            return await CommunicationInstanceMasterToClientData.SubscribeEvents(devAddr, arrEventsToSubscribe);
+            return await SubscribeEvents(devAddr, arrEventsToSubscribe);
         }
 
         async Task<ushort[]> IClientConnection.UnubscribeEvents(ushort devAddr, ushort[] arrEventsToUnsubscribe)
         {
-            return await CommunicationInstanceMasterToClientData.UnsubscribeEvents(devAddr, arrEventsToUnsubscribe);
+            return await UnsubscribeEvents(devAddr, arrEventsToUnsubscribe);
         }
 
-        async Task<ushort[]> IClientConnection.GetEvents(ushort devAddr, Pressure.EGetEventsFilter requestedEvents)
+        async Task<ushort[]> IClientConnection.GetEvents(ushort devAddr, EGetEventsFilter requestedEvents)
         {
-            return await CommunicationInstanceMasterToClientData.GetEvents(devAddr, (int)requestedEvents);
+            return await GetEvents(devAddr, requestedEvents);
         }
 
         // Try connect to clients, respectively sensors
@@ -269,15 +255,13 @@ namespace FtdiCommunication.MatrixSensor
 
         async Task<bool> ISensorConnection.TryConnectCompatibleSensor(ushort clientAdress, CancellationToken cancelToken)
         {
-            // Queries address 2 for a device of unknown type. The is-var pattern always matches,
-            // so the code below always runs.
-            if (await GetConnectedDeviceProxyEx(2, clientAdress,
-                Pressure.MatrixDeviceOpcodeWifi.DEVICE_TYPE_UNKNOWN, cancelToken: cancelToken) is var res)
+            // The is-var pattern always matches, so the code below always runs.
+            if (await TryConnectCompatibleSensor(clientAdress, cancelToken) is var res)
             {
-                // A cancel after the query counts as failure even if a device was found; otherwise
-                // a positive Key means a compatible sensor.
+                // A cancel after the query counts as failure even if a compatible sensor was
+                // found.
                 if (cancelToken.IsCancellationRequested) return false;
-                return res.Key > 0;
+                return res;
             }
 
             return false;
@@ -287,81 +271,81 @@ namespace FtdiCommunication.MatrixSensor
         //--------------
         public override async Task<byte[]> DownloadFile(ushort devAddr, string filePath, NotifyProgressFileTransferData progressEventHandler = null)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
-            return await CommunicationInstanceMasterToClientData.DownloadFile(devAddr, filePath, progressEventHandler);
+            if (WifiCommunication == null) return null;
+            return await DoFileTransferClientToMaster(devAddr, filePath, progressEventHandler);
         }
 
         public override async Task<bool> DeleteFile(ushort devAddr, string filePath)
         {
-            if (CommunicationInstanceMasterToClientData == null) return false;
-            return await CommunicationInstanceMasterToClientData.DeleteFile(devAddr, filePath);
+            if (WifiCommunication == null) return false;
+            return await WifiCommunication.DeleteFile(CurrentUSBMasterInfo.PnPDeviceId, devAddr, filePath);
         }
 
         public override async Task<int> GetNumberOfFiles(ushort devAddr, string path)
         {
-            if (CommunicationInstanceMasterToClientData == null) return 0;
-            return await CommunicationInstanceMasterToClientData.GetNumberOfFiles(devAddr, path);
+            if (WifiCommunication == null) return 0;
+            return await WifiCommunication.GetNumberOfFiles(CurrentUSBMasterInfo.PnPDeviceId, devAddr, path);
         }
 
         public override async Task<string> GetFilenameByIndex(ushort devAddr, string path, int fileIndex)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
-            return await CommunicationInstanceMasterToClientData.GetFilenameByIndex(devAddr, path, fileIndex);
+            if (WifiCommunication == null) return null;
+            return await WifiCommunication.GetFilenameByIndex(CurrentUSBMasterInfo.PnPDeviceId, devAddr, path, fileIndex);
         }
 
         public override async Task<int> GetNumberOfDirectories(ushort devAddr, string path)
         {
-            if (CommunicationInstanceMasterToClientData == null) return 0;
-            return await CommunicationInstanceMasterToClientData.GetNumberOfDirectories(devAddr, path);
+            if (WifiCommunication == null) return 0;
+            return await WifiCommunication.GetNumberOfDirectories(CurrentUSBMasterInfo.PnPDeviceId, devAddr, path);
         }
 
         public override async Task<string> GetDirectoryNameByIndex(ushort devAddr, string path, int dirIndex)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
-            return await CommunicationInstanceMasterToClientData.GetDirectoryNameByIndex(devAddr, path, dirIndex);
+            if (WifiCommunication == null) return null;
+            return await WifiCommunication.GetDirectoryNameByIndex(CurrentUSBMasterInfo.PnPDeviceId, devAddr, path, dirIndex);
         }
 
         //------------------------------------------------------------------
         public async Task<byte[]> GetMasterDeviceProperty(string pnpDeviceId, ushort propId)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
-            return await CommunicationInstanceMasterToClientData.GetMasterDeviceProperty(pnpDeviceId, propId);
+            if (WifiCommunication == null) return null;
+            return await WifiCommunication.GetDeviceProperty(pnpDeviceId, WifiCommunicationBase.ADDR_MASTER, propId);
         }
 
         public virtual async Task<Dictionary<ushort, byte[]>> GetMasterDeviceProperties(string pnpDeviceId)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
+            if (WifiCommunication == null) return null;
 
-            Dictionary<ushort, byte[]> comProperties = await CommunicationInstanceMasterToClientData.GetMasterDeviceProperties(pnpDeviceId);
+            Dictionary<ushort, byte[]> comProperties = await WifiCommunication.GetDeviceProperties(pnpDeviceId, WifiCommunicationBase.ADDR_MASTER);
             return comProperties;
         }
 
         public async Task<byte[]> GetClientDeviceProperty(string pnpDeviceId, ushort devAddr, ushort propId)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
-            return await CommunicationInstanceMasterToClientData.GetClientDeviceProperty(pnpDeviceId, devAddr, propId);
+            if (WifiCommunication == null) return null;
+            return await WifiCommunication.GetDeviceProperty(pnpDeviceId, devAddr, propId);
         }
 
         public virtual async Task<Dictionary<ushort, byte[]>> GetClientDeviceProperties(string pnpDeviceId, ushort devAddr)
         {
-            if (CommunicationInstanceMasterToClientData == null) return null;
+            if (WifiCommunication == null) return null;
 
-            Dictionary<ushort, byte[]> comProperties = await CommunicationInstanceMasterToClientData.GetClientDeviceProperties(pnpDeviceId, devAddr);
+            Dictionary<ushort, byte[]> comProperties = await WifiCommunication.GetDeviceProperties(pnpDeviceId, devAddr);
             return comProperties;
         }
 
         //------------------------
         public virtual async Task<bool> SetSDLogFlagOnClient(string pnpDeviceId, ushort devAddr, bool enabledState)
         {
-            if (CommunicationInstanceMasterToClientData == null) return false;
-            return await CommunicationInstanceMasterToClientData.SetSDLogFlagOnClient(pnpDeviceId, devAddr, enabledState);
+            if (WifiCommunication == null) return false;
+            return await WifiCommunication.SetSDLogFlag(pnpDeviceId, devAddr, enabledState);
         }
 
         public virtual async Task<short> GetSDLogFlagFromClient(string pnpDeviceId, ushort devAddr)
         {
             // -1 marks that no communication instance exists; other values come from the client.
-            if (CommunicationInstanceMasterToClientData == null) return -1;
-            return await CommunicationInstanceMasterToClientData.GetSDLogFlagFromClient(pnpDeviceId, devAddr);
+            if (WifiCommunication == null) return -1;
+            return await WifiCommunication.GetSDLogFlag(pnpDeviceId, devAddr);
         }
     }
 }

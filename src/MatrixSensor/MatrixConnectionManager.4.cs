@@ -7,10 +7,7 @@ using Helpers;
 using VisuPress.Logging;
 
 using FtdiCommunication.MatrixSensor.Pressure;
-using FtdiCommunication.MatrixSensor.Shared;
-using FtdiCommunication.MatrixSensor.Log;
 using VisuPress.CoreTypes;
-using FtdiCommunication.Utils;
 
 namespace FtdiCommunication.MatrixSensor
 {

@@ -70,7 +70,7 @@ namespace FtdiCommunication.MatrixSensor
                 // The first frame received on a connection signals that streaming has started, so
                 // anything waiting on that event can continue.
                 if (!DataStreamingStarted[nConnectionIndex])
-                    GetCommunication().SignalEvents_StreamStarted[nConnectionIndex].Set();
+                    WifiCommunication.SignalEvents_StreamStarted[nConnectionIndex].Set();
 
                 // Decoding and notification run on the UI dispatcher, so subscribers are always
                 // called on the UI thread.
@@ -153,7 +153,7 @@ namespace FtdiCommunication.MatrixSensor
 
                         if ((imuData != null) && (imuData.Length > 0))
                         {
-                            MatrixIMUData newIMUValues = new MatrixIMUData(imuData, GetCommunication().IMUDataRequestForStreaming);
+                            MatrixIMUData newIMUValues = new MatrixIMUData(imuData, WifiCommunication.IMUDataRequestForStreaming);
 
                             if (newIMUValues != null)
                             {
@@ -191,7 +191,7 @@ namespace FtdiCommunication.MatrixSensor
         /// <inheritdoc/>
         public virtual async Task StopStreamDataAllSensors()
         {
-            if ((GetCommunication() != null) && (CurrentUSBMasterInfo != null))
+            if ((WifiCommunication != null) && (CurrentUSBMasterInfo != null))
             {
                 bool listeningRequiredLoop = true;
                 // The input buffer is cleared before the stop commands are sent, so stale stream
@@ -199,7 +199,7 @@ namespace FtdiCommunication.MatrixSensor
                 CleanInputBuffer();
                 //Note: Need Send StopStreamData command separately for C1 and C2!
                 for (int i = 0; i < ConnectionCount; i++)
-                    await GetCommunication().StopStreamData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(i), listeningRequiredLoop);
+                    await WifiCommunication.StopStreamData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(i), listeningRequiredLoop);
                 // Wait briefly for frames already in flight to arrive, then clear both buffers and
                 // cancel listening, so that no leftover data is read later.
                 await Task.Delay(100);

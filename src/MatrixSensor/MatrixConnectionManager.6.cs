@@ -31,7 +31,7 @@ namespace FtdiCommunication.MatrixSensor
 
             for (int aidx = 0; aidx < ConnectionCount; aidx++)
             {
-                results[aidx] = await GetCommunicationBase().StopRecord2Flashstorage(device.PnPDeviceId, ClientAddressFromIndex(aidx));
+                results[aidx] = await WifiCommunication.StopRecord2Flashstorage(device.PnPDeviceId, ClientAddressFromIndex(aidx));
                 // The stop result is replaced by true for a client without a compatible client and
                 // sensor, so a missing client never blocks the overall result. The stop command is
                 // still sent to it first.
@@ -56,10 +56,10 @@ namespace FtdiCommunication.MatrixSensor
 
             for (int aidx = 0; aidx < ConnectionCount; aidx++)
             {
-                results[aidx] = await GetCommunicationBase().StopStreamData(device.PnPDeviceId, ClientAddressFromIndex(aidx));
+                results[aidx] = await WifiCommunication.StopStreamData(device.PnPDeviceId, ClientAddressFromIndex(aidx));
                 // The flash read is stopped even when stopping the stream failed, and a client
                 // only counts as stopped when both calls succeeded.
-                bool res = await GetCommunicationBase().StopGetRecordFromFlashstorage(device.PnPDeviceId, ClientAddressFromIndex(aidx));
+                bool res = await WifiCommunication.StopGetRecordFromFlashstorage(device.PnPDeviceId, ClientAddressFromIndex(aidx));
                 results[aidx] = results[aidx] && res;
                 if (!IsCompatibleClientAndSensorConnected(aidx))
                     results[aidx] = true;
@@ -85,7 +85,7 @@ namespace FtdiCommunication.MatrixSensor
             // live-streaming clients can make the result false.
             bool[] results = ArrayHelper.CreateAndInitArray((int)ConnectionCount, true);
 
-            if (GetCommunicationBase() != null && CurrentUSBMasterInfo != null)
+            if (WifiCommunication != null && CurrentUSBMasterInfo != null)
             {
                 // Without an explicit device, the current USB master is used. When the
                 // communication base or the master is null, nothing is sent and the all-true array
@@ -104,7 +104,7 @@ namespace FtdiCommunication.MatrixSensor
                     {
                         for (int cnrTimeout = 0; cnrTimeout < maxRetries; cnrTimeout++)
                         {
-                            results[aidx] = await GetCommunicationBase().StopStreamData(device.PnPDeviceId, ClientAddressFromIndex(aidx));
+                            results[aidx] = await WifiCommunication.StopStreamData(device.PnPDeviceId, ClientAddressFromIndex(aidx));
                             if (results[aidx])
                             {
                                 // After a successful stop there is still a 100 ms pause before the
@@ -129,7 +129,7 @@ namespace FtdiCommunication.MatrixSensor
         {
             // The current communication is stopped before listening is cancelled, and the result
             // of the stop is not looked at. Only the cancel result is returned.
-            await GetCommunicationBase().StopCurrentCommunication(null);
+            await WifiCommunication.StopCurrentCommunication(null);
             return CancelListeningData();
         }
 
@@ -159,8 +159,8 @@ namespace FtdiCommunication.MatrixSensor
                     // New dictionaries are built so that later changes to the communication base's
                     // collections do not reach the sensor data. The byte arrays inside are still
                     // shared.
-                    sensorData.ClientProperties = new Dictionary<ushort, byte[]>(GetCommunicationBase().ClientPropertyDictionaries[clIdx]);
-                    sensorData.SensorProperties = new Dictionary<ushort, byte[]>(GetCommunicationBase().SensorPropertyDictionaries[clIdx]);
+                    sensorData.ClientProperties = new Dictionary<ushort, byte[]>(WifiCommunication.ClientPropertyDictionaries[clIdx]);
+                    sensorData.SensorProperties = new Dictionary<ushort, byte[]>(WifiCommunication.SensorPropertyDictionaries[clIdx]);
                     // A horizontally symmetric set places each client at its own index. Other sets
                     // use the position id reported by the sensor.
                     if (CurrentConnectedDeviceSet.IsHorizontalSymmetric)
@@ -209,7 +209,7 @@ namespace FtdiCommunication.MatrixSensor
                     var states = this.FlashStorageStatesOfClients;
                     int clientIndex = clIdx;
 
-                    var _states = GetCommunicationBase().GetFlashstorageStatus(deviceSet.PnPDeviceId, ClientAddressFromIndex(clIdx));
+                    var _states = WifiCommunication.GetFlashstorageStatus(deviceSet.PnPDeviceId, ClientAddressFromIndex(clIdx));
                     var _state = await _states;
                     states[clientIndex] = _state;
 
@@ -234,7 +234,7 @@ namespace FtdiCommunication.MatrixSensor
 
                 // This query uses CurrentUSBMasterInfo. If that is null, the exception is logged
                 // and the method returns false.
-                var _states = GetCommunicationBase().GetFlashstorageStatus(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx));
+                var _states = WifiCommunication.GetFlashstorageStatus(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx));
                 var _state = await _states;
                 states[clientIndex] = _state;
 
@@ -276,7 +276,7 @@ namespace FtdiCommunication.MatrixSensor
 
                     // Stop the streaming of all clients, take care, that the state of the client is propagated to
                     // the FlashStorageStatesOfClients
-                    results[clIdx] = await GetCommunicationBase().StopStreamData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clIdx));
+                    results[clIdx] = await WifiCommunication.StopStreamData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clIdx));
                 }
             }
             else
@@ -294,7 +294,7 @@ namespace FtdiCommunication.MatrixSensor
 
                     // Stop the streaming of all clients, take care, that the state of the client is propagated to
                     // the FlashStorageStatesOfClients
-                    results[clIdx] = await GetCommunicationBase().StopStreamData(device.PnPDeviceId, ClientAddressFromIndex(clIdx));
+                    results[clIdx] = await WifiCommunication.StopStreamData(device.PnPDeviceId, ClientAddressFromIndex(clIdx));
                 }
             }
 

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using FtdiCommunication.MatrixSensor.Pressure;
 using FtdiCommunication.Properties;
-using FtdiCommunication.Visu;
 using Helpers;
 using Helpers.Extensions;
-using Helpers.Ftdi;
-using Helpers.WiFiMatrix;
 using VisuPress;
 using VisuPress.Logging;
 
@@ -59,7 +56,7 @@ namespace FtdiCommunication.MatrixSensor
                 {
                     while (retry_StatusReq_Count < retry_StatusReq_Total)
                     {
-                        FlashStorageStatesOfClients[clientIndex] = (await GetAssociatedDeviceChannel().GetFlashstorageStatus(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIndex)));
+                        FlashStorageStatesOfClients[clientIndex] = (await WifiCommunication.GetFlashstorageStatus(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIndex)));
                         // Despite its name, error_ReadingFlashStatus is set true when the status
                         // is usable, meaning anything other than UNKNOWN, NOT_RECORDING,
                         // SDCARD_ERROR or SDCARD_FULL. Only such clients go on to the start loop
@@ -214,7 +211,7 @@ namespace FtdiCommunication.MatrixSensor
             DateTime currTimeStampUtc = DateTime.UtcNow;
 
             // Get all Connected Client Ids
-            List<ushort> allConnectedDevIds = await GetAssociatedDeviceChannel().GetConnectedDevices(CurrentUSBMasterInfo.PnPDeviceId);
+            List<ushort> allConnectedDevIds = await WifiCommunication.GetConnectedDevices(CurrentUSBMasterInfo.PnPDeviceId);
 
             // Check which Clients
             for (int clientIndex = 0; clientIndex < ConnectionCount; clientIndex++)
@@ -415,9 +412,9 @@ namespace FtdiCommunication.MatrixSensor
                 if (CurrentRecordTimestamp != null && CurrentRecordTimestamp.Length > clientIndex)
                     CurrentRecordTimestamp[clientIndex] = ByteArrayToHexString(timeStampBytes);
 
-                bRes = await GetAssociatedDeviceChannel().StartRecord2FlashstorageWithIMUData(
+                bRes = await WifiCommunication.StartRecord2FlashstorageWithIMUData(
                     this.CurrentConnectedDeviceSet.PnPDeviceId, ClientAddressFromIndex(clientIndex), strToSend,
-                    GetAssociatedDeviceChannel().IMUDataRequestForStreaming);
+                    WifiCommunication.IMUDataRequestForStreaming);
 
                 // reset
                 strToSend = null;

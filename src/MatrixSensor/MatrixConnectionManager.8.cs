@@ -45,9 +45,9 @@ namespace FtdiCommunication.MatrixSensor
                                 string sIMUSupportedVersion = "";
                                 // Each lookup can be missing. The version then stays empty, which
                                 // clears the streaming request below.
-                                if (GetWiFiCom().ClientPropertyDictionaries != null &&
-                                    GetWiFiCom().ClientPropertyDictionaries[i] != null &&
-                                    GetWiFiCom().ClientPropertyDictionaries[i].TryGetValue(BaseConstants.PROP_DEVICE_IMUSUPPORTEDVERSION, out supportedVersionAsByteArray))
+                                if (WifiCommunication.ClientPropertyDictionaries != null &&
+                                    WifiCommunication.ClientPropertyDictionaries[i] != null &&
+                                    WifiCommunication.ClientPropertyDictionaries[i].TryGetValue(BaseConstants.PROP_DEVICE_IMUSUPPORTEDVERSION, out supportedVersionAsByteArray))
                                 {
                                     sIMUSupportedVersion = TransferData.ByteArrayToString(supportedVersionAsByteArray, true, BaseConstants.CommunicationIsBigEndian);
                                     // Strips the '?' placeholder characters from the decoded bytes
@@ -65,11 +65,11 @@ namespace FtdiCommunication.MatrixSensor
                                 {
                                     // This builds a new request from the bitmask rather than
                                     // sharing the caller's instance.
-                                    GetWiFiCom().IMUDataRequestForStreaming = new IMUDataRequest(imuDataRequest.GetAsBitMaskByte());
+                                    WifiCommunication.IMUDataRequestForStreaming = new IMUDataRequest(imuDataRequest.GetAsBitMaskByte());
                                 }
                                 else
                                 {
-                                    GetWiFiCom().IMUDataRequestForStreaming = null;
+                                    WifiCommunication.IMUDataRequestForStreaming = null;
                                 }
                                 rc[i] = true;
                             }
@@ -120,7 +120,7 @@ namespace FtdiCommunication.MatrixSensor
                                 // calc basic sampletime for whole scan cycle (with minimum convdelay with "value == 1ms")
                                 ushort basicSampleTimeMs = (ushort)Math.Round(1000.0d / newScanFrequencyInHz, MidpointRounding.AwayFromZero);
                                 ushort CurrentClientScanFrequencyInHz = (ushort)newScanFrequencyInHz;
-                                ushort currentScanCycleInMs = await GetWiFiCom().GetScanCycle(matrixDeviceSet.PnPDeviceId, ClientAddressFromIndex(i));
+                                ushort currentScanCycleInMs = await WifiCommunication.GetScanCycle(matrixDeviceSet.PnPDeviceId, ClientAddressFromIndex(i));
                                 // A reading of 0 from the client, or a period that rounds to 0,
                                 // skips the hardware update and keeps the requested frequency as
                                 // is. The same applies when the cycle already matches.
@@ -132,7 +132,7 @@ namespace FtdiCommunication.MatrixSensor
                                     // this means the clients current convdelay is set > 1ms,
                                     // so we have to take this into account to achieve the 
                                     // requested scan frequency
-                                    ushort realconvdelayMs = await GetWiFiCom().GetAdcConvDelay(matrixDeviceSet.PnPDeviceId, ClientAddressFromIndex(i));
+                                    ushort realconvdelayMs = await WifiCommunication.GetAdcConvDelay(matrixDeviceSet.PnPDeviceId, ClientAddressFromIndex(i));
                                     uint numberOfSensorCells = matrixDeviceSet.GetSensorDataByIndex(i).MatrixSize;
                                     // The scan cycle must cover every cell's conversion delay plus
                                     // the per-cell sample time, summed over all cells and
@@ -150,7 +150,7 @@ namespace FtdiCommunication.MatrixSensor
                                         freqInHz = (ushort)Math.Round(1000.0d / newSampletimeMs, MidpointRounding.AwayFromZero);
                                         sampletimeMs = newSampletimeMs;
                                     }
-                                    bool bSetScanCycleOk = await GetWiFiCom().SetScanCycle(matrixDeviceSet.PnPDeviceId, ClientAddressFromIndex(i), sampletimeMs);
+                                    bool bSetScanCycleOk = await WifiCommunication.SetScanCycle(matrixDeviceSet.PnPDeviceId, ClientAddressFromIndex(i), sampletimeMs);
                                     if (bSetScanCycleOk)
                                     {
                                         m_clientScanFrequenciesInHz[i] = freqInHz;
@@ -228,7 +228,7 @@ namespace FtdiCommunication.MatrixSensor
                 return false;
             }
             bool bretval = false;
-            bretval = await GetWiFiCom().StopRecord2Flashstorage(CurrentConnectedDeviceSet.PnPDeviceId, ClientAddressFromIndex(clientIdx));
+            bretval = await WifiCommunication.StopRecord2Flashstorage(CurrentConnectedDeviceSet.PnPDeviceId, ClientAddressFromIndex(clientIdx));
             return bretval;
         }
         
@@ -241,7 +241,7 @@ namespace FtdiCommunication.MatrixSensor
             {
                 if (IsCompatibleClientConnected(clientIdx))
                 {
-                    recordInfo = await GetWiFiCom().GetRecordInfo(GetWiFiCom().CurrentUSBDevice.PnPDeviceId, ClientAddressFromIndex(clientIdx), recordFilePath);
+                    recordInfo = await WifiCommunication.GetRecordInfo(WifiCommunication.CurrentUSBDevice.PnPDeviceId, ClientAddressFromIndex(clientIdx), recordFilePath);
                 }
             }
             else
@@ -250,7 +250,7 @@ namespace FtdiCommunication.MatrixSensor
                 string recordFileNameWithoutExt = "currentrecord";
                 if (IsCompatibleClientConnected(clientIdx))
                 {
-                    recordInfo = await GetWiFiCom().GetRecordInfo(GetWiFiCom().CurrentUSBDevice.PnPDeviceId, ClientAddressFromIndex(clientIdx), recordFileNameWithoutExt + fileExtension);
+                    recordInfo = await WifiCommunication.GetRecordInfo(WifiCommunication.CurrentUSBDevice.PnPDeviceId, ClientAddressFromIndex(clientIdx), recordFileNameWithoutExt + fileExtension);
                 }
             }
             return recordInfo;

@@ -1,11 +1,7 @@
 using FTD2XX_NET;
 using FtdiCommunication.MatrixSensor.Pressure;
-using IoHelper;
-using Pressure.Matrix.Extensions;
-using Pressure.Matrix.Helpers;
 using System;
 using System.Threading.Tasks;
-using TT.FtdiIoTransaction;
 
 namespace FtdiCommunication.MatrixSensor
 {

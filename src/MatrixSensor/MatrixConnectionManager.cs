@@ -8,8 +8,6 @@ using System.Windows;
 using System.Windows.Threading;
 using VisuPress.DataTransfer;
 using VisuPress.Logging;
-using VisuPress.Net;
-using VisuPressBaseComponents.ViewModels;
 
 namespace FtdiCommunication.MatrixSensor
 {
@@ -85,6 +83,7 @@ namespace FtdiCommunication.MatrixSensor
             p_nMatrixHWRevision = Helpers.ArrayHelper.CreateAndInitArray<int>((int)ConnectionCount, 0);
             MatrixPressureSensorData = new float[(int)ConnectionCount][];
             MatrixIMUSensorData = new MatrixIMUData[(int)ConnectionCount];
+            CurrentLiveDataTypeFromClient = Helpers.ArrayHelper.CreateAndInitArray<LiveDataType>((int)ConnectionCount, LiveDataType.PRESSURE);
 
             DataStreamingStarted = new bool[(int)ConnectionCount];
             ShallStopListeningDataFromClient = new bool[(int)ConnectionCount];
@@ -298,9 +297,10 @@ namespace FtdiCommunication.MatrixSensor
             {
                 if (CurrentConnectedDeviceSet != null)
                 {
-                    // When a device set exists, the adapter is passed on to it and the result
-                    // reflects that call. CurrentUSBMasterInfo is then left unchanged.
-                    bRes = await CurrentConnectedDeviceSet.SetAdapterDevice(device, ConnectionCount).ConfigureAwait(false);
+                    // When a device set exists, the adapter is passed on to it.
+                    // CurrentUSBMasterInfo is then left unchanged.
+                    CurrentConnectedDeviceSet.PnPDeviceId = device.PnPDeviceId;
+                    bRes = true;
                 }
                 else
                 {
@@ -441,7 +441,7 @@ namespace FtdiCommunication.MatrixSensor
                                 }
                             }
 
-                            if (CurrentCommunicationInterruptionType[i] != CommunicationInterruptionType.NONE)
+                            if (CurrentCommunicationInterruptionType[i] != CommunicationInterruptionType.NotDisturbed)
                                 return true;
                         }
                     }
@@ -452,13 +452,13 @@ namespace FtdiCommunication.MatrixSensor
 
         protected override async Task NotifyForDisturbedCommunication(int nConnectionIndex, CommunicationInterruptionType eInterruptionType)
         {
-            if (IsNotifyForDisturbedCommunicationSubscribed)
+            if (IsNotifyDisturbedCommunicationSubscribed)
             {
                 if (Application.Current != null)
                 {
                     // DispatcherPriority.Send runs the raise ahead of other queued dispatcher
                     // work. Without a running WPF Application nothing is raised.
-                    await Application.Current.Dispatcher.InvokeAsync(() => this.RaiseNotifyForDisturbedCommunication(nConnectionIndex, eInterruptionType), DispatcherPriority.Send);
+                    await Application.Current.Dispatcher.InvokeAsync(() => base.NotifyForDisturbedCommunication(nConnectionIndex, eInterruptionType), DispatcherPriority.Send);
                 }
             }
         }
@@ -481,19 +481,19 @@ namespace FtdiCommunication.MatrixSensor
                     if (Application.Current != null && Application.Current.Dispatcher != null)
                     {
                         // Application.Current can be null here in some test cases
-                        await Application.Current.Dispatcher.InvokeAsync(() => RaiseNotifyNewPressureData(nSensorConnectionIndex, buffer, timeStamp), DispatcherPriority.Send);
+                        await Application.Current.Dispatcher.InvokeAsync(() => OnNewPressureData?.Invoke(nSensorConnectionIndex, buffer, buffer.Length, timeStamp), DispatcherPriority.Send);
                     }
                 }
                 catch (Exception excep)
                 {
                     // If raising the event fails, that connection is reported and stopped, and
-                    // listeners are told it stopped for an UNDEFINED reason. The exception is not
+                    // listeners are told its stream ended unsuccessfully. The exception is not
                     // passed on to the caller.
                     NotifyConnectionInfo(nSensorConnectionIndex, SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "based on " + excep);
 
-                    OnStopListeningToClient(nSensorConnectionIndex);
+                    StopListeningDataFromClient(nSensorConnectionIndex);
 
-                    NotifyListeningToClientStopped(nSensorConnectionIndex, InterruptionListeningDueTo.UNDEFINED);
+                    await NotifyForEndStreamLiveData(nSensorConnectionIndex, false);
                 }
             }
         }
@@ -556,7 +556,7 @@ namespace FtdiCommunication.MatrixSensor
                 if (Application.Current != null && Application.Current.Dispatcher != null)
                 {
                     // Application.Current can be null here in some test cases
-                    await Application.Current.Dispatcher.InvokeAsync(() => RaiseNotifyNewIMUData(nSensorConnectionIndex, newValues, timeStamp), DispatcherPriority.Send);
+                    await Application.Current.Dispatcher.InvokeAsync(() => OnNewIMUData?.Invoke(nSensorConnectionIndex, newValues, timeStamp), DispatcherPriority.Send);
                 }
             }
         }
@@ -607,7 +607,7 @@ namespace FtdiCommunication.MatrixSensor
             switch (CurrentLiveDataTypeFromClient[nConnectionIndex])
             {
                 case LiveDataType.PRESSURE:
-                    await NotifyForNewPressureData(nConnectionIndex, buffer).ConfigureAwait(false);
+                    await HandleNewLiveSensorValueResult(nConnectionIndex, buffer).ConfigureAwait(false);
                     break;
                 default:
                     await NotifyForNewOtherLiveData(nConnectionIndex, buffer).ConfigureAwait(false);
@@ -688,14 +688,15 @@ namespace FtdiCommunication.MatrixSensor
             {
                 // The clients are stopped one after another. A failure or exception on one client
                 // leaves the later clients untouched.
-                await StopReadingFromClient(clientIdx, InterruptionListeningDueTo.USER).ConfigureAwait(false);
+                StopListeningDataFromClient(clientIdx);
+                await WifiCommunication.StopStreamData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx)).ConfigureAwait(false);
             }
         }
 
         // needed by client proxy
         public async Task<bool> PauseStreamingData()
         {
-            bool bRes = ClearForDataCommunication(false);
+            bool bRes = PauseListeningData();
 
             string szBaseMessage = SensorCommunicationConstants.TRY_TO_GET_PRESSURE_DATA_STREAMING_PAUSED_MESSAGE;
 
@@ -721,7 +722,7 @@ namespace FtdiCommunication.MatrixSensor
 
                         // The loop stops at the first client that fails to pause. Clients already
                         // paused stay paused, and the rest are not tried.
-                        bRes = await PauseDataStreaming(clientIdx).ConfigureAwait(false);
+                        bRes = await WifiCommunication.StopStreamData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx)).ConfigureAwait(false);
 
                         if(bRes == false)
                         {
@@ -747,17 +748,11 @@ namespace FtdiCommunication.MatrixSensor
                 await NotifyConnectionInfo(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "We got an exception while trying to send pause data to client! Reason: " + exp).ConfigureAwait(false);
                 return false;
             }
-            finally
-            {
-                // ClearAfterDataCommunication runs on every path, including after a failed
-                // ClearForDataCommunication or an exception.
-                ClearAfterDataCommunication();
-            }
         }
 
         public override async Task<bool> PauseStreamingData(FTDI_USBDeviceInfo device = null)
         {
-            bool bRes = ClearForDataCommunication(false);
+            bool bRes = PauseListeningData();
 
             string szBaseMessage = SensorCommunicationConstants.TRY_TO_GET_PRESSURE_DATA_STREAMING_PAUSED_MESSAGE;
 
@@ -774,7 +769,7 @@ namespace FtdiCommunication.MatrixSensor
 
                         await NotifyConnectionInfo(clientIdx, szBaseMessage).ConfigureAwait(false);
 
-                        bRes = await PauseDataStreaming(clientIdx).ConfigureAwait(false);
+                        bRes = await WifiCommunication.StopStreamData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx)).ConfigureAwait(false);
 
                         if(bRes == false)
                         {
@@ -800,17 +795,11 @@ namespace FtdiCommunication.MatrixSensor
                 await NotifyConnectionInfo(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "We got an exception while trying to send pause data to client! Reason: " + exp).ConfigureAwait(false);
                 return false;
             }
-            finally
-            {
-                ClearAfterDataCommunication();
-            }
         }
 
         public override async Task<bool> StopStreamingBeforeCommunicate(FTDI_USBDeviceInfo device)
         {
-            // PauseingNeccessaryBeforeCommunication is used as the gate here, yet the finally
-            // block still calls ClearAfterDataCommunication.
-            bool bRes = PauseingNeccessaryBeforeCommunication(true);
+            bool bRes = StopListeningData();
 
             string szBaseMessage = SensorCommunicationConstants.TRY_TO_GET_PRESSURE_DATA_STREAMING_STOPPED_MESSAGE;
 
@@ -824,9 +813,7 @@ namespace FtdiCommunication.MatrixSensor
 
                         await NotifyConnectionInfo(clientIdx, szBaseMessage).ConfigureAwait(false);
 
-                        // This calls the per-client overload that takes an int. The overload
-                        // taking FTDI_USBDeviceInfo is this method itself.
-                        bRes = await StopStreamingBeforeCommunicate(clientIdx).ConfigureAwait(false);
+                        bRes = await WifiCommunication.StopStreamData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx)).ConfigureAwait(false);
 
                         if (bRes == false)
                         {
@@ -852,15 +839,11 @@ namespace FtdiCommunication.MatrixSensor
                 await NotifyConnectionInfo(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "We got an exception while trying to send stop data streming to clients! Reason: " + exp).ConfigureAwait(false);
                 return false;
             }
-            finally
-            {
-                ClearAfterDataCommunication();
-            }
         }
 
         public override async Task<bool> StopRecordsBeforeCommunicate(FTDI_USBDeviceInfo device)
         {
-            bool bRes = PauseingNeccessaryBeforeCommunication(true);
+            bool bRes = StopListeningData();
 
             string szBaseMessage = SensorCommunicationConstants.TRY_TO_GET_RECORDING_DATA_STREAMING_STOPPED_MESSAGE;
 
@@ -876,7 +859,7 @@ namespace FtdiCommunication.MatrixSensor
 
                         // Recordings are stopped in slot order, and the loop stops at the first
                         // client that fails.
-                        bRes = await StopRecordBeforeCommunicate(clientIdx).ConfigureAwait(false);
+                        bRes = await WifiCommunication.StopRecord2Flashstorage(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx)).ConfigureAwait(false);
 
                         if (bRes == false)
                         {
@@ -902,10 +885,6 @@ namespace FtdiCommunication.MatrixSensor
                 await NotifyConnectionInfo(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "We got an exception while trying to send stop recording to clients! Reason: " + exp).ConfigureAwait(false);
                 return false;
             }
-            finally
-            {
-                ClearAfterDataCommunication();
-            }
         }
 
         // SlimVi Core Functions
@@ -927,7 +906,8 @@ namespace FtdiCommunication.MatrixSensor
             bool bRes = await PauseStreamingData().ConfigureAwait(false);
             // Listeners are told that streaming stopped even when the pause failed. The pause
             // result is returned on its own.
-            await NotifyDataStreamingStarted(false).ConfigureAwait(false);
+            for (int clientIdx = 0; clientIdx < ConnectionCount; clientIdx++)
+                await NotifyForEndStreamLiveData(clientIdx, bRes).ConfigureAwait(false);
 
             return bRes;
         }
@@ -964,15 +944,15 @@ namespace FtdiCommunication.MatrixSensor
                 NotifyClientStateChanged(SlimConnectionState.CONNECTING);
                 if (CurrentConnectedDeviceSet != null)
                 {
-                    await HandleConnectCurrentDeviceSetStateTransition(bIgnoreCurrentState);
+                    await ConnectSharedDevice(CurrentUSBMasterInfo?.PnPDeviceId);
 
-                    bRes = IsCurrentDeviceSetConnected();
+                    bRes = ValidateSharedDevice();
 
                     if (bRes)
                     {
                         // The state transition is handled a second time once the set has been
                         // found to be connected, before CONNECTED is announced.
-                        await HandleConnectCurrentDeviceSetStateTransition(bIgnoreCurrentState);
+                        await ConnectSharedDevice(CurrentUSBMasterInfo?.PnPDeviceId);
 
                         NotifyClientStateChanged(SlimConnectionState.CONNECTED);
                     }
@@ -988,6 +968,111 @@ namespace FtdiCommunication.MatrixSensor
         public override bool DisconnectCurrentDeviceSet()
         {
             return DisconnectSharedDevice();
+        }
+
+        /// <summary>
+        /// Connection state of the current device set.
+        /// </summary>
+        public SlimConnectionState ConnectionState { get; private set; } = SlimConnectionState.DISCONNECTED;
+
+        /// <summary>
+        /// Sets the connection state of the current device set and tells the bindings.
+        /// </summary>
+        private void NotifyClientStateChanged(SlimConnectionState newState)
+        {
+            ConnectionState = newState;
+            NotifyPropertyChanged(nameof(ConnectionState));
+        }
+
+        /// <summary>
+        /// Kind of live data each client sends.
+        /// </summary>
+        private LiveDataType[] CurrentLiveDataTypeFromClient;
+
+        /// <summary>
+        /// Reports a connection info or error message of one client.
+        /// </summary>
+        private Task NotifyConnectionInfo(int clientIdx, string message)
+        {
+            return NotifyConnectionInfo($"Client {clientIdx}: {message}");
+        }
+
+        /// <summary>
+        /// Reports a connection info or error message.
+        /// </summary>
+        private Task NotifyConnectionInfo(string message)
+        {
+            if (message.StartsWith(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX))
+                Logger.LogError(message);
+            else
+                Logger.LogInfo(message);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Current state per device type, kept by SetCurrentState.
+        /// </summary>
+        private readonly Dictionary<DeviceType, SensorState> _currentStates = new Dictionary<DeviceType, SensorState>();
+
+        public override bool SetCurrentState(DeviceType devType, SensorState newState)
+        {
+            lock (_currentStates)
+            {
+                _currentStates[devType] = newState;
+            }
+            return true;
+        }
+
+        public override SensorState GetCurrentState(DeviceType devType)
+        {
+            lock (_currentStates)
+            {
+                return _currentStates.TryGetValue(devType, out SensorState state) ? state : SensorState.Unknown;
+            }
+        }
+
+        public override ReturnOpenUSB ProcessDeviceAfterConnected(DeviceType devType)
+        {
+            // A newly connected device starts in the unknown state.
+            SetCurrentState(devType, SensorState.Unknown);
+            Logger.LogDebug($"ProcessDeviceAfterConnected({devType})");
+            return ReturnOpenUSB.Unknown;
+        }
+
+        public override ReturnOpenUSB ProcessDeviceAfterDisconnected(DeviceType devType)
+        {
+            lock (_currentStates)
+            {
+                _currentStates.Remove(devType);
+            }
+            Logger.LogDebug($"ProcessDeviceAfterDisconnected({devType})");
+            return ReturnOpenUSB.Unknown;
+        }
+
+        /// <summary>
+        /// Every device type is reached through the port of the USB master, so the message is
+        /// written through the write delegate bound when that port was opened.
+        /// </summary>
+        protected override bool WriteMessageTo(byte[] msgToSend, DeviceType devType, bool waitForMsgRespond)
+        {
+            if (WriteToDevice == null || msgToSend == null)
+                return false;
+
+            uint bytesWritten = 0;
+            if (!WriteToDevice(msgToSend, ref bytesWritten) || bytesWritten != msgToSend.Length)
+            {
+                Logger.LogError($"WriteMessageTo({devType}) failed, {bytesWritten} of {msgToSend.Length} bytes written!");
+                return false;
+            }
+
+            // Wait until the output buffer of the port is empty, i.e. the message is transferred.
+            if (waitForMsgRespond && GetBufferSizeForWrite != null)
+            {
+                uint bytesToWrite = 0;
+                while (GetBufferSizeForWrite(ref bytesToWrite) && bytesToWrite > 0)
+                    System.Threading.Thread.Sleep(1);
+            }
+            return true;
         }
 
         #endregion

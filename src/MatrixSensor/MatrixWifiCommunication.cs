@@ -11,9 +11,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DorroRix.CoreTypes;
 using DorroRix.Logging;
-using DorroRix.Logging.Base;
 using FtdiCommunication.MatrixSensor.IMU;
-using FtdiCommunication.SCARA;
 using FtdiCommunication.MatrixSensor.Pressure;
 using FtdiCommunication.Properties;
 using DorroRix.DataTransfer;
@@ -30,7 +28,7 @@ namespace FtdiCommunication.MatrixSensor
         public Version APIVersion { get { return new Version("1.0"); } }
 
 
-        public MatrixConnectionManager<TMatrixDeviceSetInfo> ConnectionManager { get { return base.ConnectionManager as MatrixConnectionManager<TMatrixDeviceSetInfo>; } }
+        public new MatrixConnectionManager<TMatrixDeviceSetInfo> ConnectionManager { get { return base.ConnectionManager as MatrixConnectionManager<TMatrixDeviceSetInfo>; } }
 
         private MatrixDeviceSetInfo DeviceSetInfo { get { return ConnectionManager.CurrentConnectedDeviceSet; } }
 
