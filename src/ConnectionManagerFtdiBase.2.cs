@@ -198,6 +198,8 @@ namespace FtdiCommunication
 
                 // Determine the number of FTDI devices connected to the machine
                 ftStatus = ftdi.GetNumberOfDevices(ref ftdiDeviceCount);
+                // The count gates the creation of the listen cancellation token sources.
+                _deviceCounter = ftdiDeviceCount;
 
 
 

@@ -25,7 +25,7 @@ namespace FtdiCommunication.MatrixSensor
                  // such as IMU notifications.
                  await Helpers.CurrentAppDispatcher.InvokeAsync(async () =>
                  {
-                     await RaiseSensorDataAsync(nSensorConnectionIndex, newRawSensorValues, timeStamp);
+                     await NotifyForNewPressureData(nSensorConnectionIndex, newRawSensorValues, timeStamp);
                  }, DispatcherPriority.Render);
             }
             catch { }                                          
@@ -38,7 +38,7 @@ namespace FtdiCommunication.MatrixSensor
                 await Helpers.CurrentAppDispatcher.InvokeAsync(async () =>
                 {
                     if (this.IsNotifyForNewIMUDataSubscribed)
-                        _ = await NotifyForNewIMUDataAsync(nSensorConnectionIndex, newValues, timeStamp);
+                        await NotifyForNewIMUData(nSensorConnectionIndex, newValues, timeStamp);
                 }, DispatcherPriority.Normal);
             }
             catch { }
@@ -55,7 +55,7 @@ namespace FtdiCommunication.MatrixSensor
             if (this.IsNotifyForNewIMUDataSubscribed)
                 await Helpers.CurrentAppDispatcher.InvokeAsync(async () =>
                 {
-                    await RaiseIMUDataAsync(nSensorConnectionIndex, newIMUValues, timeStamp);
+                    await NotifyForNewIMUData(nSensorConnectionIndex, newIMUValues, timeStamp);
                 }, DispatcherPriority.Normal);
             return true;
         }
@@ -65,7 +65,7 @@ namespace FtdiCommunication.MatrixSensor
 
         public async Task HandleNewLiveSensorValueResult(int nConnectionIndex, byte[] buffer)
         {
-            if (IsConnectionReady(nConnectionIndex))
+            if (IsCompatibleClientAndSensorConnected(nConnectionIndex))
             {
                 // The first frame received on a connection signals that streaming has started, so
                 // anything waiting on that event can continue.
@@ -123,7 +123,7 @@ namespace FtdiCommunication.MatrixSensor
                     }
                     else
                     {
-                        newRawSensorValues = MatrixDeviceSetInfo.MatrixSensorData.DecodeSensorValues(rawSensorData);
+                        newRawSensorValues = MatrixDeviceSetInfo.MatrixSensorData.DecodeSensorValues(rawSensorData, 0.1f, 0f);
                     }
 
 

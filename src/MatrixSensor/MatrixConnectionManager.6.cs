@@ -248,6 +248,11 @@ namespace FtdiCommunication.MatrixSensor
             return false;
         }
        
+        /// <summary>
+        /// Errors collected by the last CloseMasterFileConnection.
+        /// </summary>
+        private readonly List<string> CommunicationErrorList = new List<string>();
+
         private async Task<int> CloseMasterFileConnection(Guid masterDataId, TimeSpan? tsRecordingTimeInMs, string recordDescription)
         {
             // An empty master id ends the method at once, with 0 sensors reported and nothing
@@ -271,7 +276,7 @@ namespace FtdiCommunication.MatrixSensor
                     FlashStorageStatus state = states[clIdx];
                     // Only clients that are recording to flash or SD card get a stop. All other
                     // clients keep a true result.
-                    if (!(state == FlashStorageStatus.RECORDING || state == FlashStorageStatus.SDCARD_RECORDING))
+                    if (!(state == FlashStorageStatus.SDCARD_RECORDING || state == FlashStorageStatus.SDCARD_RECORDING))
                         continue; 
 
                     // Stop the streaming of all clients, take care, that the state of the client is propagated to
@@ -289,7 +294,7 @@ namespace FtdiCommunication.MatrixSensor
                 {
                     FlashStorageStatus[] states = FlashStorageStatesOfClients;
                     FlashStorageStatus state = states[clIdx];
-                    if (!(state == FlashStorageStatus.RECORDING || state == FlashStorageStatus.SDCARD_RECORDING))
+                    if (!(state == FlashStorageStatus.SDCARD_RECORDING || state == FlashStorageStatus.SDCARD_RECORDING))
                         continue;
 
                     // Stop the streaming of all clients, take care, that the state of the client is propagated to
@@ -308,9 +313,10 @@ namespace FtdiCommunication.MatrixSensor
                 if (!stopRecordings[clIdx])
                     CommunicationErrorList.Add($"Error stoping record to flash storage of client {clIdx}");
             }
-            // The API callbacks are reset before the number of connected sensors is returned.
-            initApiCallbacks(false);
-            return NumberConnectedSensors;
+            // The download callbacks are reset before the number of connected sensors is returned.
+            p_FinishedDownloadRecordData = null;
+            p_ProgressFileTransferData = null;
+            return ConnectedDevicesCount;
         }
         #endregion
     }

@@ -16,6 +16,11 @@ namespace FtdiCommunication.MatrixSensor
         #region IMatrixConnectionManager - Sensor Device Test Functions (e.g. Flashstorage Tests)
 
         /// <summary>
+        /// Per client: true while its recording to the flash storage runs.
+        /// </summary>
+        private bool[] clientRecordingActive;
+
+        /// <summary>
         /// Starts one shared recording on every plugged, compatible client. Every client gets the
         /// same timestamp and record Guid, so their files can be matched up. Returns 0 on success,
         /// 1 if a start failed and was rolled back, or 11 plus a status code when a client's card
@@ -58,10 +63,10 @@ namespace FtdiCommunication.MatrixSensor
                     {
                         FlashStorageStatesOfClients[clientIndex] = (await WifiCommunication.GetFlashstorageStatus(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIndex)));
                         // Despite its name, error_ReadingFlashStatus is set true when the status
-                        // is usable, meaning anything other than UNKNOWN, NOT_RECORDING,
+                        // is usable, meaning anything other than UNKNOWN, SDCARD_IN,
                         // SDCARD_ERROR or SDCARD_FULL. Only such clients go on to the start loop
                         // below.
-                        if (FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.UNKNOWN || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.NOT_RECORDING
+                        if (FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.UNKNOWN || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.SDCARD_IN
                         || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.SDCARD_ERROR || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.SDCARD_FULL)
                         {
                             await Logger.LogErrorAsync($"StartRecord2FlashStorage({clientIndex}): SDCard Problem! FlashStorageStatus is {FlashStorageStatesOfClients[clientIndex]}");

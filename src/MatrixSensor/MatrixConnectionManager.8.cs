@@ -221,7 +221,7 @@ namespace FtdiCommunication.MatrixSensor
         /// ends any recording on that client. An invalid index returns false without touching the
         /// device.
         /// </summary>
-        public virtual async Task<bool> IsClientRecordingCurrentData(int clientIdx)
+        public virtual async Task<bool> StopExecRecord2FlashStorage(int clientIdx)
         {
             if(!IsValidConnectionIndex(clientIdx))
             {

@@ -95,6 +95,7 @@ namespace FtdiCommunication.MatrixSensor
             FlashStorageStatesOfClients = new FlashStorageStatus[(int)ConnectionCount];
 
             p_bClientIsInUpdateMode = new bool[(int)ConnectionCount];
+            clientRecordingActive = new bool[(int)ConnectionCount];
 
             // Only the arrays registered here are kept in ConnectionManagerArrays.
             // ExpectedRecordData, MatrixPressureSensorData and MatrixIMUSensorData are sized here
