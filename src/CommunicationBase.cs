@@ -102,11 +102,9 @@ namespace FtdiCommunication
         public static ushort CMD_GETADCCONVDELAY = 0x0296;
         public static ushort CMD_SETADCCONVDELAY = 0x0298;
         /// <summary>
-        /// Has the same code as CMD_SAVECONFIG (0x0220). Both are keys in the description table,
-        /// and a duplicate key makes the Dictionary initializer throw ArgumentException when the
-        /// type is initialized.
+        /// Has a code of its own: every code is a key in the description table.
         /// </summary>
-        public static ushort CMD_SAVESENSORCONFIG = 0x0220;
+        public static ushort CMD_SAVESENSORCONFIG = 0x023A;
         public static ushort CMD_GETCALIBRATIONMODE = 0x09A8;
         public static ushort CMD_SETCALIBRATIONMODE = 0x09AA;
         public static ushort CMD_GETSDLOGFLAG = 0x001E;
@@ -188,7 +186,7 @@ namespace FtdiCommunication
         /// </summary>
         public static Dictionary<int, string> CMD_DESCRIPTIONS
         {
-            get { return _sDicCommandDescriptions; }
+            get { return CMD_NAMES; }
         }
         /// <summary>
         /// Timeouts in milliseconds, keyed by command code or stream-state key. The two key ranges
@@ -260,7 +258,7 @@ namespace FtdiCommunication
         /// </summary>
         public static Dictionary<int, string> EVT_DESCRIPTIONS
         {
-            get { return _sDicEventDescriptions; }
+            get { return EVT_NAMES; }
         }
 
         /// <summary>

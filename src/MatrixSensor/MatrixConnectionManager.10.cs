@@ -52,12 +52,12 @@ namespace FtdiCommunication.MatrixSensor
             bool[] arrRecordDataOk = ArrayHelper.CreateAndInitArray<bool>(ConnectionCount, true);
 
             this.ExpectedOverallRecordDataByteLength = new long[ConnectionCount];
-            this.CurrentClientRecordData = null;
-            this.clientRecordDeviceProperyDict = null;
+            this.p_strRecordingFileName = null;
+            this.p_dictRecordFileParts = null;
 
-            this.clientRecordIMUData = null;
-            this.clientRecordFeatures = null;
-            this.clientRecordTara = null;
+            this.p_pressure_DataBuffer = null;
+            this.p_imu_DataBuffer = null;
+            this.p_dData_Pressure = null;
 
             try
             {
@@ -88,12 +88,12 @@ namespace FtdiCommunication.MatrixSensor
                 }
                 
                 // initialize the download objects for all connected client
-                this.clientRecordSensorDevicePropertyDict = new Dictionary<string, string>[ConnectionCount];
-                this.clientRecordDeviceProperyDict = new Dictionary<ushort, byte[]>[ConnectionCount];
-                this.clientRecordTara = new float[ConnectionCount][];
-                this.clientRecordIMUData = new SortedDictionary<DateTime, float[]>[ConnectionCount];
-                this.CurrentClientRecordData = new string[ConnectionCount];
-                this.clientRecordFeatures = new SortedDictionary<DateTime, IMU.MatrixIMUData>[ConnectionCount];
+                this.p_hmHeaderVariables = new Dictionary<string, string>[ConnectionCount];
+                this.p_dictRecordFileParts = new Dictionary<ushort, byte[]>[ConnectionCount];
+                this.p_dData_Pressure = new float[ConnectionCount][];
+                this.p_pressure_DataBuffer = new SortedDictionary<DateTime, float[]>[ConnectionCount];
+                this.p_strRecordingFileName = new string[ConnectionCount];
+                this.p_imu_DataBuffer = new SortedDictionary<DateTime, IMU.MatrixIMUData>[ConnectionCount];
                 byte[]?[] clientRecordDataFile = new byte[]?[ConnectionCount];
                 byte[]?[] clientRecordDataFileTara = new byte[]?[ConnectionCount];
                 ushort[] clientRecordMatrixSize = new ushort[ConnectionCount];
@@ -132,8 +132,8 @@ namespace FtdiCommunication.MatrixSensor
                         MatrixDeviceSetInfo.MatrixSensorData.GetCalibGainFactors(this.CurrentConnectedDeviceSet.GetSensorDataByIndex(clientIdx).ClientProperties, out clientGainFactors[clientIdx]);
                         clientGainOffsets[clientIdx] = null;
                         MatrixDeviceSetInfo.MatrixSensorData.GetCalibGainOffsets(this.CurrentConnectedDeviceSet.GetSensorDataByIndex(clientIdx).ClientProperties, out clientGainOffsets[clientIdx]);
-                        this.clientRecordSensorDevicePropertyDict[clientIdx] = new Dictionary<string, string>();
-                        this.clientRecordDeviceProperyDict[clientIdx] = new Dictionary<ushort, byte[]>();
+                        this.p_hmHeaderVariables[clientIdx] = new Dictionary<string, string>();
+                        this.p_dictRecordFileParts[clientIdx] = new Dictionary<ushort, byte[]>();
 
                         // matrix size
                         clientRecordMatrixSize[clientIdx] = 0;
@@ -233,7 +233,7 @@ namespace FtdiCommunication.MatrixSensor
                             // extracted. Otherwise arrRecordInfoOk stays false and the download
                             // aborts below.
                             if (clientNeedDecodingRawValues[clientIdx] &&
-                                devicePropsReceived != null && devicePropsReceived.Count > 0 && this.GetSensorSetup().CheckSensorCalibrationDataValidity(ref devicePropsReceived))
+                                devicePropsReceived != null && devicePropsReceived.Count > 0 && WifiCommunication.CheckSensorCalibrationDataValidity(ref devicePropsReceived))
                             {
                                 arrRecordInfoOk[clientIdx] = MatrixDeviceSetInfo.MatrixSensorData.GetCalibrationParameters(devicePropsReceived,
                                     out clientC0[clientIdx], out clientC1[clientIdx], out clientC2[clientIdx], out clientC3[clientIdx], out clientC4[clientIdx]);
@@ -247,18 +247,18 @@ namespace FtdiCommunication.MatrixSensor
                             // This may store null if the client returned no properties. The
                             // TryGetValue below would then throw, and the exception ends up in the
                             // general catch.
-                            this.clientRecordDeviceProperyDict[clientIdx] = devicePropsReceived!;
+                            this.p_dictRecordFileParts[clientIdx] = devicePropsReceived!;
                             byte[] numberOfCellsArr = new byte[0];
                             // The cell count is read only when stored as exactly two little-endian
                             // bytes. In every other case the matrix size stays 0 and the tara
                             // array below is empty.
-                            if (this.clientRecordDeviceProperyDict[clientIdx].TryGetValue(BaseConstants.PROP_SENSOR_NUMOFCELLS, out numberOfCellsArr) && numberOfCellsArr.Length == 2)
+                            if (this.p_dictRecordFileParts[clientIdx].TryGetValue(BaseConstants.PROP_SENSOR_NUMOFCELLS, out numberOfCellsArr) && numberOfCellsArr.Length == 2)
                             {
                                 clientRecordMatrixSize[clientIdx] = TransferData.ConvertBytesTo<UInt16>(numberOfCellsArr,0, Endianess.LittleEndian);
                             }
 
                             byte[] serialNoDataArr = new byte[0];
-                            if (this.clientRecordDeviceProperyDict[clientIdx].TryGetValue(BaseConstants.PROP_SENSOR_SERIALNUMBER, out serialNoDataArr))
+                            if (this.p_dictRecordFileParts[clientIdx].TryGetValue(BaseConstants.PROP_SENSOR_SERIALNUMBER, out serialNoDataArr))
                             {
                                 if (serialNoDataArr.Length > 0)
                                     fileSerialNoThisDevice = TransferData.ByteArrayToString(serialNoDataArr, true, CommunicationIsBigEndian);
@@ -283,7 +283,7 @@ namespace FtdiCommunication.MatrixSensor
                         }
 
                         // sensor-info is now read and processed successful
-                        this.clientRecordTara[clientIdx] = new float[clientRecordMatrixSize[clientIdx]];
+                        this.p_dData_Pressure[clientIdx] = new float[clientRecordMatrixSize[clientIdx]];
 
                         await Logger.LogInfoAsync("Try process sensor-tara file ...");
                         if (fileDataTaraBytes != null && fileDataTaraBytes.Length > 0)
@@ -317,7 +317,7 @@ namespace FtdiCommunication.MatrixSensor
                                 System.Buffer.BlockCopy(fileDataTaraBytes, taraFileRPointer, taraArray, 0, (int)(taraArray.Length * 4));
                                 for (int i = 0 ; i < taraArray.Length ; i++)
                                 {
-                                    this.clientRecordTara[clientIdx][i] = (float)taraArray[i];
+                                    this.p_dData_Pressure[clientIdx][i] = (float)taraArray[i];
                                 }
                                 arrRecordDataOk[clientIdx] = true;
                                 await Logger.LogInfoAsync("Finish process sensor-tara file successful.");
@@ -332,11 +332,11 @@ namespace FtdiCommunication.MatrixSensor
                         }
                         arrRecordDataOk[clientIdx] = true;
 
-                        this.clientRecordIMUData[clientIdx] = new SortedDictionary<DateTime, float[]>();
+                        this.p_pressure_DataBuffer[clientIdx] = new SortedDictionary<DateTime, float[]>();
                         // The temp record path is the client's temp folder plus only the file name
                         // of the record file.
-                        this.CurrentClientRecordData[clientIdx] = fileNameAppendix + Path.GetFileName(matrixRecordFile);
-                        this.clientRecordFeatures[clientIdx] = new SortedDictionary<DateTime, MatrixIMUData>();
+                        this.p_strRecordingFileName[clientIdx] = fileNameAppendix + Path.GetFileName(matrixRecordFile);
+                        this.p_imu_DataBuffer[clientIdx] = new SortedDictionary<DateTime, MatrixIMUData>();
                         clientRecordDataFile[clientIdx] = null;
                         if (Settings.Default.PlantaPress_ShowOpenDialogForRecordFile)
                         {
@@ -351,9 +351,9 @@ namespace FtdiCommunication.MatrixSensor
                                     // With FileMode.CreateNew the write throws if the temp file
                                     // exists. Cleaning the temp folder at the start is what
                                     // normally prevents that.
-                                    using (FileStream fsDest = new FileStream(this.CurrentClientRecordData[clientIdx], FileMode.CreateNew))
+                                    using (FileStream fsDest = new FileStream(this.p_strRecordingFileName[clientIdx], FileMode.CreateNew))
                                     {
-                                        await Logger.LogInfoAsync($"Write record file to temporary file {this.CurrentClientRecordData[clientIdx]} ...");
+                                        await Logger.LogInfoAsync($"Write record file to temporary file {this.p_strRecordingFileName[clientIdx]} ...");
                                         await fsDest.WriteAsync(fileDataContentBytes, 0, fileDataContentBytes.Length);
                                     }
                                 }
@@ -375,17 +375,17 @@ namespace FtdiCommunication.MatrixSensor
                                 arrProcessDone[clientIdx] = false;
                                 if (Settings.Default.PlantaPress_UseTmpFilesForRecord)
                                 {
-                                    bool isTransferOk = await DownloadDataToTempFileAsync(clientIdx, matrixRecordFile, this.CurrentClientRecordData[clientIdx], NotifyForProgressRecordTransferData);
+                                    bool isTransferOk = await DownloadRecordFileToPath(clientIdx, matrixRecordFile, this.p_strRecordingFileName[clientIdx], NotifyForProgressRecordTransferData);
                                     if (isTransferOk)
                                     {
-                                        await Logger.LogInfoAsync($"Stream record file to temporary file {this.CurrentClientRecordData[clientIdx]} ...");
+                                        await Logger.LogInfoAsync($"Stream record file to temporary file {this.p_strRecordingFileName[clientIdx]} ...");
                                     }
                                     else
-                                        throw new System.OperationCanceledException($"Stream record file to temporary file {this.CurrentClientRecordData[clientIdx]} failed!");
+                                        throw new System.OperationCanceledException($"Stream record file to temporary file {this.p_strRecordingFileName[clientIdx]} failed!");
                                 }
                                 else
                                 {
-                                    clientRecordDataFile[clientIdx] = await DownloadDataToByteArrayAsync(clientIdx, matrixRecordFile, NotifyForProgressRecordTransferData);
+                                    clientRecordDataFile[clientIdx] = await StreamRecordFile(clientIdx, matrixRecordFile, NotifyForProgressRecordTransferData);
                                     await Logger.LogInfoAsync($"Write record file into memory...");
                                 }
                             }
@@ -439,9 +439,9 @@ namespace FtdiCommunication.MatrixSensor
                     // anonymous object captures this iteration's values, so each lambda sees its
                     // own client index and arrays rather than the shared loop variable.
                     tasks[clientIdx] = Task<bool>.Factory.StartNew(() =>
-                        HandleRecordDataSamples(task.tskClientIdx, task.tskrArrClientRecordDataFile, task.tskRecordMatrixSize, task.tskNeedDecodingRawValues,
+                        HandleRecordDataReading(task.tskClientIdx, task.tskRecordMatrixSize, task.tskNeedDecodingRawValues,
                             task.tskSensorCalibParameters_C0, task.tskSensorCalibParameters_C1, task.tskSensorCalibParameters_C2, task.tskSensorCalibParameters_C3,
-                            task.tskSensorCalibParameters_C4, task.tskGainFactors, task.tskGainOffsets), TaskCreationOptions.LongRunning);
+                            task.tskSensorCalibParameters_C4, task.tskGainFactors, task.tskGainOffsets, task.tskrArrClientRecordDataFile).Result, TaskCreationOptions.LongRunning);
                 }
 
                 // wait all tasks done

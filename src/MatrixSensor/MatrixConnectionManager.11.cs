@@ -28,17 +28,17 @@ namespace FtdiCommunication.MatrixSensor
 
             // The temporary file is used only when the setting is on and a path is present for
             // this client. Otherwise the data is read from arrClientRecordDataFile in memory.
-            if (FtdiCommunication.Properties.Settings.Default.PlantaPress_UseTmpFilesForRecord && tmpRecordDataFile != null && tmpRecordDataFile[clientIdx] != null && tmpRecordDataFile[clientIdx] != String.Empty)
+            if (FtdiCommunication.Properties.Settings.Default.PlantaPress_UseTmpFilesForRecord && p_strRecordingFileName != null && p_strRecordingFileName[clientIdx] != null && p_strRecordingFileName[clientIdx] != String.Empty)
             {
                 // ***
                 // *** Read record file from temporary file ***
                 // ***
 
-                if (File.Exists(tmpRecordDataFile[clientIdx]))
+                if (File.Exists(p_strRecordingFileName[clientIdx]))
                 {
-                    using (FileStream sr = File.Open(tmpRecordDataFile[clientIdx], FileMode.Open))
+                    using (FileStream sr = File.Open(p_strRecordingFileName[clientIdx], FileMode.Open))
                     {
-                        await Logger.LogInfoAsync("Read record file from temporary file " + tmpRecordDataFile[clientIdx] + " ...");
+                        await Logger.LogInfoAsync("Read record file from temporary file " + p_strRecordingFileName[clientIdx] + " ...");
 
                         // *** Read header ***
 
@@ -62,7 +62,7 @@ namespace FtdiCommunication.MatrixSensor
                                 await Logger.LogInfoAsync("Read header infos:");
 
                                 // Streaming properties from connected device
-                                dicRecordStreamingProperties[clientIdx] = TransferData.GetStringDictionaryFromBytes(arrHeader, CommunicationIsBigEndian);
+                                p_hmHeaderVariables[clientIdx] = TransferData.GetStringDictionaryFromBytes(arrHeader, CommunicationIsBigEndian);
                                 string strRecordStreamingProperties = TransferData.ByteArrayToString(arrHeader, false, CommunicationIsBigEndian);
                                 await Logger.LogInfoAsync(strRecordStreamingProperties);
 
@@ -95,20 +95,20 @@ namespace FtdiCommunication.MatrixSensor
 
                                 await Logger.LogInfoAsync("Read sensor values...");
 
-                                string strTmpDirectory = Path.GetDirectoryName(tmpRecordDataFile[clientIdx]);
-                                string strPressureFileName = Path.GetFileNameWithoutExtension(tmpRecordDataFile[clientIdx]) + ".pressure";
-                                string strIMUFileName = Path.GetFileNameWithoutExtension(tmpRecordDataFile[clientIdx]) + ".imu";
+                                string strTmpDirectory = Path.GetDirectoryName(p_strRecordingFileName[clientIdx]);
+                                string strPressureFileName = Path.GetFileNameWithoutExtension(p_strRecordingFileName[clientIdx]) + ".pressure";
+                                string strIMUFileName = Path.GetFileNameWithoutExtension(p_strRecordingFileName[clientIdx]) + ".imu";
                                 string strPressureFilePath = Path.Combine(strTmpDirectory, strPressureFileName);
                                 string strIMUFilePath = Path.Combine(strTmpDirectory, strIMUFileName);
 
                                 // Add throws if the key already exists, so this dictionary has to
                                 // be the new one just built from the header.
-                                dicRecordStreamingProperties[clientIdx].Add("TmpPressureFileClient" + clientIdx, strPressureFilePath);
+                                p_hmHeaderVariables[clientIdx].Add("TmpPressureFileClient" + clientIdx, strPressureFilePath);
                                 // The IMU path is published only when frames carry IMU data. The
                                 // .imu file is still created below either way, and in that case
                                 // holds no bytes.
                                 if (iIMUDataBufferSize > 0)
-                                    dicRecordStreamingProperties[clientIdx].Add("TmpIMUFileClient" + clientIdx, strIMUFilePath);
+                                    p_hmHeaderVariables[clientIdx].Add("TmpIMUFileClient" + clientIdx, strIMUFilePath);
 
                                 // FileMode.Create truncates any .pressure or .imu file left from
                                 // an earlier run of the same temporary file. The pressure file
@@ -123,10 +123,10 @@ namespace FtdiCommunication.MatrixSensor
 
                                         bwPressure.Write((int)recordMatrixSize);
                                         // The IMU file begins with the streaming request's bit
-                                        // mask byte. It comes from GetApiRecordFileTransfer(), not
+                                        // mask byte. It comes from WifiCommunication, not
                                         // from the request parsed out of this file's header.
                                         if (iIMUDataBufferSize > 0)
-                                            bwIMU.Write(GetApiRecordFileTransfer().IMUDataRequestForStreaming.GetAsBitMaskByte());
+                                            bwIMU.Write(WifiCommunication.IMUDataRequestForStreaming.GetAsBitMaskByte());
 
                                         while (!bFinished)
                                         {
@@ -236,7 +236,7 @@ namespace FtdiCommunication.MatrixSensor
                                                     {
                                                         // oMatrixIMUData is never stored in this branch.
                                                         // Only the raw IMU bytes are written to the file.
-                                                        MatrixIMUData oMatrixIMUData = new MatrixIMUData(arrIMURecordData, GetApiRecordFileTransfer().IMUDataRequestForStreaming);
+                                                        MatrixIMUData oMatrixIMUData = new MatrixIMUData(arrIMURecordData, WifiCommunication.IMUDataRequestForStreaming);
 
                                                         bwIMU.Write(oTimestamp.ToBinary());
                                                         bwIMU.Write(arrIMURecordData);
@@ -275,7 +275,7 @@ namespace FtdiCommunication.MatrixSensor
                                             catch (Exception ex)
                                             {
                                                 bRet = false;
-                                                await Logger.LogExceptionAsync("HandleRecordDataReading(): Unexpected error while reading temporary record file " + tmpRecordDataFile[clientIdx] + " on byte index " + lBufferPos + "!", ex);
+                                                await Logger.LogExceptionAsync("HandleRecordDataReading(): Unexpected error while reading temporary record file " + p_strRecordingFileName[clientIdx] + " on byte index " + lBufferPos + "!", ex);
                                                 break;
                                             }
                                         }
@@ -297,7 +297,7 @@ namespace FtdiCommunication.MatrixSensor
                 {
                     // This is only an appropriate failure case if the device is still connected and no file is present.
                     // Otherwise no problem, it means the device was disconnected, that is the reason process data finished without any file!
-                    if (IsCompatibleClientConnected(clientIdx) && !File.Exists(tmpRecordDataFile[clientIdx]))
+                    if (IsCompatibleClientConnected(clientIdx) && !File.Exists(p_strRecordingFileName[clientIdx]))
                     {
                         CancelProcessingDownloadData();
                         // This line needs the token source to exist after
@@ -327,7 +327,7 @@ namespace FtdiCommunication.MatrixSensor
                     await Logger.LogInfoAsync("Read header infos:");
 
                     // Streaming properties from connected device
-                    dicRecordStreamingProperties[clientIdx] = TransferData.GetStringDictionaryFromBytes(arrHeader, CommunicationIsBigEndian);
+                    p_hmHeaderVariables[clientIdx] = TransferData.GetStringDictionaryFromBytes(arrHeader, CommunicationIsBigEndian);
                     string strRecordStreamingProperties = TransferData.ByteArrayToString(arrHeader, false, CommunicationIsBigEndian);
                     await Logger.LogInfoAsync(strRecordStreamingProperties);
 
@@ -391,7 +391,7 @@ namespace FtdiCommunication.MatrixSensor
 
                             // Sensor data container with timestamp
 
-                            dicRecordSensorValues[clientIdx].Add(oTimestamp, fSensorData);
+                            p_pressure_DataBuffer[clientIdx].Add(oTimestamp, fSensorData);
 
                             // ***
                             // *** Accumulate IMU  data ***
@@ -408,11 +408,11 @@ namespace FtdiCommunication.MatrixSensor
                                 // Accumulate IMU values
                                 if (arrIMURecordData != null && arrIMURecordData.Length > 0)
                                 {
-                                    MatrixIMUData oMatrixIMUData = new MatrixIMUData(arrIMURecordData, GetApiRecordFileTransfer().IMUDataRequestForStreaming);
+                                    MatrixIMUData oMatrixIMUData = new MatrixIMUData(arrIMURecordData, WifiCommunication.IMUDataRequestForStreaming);
 
                                     // IMU values are keyed by the same timestamp as the sensor
                                     // values, so both collections line up frame by frame.
-                                    dicRecordIMUValues[clientIdx].Add(oTimestamp, oMatrixIMUData);
+                                    p_imu_DataBuffer[clientIdx].Add(oTimestamp, oMatrixIMUData);
                                 }
                             }
 

@@ -324,7 +324,7 @@ namespace FtdiCommunication.MatrixSensor
 
                 while (attempt < maxAttemps)
                 {
-                    bytesWritten = await WifiCommunication.WriteTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), newTaraValues);
+                    bytesWritten = await WifiCommunication.SetTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), newTaraValues);
 
                     // A write counts only if every byte of the float array went out. For example,
                     // 4 values need 16 bytes.

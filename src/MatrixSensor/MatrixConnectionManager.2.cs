@@ -76,8 +76,8 @@ namespace FtdiCommunication.MatrixSensor
 
             bool bResult = true;
 
-            for (int clientIdx = 0; clientIdx < deviceSet.SensorCount; clientIdx++)
-                if (await ComService_CheckSdCard(clientIdx) == FlashStorageStatus.SDCARD_NO)
+            for (int clientIdx = 0; clientIdx < deviceSet.SensorConnectionCount; clientIdx++)
+                if (await ComService_CheckSdCard(clientIdx) == FlashStorageStatus.NO_SDCARD)
                     bResult = false;
 
             return bResult;
@@ -142,7 +142,7 @@ namespace FtdiCommunication.MatrixSensor
             if (!IsValidConnectionIndex(nSensorConnectionIndex))
                 return true;
 
-            if (FlashStorageStatesOfClients[nSensorConnectionIndex] == FlashStorageStatus.SDCARD_NONE ||
+            if (FlashStorageStatesOfClients[nSensorConnectionIndex] == FlashStorageStatus.NO_SDCARD ||
                 FlashStorageStatesOfClients[nSensorConnectionIndex] == FlashStorageStatus.SDCARD_ERROR)
                 return true;
 
@@ -159,8 +159,8 @@ namespace FtdiCommunication.MatrixSensor
         /// </summary>
         public DateTime? CurrentRecordTimeStampUtc
         {
-            get { return xhQekFc5hD; }
-            set { xhQekFc5hD = value; }
+            get { return p_DateTimeStartRecording; }
+            set { p_DateTimeStartRecording = value; }
         }
 
         public async Task<int> StartRemoteRecord(Guid masterDataId, TimeSpan? tsRecordingTimeInMs = null, string? recordDescription = null)
@@ -200,7 +200,7 @@ namespace FtdiCommunication.MatrixSensor
                 return false;
 
             Task<bool> task;
-            var sensorCount = CurrentConnectedDeviceSet.SensorCount;
+            var sensorCount = CurrentConnectedDeviceSet.SensorConnectionCount;
 
             for (int i = 0; i < sensorCount; i++)
             {
@@ -221,43 +221,49 @@ namespace FtdiCommunication.MatrixSensor
 
         public string[] CurrentRecordTimestamp
         {
-            get { return dw3eKPQcVa; }
-            private set { dw3eKPQcVa = value; }
+            get { return p_strFileCreationDate; }
+            private set { p_strFileCreationDate = value; }
         }
 
         public DeviceFileInfo? CurrentRecordDeviceFile
         {
-            get { return GnYeHAopjB; }
-            private set { GnYeHAopjB = value; }
+            get { return p_RecordingDeviceFileInfo; }
+            private set { p_RecordingDeviceFileInfo = value; }
         }
 
         public virtual string RecordsFolderOnDevice
         {
-            get { return pUKeckjnnN; }
-            protected set { pUKeckjnnN = value; }
+            get { return p_strRecordingFolder; }
+            protected set { p_strRecordingFolder = value; }
         }
 
         public virtual string InternalRecordFileNamePrefix
         {
-            get { return X0Jev1OaiL; }
-            protected set { X0Jev1OaiL = value; }
+            get { return p_strRecordingFilePrefix; }
+            protected set { p_strRecordingFilePrefix = value; }
         }
 
 
         public virtual bool UseMultiFileRecording
         {
-            get { return Qasendq9Sg; }
-            set { Qasendq9Sg = value; }
+            get { return p_bUseMultiFileRecording; }
+            set { p_bUseMultiFileRecording = value; }
         }
+
+        /// <summary>
+        /// Scan frequency in Hz and scan cycle in ms last set on each client.
+        /// </summary>
+        private int[] m_clientScanFrequenciesInHz;
+        private int[] m_clientScanCycleTimesMs;
 
         /// <summary>
         /// Currently set Scan Frequency in Hz for each client 
         /// </summary>
-        public int[] CurrentlySetScanFrequencyInHz { get => qZBei6NZc9; }
+        public int[] CurrentlySetScanFrequencyInHz { get => m_clientScanFrequenciesInHz; }
         /// <summary>
         /// Currently set Scan Cycle in ms for each client 
         /// </summary>
-        public int[] CurrentlySetScanCycleInMs { get => CogeMfKm3W; }
+        public int[] CurrentlySetScanCycleInMs { get => m_clientScanCycleTimesMs; }
 
 
         public async Task<bool[]> SetIMUDataRequest(string supportedIMUVersion, IMUDataRequest imuDataRequest)
@@ -470,13 +476,13 @@ namespace FtdiCommunication.MatrixSensor
                     Logger.LogDebug($"New Data File length for client {clientIdx} = {arrClientRecordDataFile.Length}");
 
                     // fetch all required matrix value calibration parameters
-                    float[] sensorCalibParameters_C0 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[0] ?? WifiCommunication.SensorCalibParameters[0];
-                    float[] sensorCalibParameters_C1 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[1] ?? WifiCommunication.SensorCalibParameters[1];
-                    float[] sensorCalibParameters_C2 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[2] ?? WifiCommunication.SensorCalibParameters[2];
-                    float[] sensorCalibParameters_C3 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[3] ?? WifiCommunication.SensorCalibParameters[3];
-                    float[] sensorCalibParameters_C4 = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorCalibParameters[4] ?? WifiCommunication.SensorCalibParameters[4];
-                    float[] sensorGainFactors = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorGainFactors ?? WifiCommunication.SensorGainFactors;
-                    float[] sensorGainOffsets = CurrentConnectedDeviceSet?.MapSensorMatrixInfo[0].SensorGainOffsets ?? WifiCommunication.SensorGainOffsets;
+                    float[] sensorCalibParameters_C0 = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).SensorCalibParameters_C0;
+                    float[] sensorCalibParameters_C1 = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).SensorCalibParameters_C1;
+                    float[] sensorCalibParameters_C2 = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).SensorCalibParameters_C2;
+                    float[] sensorCalibParameters_C3 = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).SensorCalibParameters_C3;
+                    float[] sensorCalibParameters_C4 = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).SensorCalibParameters_C4;
+                    float[] sensorGainFactors = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).CalibGainFactors;
+                    float[] sensorGainOffsets = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).CalibGainOffsets;
 
                     var bResult = await DecodeRecordDataFile(clientIdx, arrClientRecordDataFile, ushort.Parse(recordInfo["MatrixSize"]), true,
                         sensorCalibParameters_C0, sensorCalibParameters_C1, sensorCalibParameters_C2, sensorCalibParameters_C3, sensorCalibParameters_C4,
@@ -594,31 +600,31 @@ namespace FtdiCommunication.MatrixSensor
         /// <summary>
         /// Store the local paths of for all clients the last downloaded temporary record file path
         /// </summary>
-        public string[] NewDownloadedTmpRecordFilePath { get { return zSueQvaP6p; } }
+        public string[] NewDownloadedTmpRecordFilePath { get { return p_strRecordingFileName; } }
 
         /// <summary>
         /// Store the last downloaded record data per client 
         /// </summary>
-        public SortedDictionary<DateTime, float[]>[] NewDownloadedRecordData { get { return IR2eU3xIkI; } }
+        public SortedDictionary<DateTime, float[]>[] NewDownloadedRecordData { get { return p_pressure_DataBuffer; } }
 
         /// <summary>
         /// Store the last downloaded sensor info per client 
         /// </summary>
-        public Dictionary<ushort, byte[]>[] NewDownloadedSensorInfo { get { return dI0eOVTXTL; } }
+        public Dictionary<ushort, byte[]>[] NewDownloadedSensorInfo { get { return p_dictRecordFileParts; } }
 
         /// <summary>
         /// Store the last downloaded tara settings per client 
         /// </summary>
-        public float[][] NewDownloadedSensorTara { get { return Yjtexluk85; } }
+        public float[][] NewDownloadedSensorTara { get { return p_dData_Pressure; } }
 
         /// <summary>
         /// Store the last downloaded record info per client 
         /// </summary>
-        public Dictionary<string, string>[] NewDownloadedRecordInfo { get { return kofemdtCbO; } }
+        public Dictionary<string, string>[] NewDownloadedRecordInfo { get { return p_hmHeaderVariables; } }
         /// <summary>
         /// Store the last downloaded record imu data per client 
         /// </summary>
-        public SortedDictionary<DateTime, MatrixIMUData>[] NewDownloadedRecordIMUData { get { return z0EeP8gyfD; } }
+        public SortedDictionary<DateTime, MatrixIMUData>[] NewDownloadedRecordIMUData { get { return p_imu_DataBuffer; } }
 
 
 
@@ -638,9 +644,12 @@ namespace FtdiCommunication.MatrixSensor
                 return false;
             }
 
-            int nSensorConnectionIndex = deviceFileInfo.ClientIdx;
+            int nSensorConnectionIndex = deviceFileInfo.FirstFoundOnClientIndex;
+            p_FinishedDownloadRecordData = callBackFinishedDownload;
+            p_ProgressFileTransferData = callbackDownloadProgessInfo;
+            p_nDownloadConnectionIndex = nSensorConnectionIndex;
 
-            Logger.LogDebug($"DownloadRecordData(ClientIdx={nSensorConnectionIndex},RecordFileName={deviceFileInfo.RelativeFilePath})");
+            Logger.LogDebug($"DownloadRecordData(ClientIdx={nSensorConnectionIndex},RecordFileName={deviceFileInfo.FilePathDevice})");
 
             try
             {
@@ -657,14 +666,14 @@ namespace FtdiCommunication.MatrixSensor
                     return false;
                 }
 
-                byte[] recordFileData = await DownloadRecordFileData(nSensorConnectionIndex, deviceFileInfo.RelativeFilePath, OnProgressRecordTransferData);
+                byte[] recordFileData = await DownloadRecordFileData(nSensorConnectionIndex, deviceFileInfo.FilePathDevice, NotifyForProgressRecordTransferData);
                 if (recordFileData == null)
                 {
                     FinishDownloadRecordData(nSensorConnectionIndex, false);
                     return false;
                 }
 
-                string strTmpFilePath = Path.Combine(pathToRecordFileToImportTempDir, $"Client_{nSensorConnectionIndex}_{deviceFileInfo.RelativeFilePath}");
+                string strTmpFilePath = Path.Combine(pathToRecordFileToImportTempDir, $"Client_{nSensorConnectionIndex}_{deviceFileInfo.FilePathDevice}");
                 NewDownloadedTmpRecordFilePath[nSensorConnectionIndex] = strTmpFilePath;
 
                 // notify download end with success
@@ -674,7 +683,7 @@ namespace FtdiCommunication.MatrixSensor
             }
             catch (Exception ex)
             {
-                Logger.LogException($"DownloadRecordData(ClientIdx={nSensorConnectionIndex},RecordFileName={deviceFileInfo.RelativeFilePath}) favored an Exception!", ex);
+                Logger.LogException($"DownloadRecordData(ClientIdx={nSensorConnectionIndex},RecordFileName={deviceFileInfo.FilePathDevice}) favored an Exception!", ex);
                 return false;
             }
 

@@ -509,7 +509,9 @@ namespace FtdiCommunication.MatrixSensor
         /// CurrentActiveSession* getters below check this range and fall back to null or
         /// Transparent.
         /// </summary>
-        public int CurrentActiveSessionIndex { get { return KfveReLSlQ; } private set { KfveReLSlQ = value; NotifyPropertyChanged("CurrentActiveSessionIndex"); } }
+        private int _currentActiveSessionIndex = -1;
+
+        public int CurrentActiveSessionIndex { get { return _currentActiveSessionIndex; } private set { _currentActiveSessionIndex = value; NotifyPropertyChanged("CurrentActiveSessionIndex"); } }
 
         public string CurrentActiveSessionId { get { return (CurrentActiveSessionIndex >= 0 && CurrentActiveSessionIndex < SessionContainer.Count) ? SessionContainer[CurrentActiveSessionIndex].SessionId : null; } }
 

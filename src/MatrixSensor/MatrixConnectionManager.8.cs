@@ -262,9 +262,9 @@ namespace FtdiCommunication.MatrixSensor
             {
                 // The handler is optional. Exceptions from subscribers are logged and swallowed,
                 // so a faulty handler does not stop the transfer.
-                if (OnProgressRecordTransferData != null)
+                if (p_ProgressFileTransferData != null)
                 {
-                    await OnProgressRecordTransferData(sender, nSensorConnectionIndex, filename, percentDone);
+                    await p_ProgressFileTransferData(sender, nSensorConnectionIndex, filename, percentDone);
                 }
             }
             catch (Exception exp)

@@ -1,4 +1,3 @@
-using FTD2XX_NET;
 using FtdiCommunication.MatrixSensor.Pressure;
 using System;
 using System.Threading.Tasks;
@@ -16,11 +15,11 @@ namespace FtdiCommunication.MatrixSensor
             // execute the callbakc the user wants to have:
             try
             {
-                if (EvEndRecordTransferData != null)
+                if (p_FinishedDownloadRecordData != null)
                 {
                     // Every buffer is indexed by nSensorConnectionIndex, so the handler only sees
                     // the data of the client whose transfer ended.
-                    await EvEndRecordTransferData(sender, nSensorConnectionIndex, NewDownloadedRecordData[nSensorConnectionIndex], NewDownloadedRecordIMUData[nSensorConnectionIndex], NewDownloadedRecordInfo[nSensorConnectionIndex], NewDownloadedSensorInfo[nSensorConnectionIndex], NewDownloadedSensorTara[nSensorConnectionIndex], finishedSuccessful);
+                    await p_FinishedDownloadRecordData(sender, nSensorConnectionIndex, NewDownloadedRecordData[nSensorConnectionIndex], NewDownloadedRecordIMUData[nSensorConnectionIndex], NewDownloadedRecordInfo[nSensorConnectionIndex], NewDownloadedSensorInfo[nSensorConnectionIndex], NewDownloadedSensorTara[nSensorConnectionIndex], finishedSuccessful);
                 }
                 // reset the prepared download data: (we need to do it after the hanlding by service layer, becaus the hanlding code may need these information!)
                 NewDownloadedRecordData[nSensorConnectionIndex] = null;
@@ -45,9 +44,10 @@ namespace FtdiCommunication.MatrixSensor
         public async Task<bool> SendRecordFileToClients(DeviceFileInfo deviceFileInfo, FinishedDownloadRecordData callBackFinishedDownload, NotifyProgressFileTransferData? callbackDownloadProgessInfo)
         {
             // friendly names:
-            bool[] aRecordExistMasterOnly = deviceFileInfo.GetRecordExistMasterOnly();
+            // per client: the record exists on that client only
+            bool[] aRecordExistMasterOnly = { deviceFileInfo.GetRecordExistOnClient(0) && !deviceFileInfo.GetRecordExistOnClient(1), deviceFileInfo.GetRecordExistOnClient(1) && !deviceFileInfo.GetRecordExistOnClient(0) };
             bool aRecordExistClient1AndClient2 = deviceFileInfo.GetRecordExistOnClient(0) && deviceFileInfo.GetRecordExistOnClient(1); // if true this will allow to download to both clients the records, otherwise only the specific client, from which the download was requested, will be updated!
-            string? FileName = FormatFileName(deviceFileInfo.RecordFileName);
+            string? FileName = System.IO.Path.GetFileNameWithoutExtension(deviceFileInfo.FilePathDevice);
             string pressFileMasterOnlyFileName = FileName + ".press";
             string pressFileClient1FileName = FileName + "_C[0].press";
             string pressFileClient2FileName = FileName + "_C[1].press";
@@ -57,26 +57,26 @@ namespace FtdiCommunication.MatrixSensor
             string psxFileFileName = FileName + ".psx";
 
             // Narrowed to ushort, so the total sensor size must fit in 0..65535 or it wraps.
-            ushort tmpRecordMatrixSize = (ushort)deviceFileInfo.RecordFileInfo.LoadcellConstruct.ToTotalSensorWidthHeightSize();
+            ushort tmpRecordMatrixSize = (ushort)CurrentConnectedDeviceSet.GetSensorDataByIndex(0).MatrixSize;
 
             // Read once so that both tasks use the same decoding mode even if the property changes
             // while they run.
-            bool tmpNeedDecodingRawValues = NeedDecodingRawValues;
+            bool tmpNeedDecodingRawValues = CurrentConnectedDeviceSet.GetSensorDataByIndex(0).NeedDecodingRawValues;
             float[] tmpSensorCalibParameters_C0, tmpSensorCalibParameters_C1, tmpSensorCalibParameters_C2, tmpSensorCalibParameters_C3, tmpSensorCalibParameters_C4, tmpGainFactors, tmpGainOffsets;
             // The calibration and gain arrays stay null unless raw values need decoding, so
-            // SendRecordFileToClient gets nulls in that case.
+            // HandleRecordDataReading gets nulls in that case.
             tmpSensorCalibParameters_C0 = tmpSensorCalibParameters_C1 = tmpSensorCalibParameters_C2 = tmpSensorCalibParameters_C3 = tmpSensorCalibParameters_C4 = tmpGainFactors = tmpGainOffsets = null;
             if (tmpNeedDecodingRawValues)
             {
                 // we need the sensor calibration data to calculate to heights from the cHeetah raw values:
-                var tmpDeviceSetInfo = (DeviceSetInfoSensor)GetDeviceSetInfo(ConnectionManagerFtdiBase.InternalConnectionType.SENSOR);
+                var tmpDeviceSetInfo = CurrentConnectedDeviceSet.GetSensorDataByIndex(0);
                 tmpSensorCalibParameters_C0 = tmpDeviceSetInfo.SensorCalibParameters_C0;
                 tmpSensorCalibParameters_C1 = tmpDeviceSetInfo.SensorCalibParameters_C1;
                 tmpSensorCalibParameters_C2 = tmpDeviceSetInfo.SensorCalibParameters_C2;
                 tmpSensorCalibParameters_C3 = tmpDeviceSetInfo.SensorCalibParameters_C3;
                 tmpSensorCalibParameters_C4 = tmpDeviceSetInfo.SensorCalibParameters_C4;
-                tmpGainFactors = tmpDeviceSetInfo.GainFactors;
-                tmpGainOffsets = tmpDeviceSetInfo.GainOffsets;
+                tmpGainFactors = tmpDeviceSetInfo.CalibGainFactors;
+                tmpGainOffsets = tmpDeviceSetInfo.CalibGainOffsets;
             }
 
             // Both slots start as null, so each task receives a null buffer.
@@ -113,7 +113,7 @@ namespace FtdiCommunication.MatrixSensor
                     // Task.Run needs a plain bool to return.
                     return Task.Run(async () =>
                     {
-                        return await SendRecordFileToClient(tskClientIdx, tskrArrClientRecordDataFile, tskRecordMatrixSize, tskNeedDecodingRawValues, tskSensorCalibParameters_C0, tskSensorCalibParameters_C1, tskSensorCalibParameters_C2, tskSensorCalibParameters_C3, tskSensorCalibParameters_C4, tskGainFactors, tskGainOffsets);
+                        return await HandleRecordDataReading(tskClientIdx, tskRecordMatrixSize, tskNeedDecodingRawValues, tskSensorCalibParameters_C0, tskSensorCalibParameters_C1, tskSensorCalibParameters_C2, tskSensorCalibParameters_C3, tskSensorCalibParameters_C4, tskGainFactors, tskGainOffsets, tskrArrClientRecordDataFile);
                     }).Result;
                 });
             }

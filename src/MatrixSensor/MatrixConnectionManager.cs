@@ -96,6 +96,8 @@ namespace FtdiCommunication.MatrixSensor
 
             p_bClientIsInUpdateMode = new bool[(int)ConnectionCount];
             clientRecordingActive = new bool[(int)ConnectionCount];
+            m_clientScanFrequenciesInHz = new int[(int)ConnectionCount];
+            m_clientScanCycleTimesMs = new int[(int)ConnectionCount];
 
             // Only the arrays registered here are kept in ConnectionManagerArrays.
             // ExpectedRecordData, MatrixPressureSensorData and MatrixIMUSensorData are sized here
