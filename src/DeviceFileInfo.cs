@@ -257,8 +257,8 @@ namespace FtdiCommunication
             {
                 _File_path = value;
                 NotifyPropertyChanged("FilePathDevice");
-                // FileName is raised alongside FilePathDevice for bindings that show the name.
-                NotifyPropertyChanged("FileName");
+                // FileNameLocal is raised alongside FilePathDevice for bindings that show the name.
+                NotifyPropertyChanged("FileNameLocal");
             }
         }
 

@@ -64,7 +64,7 @@ namespace FtdiCommunication.MatrixSensor
             var result = new FlashStorageStatus[ConnectionCount];
 
             for (int sensorConnectionIndex = 0; sensorConnectionIndex < ConnectionCount; sensorConnectionIndex++)
-                result[sensorConnectionIndex] = await ComService_CheckSdCard(sensorConnectionIndex);
+                result[sensorConnectionIndex] = await WifiCommunication.GetFlashstorageStatus(CurrentConnectedDeviceSet.PnPDeviceId, ClientAddressFromIndex(sensorConnectionIndex));
 
             return result;
         }
@@ -77,7 +77,7 @@ namespace FtdiCommunication.MatrixSensor
             bool bResult = true;
 
             for (int clientIdx = 0; clientIdx < deviceSet.SensorConnectionCount; clientIdx++)
-                if (await ComService_CheckSdCard(clientIdx) == FlashStorageStatus.NO_SDCARD)
+                if (await WifiCommunication.GetFlashstorageStatus(deviceSet.PnPDeviceId, ClientAddressFromIndex(clientIdx)) == FlashStorageStatus.NO_SDCARD)
                     bResult = false;
 
             return bResult;
@@ -165,33 +165,7 @@ namespace FtdiCommunication.MatrixSensor
 
         public async Task<int> StartRemoteRecord(Guid masterDataId, TimeSpan? tsRecordingTimeInMs = null, string? recordDescription = null)
         {
-            if (IsMasterConnected == false)
-                return -1;
-
-            int iRunningSensorRecordingCounter = 0;
-
-            // store current timestamp
-            DateTime dtCurrentTimeStampUtc = DateTime.UtcNow;
-
-            // store record timestamp 
-            CurrentRecordTimeStampUtc = dtCurrentTimeStampUtc;
-
-            bool bRecordResult;
-            for (int i = 0; i < ConnectionCount; i++)
-            {
-                if (IsCompatibleClientConnected(i))
-                {
-                    bRecordResult = await StartRemoteRecordOnClient(i, dtCurrentTimeStampUtc, masterDataId, tsRecordingTimeInMs, recordDescription);
-
-                    if (bRecordResult)
-                        iRunningSensorRecordingCounter++;
-                }
-            }
-
-            // inform gui
-            FireOnChangedConnectedSensorsAndRecordingState();
-
-            return iRunningSensorRecordingCounter;
+            return await StartExecRecord2FlashStorageTests(masterDataId, tsRecordingTimeInMs, recordDescription);
         }
 
         public async Task<bool> StopRemoteRecord()
@@ -199,24 +173,7 @@ namespace FtdiCommunication.MatrixSensor
             if (CurrentConnectedDeviceSet == null)
                 return false;
 
-            Task<bool> task;
-            var sensorCount = CurrentConnectedDeviceSet.SensorConnectionCount;
-
-            for (int i = 0; i < sensorCount; i++)
-            {
-                task = ComService_RecordStop(i);
-            }
-
-            await Task.Delay(100);
-            for (int i = 0; i < sensorCount; i++)
-            {
-                await ComService_RecordStop(i);
-            }
-
-            // inform gui
-            FireOnChangedConnectedSensorsAndRecordingState();
-
-            return true;
+            return await StopExecRecord2FlashStorageTests();
         }
 
         public string[] CurrentRecordTimestamp
@@ -268,45 +225,13 @@ namespace FtdiCommunication.MatrixSensor
 
         public async Task<bool[]> SetIMUDataRequest(string supportedIMUVersion, IMUDataRequest imuDataRequest)
         {
-            if (HasValidConnectionSetup == false)
-                return default;
-
-            ushort imuDataRequestValue = IMUDataRequestConverter.ConvertFrom(DeviceTypeName, supportedIMUVersion, imuDataRequest);
-
-            if (imuDataRequestValue == ushort.MaxValue)
-            {
-                Logger.LogWarning($"SetIMUDataRequest({supportedIMUVersion}) cancelled because SensorConnectivityIssues!");
-                return default;
-            }
-
-            bool[] bResult = new bool[ConnectionCount];
-
-            // update record config setting in memory
-            WifiCommunication.UpdateRecordConfigInMemory(imuDataRequestValue);
-
-            for (int i = 0; i < ConnectionCount; i++)
-                if (IsCompatibleClientConnected(i))
-                    bResult[i] = await ComService_SetIMUDataMode(i, imuDataRequestValue);
-
-            return bResult;
+            return await SetIMUDataRequestForDeviceSet(supportedIMUVersion, imuDataRequest);
         }
 
 
         public async Task<bool[]> SetScanRate(int newScanFrequencyInHz)
         {
-            if (HasValidConnectionSetup == false)
-                return default;
-
-            bool[] bResult = new bool[ConnectionCount];
-
-            // storr as new default in record settings
-            WifiCommunication.UpdateRecordConfigInMemory((ushort)newScanFrequencyInHz);
-
-            for (int i = 0; i < ConnectionCount; i++)
-                if (IsCompatibleClientConnected(i))
-                    bResult[i] = await ComService_SetScanRate(i, (ushort)newScanFrequencyInHz);
-
-            return bResult;
+            return await SetScanRateForDeviceSet(newScanFrequencyInHz, CurrentConnectedDeviceSet, true);
         }
 
 
@@ -418,35 +343,17 @@ namespace FtdiCommunication.MatrixSensor
             return bResult; 
         }
 
-        private async Task<bool> IsTaraFactorMultipliedOnClient(int clientIdx)
-        {
-            var result = await SendRequest(CBUSClientFunctionErweitert.GET_TARA_FACTORS_CONFIG, null, null, true, clientIdx);
-
-            if (result == null || result.bDataOk == false || result.data == null || result.data.Length != 2)
-            {
-                Logger.LogInformation($"Tara Factor Setting of Client {clientIdx} not valid!");
-                return false;
-            }
-
-            Logger.LogInformation($"Tara Factor Setting of Client {clientIdx} is {result.data[1]}");
-            return result.data[1] == 1 ? true : false;
-        }
-
         public async Task<Dictionary<string, string>?> GetRecordInfo(int clientIdx, string? recordFilePath = null)
         {
-            // Optional for use of host local file path
-            if (strDownloadPath != null && (Directory.Exists(strDownloadPath)) == false)
-            {
-                Logger.LogError("GetRecordInfo(): Download Dir does not exist");
-                return null;
-            }
+            // without a record file path the default record of the client is meant
+            string recordFileOnDevice = recordFilePath ?? "currentrecord.bin";
 
             // get record id
             try
             {
                 Logger.LogInformation(string.Format("Request Info of a record from sensor {0}.", clientIdx + 1));
-                var result = await SendRequest(CBUSClientFunctionErweitert.GET_INFO_RECORD, null, null, true, clientIdx);
-                if (result == null || result.bDataOk == false || result.data == null || result.data.Length != 2)
+                var result = await WifiCommunication.GetRecordInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), recordFileOnDevice);
+                if (result == null || result.Count == 0)
                 {
                     Logger.LogInformation("Info of Record not valid!");
                     return null;
@@ -454,12 +361,12 @@ namespace FtdiCommunication.MatrixSensor
 
                 // start download
                 // init with sensor link
-                Dictionary<string, string> recordInfo = new Dictionary<string, string>();
+                Dictionary<string, string> recordInfo = new Dictionary<string, string>(result);
 
                 // Update RecordStart to current DateTime if not available
-                if (result.data[1] == 0)
+                if (!recordInfo.ContainsKey(BaseConstants.PROP_RECORD_START))
                 {
-                    DateTime dtTimeStampUtc = DateTime.UtcNow.AddMilliseconds(result.data[0]);
+                    DateTime dtTimeStampUtc = DateTime.UtcNow;
                     // We use the force update to be able to handle the case if the host did not update this record info for some reason
                     string strRecordStartTimestamp = dtTimeStampUtc.ToString(BaseConstants.DATE_TIME_FORMAT_UTC);
                     recordInfo.Add(BaseConstants.PROP_RECORD_START, strRecordStartTimestamp);
@@ -468,7 +375,7 @@ namespace FtdiCommunication.MatrixSensor
                 // do download
                 byte[] arrClientRecordDataFile;
 
-                arrClientRecordDataFile = await GetFileContent(true, FileIDRecordData, out long dwNumSectors, default, recordFilePath, true, clientIdx);
+                arrClientRecordDataFile = await DoFileTransfer(clientIdx, recordFileOnDevice);
 
                 if (arrClientRecordDataFile != null)
                 {
@@ -484,7 +391,7 @@ namespace FtdiCommunication.MatrixSensor
                     float[] sensorGainFactors = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).CalibGainFactors;
                     float[] sensorGainOffsets = CurrentConnectedDeviceSet?.GetSensorDataByIndex(clientIdx).CalibGainOffsets;
 
-                    var bResult = await DecodeRecordDataFile(clientIdx, arrClientRecordDataFile, ushort.Parse(recordInfo["MatrixSize"]), true,
+                    var bResult = await DecodeRecordDataFile(clientIdx, arrClientRecordDataFile, (ushort)CurrentConnectedDeviceSet.GetSensorDataByIndex(clientIdx).MatrixSize, true,
                         sensorCalibParameters_C0, sensorCalibParameters_C1, sensorCalibParameters_C2, sensorCalibParameters_C3, sensorCalibParameters_C4,
                         sensorGainFactors, sensorGainOffsets);
 
@@ -637,156 +544,16 @@ namespace FtdiCommunication.MatrixSensor
         /// <returns></returns>
         public override async Task<bool> DownloadRecordData(DeviceFileInfo deviceFileInfo, FinishedDownloadRecordData callBackFinishedDownload, NotifyProgressFileTransferData? callbackDownloadProgessInfo = null)
         {
-            // Optional for use of host local file path
-            if (strDownloadPath != null && (Directory.Exists(strDownloadPath)) == false)
-            {
-                Logger.LogError("DownloadRecordData(): Download Dir does not exist");
-                return false;
-            }
-
-            int nSensorConnectionIndex = deviceFileInfo.FirstFoundOnClientIndex;
-            p_FinishedDownloadRecordData = callBackFinishedDownload;
-            p_ProgressFileTransferData = callbackDownloadProgessInfo;
-            p_nDownloadConnectionIndex = nSensorConnectionIndex;
-
-            Logger.LogDebug($"DownloadRecordData(ClientIdx={nSensorConnectionIndex},RecordFileName={deviceFileInfo.FilePathDevice})");
-
-            try
-            {
-                // cleanup on each new attempt
-                CleanTempFolderForRecordFiles();
-
-                // create clean temp folder for new transfer
-                // may be problematic when started in parallel
-                string pathToRecordFileToImportTempDir = GetTempFolderForRecordFiles(nSensorConnectionIndex);
-                if (String.IsNullOrEmpty(pathToRecordFileToImportTempDir))
-                {
-                    Logger.LogDebug("DownloadRecordData(): creating new temp download folder failed");
-                    FinishDownloadRecordData(nSensorConnectionIndex, false);
-                    return false;
-                }
-
-                byte[] recordFileData = await DownloadRecordFileData(nSensorConnectionIndex, deviceFileInfo.FilePathDevice, NotifyForProgressRecordTransferData);
-                if (recordFileData == null)
-                {
-                    FinishDownloadRecordData(nSensorConnectionIndex, false);
-                    return false;
-                }
-
-                string strTmpFilePath = Path.Combine(pathToRecordFileToImportTempDir, $"Client_{nSensorConnectionIndex}_{deviceFileInfo.FilePathDevice}");
-                NewDownloadedTmpRecordFilePath[nSensorConnectionIndex] = strTmpFilePath;
-
-                // notify download end with success
-                FinishDownloadRecordData(nSensorConnectionIndex, true);
-
-                Logger.LogDebug($"DownloadRecordData for clientIdx={nSensorConnectionIndex} finished. File is avaible at {strTmpFilePath}");
-            }
-            catch (Exception ex)
-            {
-                Logger.LogException($"DownloadRecordData(ClientIdx={nSensorConnectionIndex},RecordFileName={deviceFileInfo.FilePathDevice}) favored an Exception!", ex);
-                return false;
-            }
-
-            return true;
+            return await HandleRecordDataReading(callBackFinishedDownload, callbackDownloadProgessInfo, deviceFileInfo);
         }
 
         private async Task<bool> DecodeRecordDataFile(int clientIdx, byte[] arrClientRecordDataFile, ushort recordMatrixSize, bool needDecodingRawValues,
                                                     float[] sensorCalibParameters_C0, float[] sensorCalibParameters_C1, float[] sensorCalibParameters_C2, float[] sensorCalibParameters_C3, float[] sensorCalibParameters_C4,
                                                     float[] gainFactors, float[] gainOffsets)
         {
-            if (arrClientRecordDataFile == null || recordMatrixSize <= 0)
-                return false;
-
-            if (needDecodingRawValues)
-            {
-                var uncompressedRecordData = arrClientRecordDataFile;
-
-                // reset all old arrays
-                NewDownloadedRecordData[clientIdx] = new SortedDictionary<DateTime, float[]>();
-                NewDownloadedRecordIMUData[clientIdx] = new SortedDictionary<DateTime, MatrixIMUData>();
-
-                int recordFileOffset = 0;
-                int nSensorRawCnt0;
-
-                var recordDataLength = BitConverter.ToInt32(uncompressedRecordData, recordFileOffset);
-                if (recordDataLength > 0)
-                {
-                    recordFileOffset += sizeof(Int32);
-
-                    // Client data block holds user data
-                    while (recordFileOffset < recordDataLength)
-                    {
-                        // 1) copy record time box 
-                        var recordTimeBox = new byte[24]; // 24 bytes for DateTime
-
-                        // notice system endianness!
-                        if (BitConverter.IsLittleEndian)
-                        {
-                            for (int i = 0; i < 24; i++)
-                            {
-                                recordTimeBox[i] = uncompressedRecordData[recordFileOffset];
-                                recordFileOffset++;
-                            }
-                        }
-                        else
-                        {
-                            for (int i = 23; i >= 0; i--)
-                            {
-                                recordTimeBox[i] = uncompressedRecordData[recordFileOffset];
-                                recordFileOffset++;
-                            }
-                        }
-
-                        DateTime dtCreatedUtc = DateTime.FromBinary(BitConverter.ToInt64(recordTimeBox, 0));
-
-
-                        // 2) copy record raw matrix data
-                        var recordRawData = new ushort[recordMatrixSize * recordMatrixSize];
-
-                        // copy matrix raw value block from sensor from data stream
-                        for (nSensorRawCnt0 = 0; nSensorRawCnt0 < recordMatrixSize * recordMatrixSize; nSensorRawCnt0++)
-                        {
-                            // still within data?
-                            if (recordDataLength <= recordFileOffset)
-                                break;
-
-                            // import sensor raw data value
-                            recordRawData[nSensorRawCnt0] = BitConverter.ToUInt16(uncompressedRecordData, recordFileOffset);
-                            recordFileOffset += sizeof(ushort);
-                        }
-
-                        float[] recordRealMatrixData = new float[recordMatrixSize * recordMatrixSize];
-
-                        // do not decode sensor values with general parameters on host! we use instead the raw values with sensor specific calibration
-                        MatrixHelper.ConvertSensorDataToMatrixData(DeviceTypeName, DeviceVersion, recordRawData, sensorCalibParameters_C0, sensorCalibParameters_C1, sensorCalibParameters_C2, sensorCalibParameters_C3, sensorCalibParameters_C4, gainFactors, gainOffsets, ref recordRealMatrixData, false);
-
-                        // store the result for the client 
-                        NewDownloadedRecordData[clientIdx].Add(dtCreatedUtc, recordRealMatrixData);
-
-
-                        // 3) copy imu data block if available
-                        int recordImuDataLen = 0;
-                        var recordImuData = new byte[45];
-                        Array.Copy(uncompressedRecordData, recordFileOffset, recordImuData, 0, sizeof(int) * 3);
-                        recordFileOffset += sizeof(int) * 3;
-
-                        MatrixIMUData matrixImuData = MatrixIMUData.ConvertFromBytes(recordImuData, out recordImuDataLen);
-
-                        if (recordImuDataLen > 0)
-                        {
-                            Array.Copy(uncompressedRecordData, recordFileOffset, recordImuData, 24, recordImuDataLen - 24);
-                            recordFileOffset += recordImuDataLen - 24;
-
-                            matrixImuData = MatrixIMUData.ConvertFromBytes(recordImuData, out int dummyVariable);
-
-                            // store the result for the client 
-                            NewDownloadedRecordIMUData[clientIdx].Add(dtCreatedUtc, matrixImuData!);
-                        }
-                    }
-                }
-            }
-
-            return true;
+            return await HandleRecordDataReading(clientIdx, recordMatrixSize, needDecodingRawValues,
+                sensorCalibParameters_C0, sensorCalibParameters_C1, sensorCalibParameters_C2, sensorCalibParameters_C3, sensorCalibParameters_C4,
+                gainFactors, gainOffsets, arrClientRecordDataFile);
         }
 
         private async Task<byte[]> DownloadRecordFileData(int clientIdx, string strRecordFileName, NotifyProgressFileTransferData? progressEventHandler = null)
@@ -795,26 +562,9 @@ namespace FtdiCommunication.MatrixSensor
 
             byte[]? byteData = null;
 
-            ushort fileId;
-            try
-            {
+            Logger.LogInformation(string.Format("Download from file {0} of SD cards of Sensor{1}.", strRecordFileName, clientIdx + 1));
 
-                Logger.LogInformation(string.Format("Download from file {0} of SD cards of Sensor{1}.", strRecordFileName, clientIdx + 1));
-
-                // add data file to device file list first
-                fileId = await ComService_DataFileAdd(strRecordFileName, clientIdx);
-
-            }
-            catch (InvalidRecordFileAccessException)
-            {
-                throw;
-            }
-
-            // sanity check of id: cast for range error detection
-            if (fileId >= ushort.MaxValue || fileId < 0)
-                return null;
-
-            byteData = await GetFileContent(true, fileId, out long fileSizeInBytes, progressEventHandler, default, false, clientIdx);
+            byteData = await DoFileTransfer(clientIdx, strRecordFileName, null, progressEventHandler, true);
 
             // file error 
             if (null == byteData)
@@ -842,9 +592,6 @@ namespace FtdiCommunication.MatrixSensor
                 }
             }
 
-            // delte file from SD card after read (after copying is finished because of CompareFile())
-            await ComService_DataFileDelete(fileId, clientIdx);
-
             return byteData;
         }
 
@@ -852,28 +599,7 @@ namespace FtdiCommunication.MatrixSensor
         {
             Logger.LogInformation($"DownloadRecordDataSdCard: RecordFileName = {strRecordFileName}, SensorConnectIndex = {clientIdx}");
 
-            ushort fileId;
-            try
-            {
-                // add data file to device file list first
-                fileId = await ComService_DataFileAdd(strRecordFileName);
-
-            }
-            catch (InvalidRecordFileAccessException)
-            {
-                throw;
-            }
-
-            // sanity check of id: cast for range error detection
-            if (fileId >= ushort.MaxValue || fileId < 0)
-                return false;
-
-            var success = await GetFileContent(false, fileId, out long numSectors, progressEventHandler, strTmpFilePathName) != null;
-
-            // delte file from SD card after read (after copying is finished because of CompareFile())
-            await ComService_DataFileDelete(fileId);
-
-            return success;
+            return await DoPackageAssemblyFileTransfer(clientIdx, strRecordFileName, strTmpFilePathName, progressEventHandler);
         }
         #endregion
 

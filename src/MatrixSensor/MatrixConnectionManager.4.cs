@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using TT_FTD2XX_NET;
-using Helpers;
 using VisuPress.Logging;
 
 using FtdiCommunication.MatrixSensor.Pressure;
@@ -25,87 +23,59 @@ namespace FtdiCommunication.MatrixSensor
 
         #region ####################### support of dynamic request of type 'Static Client Device Configuration' ##########################
         /// <summary>
-        /// Returns an empty array, never null, when the client is not found or the query fails, so
-        /// callers can test Length without a null check. It throws only when no sensor
-        /// DynamicCommandHandler is set.
+        /// Returns an empty array, never null, when the query fails, so
+        /// callers can test Length without a null check. It throws only when no
+        /// communication is set.
         /// </summary>
         public async Task<byte[]> GetSensorDeviceProperty(string pnpDeviceId, ushort devAddr, ushort propId)
         {
             byte[] ret = new byte[0];
 
-            if( CurrentConnection.SensorConnections.DynamicCommandHandler == null )
+            if( WifiCommunication == null )
             {
-                throw new Exception(string.Format("GetSensorDeviceProperty(pnpDeviceId={0}, devAddr={1}, propId={2}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId, devAddr, propId));
+                throw new Exception(string.Format("GetSensorDeviceProperty(pnpDeviceId={0}, devAddr={1}, propId={2}): no communication defined!", pnpDeviceId, devAddr, propId));
             }
 
-            DynamicPropertyRequest req = new DynamicPropertyRequest();
-            req.devAddr = devAddr;
-            req.propId = propId;
-
-            // A negative index means no client matches pnpDeviceId. This is logged as a warning
-            // and the empty result is returned without throwing.
-            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
-            if( nConnectionIndex < 0 )
+            // A failed query (null) is logged as a warning and the empty result is returned
+            // without throwing.
+            byte[] binProperty = await WifiCommunication.GetSensorProperty(pnpDeviceId, devAddr, propId);
+            if( binProperty != null )
             {
-                Logger.LogWarning(string.Format("GetSensorDeviceProperty(pnpDeviceId={0}, devAddr={1}, propId={2}): GetFirstClientWith return invalid index {3}!", pnpDeviceId, devAddr, propId, nConnectionIndex));
+                ret = binProperty;
             }
             else
             {
-                // The handler fills req.response in place, so the result code is read from the
-                // same request object after the await.
-                await CurrentConnection.SensorConnections.DynamicCommandHandler(nConnectionIndex, req);
-                if( req.response.ResultCode == DynamicPropertyResponse.Result.SUCCESS)
-                {
-                    ret = req.response.Data;
-                }
-                else
-                {
-                    string sError = string.Format("GetSensorDeviceProperty(pnpDeviceId={0}, devAddr={1}, propId={2}): dynamic property query for client connection {3:D} failed with {4}!", pnpDeviceId, devAddr, propId, nConnectionIndex, req.response.ResultCode);
-                    Console.WriteLine(sError);
-                    Logger.LogWarning(sError);
-                }
+                string sError = string.Format("GetSensorDeviceProperty(pnpDeviceId={0}, devAddr={1}, propId={2}): sensor property query failed!", pnpDeviceId, devAddr, propId);
+                Console.WriteLine(sError);
+                Logger.LogWarning(sError);
             }
             return ret;
         }
         /// <summary>
-        /// Returns only the properties that came back with a valid size. An empty dictionary means
+        /// Returns the properties that could be read. An empty dictionary means
         /// no property could be read, not that the device has none.
         /// </summary>
         public async Task<Dictionary<ushort, byte[]>> GetSensorDeviceProperties(string pnpDeviceId, ushort devAddr)
         {
-            Dictionary<ushort, byte[]> ret = new Dictionary<ushort, byte[]>();
-
-            // A property is kept only when its payload has the expected width: PROP_VERSION must
-            // be 2 bytes (ushort) and PROP_APPSTART 4 bytes (uint). A failed query returns an
-            // empty array, so it fails this check and the key is left out instead of being added
-            // with no data.
-            if ( await GetSensorDeviceProperty(pnpDeviceId, devAddr, (ushort)PROP_VERSION) is var binPropVersion && (binPropVersion.Length == sizeof(ushort)) )
-            {
-                ret.Add(PROP_VERSION, binPropVersion);
-            }
-            if ( await GetSensorDeviceProperty(pnpDeviceId, devAddr, (ushort)PROP_APPSTART) is var binPropAppStart && (binPropAppStart.Length == sizeof(uint)) )
-            {
-                ret.Add(PROP_APPSTART, binPropAppStart);
-            }
-            return ret;
+            return await WifiCommunication.GetSensorProperties(pnpDeviceId, devAddr, false);
         }
         #endregion ################# support of dynamic request of type 'Static Client Device Configuration' ##########################
 
 
         #region ############### support of IMU support #################
         /// <summary>
-        /// Passes straight through to CurrentConnectedDeviceSet, so it must not be used while that
-        /// is null.
+        /// Passes straight through to the request that streaming and recording use
+        /// (WifiCommunication), so it must not be used while that is null.
         /// </summary>
         public IMU.IMUDataRequest IMUDataRequestForStreaming
         {
             get
             {
-                return CurrentConnectedDeviceSet.IMUDataRequestForStreaming;
+                return WifiCommunication.IMUDataRequestForStreaming;
             }
             protected set
             {
-                CurrentConnectedDeviceSet.IMUDataRequestForStreaming = value;
+                WifiCommunication.IMUDataRequestForStreaming = value;
             }
         }
         #endregion  ############### support of IMU support #################
@@ -114,67 +84,52 @@ namespace FtdiCommunication.MatrixSensor
         /// <summary>
         /// Returns the device set config for specified client (decoding no need in client, but read by client itself)
         /// </summary>
-        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read</param>
         /// <param name="deviceSetCfgId">identifier of wanted device set config. If not specified read the used device set config</param>
         /// <returns>Device set as DeviceSetConfigCore</returns>
         public async Task<DeviceSetConfigCore> GetClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
         {
-            // Stays null when the client is not found, the command fails, or the returned id does
+            // Stays null when the command fails, or the returned id does
             // not match. Callers must treat null as "not read".
             DeviceSetConfigCore ret = null;
-            // return if no client support dynamic commands
-            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            // return if no communication is set
+            if (WifiCommunication == null)
             {
-                throw new Exception(string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId, deviceSetCfgId));
+                throw new Exception(string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no communication defined!", pnpDeviceId, deviceSetCfgId));
             }
 
-            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
-            if (string.IsNullOrEmpty(deviceSetCfgId))
-                req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.CUR_CFG;
-            else
-            {
-                // With a given id the request asks for all configs plus that id. The reply is then
-                // checked against the requested id below, because the client may answer with a
-                // different set.
-                req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.ALL_CFG;           // its was decided to read all configs!
-                req.deviceSetCfgId = deviceSetCfgId;
-            }
+            // Without an id the active (used) config is read. With a given id the reply is
+            // checked against the requested id below, because the client may answer with a
+            // different set.
+            string deviceSetCfgIdToRead = string.IsNullOrEmpty(deviceSetCfgId) ? await WifiCommunication.GetActiveClientSetCfg(pnpDeviceId) : deviceSetCfgId;
 
-            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
-            if (nConnectionIndex < 0)
+            DeviceSetConfigCore deviceSetCfg = await WifiCommunication.GetClientSetCfg(pnpDeviceId, deviceSetCfgIdToRead);
+            if (deviceSetCfg != null)
             {
-                Logger.LogWarning(string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): GetFirstClientWith return invalid index {2}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex));
-            }
-            else
-            {
-                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
-                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
+                // allocate target device set
+                TMatrixDeviceSetInfo deviceSet = new TMatrixDeviceSetInfo();
+                // The config read is taken over into TMatrixDeviceSetInfo, which is why the type
+                // needs new(). A parse failure is not caught here and reaches the caller.
+                deviceSet.SetDeviceSetFromJson(deviceSetCfg.GetDeviceSetAsJson());
+                if (string.IsNullOrEmpty(deviceSetCfgId))
                 {
-                    // allocate target device set
-                    TMatrixDeviceSetInfo deviceSet = new TMatrixDeviceSetInfo();
-                    // The JSON is parsed into TMatrixDeviceSetInfo, which is why the type needs
-                    // new(). A parse failure is not caught here and reaches the caller.
-                    deviceSet.SetDeviceSetFromJson(req.response.Data);
-                    if (string.IsNullOrEmpty(deviceSetCfgId))
-                    {
-                        ret = deviceSet;
-                    }
-                    else if (deviceSet.DeviceSetCfgId.ToLowerInvariant() == deviceSetCfgId.ToLowerInvariant())
-                    {   // hit and transfer to return value
-                        ret = deviceSet;
-                    }
-                    else
-                    {   // no hit 
-                        Logger.LogError(string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): returned deviceSetCfgId '{2}' not matched with request", pnpDeviceId, deviceSetCfgId, deviceSet.DeviceSetCfgId));
-                        return null;
-                    }
+                    ret = deviceSet;
+                }
+                else if (deviceSet.DeviceSetCfgId.ToLowerInvariant() == deviceSetCfgId.ToLowerInvariant())
+                {   // hit and transfer to return value
+                    ret = deviceSet;
                 }
                 else
-                {
-                    string sError = string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): dynamic commnad for client connection {2:D} failed with {3}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex, req.response.ResultCode);
-                    Console.WriteLine(sError);
-                    Logger.LogWarning(sError);
+                {   // no hit 
+                    Logger.LogError(string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): returned deviceSetCfgId '{2}' not matched with request", pnpDeviceId, deviceSetCfgId, deviceSet.DeviceSetCfgId));
+                    return null;
                 }
+            }
+            else
+            {
+                string sError = string.Format("GetClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): reading client set config '{2}' failed!", pnpDeviceId, deviceSetCfgId, deviceSetCfgIdToRead);
+                Console.WriteLine(sError);
+                Logger.LogWarning(sError);
             }
             return ret;
         }
@@ -182,45 +137,29 @@ namespace FtdiCommunication.MatrixSensor
         /// <summary>
         /// Saves a client set config (decodes device and stores in client)
         /// </summary>
-        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read</param>
         /// <param name="devSetCfgToSave">device set config to store in client</param>
         /// <returns></returns>
         public async Task<bool> SaveClientSetCfg(string pnpDeviceId, DeviceSetConfigCore devSetCfgToSave)
         {
-            // Returns false both when the client is not found and when the client rejects the
+            // Returns false both when the client is not reached and when the client rejects the
             // save. The two cases can only be told apart from the log.
             var ret = false;
-            // return if no client support dynamic commands
-            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            // return if no communication is set
+            if (WifiCommunication == null)
             {
-                throw new Exception(string.Format("SaveClientSetCfg(pnpDeviceId={0}, ...): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId));
+                throw new Exception(string.Format("SaveClientSetCfg(pnpDeviceId={0}, ...): no communication defined!", pnpDeviceId));
             }
 
-            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
-            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.ALL_CFG;
-            // devSetCfgToSave must not be null. Its id and JSON are read before any client lookup,
-            // so a null argument throws even when no client exists.
-            req.deviceSetCfgId = devSetCfgToSave.DeviceSetCfgId;
-            req.data = devSetCfgToSave.GetDeviceSetAsJson();
-
-            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
-            if (nConnectionIndex < 0)
+            if (await WifiCommunication.SaveClientSetCfg(pnpDeviceId, devSetCfgToSave))
             {
-                Logger.LogWarning(string.Format("SaveClientSetCfg(pnpDeviceId={0}, ...): GetFirstClientWith return invalid index {1}!", pnpDeviceId, nConnectionIndex));
+                ret = true;
             }
             else
             {
-                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
-                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
-                {
-                    ret = true;
-                }
-                else
-                {
-                    string sError = string.Format("SaveClientSetCfg(pnpDeviceId={0}, ...): dynamic commnad for client connection {1:D} failed with {2}!", pnpDeviceId, nConnectionIndex, req.response.ResultCode);
-                    Console.WriteLine(sError);
-                    Logger.LogWarning(sError);
-                }
+                string sError = string.Format("SaveClientSetCfg(pnpDeviceId={0}, ...): saving client set config failed!", pnpDeviceId);
+                Console.WriteLine(sError);
+                Logger.LogWarning(sError);
             }
             return ret;
         }
@@ -228,41 +167,28 @@ namespace FtdiCommunication.MatrixSensor
         /// <summary>
         /// Activates the desired device set config in client
         /// </summary>
-        /// <param name="pnpDeviceId">pnp device id of client to activate specified device set config (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="pnpDeviceId">pnp device id of client to activate specified device set config</param>
         /// <param name="deviceSetCfgId">device set config id to activate</param>
         public async Task<bool> ActivateClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
         {
-            // Returns false both when the client is not found and when the client rejects the
+            // Returns false both when the client is not reached and when the client rejects the
             // activation.
             var ret = false;
-            // return if no client support dynamic commands
-            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            // return if no communication is set
+            if (WifiCommunication == null)
             {
-                throw new Exception(string.Format("ActivateClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId, deviceSetCfgId));
+                throw new Exception(string.Format("ActivateClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no communication defined!", pnpDeviceId, deviceSetCfgId));
             }
 
-            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
-            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.ACTIVATE_CFG;
-            req.deviceSetCfgId = deviceSetCfgId;
-
-            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
-            if (nConnectionIndex < 0)
+            if (await WifiCommunication.ActivateClientSetCfg(pnpDeviceId, deviceSetCfgId))
             {
-                Logger.LogWarning(string.Format("ActivateClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): GetFirstClientWith return invalid index {2}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex));
+                ret = true;
             }
             else
             {
-                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
-                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
-                {
-                    ret = true;
-                }
-                else
-                {
-                    string sError = string.Format("ActivateClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): dynamic commnad for client connection {2:D} failed with {3}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex, req.response.ResultCode);
-                    Console.WriteLine(sError);
-                    Logger.LogWarning(sError);
-                }
+                string sError = string.Format("ActivateClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): activating client set config failed!", pnpDeviceId, deviceSetCfgId);
+                Console.WriteLine(sError);
+                Logger.LogWarning(sError);
             }
             return ret;
         }
@@ -274,37 +200,22 @@ namespace FtdiCommunication.MatrixSensor
         /// <returns></returns>
         public async Task<List<string>> GetListOfClientSetCfgs(string pnpDeviceId)
         {
-            // Returns null, not an empty list, when the client is not found or the command fails.
+            // Returns null, not an empty list, when the client is not reached or the command fails.
             // An empty list means the client reported no configs.
             List<string> lstDevSetCfgIds = null;
 
-            // return if no client support dynamic commands
-            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            // return if no communication is set
+            if (WifiCommunication == null)
             {
-                throw new Exception(string.Format("GetListOfClientSetCfgs(pnpDeviceId={0}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId));
+                throw new Exception(string.Format("GetListOfClientSetCfgs(pnpDeviceId={0}): no communication defined!", pnpDeviceId));
             }
 
-            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
-            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.LIST_CFG;
-
-            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
-            if (nConnectionIndex < 0)
+            lstDevSetCfgIds = await WifiCommunication.GetListOfClientSetCfgs(pnpDeviceId);
+            if (lstDevSetCfgIds == null)
             {
-                Logger.LogWarning(string.Format("GetListOfClientSetCfgs(pnpDeviceId={0}): GetFirstClientWith return invalid index {1}!", pnpDeviceId, nConnectionIndex));
-            }
-            else
-            {
-                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
-                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
-                {
-                    lstDevSetCfgIds = req.response.ListOfDevSetCfgIds;
-                }
-                else
-                {
-                    string sError = string.Format("GetListOfClientSetCfgs(pnpDeviceId={0}): dynamic commnad for client connection {1:D} failed with {2}!", pnpDeviceId, nConnectionIndex, req.response.ResultCode);
-                    Console.WriteLine(sError);
-                    Logger.LogWarning(sError);
-                }
+                string sError = string.Format("GetListOfClientSetCfgs(pnpDeviceId={0}): reading the list of client set configs failed!", pnpDeviceId);
+                Console.WriteLine(sError);
+                Logger.LogWarning(sError);
             }
             return lstDevSetCfgIds;
         }
@@ -312,41 +223,28 @@ namespace FtdiCommunication.MatrixSensor
         /// <summary>
         /// Delete a device set cfg in client
         /// </summary>
-        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read</param>
         /// <param name="deviceSetCfgId">device set config id to delete in client</param>
         /// <returns></returns>
         public async Task<bool> DeleteClientSetCfg(string pnpDeviceId, string deviceSetCfgId)
         {
             bool ret = false;
 
-            // return if no client support dynamic commands
-            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            // return if no communication is set
+            if (WifiCommunication == null)
             {
-                throw new Exception(string.Format("DeleteClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId, deviceSetCfgId));
+                throw new Exception(string.Format("DeleteClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): no communication defined!", pnpDeviceId, deviceSetCfgId));
             }
 
-            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
-            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.DEL_CFG;
-            req.deviceSetCfgId = deviceSetCfgId;
-
-            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
-            if (nConnectionIndex < 0)
+            if (await WifiCommunication.DeleteClientSetCfg(pnpDeviceId, deviceSetCfgId))
             {
-                Logger.LogWarning(string.Format("DeleteClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): GetFirstClientWith return invalid index {2}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex));
+                ret = true;
             }
             else
             {
-                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
-                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
-                {
-                    ret = true;
-                }
-                else
-                {
-                    string sError = string.Format("DeleteClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): dynamic commnad for client connection {2:D} failed with {3}!", pnpDeviceId, deviceSetCfgId, nConnectionIndex, req.response.ResultCode);
-                    Console.WriteLine(sError);
-                    Logger.LogWarning(sError);
-                }
+                string sError = string.Format("DeleteClientSetCfg(pnpDeviceId={0}, deviceSetCfgId={1}): deleting client set config failed!", pnpDeviceId, deviceSetCfgId);
+                Console.WriteLine(sError);
+                Logger.LogWarning(sError);
             }
             return ret;
         }
@@ -359,38 +257,25 @@ namespace FtdiCommunication.MatrixSensor
         /// <returns></returns>
         public async Task<bool> DeleteClientSetCfgs(string pnpDeviceId, List<string> lstDeviceSetCfgIds)
         {
-            // The whole list goes in one DEL_CFGS request, so the result is all-or-nothing from
+            // The whole list goes in one request, so the result is all-or-nothing from
             // this side. There is no per-id success report.
             bool ret = false;
 
-            // return if no client support dynamic commands
-            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            // return if no communication is set
+            if (WifiCommunication == null)
             {
-                throw new Exception(string.Format("DeleteClientSetCfgs(pnpDeviceId={0}, ...): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId));
+                throw new Exception(string.Format("DeleteClientSetCfgs(pnpDeviceId={0}, ...): no communication defined!", pnpDeviceId));
             }
 
-            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
-            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.DEL_CFGS;
-            req.listOfDevSetCfgIds = lstDeviceSetCfgIds;
-
-            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
-            if (nConnectionIndex < 0)
+            if (await WifiCommunication.DeleteClientSetCfgs(pnpDeviceId, lstDeviceSetCfgIds))
             {
-                Logger.LogWarning(string.Format("DeleteClientSetCfg(pnpDeviceId={0}, ...): GetFirstClientWith return invalid index {1}!", pnpDeviceId, nConnectionIndex));
+                ret = true;
             }
             else
             {
-                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
-                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
-                {
-                    ret = true;
-                }
-                else
-                {
-                    string sError = string.Format("DeleteClientSetCfg(pnpDeviceId={0}, ...): dynamic commnad for client connection {1:D} failed with {2}!", pnpDeviceId, nConnectionIndex, req.response.ResultCode);
-                    Console.WriteLine(sError);
-                    Logger.LogWarning(sError);
-                }
+                string sError = string.Format("DeleteClientSetCfgs(pnpDeviceId={0}, ...): deleting client set configs failed!", pnpDeviceId);
+                Console.WriteLine(sError);
+                Logger.LogWarning(sError);
             }
             return ret;
         }
@@ -398,40 +283,26 @@ namespace FtdiCommunication.MatrixSensor
         /// <summary>
         /// returns the active device set config id of client
         /// </summary>
-        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read (if pnpDeviceId=null -> first given client is taken)</param>
+        /// <param name="pnpDeviceId">pnp device id of client with specified device set config to read</param>
         /// <returns>The active client set config id</returns>
         public async Task<string> GetActiveClientSetCfg(string pnpDeviceId)
         {
-            // Returns null when the client is not found or the command fails.
+            // Returns null when the client is not reached or the command fails, "" when no
+            // config is active.
             string ret = null;
 
-            // return if no client support dynamic commands
-            if (CurrentConnection.ClientConnections.DynamicCommandHandler == null)
+            // return if no communication is set
+            if (WifiCommunication == null)
             {
-                throw new Exception(string.Format("GetActiveClientSetCfg(pnpDeviceId={0}): no DynamicDeviceConfigurationHandler defined!", pnpDeviceId));
+                throw new Exception(string.Format("GetActiveClientSetCfg(pnpDeviceId={0}): no communication defined!", pnpDeviceId));
             }
 
-            DynamicStaticClientConfigRequest req = new DynamicStaticClientConfigRequest();
-            req.scope = Protocol.Dynamic.StaticClientConfigRequest.Scope.ACT_CFG;
-
-            int nConnectionIndex = GetFirstClientWith(pnpDeviceId);
-            if (nConnectionIndex < 0)
+            ret = await WifiCommunication.GetActiveClientSetCfg(pnpDeviceId);
+            if (ret == null)
             {
-                Logger.LogWarning(string.Format("GetActiveClientSetCfg(pnpDeviceId={0}): GetFirstClientWith return invalid index {1}!", pnpDeviceId, nConnectionIndex));
-            }
-            else
-            {
-                await CurrentConnection.ClientConnections.DynamicCommandHandler(nConnectionIndex, req);
-                if (req.response.ResultCode == DynamicStaticClientConfigResponse.Result.SUCCESS)
-                {
-                    ret = req.response.ActiveDevSetCfgId;
-                }
-                else
-                {
-                    string sError = string.Format("GetActiveClientSetCfg(pnpDeviceId={0}): dynamic commnad for client connection {1:D} failed with {2}!", pnpDeviceId, nConnectionIndex, req.response.ResultCode);
-                    Console.WriteLine(sError);
-                    Logger.LogWarning(sError);
-                }
+                string sError = string.Format("GetActiveClientSetCfg(pnpDeviceId={0}): reading the active client set config failed!", pnpDeviceId);
+                Console.WriteLine(sError);
+                Logger.LogWarning(sError);
             }
             return ret;
         }
@@ -532,11 +403,11 @@ namespace FtdiCommunication.MatrixSensor
         /// <returns>Active session or null</returns>
         public async Task<SessionInfoCommunicationContainer> GetActiveSession()
         {
-            // Awaiting GetSessionCommunicationContainer returns a communication view of the
-            // session rather than the SessionInfo itself.
+            // Returns a communication view (id, label, colour) of the session rather than the
+            // SessionInfo itself.
             if (CurrentActiveSessionIndex >= 0 && CurrentActiveSessionIndex < SessionContainer.Count)
             {   // returns holding the COM LANs
-                return await GetSessionCommunicationContainer(CurrentActiveSessionIndex);
+                return new SessionInfoCommunicationContainer(SessionContainer[CurrentActiveSessionIndex].SessionId, SessionContainer[CurrentActiveSessionIndex].SessionLabel, SessionContainer[CurrentActiveSessionIndex].SessionColor);
             }
             return null;
         }

@@ -710,7 +710,7 @@ namespace FtdiCommunication.MatrixSensor
                     for (int clientIdx = 0; clientIdx < ConnectionCount; clientIdx++)
                     {
                         // Slots without a compatible client and sensor are skipped. If every slot
-                        // is skipped, bRes keeps the true value from ClearForDataCommunication and
+                        // is skipped, bRes keeps the true value from PauseListeningData and
                         // the pause is reported as successful.
                         if (IsCompatibleClientAndSensorConnected(clientIdx))
                         {
@@ -750,6 +750,12 @@ namespace FtdiCommunication.MatrixSensor
             {
                 await NotifyConnectionInfo(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "We got an exception while trying to send pause data to client! Reason: " + exp).ConfigureAwait(false);
                 return false;
+            }
+            finally
+            {
+                // StartSensorDataReading runs on every path, including after a failed
+                // PauseListeningData or an exception.
+                StartSensorDataReading();
             }
         }
 
@@ -798,10 +804,16 @@ namespace FtdiCommunication.MatrixSensor
                 await NotifyConnectionInfo(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "We got an exception while trying to send pause data to client! Reason: " + exp).ConfigureAwait(false);
                 return false;
             }
+            finally
+            {
+                StartSensorDataReading();
+            }
         }
 
         public override async Task<bool> StopStreamingBeforeCommunicate(FTDI_USBDeviceInfo device)
         {
+            // StopListeningData is used as the gate here, yet the finally block still calls
+            // StartSensorDataReading.
             bool bRes = StopListeningData();
 
             string szBaseMessage = SensorCommunicationConstants.TRY_TO_GET_PRESSURE_DATA_STREAMING_STOPPED_MESSAGE;
@@ -841,6 +853,10 @@ namespace FtdiCommunication.MatrixSensor
             {
                 await NotifyConnectionInfo(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "We got an exception while trying to send stop data streming to clients! Reason: " + exp).ConfigureAwait(false);
                 return false;
+            }
+            finally
+            {
+                StartSensorDataReading();
             }
         }
 
@@ -887,6 +903,10 @@ namespace FtdiCommunication.MatrixSensor
             {
                 await NotifyConnectionInfo(SensorCommunicationConstants.CONNECTION_INFO_AND_ERROR_PREFIX + "We got an exception while trying to send stop recording to clients! Reason: " + exp).ConfigureAwait(false);
                 return false;
+            }
+            finally
+            {
+                StartSensorDataReading();
             }
         }
 

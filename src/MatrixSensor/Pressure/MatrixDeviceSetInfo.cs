@@ -21,7 +21,7 @@ namespace FtdiCommunication.MatrixSensor.Pressure
     [DataContract(Name = "MatrixDeviceSetInfo")]
     [KnownType(typeof(MatrixSensorData))]
     [KnownType(typeof(MatrixSensorDeviceParametersBase))]
-    public abstract class MatrixDeviceSetInfo : INotifyPropertyChanged, ICloneable, IGenericMatrixDeviceSetInfo
+    public abstract class MatrixDeviceSetInfo : DeviceSetConfigCore, INotifyPropertyChanged, ICloneable, IGenericMatrixDeviceSetInfo
     {
         #region Structures
         #region Class MatrixSensorData
