@@ -43,6 +43,9 @@ namespace FtdiCommunication
 
 		public async Task<ushort[]> SubscribeEvents(string pnpDeviceId, ushort devAddr, ushort[] arrEventsToSubscribe)
 		{
+			// Subscribed events arrive through the listener for asynchronous events: start it if it is not running yet.
+			if (!ConnectionManager.UsingAsyncDefaultCommunication)
+				ConnectionManager.StartAsyncCommunication();
 			return await SubscribeEvent(pnpDeviceId, devAddr, arrEventsToSubscribe);
 		}
 

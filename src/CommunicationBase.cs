@@ -438,22 +438,22 @@ namespace FtdiCommunication
         }
 
         /// <summary>
-        /// Checks client compatibility, retrying up to 10 times at 10 ms intervals. The result is
-        /// always stored in slot 0 and the display name always comes from index 0, whatever
-        /// clientAdress maps to.
+        /// Checks client compatibility, retrying up to 10 times at 10 ms intervals. The result and
+        /// the display name belong to the slot clientAdress maps to.
         /// </summary>
         public virtual async Task<bool> TryConnectCompatibleClient(string pnpDeviceId, ushort clientAdress, CancellationToken cancelToken)
         {
-            string strClientDisplayName = ClientKeyFromIndex(0);
+            int nClientIndex = ClientIndexFromAddress(clientAdress);
+            string strClientDisplayName = ClientKeyFromIndex(nClientIndex);
             bool bResult = false;
             ShowDescription(string.Format(GetResourceString("str_waitingforclientconn"), strClientDisplayName));
             await Task.Run(async () =>
             {
                 const int nMaxRetrys = 10;
                 int nRetryCnt = 0;
-                // Stops early once slot 0 is ready or either cancellation source is signalled; a
+                // Stops early once the slot is ready or either cancellation source is signalled; a
                 // client already marked ready skips all checks.
-                while (nRetryCnt < nMaxRetrys && !ReadyClients[0] && !cancelToken.IsCancellationRequested && !CancelOperationTokenSource.IsCancellationRequested)
+                while (nRetryCnt < nMaxRetrys && !ReadyClients[nClientIndex] && !cancelToken.IsCancellationRequested && !CancelOperationTokenSource.IsCancellationRequested)
                 {
                     Logger.LogDebug("CheckClientCompatibility in try " + (nRetryCnt + 1) + " of " + nMaxRetrys);
                     Dictionary<ushort, byte[]> clientProperties = await GetDeviceProperties(pnpDeviceId, clientAdress);
@@ -463,9 +463,9 @@ namespace FtdiCommunication
                     if (bResult && bClientIsCompatible)
                     {
                         Logger.LogDebug("CheckClientCompatibility success!");
-                        ClientPropertyDictionaries[0] = clientProperties;
-                        ReadyClients[0] = bResult;
-                        CompatibleClients[0] = bClientIsCompatible;
+                        ClientPropertyDictionaries[nClientIndex] = clientProperties;
+                        ReadyClients[nClientIndex] = bResult;
+                        CompatibleClients[nClientIndex] = bClientIsCompatible;
                         HandleClientConnectionMessage(true, GetUSBDevice(ClientIndexFromAddress(clientAdress)), bClientIsCompatible);
                         break;
                     }
@@ -476,7 +476,7 @@ namespace FtdiCommunication
             });
             // Returns false on cancellation or exhausted retries; in both cases the shared
             // CancelOperationTokenSource is cancelled.
-            if (!bResult || !ReadyClients[0])
+            if (!bResult || !ReadyClients[nClientIndex])
             {
                 if (cancelToken.IsCancellationRequested || CancelOperationTokenSource.IsCancellationRequested)
                 {

@@ -43,6 +43,10 @@ namespace FtdiCommunication
         /// </summary>
         public virtual void RemoveEventHandler()
         {
+            if (IsNotifyEventTransactionSubscribed)
+            {
+                this.OnNotifyEventTransaction = (NotifyEventTransaction)Delegate.RemoveAll(this.OnNotifyEventTransaction, this.OnNotifyEventTransaction);
+            }
             if (IsNotifyListeningLiveDataResultSubscribed)
             {
                 var list = this.OnNotifyListeningLiveDataResult.GetInvocationList();
@@ -266,6 +270,8 @@ namespace FtdiCommunication
             }
             // This is reached only after every configuration step has returned OK.
             this.IsSharedCommunicationInterfaceSet = true;
+            // Watches the open port for IO errors (USB unplug); CloseSharedConnection cancels it.
+            this.StartIOErrorCheckTask();
             return this.IsSharedCommunicationInterfaceInitialized();
         }
 
@@ -540,9 +546,9 @@ namespace FtdiCommunication
         public bool IsSharedDeviceConnecting => _isSharedDeviceConnecting;
 
         /// <summary>
-        /// Initialization runs only when no shared interface is set up yet; an already initialized
-        /// device is just validated. New connections default to 921600 baud and a copy of the
-        /// default FT4222 settings. The connecting flag is cleared in finally, even when an exception is thrown.
+        /// Initialization runs when no shared interface is set up yet or its connection was closed;
+        /// an initialized, open device is just validated. New connections default to 921600 baud
+        /// and a copy of the default FT4222 settings. The connecting flag is cleared in finally, even when an exception is thrown.
         /// </summary>
         public async Task<bool> ConnectSharedDevice(string pnpDeviceId)
         {
@@ -555,7 +561,7 @@ namespace FtdiCommunication
             _isSharedDeviceConnecting = true;
             try
             {
-                if (!this.IsSharedCommunicationInterfaceInitialized())
+                if (!this.IsSharedCommunicationInterfaceInitialized() || !this.IsSharedConnectionOpen)
                 {
                     this.CurrentUSBMasterInfo = foundInfo;
                     this.CurrentPortSettings = new PortSettings(this.CurrentUSBMasterInfo.ComPort, 921600);
@@ -942,7 +948,7 @@ namespace FtdiCommunication
         }
 
         protected object ListenLock { get; } = new object();
-        protected bool IsListenThreadFinished { get; set; } = false;
+        protected bool IsListenThreadFinished { get; set; } = true;
 
         public virtual bool IsReading(int nConnectionIndex)
         {

@@ -207,6 +207,7 @@ namespace FtdiCommunication
 
 										//Move pointer to next row and store bytes received
 										nBufferWriteStart += byteArrayTrans.Length;
+										lvBytesReceivedOverall += byteArrayTrans.Length;
 
 										//Counting of all consecutive receive errors to downlaod a file part, not a total or grand total
 										lvRetryDataEntry = retryLimit;

@@ -11,8 +11,8 @@ namespace FtdiCommunication
 		/// <summary>
 		/// Listens for one client's record stream until every expected byte has arrived, the client
 		/// is no longer allowed to send, or repeated timeouts pass the limit. Returns false when no
-		/// port is open or the client is not compatible; cancellation is rethrown after asking the
-		/// sensor to stop sending the record.
+		/// port is open, the client is not compatible or its record cannot be requested;
+		/// cancellation is rethrown after asking the sensor to stop sending the record.
 		/// </summary>
 		public async Task<bool> ListenForRecordData(int clientIdx,
 			string strRecordFileName,
@@ -35,6 +35,10 @@ namespace FtdiCommunication
 				AllowListeningDataFromClient(clientIdx);
 
 				if (!IsCompatibleClientConnected(clientIdx))
+					return false;
+
+				// Asks the client to send the record from its flash storage; the loop below reads that stream.
+				if (!await Communication.GetRecordFromFlashstorage(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), strRecordFileName))
 					return false;
 
 				var recordListeningTask = Task.Run(async () =>

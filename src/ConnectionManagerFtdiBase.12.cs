@@ -196,8 +196,9 @@ namespace FtdiCommunication
             {
                 await DorroRix.Logging.Logger.LogExceptionAsync($"ConnectionManager_OnEndUpdateTransferData(...) files unexpected!", ex);
                 // Setting the index to -1 makes the finally block below remove the extracted
-                // files. The finish event is not set on this path.
+                // files; the finish event releases the waiting ExecuteFirmwareUpdateAsync.
                 CurrentUpdateOperationIndex = -1;
+                SignalEvent_FirmwareUpdateFinished.Set();
             }
             finally
             {

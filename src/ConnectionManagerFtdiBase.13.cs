@@ -198,7 +198,9 @@ namespace FtdiCommunication
                 return false;
             }
 
-            return true;
+            // The master was disposed above; the one found becomes current and is opened again,
+            // because the client check and the update transfer send to it.
+            return await PrepareCommunication(lst[0].PnPDeviceId, -1);
         }
 
         private async Task<string> ReadFirmwareUpdate(List<string> lstUpdateBinFiles)

@@ -77,12 +77,13 @@ namespace FtdiCommunication
         }
 
         /// <summary>
-        /// Forwards events raised during a handshake to this manager's own subscribers.
+        /// Hands events raised during a handshake to the handshake's event handler.
         /// </summary>
-        protected async Task OnEventTransactionWhileHandshake(ConnectionManagerFtdiBase sender, TransactionEvent evtTransaction)
+        protected Task OnEventTransactionWhileHandshake(ConnectionManagerFtdiBase sender, TransactionEvent evtTransaction)
         {
-            //first forward received event
-            await NotifyForEventTransaction(evtTransaction);
+            //forward received event
+            OnEventTransactionWhileHandshake(evtTransaction);
+            return Task.CompletedTask;
         }
 
         public event NotifyNewHandshakeState OnNewHandshakeState
@@ -113,10 +114,8 @@ namespace FtdiCommunication
         //we want not the event handler fire and raise the event => but just this method from within our implemented event handler
         internal virtual async Task NotifyForNewHandshakeState(int deviceId, DeviceType devType, HandshakeState handshakeState)
         {
-            if (NotifyNewHandshakeState != null)
-            {
-                await NotifyNewHandshakeState(deviceId, devType, handshakeState);
-            }
+            // Raises the event and hands the state on to the callback given to the handshake.
+            await Raise_NotifyNewHandshakeState(deviceId, devType, handshakeState);
         }
 
 
@@ -540,6 +539,8 @@ namespace FtdiCommunication
         /// </summary>
         protected virtual async Task NotifyForNewConnectionStateInfo(int nSensorConnectionIndex, long inputBufferSize = -1, sbyte rssi = -128, byte soci = 255)
         {
+            // Stores RSSI and SOCI, so GetRSSI/GetSOCI read the values subscribers get.
+            InternalUpdateConnectionStateInfos(nSensorConnectionIndex, inputBufferSize, rssi, soci);
             if (NotifyNewConnectionStateInfo != null)
             {
                 await NotifyNewConnectionStateInfo(this, nSensorConnectionIndex, inputBufferSize, rssi, soci);

@@ -282,8 +282,8 @@ namespace FtdiCommunication
           return false;
       }
 
-      // Sync mode: each call reads one data set per client.
-      return await DirectReadStreamFromClients(this.ListenToConnectionsCancellationTokenSource?.Token ?? CancellationToken.None, CommunicationMode.SyncRead);
+      // Sync mode: each call polls one data set per client (CMD_POLLDATA).
+      return await PollFromClients(this.ListenToConnectionsCancellationTokenSource?.Token ?? CancellationToken.None);
     }
 
     /// <summary>
@@ -583,8 +583,9 @@ namespace FtdiCommunication
         // A fresh token source is created before the task starts, because the new task is started
         // with that source's token.
         this.ResetListenCancellationTokenSource();
+        // Unwrap keeps the listening loop itself, so a running loop is not started twice.
         this._streamingTask
-                 = Task.Factory.StartNew<Task>(() => this.ListenForLiveData(), this.ListenToConnectionsCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+                 = Task.Factory.StartNew<Task>(() => this.ListenForLiveData(), this.ListenToConnectionsCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current).Unwrap();
       }
 
       // The live-data flag is only raised with a connected device, so with none connected the task

@@ -37,6 +37,7 @@ namespace FtdiCommunication
           return false;
         }
 
+        CurrentUSBMasterInfo = deviceInfo;
         CurrentPortSettings = DefaultPortSettings;
         CurrentFT4222Settings = DefaultFT4222Settings;
         InitSharedCommunicationInterface();

@@ -45,9 +45,9 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
     private FT4222Settings _defaultFT4222Settings = null;
     private CommunicationBase _communication = null;
 
-    public static readonly string MASTER_KEY_PREFIX;
-    public static readonly string CLIENT_KEY_PREFIX;
-    public static readonly string SENSOR_KEY_PREFIX;
+    public static readonly string MASTER_KEY_PREFIX = ConnectionScreenCtrl.MASTER_KEY_PREFIX;
+    public static readonly string CLIENT_KEY_PREFIX = ConnectionScreenCtrl.CLIENT_KEY_PREFIX;
+    public static readonly string SENSOR_KEY_PREFIX = ConnectionScreenCtrl.SENSOR_KEY_PREFIX;
 
     private string[] _clientNames = null;
     private int[] _streamIndexMapping = null;
@@ -400,9 +400,7 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
 
     public string ClientKeyFromIndex(int clientIndex)
     {
-        // Example: index 3 gives CLIENT_KEY_PREFIX followed by "3". The prefixes are static
-        // readonly fields and are never assigned in this class, so they hold null unless set
-        // elsewhere, and string concatenation then treats null as empty.
+        // Example: index 3 gives CLIENT_KEY_PREFIX followed by "3", i.e. "Client3".
         return CLIENT_KEY_PREFIX + clientIndex.ToString();
     }
 

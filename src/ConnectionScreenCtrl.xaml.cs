@@ -2000,7 +2000,7 @@ namespace FtdiCommunication
 
         #region // Master <--> Client methods /////////////////////////////////////////////////////////////
         public static readonly DependencyProperty MasterClientConnectionThicknessProperty =
-                    DependencyProperty.Register("MasterClientConnectionThicknessProperty", typeof(double), typeof(ConnectionScreenCtrl), new PropertyMetadata(3.0));
+                    DependencyProperty.Register("MasterClientConnectionThickness", typeof(double), typeof(ConnectionScreenCtrl), new PropertyMetadata(3.0));
 
         public double MasterClientConnectionThickness
         {
@@ -2238,7 +2238,7 @@ namespace FtdiCommunication
 
         #region // client <--> sensor connection methods /////////////////////////////////////////////////////////////
         public static readonly DependencyProperty ClientSensorConnectionThicknessProperty =
-                    DependencyProperty.Register("ClientSensorConnectionThicknessProperty", typeof(double), typeof(ConnectionScreenCtrl), new PropertyMetadata(3.0));
+                    DependencyProperty.Register("ClientSensorConnectionThickness", typeof(double), typeof(ConnectionScreenCtrl), new PropertyMetadata(3.0));
 
         public double ClientSensorConnectionThickness
         {

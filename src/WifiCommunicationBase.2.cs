@@ -211,10 +211,11 @@ namespace FtdiCommunication
                             if (CommunicationBase.MASTERHANDSHAKE_EVENT == (ushort) (((ushort) cmdResult.CmdData[1] << 8) | (ushort) cmdResult.CmdData[0]))
                             {
                                 // The reply carries only the flags and settings, so the rest of
-                                // the set comes from the cached set for this device. It is
-                                // deep-cloned so that writing IsActive, LockState and Settings
+                                // the set comes from the cached set for this device when that is
+                                // the requested one, else from a new set with the requested id. It
+                                // is deep-cloned so that writing IsActive, LockState and Settings
                                 // below leaves the cached instance unchanged.
-                                deviceSetCfg = VisuPress.CoreTypes.CloneHelper.DeepCloneObject<DeviceSetConfigCore>((object) this.CachedDeviceSetConfigCores[pnpDeviceId]);
+                                deviceSetCfg = VisuPress.CoreTypes.CloneHelper.DeepCloneObject<DeviceSetConfigCore>((object) ((this.CachedDeviceSetConfigCores.TryGetValue(pnpDeviceId, out DeviceSetConfigCore cachedDevSetCfg) && string.Equals(cachedDevSetCfg.DeviceSetCfgId, deviceSetCfgId, StringComparison.OrdinalIgnoreCase)) ? cachedDevSetCfg : new DeviceSetConfigCore() { DeviceSetCfgId = deviceSetCfgId }));
 
                                 // Byte 2 of the reply is the active flag, and any non-zero value
                                 // counts as active.

@@ -111,7 +111,7 @@ namespace FtdiCommunication
 					ushort addr = (ushort)(i + 1);
 					// A device counts as connected only when it returns a serial number; a null
 					// answer skips that address.
-					if (GetDeviceProperty(pnpDeviceId, addr, BaseConstants.PROP_DEVICE_SERIALNUMBER) != null)
+					if (await GetDeviceProperty(pnpDeviceId, addr, BaseConstants.PROP_DEVICE_SERIALNUMBER) != null)
 					{
 						connectedDevices.Add(addr);
 					}
@@ -348,6 +348,7 @@ namespace FtdiCommunication
 								if (transactionResponse.PayloadData[0] == 0)
 								{
 									Logger.LogInfo("StartPairing() succeeded!");
+									SetClientPairing(addr, true);
 									return true;
 								}
 							}
@@ -426,6 +427,7 @@ namespace FtdiCommunication
 							if (transactionResponse.PayloadData != null && transactionResponse.PayloadData.Length > 1)
 							{
 								Logger.LogInfo("StartPairingEx() succeeded!");
+								SetClientPairing(addr, true);
 								// The payload is turned into text by ByteArrayToString and then
 								// parsed back, so PhysicalAddress.Parse sees the hyphenated form
 								// described in the comment below, not the raw bytes.
@@ -533,6 +535,7 @@ namespace FtdiCommunication
 								if (transactionResponse.PayloadData[0] == 0)
 								{
 									Logger.LogInfo("StopPairing() succeeded!");
+									SetClientPairing(addr, false);
 									return true;
 								}
 							}
@@ -612,6 +615,7 @@ namespace FtdiCommunication
 								if (transactionResponse.PayloadData[0] == 0)
 								{
 									Logger.LogInfo("DeletePairing() succeeded!");
+									SetClientPairing(addr, false);
 									return true;
 								}
 							}

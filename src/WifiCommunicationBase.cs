@@ -416,6 +416,8 @@ namespace FtdiCommunication
 
                                     Logging.OutputDebug("Master detected, checking the version (pnpDeviceId: "
                                         + tmpDeviceId + ")");
+                                    // The master's port is opened before its first command.
+                                    await ConnectionManager.ConnectSharedDevice(tmpDeviceId);
                                     (int, Dictionary<ushort, byte[]>) handshakeResult =
                                         await SendHandshake(cancelToken, tmpDeviceId, (long)FirmwareSpecs.RETRYCOUNT);
 
@@ -445,6 +447,7 @@ namespace FtdiCommunication
                                                 // with -1.
                                                 _currentSSID = ASCIIEncoding.ASCII.GetString(
                                                     MasterPropertyDictionary[CMD_GETSSID]).Trim((Char)0);
+                                                _currentChannel = await GetChannel(device.PnPDeviceId);
                                                 if (nDevIndex >= 0)
                                                 {
                                                     nRetVal = nDevIndex;
@@ -509,6 +512,8 @@ namespace FtdiCommunication
             {
                 SetUSBDevice(null, 0);
             }
+            // The result reaches the connection view and, as a handshake state, the master callback.
+            await NotifyForNewHandshakeInfo(DeviceType.Master, MASTERID, "", "", nRetVal >= 0, nRetVal >= 0);
             Logging.OutputDebug("End-Rep() check complete -> connected (" + nRetVal + ") USB devices");
 
             _deviceVerificationFlag = false; // un-lock via flag...
@@ -643,6 +648,14 @@ namespace FtdiCommunication
                 return false;
 
             return _devPairingStateArr[clientIdx];
+        }
+
+        /// <summary> Records the pairing state that IsClientPairing reads for a client address. </summary>
+        private void SetClientPairing(ushort clientAddr, bool isPairing)
+        {
+            int clientIdx = ClientIndexFromAddress(clientAddr);
+            if (clientIdx >= 0 && clientIdx < _devPairingStateArr.Length)
+                _devPairingStateArr[clientIdx] = isPairing;
         }
         
         public override async Task<bool> SetUSBDevice(FTDI_USBDeviceInfo device, int nUsbMasterDeviceIndex)

@@ -32,11 +32,20 @@ namespace ConnectionExample
             }
             manager.Connection.Master.CurrentUSBMasterInfo = masters[0];
 
-            var token = CancellationToken.None;
-            if (await manager.Connection.Master.HandleMasterHandshake(token) < 0)
+            if (await manager.Connection.Master.HandleMasterHandshake(CancellationToken.None) < 0)
                 return;
-            if (!await manager.Connection.Clients.HandleClientSensorHandshake(token))
-                return;
+
+            // The client/sensor handshake runs until it is cancelled: cancel it once a compatible sensor is found.
+            var handshake = new CancellationTokenSource();
+            var sensorFound = new TaskCompletionSource<bool>();
+            _ = manager.Connection.Clients.HandleClientSensorHandshake(handshake.Token, null, (id, type, state) =>
+            {
+                if (state == HandshakeState.FoundCompatibleDevice)
+                    sensorFound.TrySetResult(true);
+                return Task.CompletedTask;
+            });
+            await sensorFound.Task;
+            handshake.Cancel();
             if (!await manager.Connection.ConnectCurrentDeviceSet())
                 return;
 

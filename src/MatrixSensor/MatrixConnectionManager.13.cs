@@ -326,9 +326,8 @@ namespace FtdiCommunication.MatrixSensor
                 {
                     bytesWritten = await WifiCommunication.SetTaraInfo(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIdx), newTaraValues);
 
-                    // A write counts only if every byte of the float array went out. For example,
-                    // 4 values need 16 bytes.
-                    if (bytesWritten == Buffer.ByteLength(newTaraValues))
+                    // SetTaraInfo returns 0 once the client has stored the values.
+                    if (bytesWritten == 0)
                     {
                         break;
                     }
@@ -337,8 +336,8 @@ namespace FtdiCommunication.MatrixSensor
                     await Task.Delay(100);
                 }
 
-                // This reports the last attempt. After 5 short writes the result is false.
-                return bytesWritten == Buffer.ByteLength(newTaraValues);
+                // This reports the last attempt. After 5 failed writes the result is false.
+                return bytesWritten == 0;
             }
             catch (Exception ex)
             {

@@ -143,8 +143,8 @@ namespace FtdiCommunication.MatrixSensor
                     }
                     #endregion Try
                 }
-                // After 5 positive statuses in a row, the method still reports success.
-                return true;
+                // After 5 positive statuses in a row, the method reports failure.
+                return bSuccessful;
             }
             catch (Exception ex) { LogException("SaveTaraToClient(...) failed!", ex); }
             return bSuccessful;

@@ -40,6 +40,10 @@ namespace FtdiCommunication.MatrixSensor
                     DataStreamingStarted[i] = false;
                 } // for i;
 
+                // Every compatible client is told to start streaming (CMD_STARTSTREAMDATA with the
+                // IMU request), before the loop below reads the port.
+                await StartStreamingAllClients();
+
                 // Snapshot of which clients were already told to stop before streaming began. The
                 // loop below uses it to skip clients that never started streaming when deciding
                 // whether anyone still needs data.

@@ -235,6 +235,9 @@ namespace FtdiCommunication.MatrixSensor
                         returnValue = false;
                     }
                 }
+
+                // The active session is stored on the master, where GetActiveSession reads it back.
+                if (returnValue) await WifiCommunication.SetSession(CurrentUSBMasterInfo?.PnPDeviceId, await GetActiveSession());
             }
             catch (Exception _ex)
             {
@@ -262,6 +265,8 @@ namespace FtdiCommunication.MatrixSensor
                     // Only the first case-insensitive match is removed. CurrentActiveSessionIndex
                     // is not changed here, so removing an entry before or at the active index
                     // leaves that index pointing at a different session or past the end.
+                    // Removing the active session clears the session stored on the master.
+                    if (sessionItem.SessionId == CurrentActiveSessionId) await WifiCommunication.SetSession(CurrentUSBMasterInfo?.PnPDeviceId, null);
                     return SessionContainer.Remove(sessionItem);
                 }
                 else

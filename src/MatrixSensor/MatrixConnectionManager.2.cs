@@ -551,6 +551,13 @@ namespace FtdiCommunication.MatrixSensor
                                                     float[] sensorCalibParameters_C0, float[] sensorCalibParameters_C1, float[] sensorCalibParameters_C2, float[] sensorCalibParameters_C3, float[] sensorCalibParameters_C4,
                                                     float[] gainFactors, float[] gainOffsets)
         {
+            // reset all old arrays
+            p_hmHeaderVariables ??= new Dictionary<string, string>[ConnectionCount];
+            p_pressure_DataBuffer ??= new SortedDictionary<DateTime, float[]>[ConnectionCount];
+            p_imu_DataBuffer ??= new SortedDictionary<DateTime, MatrixIMUData>[ConnectionCount];
+            NewDownloadedRecordData[clientIdx] = new SortedDictionary<DateTime, float[]>();
+            NewDownloadedRecordIMUData[clientIdx] = new SortedDictionary<DateTime, MatrixIMUData>();
+
             return await HandleRecordDataReading(clientIdx, recordMatrixSize, needDecodingRawValues,
                 sensorCalibParameters_C0, sensorCalibParameters_C1, sensorCalibParameters_C2, sensorCalibParameters_C3, sensorCalibParameters_C4,
                 gainFactors, gainOffsets, arrClientRecordDataFile);

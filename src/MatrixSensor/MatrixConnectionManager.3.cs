@@ -145,10 +145,9 @@ namespace FtdiCommunication.MatrixSensor
             {
                 var either = GetUSBDevice(clientIdx);
                 // Returns the paired client's physical address, or null when the slot is empty or
-                // pairing throws.
+                // pairing fails.
                 return either == null ? default(System.Net.NetworkInformation.PhysicalAddress) :
-                    await WifiCommunication.StartPairingEx(either.PnPDeviceId,
-                        clientAddr);
+                    await WifiCommunication.PairClientEx(clientIdx, clientAddr);
             }
             catch (System.Exception)
             {

@@ -23,9 +23,9 @@ namespace FtdiCommunication.MatrixSensor
             {
                  // Render priority lets pressure frames be handled before normal-priority work
                  // such as IMU notifications.
-                 await Helpers.CurrentAppDispatcher.InvokeAsync(async () =>
+                 await Helpers.CurrentAppDispatcher.InvokeAsync(() =>
                  {
-                     await NotifyForNewPressureData(nSensorConnectionIndex, newRawSensorValues, timeStamp);
+                     SetNewPressureData(nSensorConnectionIndex, newRawSensorValues, timeStamp);
                  }, DispatcherPriority.Render);
             }
             catch { }                                          
@@ -35,10 +35,10 @@ namespace FtdiCommunication.MatrixSensor
         {
             try
             {
-                await Helpers.CurrentAppDispatcher.InvokeAsync(async () =>
+                await Helpers.CurrentAppDispatcher.InvokeAsync(() =>
                 {
                     if (this.IsNotifyForNewIMUDataSubscribed)
-                        await NotifyForNewIMUData(nSensorConnectionIndex, newValues, timeStamp);
+                        SetNewIMUData(nSensorConnectionIndex, newValues, timeStamp);
                 }, DispatcherPriority.Normal);
             }
             catch { }

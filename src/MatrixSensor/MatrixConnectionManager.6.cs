@@ -183,9 +183,9 @@ namespace FtdiCommunication.MatrixSensor
             if (!HasCurrentConnectedDeviceSet)
                 return states;
 
-            // The result of the SD card check is not used. The states are copied whether or not
-            // the check succeeded.
-            bool checkedStates = await CheckSDCardStatusDeviceSet(CurrentConnectedDeviceSet);
+            // The check stores each client's state in FlashStorageStatesOfClients. Its result is
+            // not used: the states are copied whether or not the check succeeded.
+            bool checkedStates = await SetFlashStorageStates(CurrentConnectedDeviceSet);
             // The returned array is a separate copy, so callers can change it without affecting
             // FlashStorageStatesOfClients.
             states = ArrayHelper.CreateAndInitArray(FlashStorageStatesOfClients.Length, FlashStorageStatus.UNKNOWN);

@@ -155,15 +155,15 @@ namespace FtdiCommunication.MatrixSensor
                                     {
                                         m_clientScanFrequenciesInHz[i] = freqInHz;
                                         m_clientScanCycleTimesMs[i] = sampletimeMs;
-                                        // The stored properties take the effective frequency first
-                                        // and the requested one second, so both stay available.
-                                        // The connected set is only updated when the WiFi
-                                        // properties update succeeded.
-                                        if (TrySetScanFrequenciesToWiFiComClientProperties(i, freqInHz, CurrentClientScanFrequencyInHz))
+                                        // The stored properties take the requested (desired)
+                                        // frequency first and the effective (used) one second, so
+                                        // both stay available. The connected set is only updated
+                                        // when the WiFi properties update succeeded.
+                                        if (TrySetScanFrequenciesToWiFiComClientProperties(i, CurrentClientScanFrequencyInHz, freqInHz))
                                         {
                                             if (bSetAlsoForCurrentConnectedDeviceSet)
                                             {
-                                                TrySetScanFrequenciesToCurrentConnectedDeviceSetClientProperties(i, freqInHz, CurrentClientScanFrequencyInHz);
+                                                TrySetScanFrequenciesToCurrentConnectedDeviceSetClientProperties(i, CurrentClientScanFrequencyInHz, freqInHz);
                                             }
                                         }
                                         rc[i] = true;

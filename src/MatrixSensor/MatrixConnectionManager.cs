@@ -285,11 +285,10 @@ namespace FtdiCommunication.MatrixSensor
         /// <returns>True, when USB device is established</returns>
         public async Task<bool> SetCurrentUSBMaster(FTDI_USBDeviceInfo device)
         {
-            // Only the property is stored here, and the method always returns false. Callers
-            // cannot take the result as a sign that the device is established.
+            // Only the property is stored here; the port is opened by the master handshake.
             this.CurrentUSBMasterInfo = device;
 
-            return await Task.FromResult(false);
+            return await Task.FromResult(this.CurrentUSBMasterInfo != null);
         }
 
         public override async Task<bool> SetUSBDevice(FTDI_USBDeviceInfo device, int nUsbMasterDeviceIndex = 0)
@@ -753,9 +752,9 @@ namespace FtdiCommunication.MatrixSensor
             }
             finally
             {
-                // StartSensorDataReading runs on every path, including after a failed
+                // ClearAfterDataCommunication runs on every path, including after a failed
                 // PauseListeningData or an exception.
-                StartSensorDataReading();
+                ClearAfterDataCommunication();
             }
         }
 
@@ -806,14 +805,14 @@ namespace FtdiCommunication.MatrixSensor
             }
             finally
             {
-                StartSensorDataReading();
+                ClearAfterDataCommunication();
             }
         }
 
         public override async Task<bool> StopStreamingBeforeCommunicate(FTDI_USBDeviceInfo device)
         {
-            // StopListeningData is used as the gate here, yet the finally block still calls
-            // StartSensorDataReading.
+            // StopListeningData is used as the gate here, so ClearAfterDataCommunication in the
+            // finally block leaves the listener stopped.
             bool bRes = StopListeningData();
 
             string szBaseMessage = SensorCommunicationConstants.TRY_TO_GET_PRESSURE_DATA_STREAMING_STOPPED_MESSAGE;
@@ -856,7 +855,7 @@ namespace FtdiCommunication.MatrixSensor
             }
             finally
             {
-                StartSensorDataReading();
+                ClearAfterDataCommunication();
             }
         }
 
@@ -906,7 +905,7 @@ namespace FtdiCommunication.MatrixSensor
             }
             finally
             {
-                StartSensorDataReading();
+                ClearAfterDataCommunication();
             }
         }
 
@@ -927,12 +926,22 @@ namespace FtdiCommunication.MatrixSensor
             Logger.LogDebug("StopDataReading() started...");
 
             bool bRes = await PauseStreamingData().ConfigureAwait(false);
+            StopListeningData();
             // Listeners are told that streaming stopped even when the pause failed. The pause
             // result is returned on its own.
             for (int clientIdx = 0; clientIdx < ConnectionCount; clientIdx++)
                 await NotifyForEndStreamLiveData(clientIdx, bRes).ConfigureAwait(false);
 
             return bRes;
+        }
+
+        /// <summary>
+        /// Counterpart of PauseListeningData: a paused listener listens again, a stopped one stays stopped.
+        /// </summary>
+        private void ClearAfterDataCommunication()
+        {
+            if (!ShallStopListeningData)
+                ShallListeningData = true;
         }
         #region invOverride
 
@@ -990,7 +999,9 @@ namespace FtdiCommunication.MatrixSensor
 
         public override bool DisconnectCurrentDeviceSet()
         {
-            return DisconnectSharedDevice();
+            bool bRes = DisconnectSharedDevice();
+            NotifyClientStateChanged(SlimConnectionState.DISCONNECTED);
+            return bRes;
         }
 
         /// <summary>

@@ -59,6 +59,9 @@ namespace FtdiCommunication.MatrixSensor
             sensorsConnected = ConnectionManager.ResetArrayForAllConnections<bool>(false);
 
             ResetDeviceSetInfos();
+
+            // Handshake info updates the device set and the handshake callbacks with or without a screen.
+            ConnectionManager.OnHandshakeInfo += this.HandshakeInfoHandler;
         }
 
         protected override void ResetDeviceSetInfos()
@@ -722,6 +725,10 @@ namespace FtdiCommunication.MatrixSensor
             ConnectionManager.NotifyPropertyChanged("RSSI_IconTooltip");
             ConnectionManager.NotifyPropertyChanged("SOCI_Icon");
             ConnectionManager.NotifyPropertyChanged("SOCI_IconTooltip");
+
+            // A click on a client element starts or stops pairing for that client.
+            this.ConnectionScreenCtrl.OnClickedClient -= this.HandleClientPairingState;
+            this.ConnectionScreenCtrl.OnClickedClient += this.HandleClientPairingState;
 
             this.ConnectionScreenCtrl.Focus();
         }
