@@ -15,15 +15,15 @@ namespace FtdiCommunication
     /// so earlier handlers are not awaited.
     /// </summary>
     public delegate Task HandshakeInfoEventHandler(DeviceType devType, int masterId, string clientKey, string sensorKey, bool bIsConnected, bool bIsCompatible);
-    /// <summary>
-    /// Sorted dictionaries hold the downloaded samples in timestamp order, one entry per timestamp.
-    /// </summary>
     public delegate bool CleanReadBuffer();
     public delegate bool CleanWriteBuffer();
     public delegate bool GetBufferSize(ref UInt32 bufferSize);
     public delegate bool ReadBytesFromBuffer(ref byte[] buffer, UInt32 bytesToRead, ref UInt32 bytesRead);
     public delegate bool WriteBytesToBuffer(byte[] buffer, ref UInt32 bytesWritten);
 
+    /// <summary>
+    /// Sorted dictionaries hold the downloaded samples in timestamp order, one entry per timestamp.
+    /// </summary>
     public delegate Task FinishedDownloadRecordData(ConnectionManagerFtdiBase sender, int nSensorConnectionIndex, SortedDictionary<DateTime, float[]> newDownloadedRecordPressureData, SortedDictionary<DateTime, MatrixIMUData> newDownloadedRecordIMUData, Dictionary<string, string> newDownloadedRecordInfo, Dictionary<ushort, byte[]> newDownloadedSensorInfo, float[] newDownloadedSensorTara, bool finishedSuccessful);
 
     /// <summary>

@@ -812,7 +812,7 @@ namespace FtdiCommunication
     {
       NotifyFileDownloadState(new NotifyEndFirmwareUpdateTransferData(UpdateFileTransferFinishedState));
 
-      NotifyDownloadDataFinished(new NotifyEndFirmwareUpdateTransferData(UpdateFileTransferFinishedState));
+      NotifyFileDownloadState(new NotifyEndFirmwareUpdateTransferData(UpdateFileTransferFinishedState));
     }
 
     /// <summary>
@@ -1114,14 +1114,6 @@ namespace FtdiCommunication
     {
       OnEndFirmwareUpdateTransferData -= endHandler;
       OnEndFirmwareUpdateTransferData += endHandler;
-    }
-
-    /// <summary>
-    /// Registers the handler that is invoked when a download has finished
-    /// </summary>
-    protected void NotifyDownloadDataFinished(NotifyEndFirmwareUpdateTransferData finishedHandler)
-    {
-      NotifyFileDownloadState(finishedHandler);
     }
 
     /// <summary>

@@ -23,8 +23,5 @@ namespace FtdiCommunication.FirmwareStorageBinary
     {
         /// <summary> Retries of a command to the master. </summary>
         public const int RETRYCOUNT = 3;
-
-        /// <summary> Retries of the handshake command to the master. </summary>
-        public const int RETRYCOUNTONHANDSHAKE = 1;
     }
 }
