@@ -75,7 +75,7 @@ namespace FtdiCommunication
                         return;
                     }
 
-                    if (SharedDevicePort != null)
+                    if (SharedDevicePort != null && !CurrentUSBMasterInfo.IsFT4222H0_Device)
                     {
                         uint bytesWritten = 0;
                         // Stale input is purged before writing so that bytes left over from
@@ -97,8 +97,9 @@ namespace FtdiCommunication
                         }
                     }
 
-                    // Not an else branch: with both links open, the request is written to both.
-                    if (SharedFTDIDevice_SPI != null)
+                    // SharedFTDIDevice_SPI is an alias of SharedDevicePort, so the link is chosen by the
+                    // master type, as InitSharedCommunicationInterface binds it.
+                    else if (SharedFTDIDevice_SPI != null)
                     {
                         uint bytesWritten = 0;
                         bool success1 = await Task.Run(() => Clean_SPISlave_InputBuffer());

@@ -45,9 +45,10 @@ public abstract partial class ConnectionManagerFtdiBase : IConnectionManagerFtdi
     private FT4222Settings _defaultFT4222Settings = null;
     private CommunicationBase _communication = null;
 
-    public static readonly string MASTER_KEY_PREFIX = ConnectionScreenCtrl.MASTER_KEY_PREFIX;
-    public static readonly string CLIENT_KEY_PREFIX = ConnectionScreenCtrl.CLIENT_KEY_PREFIX;
-    public static readonly string SENSOR_KEY_PREFIX = ConnectionScreenCtrl.SENSOR_KEY_PREFIX;
+    // The same prefixes as the element names of ConnectionScreenCtrl ("Client0", ...).
+    public static readonly string MASTER_KEY_PREFIX = "Master";
+    public static readonly string CLIENT_KEY_PREFIX = "Client";
+    public static readonly string SENSOR_KEY_PREFIX = "Sensor";
 
     private string[] _clientNames = null;
     private int[] _streamIndexMapping = null;

@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using FTD2XX_NET;
+using FtdiCommunication;
+using Xunit;
+
+namespace FtdiCommunication.Tests
+{
+    /// <summary> The smallest manager: the library's transport with every device-set member left empty. </summary>
+    internal class TestConnectionManager : ConnectionManagerFtdiBase
+    {
+        public TestConnectionManager(uint n) : base(n) { }
+        public override CancellationTokenSource CancelAllOperationToken { get; set; }
+        public override void InitDeviceConnectionTopology(bool resetDescription = true) { }
+        public override void InitConnectionProcessControl(ConnectionScreenCtrl connScreenCtrl) { }
+        public override bool ShowConnectionViewForRecordDownload { get; set; }
+        public override Task<bool> HandleClientSensorHandshake(CancellationToken cancellationToken, NotifyNewHandshakeState a = null, NotifyNewHandshakeState b = null) => Task.FromResult(false);
+        public override Task<int> HandleMasterHandshake(CancellationToken cancellationToken, NotifyNewHandshakeState a = null) => Task.FromResult(0);
+        public override Task<bool> SetUSBDevice(FTDI_USBDeviceInfo device, int n = -1) => Task.FromResult(false);
+        public override bool IsUSBDeviceSet(int n) => false;
+        public override bool IsUSBDeviceBlocked(int n) => false;
+        public override FTDI_USBDeviceInfo GetUSBDevice(int n) => null;
+        protected override Task NotifyForNewLiveData(int n, byte[] buffer) => Task.CompletedTask;
+        public override Task<bool> DownloadRecordData(DeviceFileInfo i, FinishedDownloadRecordData f, NotifyProgressFileTransferData p = null) => Task.FromResult(false);
+        public override bool AreAllCompatibleClientsAndSensorsConnected => false;
+        public override bool IsAtLeastOneDeviceConnected => false;
+        public override bool DoAllDevicesListen => false;
+        public override bool IsAtLeastOneDeviceListen => false;
+        public override Task AbortStreamingAndListening() => Task.CompletedTask;
+        public override Task<bool> StopStreamingBeforeCommunicate(FTDI_USBDeviceInfo d) => Task.FromResult(true);
+        public override Task<bool> PauseStreamingData(FTDI_USBDeviceInfo d = null) => Task.FromResult(true);
+        public override Task<bool> StopRecordsBeforeCommunicate(FTDI_USBDeviceInfo d) => Task.FromResult(true);
+        public override bool IsCompatibleClientAndSensorConnected(int i) => false;
+        public override bool IsCompatibleClientConnected(int i) => false;
+        public override bool HasCurrentConnectedDeviceSet => false;
+        public override Task<bool> ConnectCurrentDeviceSet(bool b = true) => Task.FromResult(false);
+        public override bool GetSensorIdentifiersFromSensorProperties(ref Dictionary<ushort, byte[]> p, out ushort t, out ushort s, out ushort v, out ushort c, out string h) { t = s = v = c = 0; h = null; return false; }
+        public override bool DisconnectCurrentDeviceSet() => false;
+        public override void Init() { }
+        public override void SetSupportedFirmwareVersions() { }
+        public override void ResetDeviceSetInfos() { }
+        public override Dictionary<ushort, byte[]>[] FoundClientPropertyDictionaries => null;
+        public override Dictionary<ushort, byte[]>[] FoundSensorPropertyDictionaries => null;
+        public override Task<byte[]> DownloadFile(ushort a, string f, NotifyProgressFileTransferData p = null) => Task.FromResult<byte[]>(null);
+        public override Task<bool> DeleteFile(ushort a, string f) => Task.FromResult(false);
+        public override Task<int> GetNumberOfFiles(ushort a, string p) => Task.FromResult(0);
+        public override Task<string> GetFilenameByIndex(ushort a, string p, int i) => Task.FromResult<string>(null);
+        public override Task<int> GetNumberOfDirectories(ushort a, string p) => Task.FromResult(0);
+        public override Task<string> GetDirectoryNameByIndex(ushort a, string p, int i) => Task.FromResult<string>(null);
+        public override bool SetCurrentState(DeviceType d, SensorState s) => false;
+        public override SensorState GetCurrentState(DeviceType d) => default;
+        public override ReturnOpenUSB ProcessDeviceAfterConnected(DeviceType d) => default;
+        public override ReturnOpenUSB ProcessDeviceAfterDisconnected(DeviceType d) => default;
+        protected override bool WriteMessageTo(byte[] m, DeviceType d, bool w) => false;
+        public Task<TransactionResponse> Transact(string pnp, TransactionRequest r, int t = 0, bool w = false) => DoTransaction(pnp, r, t, w);
+    }
+
+    /// <summary>
+    /// The library's transport on the device stand-in: an FT4222 master (SPI interface "A", GPIO interface "B")
+    /// attached through FTDI.Attach; the test's Reply function acts as the device.
+    /// </summary>
+    public class TransportTests
+    {
+        private const string Serial = "58A8A";
+        private static readonly byte[] Payload = { 0x11, 0x22, 0x33 };
+
+        private static (FTDI.AttachedDevice spi, FTDI.AttachedDevice gpio) AttachMaster()
+        {
+            var spi = FTDI.Attach(Serial, "FT4222 A", FTDI.FT_DEVICE.FT_DEVICE_4222H_0, flags: 2, id: 0x0403601C, locId: 0x21);
+            var gpio = FTDI.Attach("58A8B", "FT4222 B", FTDI.FT_DEVICE.FT_DEVICE_4222H_0, flags: 2, id: 0x0403601C, locId: 0x22);
+            return (spi, gpio);
+        }
+
+        // The device: parses each written frame and answers with the given command and payload.
+        private static Func<byte[], byte[]> Answer(Func<ushort, ushort> command, byte[] payload) => frame =>
+        {
+            var request = new TransactionRequest(frame);
+            return new TransactionResponse(request.Address, command(request.Command), request.MessageId, payload).Transaction;
+        };
+
+        private static async Task<TestConnectionManager> ConnectMaster()
+        {
+            var manager = new TestConnectionManager(1);
+            string pnp = manager.GetFTDIUSBDevices().Single().PnPDeviceId;
+            Assert.True(await manager.ConnectSharedDevice(pnp));
+            return manager;
+        }
+
+        private static void Release(TestConnectionManager manager)
+        {
+            manager?.DisposeCurrentUSBMaster();
+            FTDI.DetachAll();
+        }
+
+        [Fact]
+        public void GetFTDIUSBDevices_ListsTheAttachedFT4222Master()
+        {
+            var manager = new TestConnectionManager(1);
+            try
+            {
+                Assert.Empty(manager.GetFTDIUSBDevices());
+                AttachMaster();
+
+                FTDI_USBDeviceInfo master = Assert.Single(manager.GetFTDIUSBDevices());
+                Assert.Equal(Serial, master.SerialNumber);
+                Assert.True(master.IsFT4222H0_SPI_Device);
+                Assert.Equal("FTDIBUS\\VID_0403+PID_601C+58A8A\\0000_0", master.PnPDeviceId);
+                Assert.Equal(Serial, manager.GetPluggedUSBDevice(master.PnPDeviceId).SerialNumber);
+                Assert.Null(manager.GetPluggedUSBDevice("FTDIBUS\\VID_0403+PID_601C+0000A\\0000_0"));
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task ConnectSharedDevice_OpensSpiAndGpio_DisposeCurrentUSBMaster_ClosesThem()
+        {
+            var (spi, gpio) = AttachMaster();
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                Assert.True(spi.IsOpen);
+                Assert.True(gpio.IsOpen);
+                Assert.Equal(Serial, manager.CurrentUSBMasterInfo.SerialNumber);
+
+                manager.DisposeCurrentUSBMaster();
+                Assert.False(spi.IsOpen);
+                Assert.False(gpio.IsOpen);
+                Assert.Null(manager.CurrentUSBMasterInfo);
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task DoTransaction_WritesTheRequestOnce_AndReturnsTheDevicesResponse()
+        {
+            var (spi, _) = AttachMaster();
+            spi.Reply = Answer(cmd => cmd, Payload);
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                for (ushort msgId = 1; msgId <= 2; msgId++)
+                {
+                    var request = new TransactionRequest(0x0002, 0x0010, msgId, new byte[] { 0xAA });
+                    int before = spi.Writes.Count;
+
+                    TransactionResponse response = await manager.Transact(manager.CurrentUSBMasterInfo.PnPDeviceId, request, 1000);
+
+                    Assert.Equal(before + 1, spi.Writes.Count);
+                    Assert.Equal(request.Transaction, spi.Writes[^1]);
+                    Assert.True(response.IsCorrectResponse);
+                    Assert.Equal(msgId, response.MessageId);
+                    Assert.Equal(Payload, response.PayloadData);
+                    Assert.False(response.IsCommunicationError);
+                }
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task DoTransaction_ErrorCodeAnswer_IsCommunicationError()
+        {
+            var (spi, _) = AttachMaster();
+            spi.Reply = Answer(cmd => CommunicationBase.CMD_ERRORCODE, new byte[] { 0x05 });
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                var request = new TransactionRequest(0x0002, 0x0010, 3, null);
+
+                TransactionResponse response = await manager.Transact(manager.CurrentUSBMasterInfo.PnPDeviceId, request, 1000);
+
+                Assert.True(response.IsCommunicationError);
+                Assert.False(response.IsCorrectResponse);
+                Assert.Equal(CommunicationBase.CMD_ERRORCODE, response.Command);
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task DoTransaction_SilentDevice_EndsAfterItsTimeoutWithoutValidResponse()
+        {
+            var (spi, _) = AttachMaster();
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                var request = new TransactionRequest(0x0002, 0x0010, 4, null);
+                var watch = Stopwatch.StartNew();
+
+                TransactionResponse response = await manager.Transact(manager.CurrentUSBMasterInfo.PnPDeviceId, request, 200)
+                    .WaitAsync(TimeSpan.FromSeconds(10));
+
+                Assert.InRange(watch.ElapsedMilliseconds, 190, 5000);
+                Assert.Single(spi.Writes);
+                Assert.False(response.IsValid);
+                Assert.False(response.IsCorrectResponse);
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task DoTransaction_NoDevice_FailsWithoutHanging()
+        {
+            var manager = new TestConnectionManager(1);
+            try
+            {
+                var request = new TransactionRequest(0x0002, 0x0010, 5, null);
+                TransactionResponse response = await manager.Transact("FTDIBUS\\VID_0403+PID_601C+58A8A\\0000_0", request, 200)
+                    .WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.False(response.IsValid);
+
+                // A master unplugged after it was opened: the write fails, the call returns.
+                var (spi, gpio) = AttachMaster();
+                manager = await ConnectMaster();
+                FTDI.Detach(spi);
+                FTDI.Detach(gpio);
+                response = await manager.Transact(Serial, request, 200).WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.False(response.IsValid);
+                Assert.Empty(spi.Writes);
+            }
+            finally { Release(manager); }
+        }
+    }
+}
