@@ -57,6 +57,8 @@ namespace FtdiCommunication.Tests
         public override ReturnOpenUSB ProcessDeviceAfterDisconnected(DeviceType d) => default;
         protected override bool WriteMessageTo(byte[] m, DeviceType d, bool w) => false;
         public Task<TransactionResponse> Transact(string pnp, TransactionRequest r, int t = 0, bool w = false) => DoTransaction(pnp, r, t, w);
+        public Task<bool> ReadLiveStream() { ShallListeningData = IsListeningForData = true; return DirectReadStreamFromClients(CancellationToken.None, CommunicationMode.LiveStream); }
+        public bool AsyncListenerFinished => IsListenAsyncCommunicationThreadFinished;
     }
 
     /// <summary>
@@ -202,6 +204,77 @@ namespace FtdiCommunication.Tests
                 Assert.False(response.IsCorrectResponse);
             }
             finally { Release(manager); }
+        }
+
+        // A device frame whose header carries the given link quality (RSSI, SOCI) and the sensor-connected
+        // flag (a frame without it reports the disturbance through the WPF dispatcher); the CRC32 is computed anew.
+        private static byte[] WithLinkInfo(byte[] frame, sbyte rssi, byte soci)
+        {
+            var thi = new TransactionHeaderInfo();
+            frame[thi.HeaderRSSIByteIndex] = (byte)rssi;
+            frame[thi.HeaderSOCIByteIndex] = soci;
+            frame[thi.HeaderStatusFlags1ByteIndex] |= 0x01;
+            Force.Crc32.Crc32Algorithm.ComputeAndWriteToEnd(frame);
+            return frame;
+        }
+
+        [Fact]
+        public async Task LiveStreamRead_StoresRssiAndSociOfTheFrame_AndRaisesOnNewConnectionStateInfo()
+        {
+            var (spi, _) = AttachMaster();
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                var raised = new TaskCompletionSource<(int, sbyte, byte)>(TaskCreationOptions.RunContinuationsAsynchronously);
+                manager.OnNewConnectionStateInfo += (s, idx, size, rssi, soci) => { raised.TrySetResult((idx, rssi, soci)); return Task.CompletedTask; };
+                Assert.Equal(127, manager.GetRSSI(0));
+                spi.QueueRead(WithLinkInfo(new TransactionResponse(0x0001, CommunicationBase.CMD_STARTSTREAMDATA, 7, Payload).Transaction, -61, 84));
+
+                Assert.True(await manager.ReadLiveStream().WaitAsync(TimeSpan.FromSeconds(10)));
+
+                Assert.Equal((0, (sbyte)-61, (byte)84), await raised.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+                Assert.Equal(-61, manager.GetRSSI(0));
+                Assert.Equal(84, manager.GetSOCI(0));
+                manager.ResetConnectionStateInfos();
+                Assert.Equal(127, manager.GetRSSI(0));
+                Assert.Equal(255, manager.GetSOCI(0));
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task AsyncListener_RaisesOnEventTransactionForEvents_AndHandsRepliesToTheTransactionHandler()
+        {
+            var (spi, _) = AttachMaster();
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                var events = new List<TransactionEvent>();
+                var raised = new TaskCompletionSource<TransactionEvent>(TaskCreationOptions.RunContinuationsAsynchronously);
+                manager.OnEventTransaction += (s, e) => { lock (events) events.Add(e); raised.TrySetResult(e); return Task.CompletedTask; };
+                Assert.True(manager.StartAsyncCommunication());
+
+                spi.QueueRead(new TransactionEvent(0x0001, CommunicationBase.EVT_HEARTBEAT, 8, Payload).Transaction);
+                TransactionEvent evt = await raised.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.Equal(CommunicationBase.EVT_HEARTBEAT, evt.Event);
+                Assert.Equal(8, evt.MessageId);
+                Assert.Equal(Payload, evt.PayloadData);
+
+                var request = new TransactionRequest(0x0001, 0x0010, 9, null);
+                spi.QueueRead(new TransactionResponse(0x0001, 0x0010, 9, Payload).Transaction);
+                // Named wait handles are Windows-only: here ResponseReceived stores the reply, then its signal throws.
+                Assert.True(SpinWait.SpinUntil(() => manager.AsyncTransactionHandler.Count == 1, TimeSpan.FromSeconds(10)));
+                TransactionResponse reply = manager.AsyncTransactionHandler.WaitForResponse(request, 1);
+                Assert.True(reply.IsCorrectResponse);
+                Assert.Equal(Payload, reply.PayloadData);
+                lock (events) Assert.Single(events);
+
+                manager.CancelListeningAsyncCommunication();
+                Assert.True(SpinWait.SpinUntil(() => manager.AsyncListenerFinished, TimeSpan.FromSeconds(10)));
+            }
+            finally { manager?.CancelListeningAsyncCommunication(); Release(manager); }
         }
 
         [Fact]
