@@ -162,7 +162,7 @@ namespace FtdiCommunication
 				}
 				else
 				{
-					TransactionResponse result = await this.ConnectionManager.DoTransaction(pnpDeviceId, tReq, 0);
+					TransactionResponse result = await this.ConnectionManager.DoTransaction(pnpDeviceId, tReq, 0, true);
 
 				    if (result != null && result.IsValid)
 				    {

@@ -278,7 +278,7 @@ namespace FtdiCommunication
       // has.
       if ((this.DataStreamingStarted == null) || DataStreamingStarted.Any(x => !x))
       {
-        if (StartDataReadingForAllClients() == false)
+        if (await StartDataReadingForAllClients() == false)
           return false;
       }
 
@@ -290,7 +290,7 @@ namespace FtdiCommunication
     /// Starts data streaming on every compatible client that has not started it yet
     /// </summary>
     /// <returns>True if at least one client streams data</returns>
-    protected bool StartDataReadingForAllClients()
+    protected async Task<bool> StartDataReadingForAllClients()
     {
       if (this.DataStreamingStarted == null)
         this.DataStreamingStarted = new bool[ConnectionCount];
@@ -299,7 +299,7 @@ namespace FtdiCommunication
       for (short clientIndex = 0; clientIndex < ConnectionCount; clientIndex++)
       {
         if (!this.DataStreamingStarted[clientIndex] && IsCompatibleClientAndSensorConnected(clientIndex))
-          StartDataStreamingForClient(connected, clientIndex, ClientAddressFromIndex(clientIndex)).Wait();
+          await StartDataStreamingForClient(connected, clientIndex, ClientAddressFromIndex(clientIndex));
       }
       return this.DataStreamingStarted.Any(x => x);
     }
@@ -513,7 +513,8 @@ namespace FtdiCommunication
     /// <returns></returns>
     public virtual bool Start_ListenToAsyncCommunication()
     {
-      if (this.SharedDevicePort == null)
+      // The live listener owns the port while it starts or runs: one reader at a time.
+      if (this.SharedDevicePort == null || this.UsingStreamingBypass || this.StartingListenForData)
         return false;
 
       bool isNewThreadRequired = false;

@@ -68,13 +68,6 @@ namespace FtdiCommunication
                     mobjTransaction.TransactionSuccess = true;
                     mobjTransaction.TransactionStartTime = DateTime.Now;
 
-                    // Requests that expect no reply return before the input buffers are purged and
-                    // before anything is written.
-                    if (mobjTransaction.SpecialTransactionNeedsNoResponse)
-                    {
-                        return;
-                    }
-
                     if (SharedDevicePort != null && !CurrentUSBMasterInfo.IsFT4222H0_Device)
                     {
                         uint bytesWritten = 0;
@@ -116,6 +109,13 @@ namespace FtdiCommunication
                             await Task.Run(async () => mobjTransaction.TransactionSuccess = false);
                             return;
                         }
+                    }
+
+                    // Requests that expect no reply are written like any other; only the wait for
+                    // the reply is skipped.
+                    if (mobjTransaction.SpecialTransactionNeedsNoResponse)
+                    {
+                        return;
                     }
 
                     // The receiver reads only now that the request is out, so the purges above
@@ -192,6 +192,10 @@ namespace FtdiCommunication
             _requestWrittenSignal = requestWritten;
             _responseReceiverTask = Task.Run(async () =>
             {
+                // A request that expects no reply has nothing to wait for.
+                if (transaction.SpecialTransactionNeedsNoResponse)
+                    return new byte[0];
+
                 // Zero means the default: the per-command table first, then the port's read timeout.
                 int timeOut = iEffectiveResponseTimeout;
                 if (timeOut == 0)

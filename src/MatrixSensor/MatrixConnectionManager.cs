@@ -976,15 +976,15 @@ namespace FtdiCommunication.MatrixSensor
                 NotifyClientStateChanged(SlimConnectionState.CONNECTING);
                 if (CurrentConnectedDeviceSet != null)
                 {
-                    await ConnectSharedDevice(CurrentUSBMasterInfo?.PnPDeviceId);
+                    await ReconnectCurrentDeviceSet(bIgnoreCurrentState);
 
-                    bRes = ValidateSharedDevice();
+                    bRes = AreAllCompatibleClientsAndSensorsConnected;
 
                     if (bRes)
                     {
                         // The state transition is handled a second time once the set has been
                         // found to be connected, before CONNECTED is announced.
-                        await ConnectSharedDevice(CurrentUSBMasterInfo?.PnPDeviceId);
+                        await ReconnectCurrentDeviceSet(bIgnoreCurrentState);
 
                         NotifyClientStateChanged(SlimConnectionState.CONNECTED);
                     }

@@ -206,6 +206,51 @@ namespace FtdiCommunication.Tests
             finally { Release(manager); }
         }
 
+        [Fact]
+        public async Task DoTransaction_RequestWithoutReply_IsWrittenOnce_AndReturnsWithoutWaiting()
+        {
+            var (spi, _) = AttachMaster();
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                var request = new TransactionRequest(0x0001, CommunicationBase.CMD_STARTSTREAMDATA, 6, null);
+
+                TransactionResponse response = await manager.Transact(manager.CurrentUSBMasterInfo.PnPDeviceId, request, -1)
+                    .WaitAsync(TimeSpan.FromSeconds(2));
+
+                Assert.Equal(request.Transaction, Assert.Single(spi.Writes));
+                Assert.False(response.IsValid);
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task DoTransaction_WaitingForItsResponse_SkipsAStreamFrameThatArrivesFirst()
+        {
+            var (spi, _) = AttachMaster();
+            byte[] ack = { 0x00 };
+            spi.Reply = frame =>
+            {
+                var request = new TransactionRequest(frame);
+                byte[] streamFrame = new TransactionResponse(request.Address, CommunicationBase.CMD_STARTSTREAMDATA, 1, Payload).Transaction;
+                return streamFrame.Concat(new TransactionResponse(request.Address, request.Command, request.MessageId, ack).Transaction).ToArray();
+            };
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                var request = new TransactionRequest(0x0001, CommunicationBase.CMD_STOPSTREAMDATA, 10, null);
+
+                TransactionResponse response = await manager.Transact(manager.CurrentUSBMasterInfo.PnPDeviceId, request, 1000, true);
+
+                Assert.True(response.IsCorrectResponse);
+                Assert.Equal(CommunicationBase.CMD_STOPSTREAMDATA, response.Command);
+                Assert.Equal(ack, response.PayloadData);
+            }
+            finally { Release(manager); }
+        }
+
         // A device frame whose header carries the given link quality (RSSI, SOCI) and the sensor-connected
         // flag (a frame without it reports the disturbance through the WPF dispatcher); the CRC32 is computed anew.
         private static byte[] WithLinkInfo(byte[] frame, sbyte rssi, byte soci)
