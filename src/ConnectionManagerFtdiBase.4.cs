@@ -830,16 +830,17 @@ namespace FtdiCommunication
     #region Update Node
 
     /// <summary>
-    /// Check master FU state and update UI, Wait for Clients until updated to latest version
+    /// Runs the update operations of the package on the master and the clients: the job that
+    /// ExecuteFirmwareUpdateAsync drives, with its progress and end.
     /// </summary>
     /// <param name="updateFilepathName"></param>
     /// <param name="updateStateChangedCallback"></param>
     /// <param name="percentProgressCallback"></param>
     /// <param name="getStringResouceHandler"></param>
     /// <returns>
-    /// returns  0 = Force FirmwareUpdate prozess inclusive USB Reset
-    ///          1 = IsUpdated / no update activities required
-    ///          2 = Wait until Master and all Slaves booted into OS
+    /// returns  the number of failed update operations,
+    ///          -1 = the state callback declined to continue
+    ///          -2 = missing state callback or failed stage
     /// </returns>
     public async Task<int> FirmwareUpdate(
       string updateFilepathName,
@@ -847,190 +848,9 @@ namespace FtdiCommunication
       VisuPress.PercentProgressCallback percentProgressCallback,
       GetPageStringResourceDelegate getStringResouceHandler)
     {
-      // Set Callback Handler
-      if (updateStateChangedCallback != null)
-        _updateStateChanged = updateStateChangedCallback;
-
-      if (percentProgressCallback != null)
-        _percentProgressCallback = percentProgressCallback;
-
-      if (getStringResouceHandler != null)
-        _getPageStringResource = getStringResouceHandler;
-
-      {
-        // Hides the window titled "DorroRix Service" for the duration of the master update. The
-        // matching block after the master update shows it again. On the early returns in between,
-        // the window stays hidden.
-        var connectionManagerFTD = this;
-        var hWndBackground = connectionManagerFTD.FindWindowByTitle("DorroRix Service");
-        connectionManagerFTD.ShowWindow(hWndBackground, ConnectionManagerFtdi.ShowWindowCommands.SW_HIDE);
-        Debug.WriteLine($"{System.Threading.Thread.CurrentThread.ManagedThreadId}: DorroRix Service Window found?:{hWndBackground.ToInt32()}");
-      }
-
-      NotifyStartFirmwareUpdateTransferData notifyFwUpdateData = null;
-      notifyFwUpdateData = new NotifyStartFirmwareUpdateTransferData() { DownloadStateBeforeUpdate = FileDownloadState.FirmwareUpdate };
-      NotifyFileDownloadState(notifyFwUpdateData);
-
-      // Check Master and all Client device prerequesities
-      // Return 0 and break USB communication to FORCE check after restart of the update session
-      bool updatePre = await CheckServerClientDevicesBeforeFirmwareUpdate();
-      // Returns 0 before any further step, so the caller can force the complete update process
-      // again, including the USB reset.
-      if (updatePre == false) {
-        return 0;
-      }
-
-      // Check device SW and update dialog title with available version info
-      updatePre = await CheckMasterDeviceBeforeFirmwareUpdate();
-      if (updatePre == false) {
-        await UpdateFileTransferFinishedState(this, true);
-        return 1; // No update activities ( Update Success 'Already up to date!')
-      }
-
-      List<string> lstUpdateBinFiles = await ExtractFirmwareZip(updateFilepathName);
-      if (lstUpdateBinFiles == null) {
-        await UpdateFileTransferFinishedState(this, false);
-        return 1; // No update activities ( Update Failure: Failed to extract update package)
-      }
-
-      UpdateOperations = new List<UpdateOperation>();
-      bool isUpdated = false;
-
-      string errorMsg = string.Empty;
-
-      // Master Device Update
-
-      string masterProcessorStatusStrResouceId = "MasterFirmwareProcessingText"; //"Starting Firmware update process for Master device";
-      var masterProcessorStatusMsg = await NotifyGetString(masterProcessorStatusStrResouceId);
-      NotifyUpdateProgress(this,
-       new NotifyFwUpdateProgress(masterProcessorStatusMsg, notifyFwUpdateData.Percent, notifyFwUpdateData.TotalPercent));
-
-      var success = await ReadFirmwareUpdate(lstUpdateBinFiles);
-      // ReadFirmwareUpdate returns the info text of the read update operations, or null when the
-      // package could not be read. In that case the master is not added to UpdateOperations and
-      // the method returns 1.
-      if (success == null)
-      { // No update result was returned
-        await UpdateFileTransferFinishedState(this, false);
-        return 1;
-      }
-      else {
-        var masterUpdateFile = lstUpdateBinFiles.FirstOrDefault((d) => d.EndsWith(".hex"));
-        UpdateOperations.Add(new UpdateOperation(UpdateOperations.Count, 0, Path.GetFileName(masterUpdateFile), masterUpdateFile == null ? 0 : new FileInfo(masterUpdateFile).Length, this.McAddr, "uC", string.Empty, 0, string.Empty)
-        { State = UpdateOperation.OperationState.Done });
-      }
-
-      {
-        var connectionManagerFTD = this;
-        var hWndBackground = connectionManagerFTD.FindWindowByTitle("DorroRix Service");
-        connectionManagerFTD.ShowWindow(hWndBackground, ConnectionManagerFtdi.ShowWindowCommands.SW_SHOW);
-        Debug.WriteLine($"{System.Threading.Thread.CurrentThread.ManagedThreadId}: After subordinated FW update DorroRix Service Window found?:{hWndBackground.ToInt32()}");
-      }
-
-      // Process FirmwareUpdate Of Other Nodes by Opened Device Port
-      _firmwareUpdateProgress++;
-      this.CurrentUpdateOperationIndex = 0;
-
-      var FirmwareUpdateClients = await CheckClientDevicesBeforeFirmwareUpdate();
-      if (FirmwareUpdateClients == true)
-      {
-        // Walks every possible node index up to NODES_MAX_COUNT. Indexes for which
-        // NodeFirmwareUpdateDevice returns false are skipped without any notification.
-        for (var idx = 0; idx < this.ConnectionCount; idx++)
-        {
-          if (NodeFirmwareUpdateDevice(idx) == false)
-            continue;
-
-          if (lstUpdateBinFiles.Count <= 0)
-            continue;
-
-          var seconds = 2;   // Max 2 Seconds per Node
-
-          var updateInfo = "::1000";
-          this.NotifyFirmwareUpdateConsoleMessage(idx, updateInfo);
-
-          notifyFwUpdateData = new NotifyStartFirmwareUpdateTransferData() { DownloadStateBeforeUpdate = FileDownloadState.FirmwareUpdate };
-          NotifyFileDownloadState(notifyFwUpdateData);
-
-          _firmwareUpdateProgress++;
-
-          var isSent = await DoUpdateTransfer("", McAddr, null);
-          if (!isSent) {
-
-            // Terminate Process before State Update to avoid retries on error
-            CancelProcessingDownloadData();
-
-            string clientFirmwareUpdateFailed = $"FirmwareUpdateClientFailed{McAddr}";
-            var clientFirmwareUpdateFailedMsg = await NotifyGetString(clientFirmwareUpdateFailed);
-
-            NotifyUpdateProgress(this,
-       new NotifyFwUpdateProgress(clientFirmwareUpdateFailedMsg, notifyFwUpdateData.Percent, notifyFwUpdateData.TotalPercent));
-          }
-          else {
-
-            string clientProcessingStrResouceId = $"FirmwareUpdateStartMSG{McAddr}";
-            var clientProcessingMsg = await NotifyGetString(clientProcessingStrResouceId);
-
-            NotifyUpdateProgress(this,
-       new NotifyFwUpdateProgress(clientProcessingMsg, notifyFwUpdateData.Percent, notifyFwUpdateData.TotalPercent));
-          }
-
-          // Each handled node consumes the first extracted file, so the node loop ends its work
-          // once the list is empty, even if more nodes still qualify.
-          if (lstUpdateBinFiles.Count > 0)
-            lstUpdateBinFiles.RemoveAt(0);
-
-          // Wait until one client at instance reports success for restart process
-          await Task.Delay(Convert.ToInt32(seconds * 1000 + 600));
-        }
-      }
-
-      // if update finished (no operation reported, means no clients available)
-       var isAlreadyUpToDate = this.UpdateOperations.Count <= 0;
-       if (isAlreadyUpToDate) {
-         await UpdateFileTransferFinishedState(this, false);
-
-        // Server (Update) Finished even if no updatable devices are reported
-        NotifyServerFinishedUpdate(this, new NotifyErrorReceivedData("No server update required", string.Empty, errorMsg));
-      }
-
-      return success != null ? 2 : 1;
+      return await ExecuteFirmwareUpdateAsync(updateFilepathName, updateStateChangedCallback,
+        percentProgressCallback == null ? null : new DorroRix.PercentProgressCallback(percentProgressCallback), getStringResouceHandler);
     }
-
-    #region Window handling
-
-    /// <summary>
-    /// Commands for ShowWindow (user32)
-    /// </summary>
-    public enum ShowWindowCommands
-    {
-      SW_HIDE = 0,
-      SW_SHOW = 5
-    }
-
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "FindWindowW", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern IntPtr NativeFindWindow(string lpClassName, string lpWindowName);
-
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "ShowWindow")]
-    private static extern bool NativeShowWindow(IntPtr hWnd, ShowWindowCommands nCmdShow);
-
-    /// <summary>
-    /// Finds the top-level window with the given title, IntPtr.Zero if there is none
-    /// </summary>
-    public IntPtr FindWindowByTitle(string windowTitle)
-    {
-      return NativeFindWindow(null, windowTitle);
-    }
-
-    /// <summary>
-    /// Shows or hides the given window
-    /// </summary>
-    public bool ShowWindow(IntPtr hWnd, ShowWindowCommands nCmdShow)
-    {
-      return NativeShowWindow(hWnd, nCmdShow);
-    }
-
-    #endregion
 
     #region Firmware update notifications
 
@@ -1045,32 +865,6 @@ namespace FtdiCommunication
     public bool IsFirmwareUpgradable { get; protected set; } = false;
 
     /// <summary>
-    /// Selects the client node with the given index for the firmware update
-    /// </summary>
-    /// <param name="nodeIndex">Connection index of the client</param>
-    /// <returns>True if a compatible client is connected at this index</returns>
-    protected bool NodeFirmwareUpdateDevice(int nodeIndex)
-    {
-      if (!IsCompatibleClientConnected(nodeIndex))
-        return false;
-
-      this.McAddr = ClientAddressFromIndex(nodeIndex);
-      return true;
-    }
-
-    /// <summary>
-    /// Check master and client device prerequesites on server: the master port must be open and usable
-    /// </summary>
-    /// <returns>Indicator wheter pre update operations success or not</returns>
-    protected async Task<bool> CheckServerClientDevicesBeforeFirmwareUpdate()
-    {
-      if (this.CurrentUSBMasterInfo == null)
-        return false;
-
-      return await PrepareCommunication(-1);
-    }
-
-    /// <summary>
     /// Reopens the shared connection after a firmware update, once the updated devices have restarted
     /// </summary>
     /// <param name="addr">Address of the updated device, 0xffff for all devices</param>
@@ -1081,31 +875,6 @@ namespace FtdiCommunication
         return false;
 
       return await PrepareCommunication(this.CurrentUSBMasterInfo.PnPDeviceId, addr);
-    }
-
-    /// <summary>
-    /// Gets a text of the host for the given resource id, null if the host gave no string resource handler
-    /// </summary>
-    protected Task<string> NotifyGetString(string resourceId)
-    {
-      return Task.FromResult(_getPageStringResource?.Invoke(resourceId));
-    }
-
-    /// <summary>
-    /// Reports the progress of the firmware update to the host
-    /// </summary>
-    protected void NotifyUpdateProgress(ConnectionManagerFtdiBase sender, NotifyFwUpdateProgress progress)
-    {
-      Logger.LogInfo($"Firmware update: {progress.Message} ({progress.Percent}%, total {progress.TotalPercent}%)");
-      _percentProgressCallback?.Invoke(progress.Percent);
-    }
-
-    /// <summary>
-    /// Reports the start of a firmware update transfer to the host
-    /// </summary>
-    protected void NotifyFileDownloadState(NotifyStartFirmwareUpdateTransferData startData)
-    {
-      _updateStateChanged?.Invoke(UpdateState.StartUpdateOperation, true, startData.DownloadStateBeforeUpdate.ToString());
     }
 
     /// <summary>
@@ -1124,23 +893,6 @@ namespace FtdiCommunication
     {
       if (_updateStateChanged != null)
         await _updateStateChanged(UpdateState.FinishUpdateOperation, finishedSuccessful, null);
-    }
-
-    /// <summary>
-    /// Writes a firmware update message of a device node to the log
-    /// </summary>
-    protected void NotifyFirmwareUpdateConsoleMessage(int nodeIndex, string message)
-    {
-      Logger.LogInfo($"Firmware update node {nodeIndex}: {message}");
-    }
-
-    /// <summary>
-    /// Reports that the server finished the firmware update and releases those waiting for it
-    /// </summary>
-    protected void NotifyServerFinishedUpdate(ConnectionManagerFtdiBase sender, NotifyErrorReceivedData result)
-    {
-      Logger.LogInfo($"Firmware update finished: {result.Message} {result.Details} {result.ErrorMessage}");
-      SignalEvent_FirmwareUpdateFinished.Set();
     }
 
     #endregion

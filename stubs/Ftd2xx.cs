@@ -1,5 +1,5 @@
 // Stand-in for FTDI's managed D2XX driver wrapper (FTD2XX_NET.FTDI). No USB here: the devices are
-// the ones a test or the example attaches with FTDI.Attach(...). An attached device records every
+// the ones a test attaches with FTDI.Attach(...). An attached device records every
 // write and serves reads from a byte queue, which the test fills with QueueRead(...) or through the
 // device's Reply function (called with each write; its result is queued for reading). It knows
 // nothing of the library's protocol.

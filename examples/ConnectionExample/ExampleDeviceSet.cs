@@ -10,9 +10,10 @@ namespace ConnectionExample
 
         public override object Clone() => MemberwiseClone();
 
-        protected override void SetSupportedDeviceParameters() { }
+        // The one generic variant, used for every master, client and sensor.
+        protected override void SetSupportedDeviceParameters() => AddSensorRenderParameterVariant(new ExampleDeviceParameters());
 
-        public override MatrixSensorDeviceParametersBase GetGenericDeviceParameter(int clientIndex, ref Dictionary<ushort, byte[]> sensorProperties) => null;
+        public override MatrixSensorDeviceParametersBase GetGenericDeviceParameter(int clientIndex, ref Dictionary<ushort, byte[]> sensorProperties) => GetSensorDeviceParameterVariant();
 
         public override void SetGenericSensorRenderParametersForConnectedSensor(int clientIndex, ref Dictionary<ushort, byte[]> sensorProperties) { }
 
@@ -27,5 +28,15 @@ namespace ConnectionExample
             compatibilitResult = true;
             return string.Empty;
         }
+    }
+
+    /// <summary> The library's default master, client and sensor parameters. </summary>
+    public class ExampleDeviceParameters : MatrixSensorDeviceParametersBase
+    {
+        public ExampleDeviceParameters() { }
+
+        public ExampleDeviceParameters(ExampleDeviceParameters other) : base(other) { }
+
+        public override object Clone() => new ExampleDeviceParameters(this);
     }
 }

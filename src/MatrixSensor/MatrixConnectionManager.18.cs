@@ -218,6 +218,10 @@ namespace FtdiCommunication.MatrixSensor
                             {
                                 CurrentActiveSessionIndex = idx;
                                 returnValue = true;
+
+                                // The new session is stored on its master, whose port is open here;
+                                // GetActiveSession reads it back.
+                                await WifiCommunication.SetSession(CurrentUSBMasterInfo?.PnPDeviceId, await GetActiveSession());
                             }
 
                             sessionInfo = null;
@@ -235,9 +239,6 @@ namespace FtdiCommunication.MatrixSensor
                         returnValue = false;
                     }
                 }
-
-                // The active session is stored on the master, where GetActiveSession reads it back.
-                if (returnValue) await WifiCommunication.SetSession(CurrentUSBMasterInfo?.PnPDeviceId, await GetActiveSession());
             }
             catch (Exception _ex)
             {
@@ -263,11 +264,16 @@ namespace FtdiCommunication.MatrixSensor
                 if (sessionItem != null)
                 {
                     // Only the first case-insensitive match is removed. CurrentActiveSessionIndex
-                    // is not changed here, so removing an entry before or at the active index
-                    // leaves that index pointing at a different session or past the end.
-                    // Removing the active session clears the session stored on the master.
-                    if (sessionItem.SessionId == CurrentActiveSessionId) await WifiCommunication.SetSession(CurrentUSBMasterInfo?.PnPDeviceId, null);
-                    return SessionContainer.Remove(sessionItem);
+                    // keeps pointing at the active session; removing the active session leaves
+                    // none active and clears the session stored on the master.
+                    int sessionIdx = SessionContainer.IndexOf(sessionItem);
+                    if (sessionIdx == CurrentActiveSessionIndex) await WifiCommunication.SetSession(CurrentUSBMasterInfo?.PnPDeviceId, null);
+                    bool removed = SessionContainer.Remove(sessionItem);
+                    if (sessionIdx < CurrentActiveSessionIndex)
+                        CurrentActiveSessionIndex--;
+                    else if (sessionIdx == CurrentActiveSessionIndex)
+                        CurrentActiveSessionIndex = -1;
+                    return removed;
                 }
                 else
                 {

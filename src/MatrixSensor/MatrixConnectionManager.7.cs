@@ -63,10 +63,10 @@ namespace FtdiCommunication.MatrixSensor
                     {
                         FlashStorageStatesOfClients[clientIndex] = (await WifiCommunication.GetFlashstorageStatus(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIndex)));
                         // Despite its name, error_ReadingFlashStatus is set true when the status
-                        // is usable, meaning anything other than UNKNOWN, SDCARD_IN,
+                        // is usable, meaning anything other than UNKNOWN, NO_SDCARD,
                         // SDCARD_ERROR or SDCARD_FULL. Only such clients go on to the start loop
                         // below.
-                        if (FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.UNKNOWN || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.SDCARD_IN
+                        if (FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.UNKNOWN || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.NO_SDCARD
                         || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.SDCARD_ERROR || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.SDCARD_FULL)
                         {
                             await Logger.LogErrorAsync($"StartRecord2FlashStorage({clientIndex}): SDCard Problem! FlashStorageStatus is {FlashStorageStatesOfClients[clientIndex]}");

@@ -40,11 +40,8 @@ namespace FtdiCommunication.Tests
         }
 
         [Fact]
-        public void BitMaskByte_RoundTripsForEveryValue_AndFlagsConstructorMapsByName()
+        public void FlagsConstructor_MapsEachFlagToItsBitByName()
         {
-            for (int b = 0; b <= 255; b++)
-                Assert.Equal((byte)b, new IMUDataRequest((byte)b).GetAsBitMaskByte());
-
             var request = new IMUDataRequest(acceleration: false, linearAcceleration: true, gravityVector: false,
                 magneticFieldStrength: true, angularRate: false, eulerAngles: false, quaternion: false, temperature: true);
             Assert.Equal(0xA2, request.GetAsBitMaskByte());

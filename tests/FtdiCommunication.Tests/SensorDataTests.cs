@@ -13,7 +13,7 @@ namespace FtdiCommunication.Tests
     {
         private static readonly float[] DefaultGains = { 1f, 10f, 100f, 1000f };
 
-        private sealed class TestDeviceSet : MatrixDeviceSetInfo
+        internal sealed class TestDeviceSet : MatrixDeviceSetInfo
         {
             public override MatrixSensorData InitialSensorData => null;
             public override object Clone() => null;

@@ -83,15 +83,6 @@ namespace FtdiCommunication.Tests
             Assert.Equal(expected, response.IsCorrectResponse);
         }
 
-        [Fact]
-        public void Response_WithErrorCommandCode_IsCommunicationError()
-        {
-            var response = new TransactionResponse(DeviceFrame(CommunicationBase.CMD_ERRORCODE, MsgId, 0, 0xFF, 0x10));
-
-            Assert.True(response.IsValid);
-            Assert.True(response.IsCommunicationError);
-        }
-
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

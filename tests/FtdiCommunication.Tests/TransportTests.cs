@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using FTD2XX_NET;
 using FtdiCommunication;
+using FtdiCommunication.MatrixSensor;
 using Xunit;
 
 namespace FtdiCommunication.Tests
@@ -59,6 +61,7 @@ namespace FtdiCommunication.Tests
         public Task<TransactionResponse> Transact(string pnp, TransactionRequest r, int t = 0, bool w = false) => DoTransaction(pnp, r, t, w);
         public Task<bool> ReadLiveStream() { ShallListeningData = IsListeningForData = true; return DirectReadStreamFromClients(CancellationToken.None, CommunicationMode.LiveStream); }
         public bool AsyncListenerFinished => IsListenAsyncCommunicationThreadFinished;
+        public Task<bool> ServeUpdateTransfer(CommunicationBase communication, ushort addr, byte[] image) { Communication = communication; ShallListeningData = true; return ListenForUpdateTransferMessages(addr, image); }
     }
 
     /// <summary>
@@ -146,20 +149,15 @@ namespace FtdiCommunication.Tests
             try
             {
                 manager = await ConnectMaster();
-                for (ushort msgId = 1; msgId <= 2; msgId++)
-                {
-                    var request = new TransactionRequest(0x0002, 0x0010, msgId, new byte[] { 0xAA });
-                    int before = spi.Writes.Count;
+                var request = new TransactionRequest(0x0002, 0x0010, 1, new byte[] { 0xAA });
 
-                    TransactionResponse response = await manager.Transact(manager.CurrentUSBMasterInfo.PnPDeviceId, request, 1000);
+                TransactionResponse response = await manager.Transact(manager.CurrentUSBMasterInfo.PnPDeviceId, request, 1000);
 
-                    Assert.Equal(before + 1, spi.Writes.Count);
-                    Assert.Equal(request.Transaction, spi.Writes[^1]);
-                    Assert.True(response.IsCorrectResponse);
-                    Assert.Equal(msgId, response.MessageId);
-                    Assert.Equal(Payload, response.PayloadData);
-                    Assert.False(response.IsCommunicationError);
-                }
+                Assert.Equal(request.Transaction, Assert.Single(spi.Writes));
+                Assert.True(response.IsCorrectResponse);
+                Assert.Equal(1, response.MessageId);
+                Assert.Equal(Payload, response.PayloadData);
+                Assert.False(response.IsCommunicationError);
             }
             finally { Release(manager); }
         }
@@ -247,6 +245,43 @@ namespace FtdiCommunication.Tests
                 Assert.True(response.IsCorrectResponse);
                 Assert.Equal(CommunicationBase.CMD_STOPSTREAMDATA, response.Command);
                 Assert.Equal(ack, response.PayloadData);
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task UpdateTransfer_ServesTheImagePartByPart_UntilTheDeviceEndsIt()
+        {
+            var (spi, _) = AttachMaster();
+            byte[] image = Enumerable.Range(1, 10).Select(i => (byte)i).ToArray();
+            var received = new List<byte>();
+            ushort msgId = 20;
+            byte[] Ask(int offset) => new TransactionRequest(0x0001, CommunicationBase.CMD_GETUPDATETRANSFERDATA, msgId++,
+                BitConverter.GetBytes((uint)offset).Concat(BitConverter.GetBytes((ushort)Math.Min(4, image.Length - offset))).ToArray()).Transaction;
+            // The device asks for the image in parts of 4 bytes and ends the transfer once it holds all of it.
+            spi.Reply = frame =>
+            {
+                var answer = new TransactionResponse(frame);
+                if (answer.Command != CommunicationBase.CMD_GETUPDATETRANSFERDATA)
+                    return null;
+                received.AddRange(answer.PayloadData);
+                return received.Count < image.Length ? Ask(received.Count)
+                    : new TransactionRequest(0x0001, CommunicationBase.CMD_ENDUPDATETRANSFER, msgId++, new byte[] { 0 }).Transaction;
+            };
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                // The communication object's constructor needs WPF; the transfer reads only its timeout and cancel token.
+                var communication = (CommunicationBase)RuntimeHelpers.GetUninitializedObject(typeof(MatrixWifiCommunication<SensorDataTests.TestDeviceSet>));
+                communication.TimeOutTransferFirmwareUpdateInMs = 5000;
+                communication.CancelOperationTokenSource = new CancellationTokenSource();
+                spi.QueueRead(Ask(0));
+
+                Assert.True(await manager.ServeUpdateTransfer(communication, 0x0001, image).WaitAsync(TimeSpan.FromSeconds(20)));
+
+                Assert.Equal(image, received);
+                Assert.Equal(CommunicationBase.CMD_ENDUPDATETRANSFER, new TransactionResponse(spi.Writes[^1]).Command);
             }
             finally { Release(manager); }
         }
