@@ -170,8 +170,10 @@ namespace FtdiCommunication
 							var nBufferWriteStart = 0;
 
 							//Get packages
-							foreach (var fileTransferPackageInfo in lstOnlySpecificFilePartsToDownload)
+							// A part that fails is asked for again until the retry limit is reached.
+							for (int partIndex = 0; partIndex < lstOnlySpecificFilePartsToDownload.Count; partIndex++)
 							{
+								var fileTransferPackageInfo = lstOnlySpecificFilePartsToDownload[partIndex];
 								if (ListenToConnectionsCancellationTokenSource != null)
 								{
 									ListenToConnectionsCancellationTokenSource.Token.ThrowIfCancellationRequested();
@@ -224,6 +226,7 @@ namespace FtdiCommunication
 										//Report error and retry (loops conditions failed)
 										await VisuPress.Logging.Logger.LogInfoAsync("DoFileTransfer(): Length of received bytes is not as expected! Retry!");
 										--lvRetryDataEntry;
+										--partIndex;
 
 										//Implicit timeout, give PC time to process data
 										await Task.Delay(100);
@@ -235,6 +238,7 @@ namespace FtdiCommunication
 									//Report error and retry (loops conditions failed)
 									await VisuPress.Logging.Logger.LogInfoAsync("DoFileTransfer(): No data received! Retry!");
 									--lvRetryDataEntry;
+									--partIndex;
 
 									//Implicit timeout, give PC time to process data
 									await Task.Delay(100);

@@ -84,10 +84,11 @@ namespace FtdiCommunication
 						var bRecordStreamAvailable = await DirectReadStreamFromClients(ListenToConnectionsCancellationTokenSource.Token, CommunicationMode.RecordStream);
 
 						bSuccess = bRecordStreamAvailable;
+						bRecordListeningTimedOut = !bRecordStreamAvailable;
 					}
 
-					// bRecordListeningTimedOut is never set to true here, so nTimeoutCount stays
-					// at zero and the error limit below cannot trigger from this loop.
+					// A read without record data counts towards the error limit below, so a stream
+					// that ends early stops the loop; the missing parts are then transferred as file parts.
 					if (!bSuccess && bRecordListeningTimedOut)
 					{
 						nTimeoutCount++;

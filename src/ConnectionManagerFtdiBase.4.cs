@@ -513,8 +513,8 @@ namespace FtdiCommunication
     /// <returns></returns>
     public virtual bool Start_ListenToAsyncCommunication()
     {
-      // The live listener owns the port while it starts or runs: one reader at a time.
-      if (this.SharedDevicePort == null || this.UsingStreamingBypass || this.StartingListenForData)
+      // The live listener owns the port while it reads: one reader at a time.
+      if (this.SharedDevicePort == null || this.UsingStreamingBypass)
         return false;
 
       bool isNewThreadRequired = false;
