@@ -61,8 +61,16 @@ namespace FtdiCommunication
             }
             
             // Wait for response
-            request.ResponseReceivedWaitEventHandle.Reset();
-            bool bResponseReceived = EventHandling.WaitForEvent(request.ResponseReceivedWaitEventHandle, TimeSpan.FromMilliseconds(responseTimeoutInMs));
+            bool bStored;
+            lock (_responseLock)
+            {
+                bStored = this._responses.Exists((item) => { return item.MessageId == request.MessageId; });
+                if (!bStored)
+                {
+                    request.ResponseReceivedWaitEventHandle.Reset();
+                }
+            }
+            bool bResponseReceived = bStored || EventHandling.WaitForEvent(request.ResponseReceivedWaitEventHandle, TimeSpan.FromMilliseconds(responseTimeoutInMs));
 
             // Break down wait as no response is available or a transaction parser thread has invalidly added a response
             lock (_responseLock)

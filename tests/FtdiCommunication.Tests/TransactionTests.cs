@@ -115,9 +115,11 @@ namespace FtdiCommunication.Tests
             Deliver(handler, new TransactionResponse(Addr, Cmd, MsgId, Payload));
             Deliver(handler, matching);
             var request = new TransactionRequest(Addr, Cmd, 0x0008);
+            var watch = Stopwatch.StartNew();
 
-            TransactionResponse result = handler.WaitForResponse(request, 20);
+            TransactionResponse result = handler.WaitForResponse(request, 5000);
 
+            Assert.True(watch.ElapsedMilliseconds < 1000, $"returned after {watch.ElapsedMilliseconds} ms");
             Assert.Same(matching, result);
             Assert.Same(request, result.Request);
             Assert.Equal(1, handler.Count);
