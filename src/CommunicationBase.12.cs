@@ -209,10 +209,12 @@ namespace FtdiCommunication
                     {
                         int iNumberOfEvents = transactionResponse.PayloadData.Length / 2;
                         UInt16[] arrSuccessSubscribedEvents = new UInt16[iNumberOfEvents];
-                        // BlockCopy copies raw bytes in the host's native order, unlike the
-                        // outgoing ids, which go through ConvertToBytesFrom; the returned ids are
-                        // only correct when the device's byte order matches the host's.
-                        Buffer.BlockCopy(transactionResponse.PayloadData, 0, arrSuccessSubscribedEvents, 0, transactionResponse.PayloadData.Length);
+                        // Each id is read in the link's byte order, matching the outgoing ids,
+                        // which go through ConvertToBytesFrom.
+                        for (int i = 0; i < iNumberOfEvents; i++)
+                        {
+                            arrSuccessSubscribedEvents[i] = VisuPress.DataTransfer.TransferData.ConvertBytesTo<UInt16>(transactionResponse.PayloadData, i * 2, this.CommunicationIsBigEndian);
+                        }
                         return arrSuccessSubscribedEvents;
                     }
                     VisuPress.Logging.Logger.LogWarn("SubscribeEvent() failed!");
@@ -288,9 +290,11 @@ namespace FtdiCommunication
                     {
                         int iNumberOfEvents = transactionResponse.PayloadData.Length / 2;
                         UInt16[] arrSuccessUnsubscribedEvents = new UInt16[iNumberOfEvents];
-                        // Like SubscribeEvent, this copies raw bytes in host order and does not
-                        // take CommunicationIsBigEndian into account.
-                        Buffer.BlockCopy(transactionResponse.PayloadData, 0, arrSuccessUnsubscribedEvents, 0, transactionResponse.PayloadData.Length);
+                        // Like SubscribeEvent, this reads each id in the link's byte order.
+                        for (int i = 0; i < iNumberOfEvents; i++)
+                        {
+                            arrSuccessUnsubscribedEvents[i] = VisuPress.DataTransfer.TransferData.ConvertBytesTo<UInt16>(transactionResponse.PayloadData, i * 2, this.CommunicationIsBigEndian);
+                        }
                         return arrSuccessUnsubscribedEvents;
                     }
                     VisuPress.Logging.Logger.LogWarn("UnsubscribeEvents() failed!");
@@ -352,9 +356,12 @@ namespace FtdiCommunication
                     {
                         int iNumberOfValues = transactionResponse.PayloadData.Length / 2;
                         UInt16[] arrSuccessRecievedEvents = new UInt16[iNumberOfValues];
-                        // The ids are decoded by raw byte copy in host order, the same as the
+                        // The ids are decoded in the link's byte order, the same as the
                         // subscribe replies.
-                        Buffer.BlockCopy(transactionResponse.PayloadData, 0, arrSuccessRecievedEvents, 0, transactionResponse.PayloadData.Length);
+                        for (int i = 0; i < iNumberOfValues; i++)
+                        {
+                            arrSuccessRecievedEvents[i] = VisuPress.DataTransfer.TransferData.ConvertBytesTo<UInt16>(transactionResponse.PayloadData, i * 2, this.CommunicationIsBigEndian);
+                        }
                         return arrSuccessRecievedEvents;
                     }
                     VisuPress.Logging.Logger.LogWarn("GetEvents() failed!");
