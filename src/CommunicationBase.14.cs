@@ -211,9 +211,13 @@ namespace FtdiCommunication
               // the pair is still returned with whatever was parsed before the throw.
               taraValuesCount = taraValuesLength / 4; // 4 Bytes per Single value
               taraValuesArray = new float[taraValuesCount];
-              // The float bytes are block-copied as they are, without the endian conversion
-              // applied to the two length fields.
+              // The float bytes are block-copied, then each value is read again with the endian
+              // conversion applied to the two length fields.
               Buffer.BlockCopy(response.PayloadData, dataPointer, taraValuesArray, 0, taraValuesLength);
+              for (int i = 0; i < taraValuesCount; i++)
+              {
+                taraValuesArray[i] = TransferData.ConvertBytesTo<Single>(response.PayloadData, dataPointer + i * 4, this.CommunicationIsBigEndian);
+              }
 
               Logger.LogInfo($"GetTaraInfo() succeeded!");
             }
