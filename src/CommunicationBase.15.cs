@@ -191,9 +191,8 @@ namespace FtdiCommunication
         }
 
         /// <summary>
-        /// Returns 0 for a communication error or an unexpected response. Returns -1 for every
-        /// other failure, including a payload whose length is not 2. A caller that checks only for
-        /// -1 will treat the first two cases as an empty folder.
+        /// Returns -1 for every failure, including a communication error, an unexpected response
+        /// and a payload whose length is not 2.
         /// </summary>
         public async Task<int> GetNumberOfFiles(string pnpDeviceId, ushort devAddr, string path)
         {
@@ -211,13 +210,13 @@ namespace FtdiCommunication
                     if (transactionResponse.IsCommunicationError)
                     {
                         Logger.LogInfo("GetNumberOfFiles() result is communication error!");
-                        return (0);
+                        return (-1);
                     }
 
                     if (transactionResponse.IsCorrectResponse == false)
                     {
                         Logger.LogInfo("GetNumberOfFiles() result is unexepected response!");
-                        return (0);
+                        return (-1);
                     }
 
                     // The count must arrive as exactly two bytes. A longer or shorter reply is
@@ -313,8 +312,8 @@ namespace FtdiCommunication
         }
 
         /// <summary>
-        /// The return values follow GetNumberOfFiles: 0 for a communication error or an unexpected
-        /// response, -1 for other failures, and otherwise a 16-bit count.
+        /// The return values follow GetNumberOfFiles: -1 for every failure, and otherwise a
+        /// 16-bit count.
         /// </summary>
         public async Task<int> GetNumberOfDirectories(string pnpDeviceId, ushort devAddr, string path)
         {
@@ -332,13 +331,13 @@ namespace FtdiCommunication
                     if (transactionResponse.IsCommunicationError)
                     {
                         Logger.LogInfo("GetNumberOfDirectories() result is communication error!");
-                        return (0);
+                        return (-1);
                     }
 
                     if (transactionResponse.IsCorrectResponse == false)
                     {
                         Logger.LogInfo("GetNumberOfDirectories() result is unexepected response!");
-                        return (0);
+                        return (-1);
                     }
 
                     if ((transactionResponse.PayloadData != null) && (transactionResponse.PayloadData.Length == 2))

@@ -178,6 +178,10 @@ namespace FtdiCommunication.Tests
                 Assert.True(response.IsCommunicationError);
                 Assert.False(response.IsCorrectResponse);
                 Assert.Equal(CommunicationBase.CMD_ERRORCODE, response.Command);
+                // a file count that meets an error code is the error value, not an empty folder
+                var communication = (CommunicationBase)RuntimeHelpers.GetUninitializedObject(typeof(MatrixWifiCommunication<SensorDataTests.TestDeviceSet>));
+                communication.ConnectionManager = manager;
+                Assert.Equal(-1, await communication.GetNumberOfFiles(manager.CurrentUSBMasterInfo.PnPDeviceId, 0x0002, "/"));
             }
             finally { Release(manager); }
         }
