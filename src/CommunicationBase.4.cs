@@ -147,12 +147,12 @@ namespace FtdiCommunication
         }
 
         /// <summary>
-        /// Unlike the other builders, the whole CMD_SETVOLTAGE array is copied, and its length
-        /// enters the buffer size.
+        /// Unlike the other builders, the whole CMD_SETVOLTAGE array is copied; its one byte is
+        /// already counted in CMD_COMMON_QUERYLEN.
         /// </summary>
         private byte[] CmdSetVoltage(ushort voltage, ushort delay)
         {
-            var cmdData = new byte[CMD_SETVOLTAGE.Length + CMD_COMMON_QUERYLEN + 1 + sizeof(ushort) + sizeof(ushort)];
+            var cmdData = new byte[CMD_COMMON_QUERYLEN + 1 + sizeof(ushort) + sizeof(ushort)];
             cmdData[0] = (byte)DataLength;
             cmdData[1] = (byte)(DataLength >> 8);
             // Bytes 3 and 4 are overwritten below, so this layout stays consistent only while
@@ -169,7 +169,7 @@ namespace FtdiCommunication
 
             // The CRC index equals the count of bytes it covers, i.e. the last slot, because the
             // buffer is exactly one byte longer.
-            int cmdPartCRC = CMD_SETVOLTAGE.Length + CMD_COMMON_QUERYLEN + sizeof(ushort) + sizeof(ushort);
+            int cmdPartCRC = CMD_COMMON_QUERYLEN + sizeof(ushort) + sizeof(ushort);
 
             cmdData[cmdPartCRC] = CRC8.ComputeChecksumBytes(cmdData, 0, cmdPartCRC)[0];
 
