@@ -2,6 +2,7 @@ using FtdiCommunication.Properties;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using VisuPress.Logging;
 
@@ -132,7 +133,7 @@ public abstract partial class ConnectionManagerFtdiBase
                 }
                 else
                 {
-                    readStreamOk = await DirectReadStreamFromClients(ListenToConnectionsCancellationTokenSource.Token, CommunicationMode.LiveStream);
+                    readStreamOk = await DirectReadStreamFromClients(ListenToConnectionsCancellationTokenSource?.Token ?? CancellationToken.None, CommunicationMode.LiveStream);
                 }
                 if (!readStreamOk)
                 {

@@ -81,7 +81,7 @@ namespace FtdiCommunication
 					}
 					else
 					{
-						var bRecordStreamAvailable = await DirectReadStreamFromClients(ListenToConnectionsCancellationTokenSource.Token, CommunicationMode.RecordStream);
+						var bRecordStreamAvailable = await DirectReadStreamFromClients(ListenToConnectionsCancellationTokenSource?.Token ?? System.Threading.CancellationToken.None, CommunicationMode.RecordStream);
 
 						bSuccess = bRecordStreamAvailable;
 						bRecordListeningTimedOut = !bRecordStreamAvailable;

@@ -108,7 +108,7 @@ namespace FtdiCommunication.MatrixSensor
                     {
                         // read data per LiveStream on an open pipe
                         // Wait for receiving an OCTET stream with received measuring sensor data values within timeout. If timeout, repeat listening.
-                        hasReceivedData = await DirectReadStreamFromClients(ListenToConnectionsCancellationTokenSource.Token, CommunicationMode.LiveStream);
+                        hasReceivedData = await DirectReadStreamFromClients(ListenToConnectionsCancellationTokenSource?.Token ?? CancellationToken.None, CommunicationMode.LiveStream);
                     }
                     if (!hasReceivedData)
                     {
