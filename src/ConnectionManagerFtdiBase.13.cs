@@ -347,8 +347,8 @@ namespace FtdiCommunication
                     foreach (ZipArchiveEntry file in archive.Entries)
                     {
                         // Directory entries end in a separator and resolve to the folder itself.
-                        // They pass the prefix check too, so they are added to the returned list
-                        // alongside real files.
+                        // They are created as folders below, but are neither extracted nor added
+                        // to the returned list.
                         string completeFileName = Path.GetFullPath(Path.Combine(tempDirFullPath, file.FullName));
 
                         // Pfad extrahieren und bei Bedarf erstellen
@@ -361,7 +361,7 @@ namespace FtdiCommunication
                         // extracted nor listed. GetFullPath has already collapsed any ".." in the
                         // entry name, so a prefix check on the trailing-separator folder path is
                         // enough to keep writes inside it.
-                        if (completeFileName.StartsWith(tempDirFullPath, StringComparison.Ordinal))
+                        if (!string.IsNullOrEmpty(file.Name) && completeFileName.StartsWith(tempDirFullPath, StringComparison.Ordinal))
                         {
                             ZipFileExtensions.ExtractToFile(file, completeFileName, true);
 
