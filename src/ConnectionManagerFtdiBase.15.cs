@@ -265,6 +265,7 @@ namespace FtdiCommunication
         private async Task asyncCheckIOError()
         {
             int? tid = Task.CurrentId;
+            bool ownsCheckTask = false;
 
             try
             {
@@ -278,6 +279,7 @@ namespace FtdiCommunication
                     if (IsCheckIOErrorTaskFinished)
                     {
                         IsCheckIOErrorTaskFinished = false;
+                        ownsCheckTask = true;
                     }
                     else
                     {
@@ -329,7 +331,10 @@ namespace FtdiCommunication
             }
             finally
             {
-                IsCheckIOErrorTaskFinished = true;
+                if (ownsCheckTask)
+                {
+                    IsCheckIOErrorTaskFinished = true;
+                }
                 Logger.LogInfo(string.Format("Ending CheckIOErrorTask (ID:{0}) for check for IOErrors...", tid));
             }
         }
@@ -341,6 +346,7 @@ namespace FtdiCommunication
         private async Task ListenAsyncCommunicationTask()
         {
             int? tid = Task.CurrentId;
+            bool ownsListener = false;
             try
             {
                 Logger.LogInfo(string.Format("Starting ListenAsyncCommunicationTask (ID:{0}) for listening async communication...", tid));
@@ -353,6 +359,7 @@ namespace FtdiCommunication
                     if (IsListenAsyncCommunicationThreadFinished)
                     {
                         IsListenAsyncCommunicationThreadFinished = false;
+                        ownsListener = true;
                     }
                     else
                     {
@@ -368,7 +375,10 @@ namespace FtdiCommunication
             }
             finally
             {
-                IsListenAsyncCommunicationThreadFinished = true;
+                if (ownsListener)
+                {
+                    IsListenAsyncCommunicationThreadFinished = true;
+                }
                 Logger.LogInfo(string.Format("Ending ListenAsyncCommunicationTask (ID:{0}) for listening async communication...", tid));
             }
         }
