@@ -445,6 +445,7 @@ namespace FtdiCommunication
                   _MasterClientConnectionLines.Clear();
                   _MasterClientConnectionLinesTypes.Clear();
 
+                  foreach (var blinker in _MasterClientConnectionBlinkers.Values) blinker?.StopBlink();
                   _MasterClientConnectionBlinkers.Clear();
                   _MasterClientConnectionBlinkBoxes.Clear();
 
@@ -453,11 +454,13 @@ namespace FtdiCommunication
                   _ClientSensorConnectionLines.Clear();
                   _ClientSensorConnectionLinesTypes.Clear();
 
+                  foreach (var blinker in _MasterClientBlinkers.Values) blinker?.StopBlink();
                   _MasterClientBlinkers.Clear();
                   _ClientBlinkBoxes.Clear();
 
                   _SensorImages.Clear();
 
+                  foreach (var blinker in _ClientSensorBlinkers.Values) blinker?.StopBlink();
                   _ClientSensorBlinkers.Clear();
                   _SensorBlinkBoxes.Clear();
               }), DispatcherPriority.Render);
@@ -695,16 +698,22 @@ namespace FtdiCommunication
                             _MasterImages.Remove(devIdx);
                         }
                     }
-                    // Removes the row the image sat in. Rows after it shift up one index, while
-                    // children keep their old row numbers.
+                    // Removes the row the image sat in. Rows after it shift up one index, and
+                    // children in those rows are moved up with them.
                     if (imgRow >= 0 && imgRow < MasterGrid.RowDefinitions.Count)
                     {
                         MasterGrid.RowDefinitions.RemoveAt(imgRow);
+                        _ShiftRowsUp(MasterGrid, imgRow);
                     }
                     int boxRow = -1;
                     Rectangle blinkBox = null;
                     if (_MasterClientConnectionBlinkBoxes.TryGetValue(elem.Name, out blinkBox))
                     {
+                        if (_MasterClientConnectionBlinkers.ContainsKey(blinkBox.Name))
+                        {
+                            _MasterClientConnectionBlinkers[blinkBox.Name]?.StopBlink();
+                            _MasterClientConnectionBlinkers.Remove(blinkBox.Name);
+                        }
                         boxRow = Grid.GetRow(blinkBox);
                         if (typeof(Grid).Equals(blinkBox.Parent.GetType()))
                         {
@@ -717,6 +726,7 @@ namespace FtdiCommunication
                     if (boxRow != imgRow && boxRow >= 0 && boxRow < MasterGrid.RowDefinitions.Count)
                     {
                         MasterGrid.RowDefinitions.RemoveAt(boxRow);
+                        _ShiftRowsUp(MasterGrid, boxRow);
                     }
                 }
                 else if (((Grid)elem.Parent).Equals(ClientGrid))
@@ -735,11 +745,17 @@ namespace FtdiCommunication
                     if (imgRow >= 0 && imgRow < ClientGrid.RowDefinitions.Count)
                     {
                         ClientGrid.RowDefinitions.RemoveAt(imgRow);
+                        _ShiftRowsUp(ClientGrid, imgRow);
                     }
                     int boxRow = -1;
                     Rectangle blinkBox = null;
                     if (_ClientBlinkBoxes.TryGetValue(elem.Name, out blinkBox))
                     {
+                        if (_MasterClientBlinkers.ContainsKey(blinkBox.Name))
+                        {
+                            _MasterClientBlinkers[blinkBox.Name]?.StopBlink();
+                            _MasterClientBlinkers.Remove(blinkBox.Name);
+                        }
                         boxRow = Grid.GetRow(blinkBox);
                         if (typeof(Grid).Equals(blinkBox.Parent.GetType()))
                         {
@@ -750,6 +766,7 @@ namespace FtdiCommunication
                     if (boxRow != imgRow && boxRow >= 0 && boxRow < ClientGrid.RowDefinitions.Count)
                     {
                         ClientGrid.RowDefinitions.RemoveAt(boxRow);
+                        _ShiftRowsUp(ClientGrid, boxRow);
                     }
                 }
                 else if (((Grid)elem.Parent).Equals(SensorGrid))
@@ -768,11 +785,17 @@ namespace FtdiCommunication
                     if (imgRow >= 0 && imgRow < SensorGrid.RowDefinitions.Count)
                     {
                         SensorGrid.RowDefinitions.RemoveAt(imgRow);
+                        _ShiftRowsUp(SensorGrid, imgRow);
                     }
                     int boxRow = -1;
                     Rectangle blinkBox = null;
                     if (_SensorBlinkBoxes.TryGetValue(elem.Name, out blinkBox))
                     {
+                        if (_ClientSensorBlinkers.ContainsKey(blinkBox.Name))
+                        {
+                            _ClientSensorBlinkers[blinkBox.Name]?.StopBlink();
+                            _ClientSensorBlinkers.Remove(blinkBox.Name);
+                        }
                         boxRow = Grid.GetRow(blinkBox);
                         if (typeof(Grid).Equals(blinkBox.Parent.GetType()))
                         {
@@ -783,9 +806,19 @@ namespace FtdiCommunication
                     if (boxRow != imgRow && boxRow >= 0 && boxRow < SensorGrid.RowDefinitions.Count)
                     {
                         SensorGrid.RowDefinitions.RemoveAt(boxRow);
+                        _ShiftRowsUp(SensorGrid, boxRow);
                     }
                 }
             }), DispatcherPriority.Render);
+        }
+
+        private static void _ShiftRowsUp(Grid grid, int removedRow)
+        {
+            foreach (UIElement child in grid.Children)
+            {
+                int row = Grid.GetRow(child);
+                if (row > removedRow) Grid.SetRow(child, row - 1);
+            }
         }
 
         /// <summary>
@@ -1134,11 +1167,11 @@ namespace FtdiCommunication
         public void RemoveMaster(int devIdx)
         {
             string name = MasterElementNameFromId(devIdx);
-            foreach (UIElement master in MasterGrid.Children)
+            foreach (UIElement master in MasterGrid.Children.Cast<UIElement>().ToList())
             {
                 if (((FrameworkElement)master).Name == name)
                 { // find master object
-                    foreach (UIElement conn in MasterClientConnectionCanvas.Children)
+                    foreach (UIElement conn in MasterClientConnectionCanvas.Children.Cast<UIElement>().ToList())
                     { // find connection lines containing master
                         if (typeof(Line).Equals(conn.GetType()))
                         {
@@ -1148,11 +1181,11 @@ namespace FtdiCommunication
                             string clntName = connName[1];
                             if (mastName == name)
                             { // connection to specified master found,...
-                                foreach (UIElement clnt in ClientGrid.Children)
+                                foreach (UIElement clnt in ClientGrid.Children.Cast<UIElement>().ToList())
                                 { // ... look for client...
                                     if (((FrameworkElement)clnt).Name == clntName)
                                     { // ... found!
-                                        foreach (UIElement clntconn in ClientSensorConnectionCanvas.Children)
+                                        foreach (UIElement clntconn in ClientSensorConnectionCanvas.Children.Cast<UIElement>().ToList())
                                         { // find connection lines containing client
                                             if (typeof(Line).Equals(clntconn.GetType()))
                                             {
@@ -1505,7 +1538,7 @@ namespace FtdiCommunication
         /// </summary>
         public void RemoveClient(string clientId)
         {
-            foreach (UIElement conn in MasterClientConnectionCanvas.Children)
+            foreach (UIElement conn in MasterClientConnectionCanvas.Children.Cast<UIElement>().ToList())
             {
                 if (typeof(Line).Equals(conn.GetType()))
                 {
@@ -1518,11 +1551,11 @@ namespace FtdiCommunication
                     }
                 }
             }
-            foreach (UIElement clnt in ClientGrid.Children)
+            foreach (UIElement clnt in ClientGrid.Children.Cast<UIElement>().ToList())
             {
                 if (((FrameworkElement)clnt).Name == clientId)
                 { // find client object
-                    foreach (UIElement clntconn in ClientSensorConnectionCanvas.Children)
+                    foreach (UIElement clntconn in ClientSensorConnectionCanvas.Children.Cast<UIElement>().ToList())
                     { // find connection lines containing client
                         if (typeof(Line).Equals(clntconn.GetType()))
                         {
@@ -1531,7 +1564,7 @@ namespace FtdiCommunication
                             string clnt2Name = connName[1];
                             if (clnt1Name == clientId)
                             { // connection to specified client found,...
-                                foreach (UIElement sens in SensorGrid.Children)
+                                foreach (UIElement sens in SensorGrid.Children.Cast<UIElement>().ToList())
                                 { // ... look for sensor...
                                     if (((FrameworkElement)sens).Name == clnt2Name)
                                     { // ... found!
@@ -1597,7 +1630,7 @@ namespace FtdiCommunication
                    // deactivate all connections
                    foreach (KeyValuePair<string, Line> conn in _MasterClientConnectionLines)
                    {
-                       if (conn.Key.EndsWith(clientId))
+                       if (conn.Key.EndsWith(_Delimiter.ToString() + clientId))
                        {
                            Line connection = null;
                            if (_MasterClientConnectionLines.TryGetValue(conn.Key, out connection))
@@ -1610,7 +1643,7 @@ namespace FtdiCommunication
                    // deactivate all connected sensors
                    foreach (KeyValuePair<string, Line> conn in _ClientSensorConnectionLines)
                    {
-                       if (conn.Key.StartsWith(clientId))
+                       if (conn.Key.StartsWith(clientId + _Delimiter.ToString()))
                        {
                            string[] cn = conn.Key.Split(_Delimiter);
                            string sensorId = cn[1];
@@ -1892,7 +1925,7 @@ namespace FtdiCommunication
         /// </summary>
         public void RemoveSensor(string sensorId)
         {
-            foreach (UIElement clntconn in ClientSensorConnectionCanvas.Children)
+            foreach (UIElement clntconn in ClientSensorConnectionCanvas.Children.Cast<UIElement>().ToList())
             {
                 if (typeof(Line).Equals(clntconn.GetType()))
                 {
@@ -1904,7 +1937,7 @@ namespace FtdiCommunication
                     }
                 }
             }
-            foreach (UIElement sens in SensorGrid.Children)
+            foreach (UIElement sens in SensorGrid.Children.Cast<UIElement>().ToList())
             {
                 if (((FrameworkElement)sens).Name == sensorId)
                 { // find sensor object
@@ -1950,7 +1983,7 @@ namespace FtdiCommunication
                    // activate connection
                    foreach (KeyValuePair<string, Line> conn in _ClientSensorConnectionLines)
                    {
-                       if (conn.Key.EndsWith(sensorId))
+                       if (conn.Key.EndsWith(_Delimiter.ToString() + sensorId))
                        {
                            Line connection = null;
                            if (_ClientSensorConnectionLines.TryGetValue(conn.Key, out connection))
@@ -1981,7 +2014,7 @@ namespace FtdiCommunication
                  // deactivate all connections
                  foreach (KeyValuePair<string, Line> conn in _ClientSensorConnectionLines)
                  {
-                     if (conn.Key.EndsWith(sensorId))
+                     if (conn.Key.EndsWith(_Delimiter.ToString() + sensorId))
                      {
                          Line connection = null;
                          if (_ClientSensorConnectionLines.TryGetValue(conn.Key, out connection))
@@ -2132,7 +2165,7 @@ namespace FtdiCommunication
             List<string> ret = new List<string>();
             foreach (var conn in _MasterClientConnectionLines.Keys.ToList())
             {
-                if (conn.StartsWith(masterName))
+                if (conn.StartsWith(masterName + _Delimiter.ToString()))
                 {
                     string[] cn = conn.Split(_Delimiter);
                     string clntName = cn[1];
@@ -2347,7 +2380,7 @@ namespace FtdiCommunication
             List<string> ret = new List<string>();
             foreach (var conn in _ClientSensorConnectionLines.Keys.ToList())
             {
-                if (conn.StartsWith(clientId))
+                if (conn.StartsWith(clientId + _Delimiter.ToString()))
                 {
                     string[] cn = conn.Split(_Delimiter);
                     string sensorName = cn[1];
