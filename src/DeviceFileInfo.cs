@@ -294,12 +294,11 @@ namespace FtdiCommunication
                 // local name on a machine in another time zone.
                 string fileName = "record_" + TimestampLocalTime.AsExactTimestampString(true) + FileExtension;
                 // The prefixed name needs both the prefix and the suffix. If only one was found,
-                // the default "record_" name is used. The prefixed form keeps only the date, so
-                // two records from the same day with the same prefix and suffix get the same local
-                // name.
+                // the default "record_" name is used. The prefixed form keeps the exact timestamp,
+                // like the default name.
                 if ((FileNamePrefix.Length != 0) && (FileNameSuffix.Length != 0))
                 {
-                    fileName = FileNamePrefix + "_" + TimestampLocalTime.ToString("yyyyMMdd") + "_" + FileNameSuffix + FileExtension;
+                    fileName = FileNamePrefix + "_" + TimestampLocalTime.AsExactTimestampString(true) + "_" + FileNameSuffix + FileExtension;
                 }
 
                 return fileName;

@@ -42,7 +42,7 @@ namespace FtdiCommunication.Tests
             Assert.Equal(".dat", info.FileExtension);
             Assert.Equal("ACME", info.FileNamePrefix);
             Assert.Equal("LEFT", info.FileNameSuffix);
-            Assert.Equal("ACME_" + Local.ToString("yyyyMMdd") + "_LEFT.dat", info.FileNameLocal);
+            Assert.Equal("ACME_" + Local.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "_LEFT.dat", info.FileNameLocal);
         }
 
         [Fact]
