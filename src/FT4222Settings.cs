@@ -79,9 +79,9 @@ namespace FtdiCommunication
             SPI_IOStrength = other.SPI_IOStrength;
             SPI_SSOStrength = other.SPI_SSOStrength;
             GPIO_Suspendout = other.GPIO_Suspendout;
-            // The array reference is shared, not copied, so changing a pin direction through
-            // either instance changes both.
-            GPIO_PinDirections = other.GPIO_PinDirections;
+            // The array is copied, so changing a pin direction through one instance does not
+            // change the other.
+            GPIO_PinDirections = (GPIO_Dir[])other.GPIO_PinDirections?.Clone();
             GPIO_PortForWrite = other.GPIO_PortForWrite;
             TimeoutEmptyWriteBufferInMs = other.TimeoutEmptyWriteBufferInMs;
             SPI_TransactionIndex = other.SPI_TransactionIndex;
