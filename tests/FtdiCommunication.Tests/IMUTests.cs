@@ -74,14 +74,14 @@ namespace FtdiCommunication.Tests
         [Fact]
         public void FullFrame_DecodesEveryFieldWithItsScaleAndEncodesBack()
         {
-            byte[] raw = Le(981, -981, 100, 16, 32, -48, 160, -8, 0, 720, -320, 5760, 6, 12, -6, 0, 100, 200, -300, 0, 0, 981)
+            byte[] raw = Le(981, -981, 100, 16, 32, -48, 160, -8, 0, 720, -320, 5760, 8192, 16384, -8192, 0, 100, 200, -300, 0, 0, 981)
                 .Append((byte)30).ToArray();
 
             var imu = new MatrixIMUData(raw, new IMUDataRequest(0xFF));
 
             AssertXyz(imu.RawData.Acceleration, (short)981, (short)-981, (short)100);
             Assert.Equal((short)5760, imu.RawData.EulerAngles.Yaw);
-            // acceleration and gravity /100 (m/s²), magnetic field, rate and Euler /16, quaternion /12
+            // acceleration and gravity /100 (m/s²), magnetic field, rate and Euler /16, quaternion /16384
             AssertXyz(imu.Data.Acceleration, 9.81f, -9.81f, 1f);
             AssertXyz(imu.Data.MagneticFieldStrength, 1f, 2f, -3f);
             AssertXyz(imu.Data.AngularRate, 10f, -0.5f, 0f);
@@ -97,7 +97,7 @@ namespace FtdiCommunication.Tests
         [Fact]
         public void SparseFrame_PacksOnlyRequestedFieldsBackToBack()
         {
-            byte[] raw = Le(6, 12, -6, 0, 100, 0, -981).Append((byte)21).ToArray();
+            byte[] raw = Le(8192, 16384, -8192, 0, 100, 0, -981).Append((byte)21).ToArray();
 
             var imu = new MatrixIMUData(raw, new IMUDataRequest(0xD0));
 

@@ -85,7 +85,7 @@ namespace FtdiCommunication.MatrixSensor.IMU
         protected Euler<T> m_EulerAngles;
 
         /// <summary>
-        /// Quaternion in decimal value with scale of 1/12
+        /// Quaternion in decimal value with scale of 1/16384
         /// </summary>
         protected Quaternion<T> m_Quaternion;
 
@@ -248,7 +248,7 @@ namespace FtdiCommunication.MatrixSensor.IMU
         }
 
         /// <summary>
-        /// Quaternion in decimal value with scale of 1/12
+        /// Quaternion in decimal value with scale of 1/16384
         /// </summary>
         public Quaternion<T> Quaternion
         {

@@ -441,7 +441,7 @@ namespace FtdiCommunication.MatrixSensor.IMU
         {
             // Fields that were not requested are still converted from their zero defaults and come
             // out as 0. Integer counts are divided as floats, so fractions are kept. For example,
-            // AngularRate X = 160 gives 160 / 16 = 10.0. Quaternion W = 6 gives 6 / 12 = 0.5.
+            // AngularRate X = 160 gives 160 / 16 = 10.0. Quaternion W = 8192 gives 8192 / 16384 = 0.5.
             // Acceleration X = 981 gives 981 / 100 = 9.81.
             IMUData<float> retVal = new IMUData<float>()
             {
@@ -449,7 +449,7 @@ namespace FtdiCommunication.MatrixSensor.IMU
                 MagneticFieldStrength = new Point3D<float>(rawIMUData.MagneticFieldStrength.X / 16.0f, rawIMUData.MagneticFieldStrength.Y / 16.0f, rawIMUData.MagneticFieldStrength.Z / 16.0f),
                 AngularRate = new Point3D<float>(rawIMUData.AngularRate.X / 16.0f, rawIMUData.AngularRate.Y / 16.0f, rawIMUData.AngularRate.Z / 16.0f),
                 EulerAngles = new Euler<float>(rawIMUData.EulerAngles.Pitch / 16.0f, rawIMUData.EulerAngles.Roll / 16.0f, rawIMUData.EulerAngles.Yaw / 16.0f),
-                Quaternion = new Quaternion<float>(rawIMUData.Quaternion.W / 12.0f, rawIMUData.Quaternion.X / 12.0f, rawIMUData.Quaternion.Y / 12.0f, rawIMUData.Quaternion.Z / 12.0f),
+                Quaternion = new Quaternion<float>(rawIMUData.Quaternion.W / 16384.0f, rawIMUData.Quaternion.X / 16384.0f, rawIMUData.Quaternion.Y / 16384.0f, rawIMUData.Quaternion.Z / 16384.0f),
                 LinearAcceleration = new Point3D<float>(rawIMUData.LinearAcceleration.X / 100.0f, rawIMUData.LinearAcceleration.Y / 100.0f, rawIMUData.LinearAcceleration.Z / 100.0f),
                 GravityVector = new Point3D<float>(rawIMUData.GravityVector.X / 100.0f, rawIMUData.GravityVector.Y / 100.0f, rawIMUData.GravityVector.Z / 100.0f),
                 Temperature = rawIMUData.Temperature
