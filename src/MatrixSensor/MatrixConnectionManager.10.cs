@@ -390,7 +390,7 @@ namespace FtdiCommunication.MatrixSensor
                                 }
                             }
                             // In temp-file mode the record array stays null, so saving through
-                            // this dialog dereferences null and the general catch reports failure.
+                            // this dialog copies the temporary record file instead.
                             if (Settings.Default.PlantaPress_ShowSaveDialogForRecordFile)
                             {
                                 SaveFileDialog saveDataFileDialog = new SaveFileDialog();
@@ -399,7 +399,15 @@ namespace FtdiCommunication.MatrixSensor
                                 if (saveDataFileDialog.ShowDialog() == true)
                                 {
                                     using (Stream fs = saveDataFileDialog.OpenFile())
-                                        await fs.WriteAsync(clientRecordDataFile[clientIdx]!, 0, clientRecordDataFile[clientIdx]!.Length);
+                                    {
+                                        if (Settings.Default.PlantaPress_UseTmpFilesForRecord)
+                                        {
+                                            using (FileStream fsSrc = File.OpenRead(this.p_strRecordingFileName[clientIdx]))
+                                                await fsSrc.CopyToAsync(fs);
+                                        }
+                                        else
+                                            await fs.WriteAsync(clientRecordDataFile[clientIdx]!, 0, clientRecordDataFile[clientIdx]!.Length);
+                                    }
                                 }
                                 saveDataFileDialog = null;
                             }
