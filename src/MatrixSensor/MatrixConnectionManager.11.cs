@@ -136,9 +136,8 @@ namespace FtdiCommunication.MatrixSensor
                                             // Progress is computed before this frame is read, so
                                             // it runs from 0 up to just below 100. The final 100
                                             // is sent separately once the last frame is done. If
-                                            // nMaxLoops is zero this division throws before the
-                                            // try block and leaves the method.
-                                            int iProgressInPercent = (int)(100 * iLoopCount / nMaxLoops);
+                                            // nMaxLoops is zero the progress stays at 0.
+                                            int iProgressInPercent = nMaxLoops > 0 ? (int)(100 * iLoopCount / nMaxLoops) : 0;
 
                                             try
                                             {
