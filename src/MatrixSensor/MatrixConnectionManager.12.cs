@@ -22,6 +22,7 @@ namespace FtdiCommunication.MatrixSensor
             bool bRecordInfoCheckSuccessful = true;
             async Task<byte[]> ListenForRecord()
             {
+                bool bListenAcquired = false;
                 try
                 {
                     Logger.LogInfo($"Starting Task (ID:{Task.CurrentId}) for listen RecordData...");
@@ -34,6 +35,7 @@ namespace FtdiCommunication.MatrixSensor
                         if (IsListenThreadFinished)
                         {
                             IsListenThreadFinished = false;
+                            bListenAcquired = true;
                         }
                         else
                         {
@@ -89,7 +91,10 @@ namespace FtdiCommunication.MatrixSensor
                 }
                 finally
                 {
-                    IsListenThreadFinished = true;
+                    if (bListenAcquired)
+                    {
+                        IsListenThreadFinished = true;
+                    }
                     Logger.LogInfo($"Ending Task (ID:{Task.CurrentId}) for listen RecordData...");
                 }
                 return null;
@@ -112,6 +117,7 @@ namespace FtdiCommunication.MatrixSensor
                             if (responseErrorDictionary.TryGetValue("RecordDataLength", out recordDataLength))
                             {
                                 ExpectedOverallRecordDataByteLength[clientIdx] = Convert.ToInt32(recordDataLength);
+                                bRecordInfoCheckSuccessful = true;
                                 if (CurrentRecordTimestamp != null && CurrentRecordTimestamp.Any(it => it != null))
                                 {
                                     var currentRecordTimestamp = "";
@@ -137,8 +143,8 @@ namespace FtdiCommunication.MatrixSensor
                         else
                         {
                             // An empty or null answer marks the check as failed. A later
-                            // successful answer that passes or skips the timestamp check does not
-                            // reset the flag.
+                            // successful answer that passes or skips the timestamp check resets
+                            // the flag.
                             bRecordInfoCheckSuccessful = false;
                         }
                         nTryCount++;
@@ -153,11 +159,12 @@ namespace FtdiCommunication.MatrixSensor
                 catch (Exception ex)
                 {
                     Logger.LogException("GetRecordInfo(...) failed unexpected!", ex);
+                    bRecordInfoCheckSuccessful = false;
                 }
 
-                // Returns false when an unexpected exception occurs, because the flag is only true
-                // until a failed check. If every attempt returned data without a length, this can
-                // still return true while the expected length stays unset.
+                // Returns false when an unexpected exception occurs. If every attempt returned
+                // data without a length, this can still return true while the expected length
+                // stays unset.
                 return bRecordInfoCheckSuccessful;
             }
 
