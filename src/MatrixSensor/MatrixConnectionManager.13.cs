@@ -63,6 +63,7 @@ namespace FtdiCommunication.MatrixSensor
                                     if (dict.TryGetValue("RecordDataLength", out value))
                                     {
                                         ExpectedOverallRecordDataByteLength[clientIdx] = Convert.ToInt32(value);
+                                        bRecordInfoCheckSuccessful = true;
 
                                         // The timestamp check only runs when at least one session
                                         // timestamp is set. If none is set, any record with a
@@ -112,6 +113,7 @@ namespace FtdiCommunication.MatrixSensor
                         catch (Exception ex)
                         {
                             Logger.LogException($"GetRecordInfo(...) failed unexpected!", ex);
+                            bRecordInfoCheckSuccessful = false;
                         }
 
                         // This result is the session check, not whether GetRecordInfo answered. If
@@ -161,6 +163,7 @@ namespace FtdiCommunication.MatrixSensor
                     #region Run RecordListen-Task
                     bool bSuccess = await Task.Run(async () =>
                     {
+                        bool bListenAcquired = false;
                         try
                         {
                             Logger.LogInfo($"Starting Task (ID:{Task.CurrentId}) for listen RecordData...");
@@ -174,6 +177,7 @@ namespace FtdiCommunication.MatrixSensor
                                     return false;
                                 }
                                 IsListenThreadFinished = false;
+                                bListenAcquired = true;
                             }
 
                             // The stream is published through StreamRecordRawDataTempFile so that
@@ -243,7 +247,10 @@ namespace FtdiCommunication.MatrixSensor
                         {
                             // This is reset in finally so that a failed or cancelled run does not
                             // block later transfers.
-                            IsListenThreadFinished = true;
+                            if (bListenAcquired)
+                            {
+                                IsListenThreadFinished = true;
+                            }
                             Logger.LogInfo($"Ending Task (ID:{Task.CurrentId}) for listen RecordData...");
                         }
 
