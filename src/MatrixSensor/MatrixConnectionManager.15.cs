@@ -191,6 +191,12 @@ namespace FtdiCommunication.MatrixSensor
                         {
                             StopListeningData();
                         }
+                        else
+                        {
+                            // bad-signal counts start over so later passes run the timeout checks
+                            BadSignalCounter = 0;
+                            Array.Clear(communicationErrorsFromClient, 0, communicationErrorsFromClient.Length);
+                        }
                         continue;
                     }
 
