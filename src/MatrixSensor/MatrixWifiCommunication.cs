@@ -405,7 +405,7 @@ namespace FtdiCommunication.MatrixSensor
                             if (this.ConnectionScreenCtrl != null)
                             {
                                 // The labelled icon is built only when device parameters exist.
-                                // The else branch below still dereferences DeviceParameters.
+                                // Otherwise the compatible icon of the parsed variant is shown.
                                 if (data.DeviceParameters != null)
                                 {
                                     double labelOffsetY = data.DeviceParameters.Sensor.IconLabelOffsetY;
@@ -420,7 +420,7 @@ namespace FtdiCommunication.MatrixSensor
                                 }
                                 else
                                 {
-                                    this.ConnectionScreenCtrl.ChangeSensorImage(sensorKey, data.DeviceParameters.Sensor.IconCompatible);
+                                    this.ConnectionScreenCtrl.ChangeSensorImage(sensorKey, DeviceSetInfo.GetSensorDeviceParameterVariant(deviceType, boardVersion, hardwareVersion, cubeVariant).Sensor.IconCompatible);
                                 }
                                 this.ConnectionScreenCtrl.SetSensorToolTip(sensorKey, compTooltip);
                             }
