@@ -265,6 +265,11 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             // derived from YDim.
             XDim = other.XDim;
             YDim = other.YDim;
+            m_IsInitialized = other.m_IsInitialized;
+            m_SensorTypeId = other.m_SensorTypeId;
+            m_SensorSubTypeId = other.m_SensorSubTypeId;
+            m_SensorVariantId = other.m_SensorVariantId;
+            m_SensorHWVersion = other.m_SensorHWVersion;
             // Assigning through the setters raises PropertyChanged, but no handler can be attached
             // yet inside the constructor.
             SensorCellCount = other.SensorCellCount;
@@ -611,9 +616,15 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             if (!otherRenderParameters.GetType().Equals(typeof(GenericMatrixSensorRenderParametersBase))) { return false; }
 
             // The check requires the exact base type, so derived instances never compare equal.
-            // Both byte arrays must be non-null for SequenceEqual to run.
-            return m_MemberDatFileBytes_CONTOURPOINTS.SequenceEqual(((GenericMatrixSensorRenderParametersBase)otherRenderParameters).m_MemberDatFileBytes_CONTOURPOINTS) &&
-                m_MemberDatFileBytes_CELLPOSITIONPOINTS.SequenceEqual(((GenericMatrixSensorRenderParametersBase)otherRenderParameters).m_MemberDatFileBytes_CELLPOSITIONPOINTS);
+            // A missing byte array is equal only to another missing byte array.
+            return BytesAreEqual(m_MemberDatFileBytes_CONTOURPOINTS, ((GenericMatrixSensorRenderParametersBase)otherRenderParameters).m_MemberDatFileBytes_CONTOURPOINTS) &&
+                BytesAreEqual(m_MemberDatFileBytes_CELLPOSITIONPOINTS, ((GenericMatrixSensorRenderParametersBase)otherRenderParameters).m_MemberDatFileBytes_CELLPOSITIONPOINTS);
+        }
+
+        private static bool BytesAreEqual(byte[] first, byte[] second)
+        {
+            if (first is null || second is null) { return first is null && second is null; }
+            return first.SequenceEqual(second);
         }
 
         /// <summary>
