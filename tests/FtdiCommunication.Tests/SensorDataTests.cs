@@ -73,6 +73,7 @@ namespace FtdiCommunication.Tests
             set.SetSensorDataByIndex("pnp", 0, ref bag);
 
             Assert.False(set.IsSensorDataDefined(0));
+            Assert.False(set.IsSensorDataDefined(-1));
             Assert.Equal(0u, set.GetSensorDataByIndex(0).MatrixSize);
             Assert.Equal(-1, set.GetVisualizationPos(0));
         }

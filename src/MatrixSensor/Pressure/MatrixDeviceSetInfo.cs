@@ -27,8 +27,8 @@ namespace FtdiCommunication.MatrixSensor.Pressure
         #region Class MatrixSensorData
         /// <summary>
         /// Holds one connector's sensor identity, the raw property bags, and the calibration
-        /// decoded from them. The property setters are the only place the decoded calibration is
-        /// refreshed.
+        /// decoded from them. The property setters and deserialization are the only places the
+        /// decoded calibration is refreshed.
         /// </summary>
         [DataContract(Name = "MatrixSensorData")]
         [KnownType(typeof(SensorThresholdParameters))]
@@ -198,9 +198,12 @@ namespace FtdiCommunication.MatrixSensor.Pressure
 
 
                     m_MaxSensorMatrixSize = 256;
-                    // The thresholds are always rebuilt for the current matrix size. This also
-                    // replaces any deserialized threshold object.
-                    m_SensorThresholdParameters = new SensorThresholdParameters(MatrixSize);
+                    // The thresholds are rebuilt for the current matrix size, unless a
+                    // deserialized threshold object is present.
+                    if (!bFromSerializedData || m_SensorThresholdParameters == null)
+                    {
+                        m_SensorThresholdParameters = new SensorThresholdParameters(MatrixSize);
+                    }
 
                     if (!bFromSerializedData)
                     {
@@ -229,10 +232,12 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             [OnDeserialized]
             void OnDeserialize(StreamingContext sc)
             {
-                // Restores the threshold parameters, which are not kept in this form, from the
-                // deserialized identity fields. The true flag keeps the loaded ids and
-                // dictionaries, and loaded thresholds are not reset.
+                // Completes initialization from the deserialized identity fields. The true flag
+                // keeps the loaded ids and dictionaries, and loaded thresholds are not reset.
                 InitMatrixSensor(SensorTypeId, SensorSubTypeId, SensorVariantId, SensorPositionId, MatrixSize, SensorHWVersion, true);
+                GetCalibrationParameters(m_dictSensorProperties, out m_arrSensorCalibParameters_C0, out m_arrSensorCalibParameters_C1, out m_arrSensorCalibParameters_C2, out m_arrSensorCalibParameters_C3, out m_arrSensorCalibParameters_C4);
+                GetCalibGainFactors(m_dictClientProperties, out m_CalibGainFactors);
+                GetCalibGainOffsets(m_dictClientProperties, out m_CalibGainOffsets);
 
               
             }
@@ -1264,16 +1269,16 @@ namespace FtdiCommunication.MatrixSensor.Pressure
 
         bool CheckValidityOfIndex(int clientIndex)
         {
-            // -1 and -2 are logged as warnings but are not rejected here. They then fail the >=
-            // check only if negative comparisons pass, so they return true and throw on array
-            // access.
+            // -1 and -2 are logged as warnings and rejected.
             if(clientIndex == -1)
             {
                 Logger.LogWarn("Sensor data index invalid! (=-1) Maybe Master disturbed!");
+                return false;
             }
             else if(clientIndex == -2)
             {
                 Logger.LogWarn("Sensor data index invalid! (=-2) Maybe all sensors are disturbed!");
+                return false;
             }
             else if (clientIndex < 0)
             {
