@@ -135,11 +135,11 @@ namespace FtdiCommunication.MatrixSensor.Pressure
         }
 
         /// <summary>
-        /// Total cells minus the real cells minus one. Example: m=200 and n=100 give 99.
+        /// Total cells minus the real cells. Example: m=200 and n=100 give 100.
         /// </summary>
         public virtual uint VirtualSensorCellCount
         {
-            get { return (uint)m - (uint)n - 1; }
+            get { return (uint)m - (uint)n; }
         }
 
         public virtual Size VisualizationRenderSize
