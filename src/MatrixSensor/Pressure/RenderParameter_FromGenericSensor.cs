@@ -28,8 +28,8 @@ namespace FtdiCommunication.MatrixSensor.Pressure
         }
 
         /// <summary>
-        /// The copy constructor does not copy MirrorHorizontal or MirrorVertical, so a copy always
-        /// starts with both set to false.
+        /// The copy constructor also copies MirrorHorizontal and MirrorVertical, so a copy keeps
+        /// the mirroring of the original.
         /// </summary>
         public RenderParameter_FromGenericSensor(RenderParameter_FromGenericSensor other)
         {
@@ -41,11 +41,13 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             SensorTypeString = other.SensorTypeString;
             SensorSubTypeString = other.SensorSubTypeString;
             SensorVariantString = other.SensorVariantString;
+            MirrorHorizontal = other.MirrorHorizontal;
+            MirrorVertical = other.MirrorVertical;
         }
 
 		public override object Clone()
 		{
-            // A Clone goes through the copy constructor, so it carries the same mirroring limits
+            // A Clone goes through the copy constructor, so it carries the same mirroring settings
             // as a copy.
             RenderParameter_FromGenericSensor clone = new RenderParameter_FromGenericSensor(this);
             return clone;
