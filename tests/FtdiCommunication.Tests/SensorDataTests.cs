@@ -164,19 +164,19 @@ namespace FtdiCommunication.Tests
         }
 
         [Fact]
-        public void ResetDefaultThresholds_FillsArraysAndReTaraTakesPrecedence()
+        public void ResetDefaultThresholds_FillsArraysAndLeavesReTaraAtZero()
         {
             var thresholds = new SensorThresholdParameters(2);
 
             thresholds.ResetDefaultThresholds(7, 1, 80, 3);
 
-            Assert.Equal(new[] { 7f, 7f }, thresholds.ReTaraThresholds);
+            Assert.Equal(new[] { 0f, 0f }, thresholds.ReTaraThresholds);
             Assert.Equal(new[] { 1f, 1f }, thresholds.LowThresholds);
             Assert.Equal(new[] { 80f, 80f }, thresholds.HighThresholds);
             Assert.Equal(new[] { 3f, 3f }, thresholds.NeutralThresholds);
             Assert.Equal(80f, thresholds.MaxSensorValue);
-            Assert.True(thresholds.WasReCalibrated);
-            Assert.Same(thresholds.ReTaraThresholds, thresholds.TaraThresholds);
+            Assert.False(thresholds.WasReCalibrated);
+            Assert.Equal(new[] { 7f, 7f }, thresholds.TaraThresholds);
         }
 
         [Fact]
@@ -189,7 +189,7 @@ namespace FtdiCommunication.Tests
             thresholds.ResetDefaultThresholds(7, 1, 80, 3);
 
             Assert.True(thresholds.WasCalibrated);
-            Assert.True(thresholds.WasReCalibrated);
+            Assert.False(thresholds.WasReCalibrated);
         }
 
         [Theory]

@@ -425,9 +425,9 @@ namespace FtdiCommunication.MatrixSensor.Pressure
 
             // Re-Tara-Thresholds
             reTaraThresholds = new float[this.MatrixSize];
-            // Re-tara is filled with the tara default too. With a non-zero tara default,
-            // WasReCalibrated reports true, and TaraThresholds returns this array.
-            for (int i = 0; i < reTaraThresholds.Length; ++i) reTaraThresholds[i] = this.TaraDefaultTreshold;
+            // Re-tara is filled with 0, so WasReCalibrated stays false until a second tara is set,
+            // and TaraThresholds returns the first tara array.
+            for (int i = 0; i < reTaraThresholds.Length; ++i) reTaraThresholds[i] = 0f;
 
 
             // Low-Thresholds
