@@ -295,6 +295,7 @@ namespace FtdiCommunication
                             //The sensors that where connected as well are now not longer connected
                             ReadySensors[clientIDX] = false;
                             CompatibleSensors[clientIDX] = false;
+                            FoundSensorSerials[clientIDX] = null;
                         }
                         await Task.Delay(10);
                     }
