@@ -1,7 +1,0 @@
-
-namespace FtdiCommunication
-{
-    public abstract partial class CommunicationBase
-    {
-    }
-}
