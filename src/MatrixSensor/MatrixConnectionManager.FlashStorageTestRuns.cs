@@ -36,7 +36,7 @@ namespace FtdiCommunication.MatrixSensor
             this.DatasetId = masterDataId;
 
             bool[] isClientUnpluggedAndCompatibleButRecording = ArrayHelper.CreateAndInitArray(this.ConnectionCount, false);
-            bool[] error_ReadingFlashStatus = ArrayHelper.CreateAndInitArray(this.ConnectionCount, false);
+            bool[] flashStatusUsable = ArrayHelper.CreateAndInitArray(this.ConnectionCount, false);
 
             this.CurrentRecordTimeStampUtc = DateTime.UtcNow;
 
@@ -62,20 +62,19 @@ namespace FtdiCommunication.MatrixSensor
                     while (retry_StatusReq_Count < retry_StatusReq_Total)
                     {
                         FlashStorageStatesOfClients[clientIndex] = (await WifiCommunication.GetFlashstorageStatus(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(clientIndex)));
-                        // Despite its name, error_ReadingFlashStatus is set true when the status
-                        // is usable, meaning anything other than UNKNOWN, NO_SDCARD,
-                        // SDCARD_ERROR or SDCARD_FULL. Only such clients go on to the start loop
-                        // below.
+                        // flashStatusUsable is set true when the status is anything other
+                        // than UNKNOWN, NO_SDCARD, SDCARD_ERROR or SDCARD_FULL. Only such clients
+                        // go on to the start loop below.
                         if (FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.UNKNOWN || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.NO_SDCARD
                         || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.SDCARD_ERROR || FlashStorageStatesOfClients[clientIndex] == FlashStorageStatus.SDCARD_FULL)
                         {
                             await Logger.LogErrorAsync($"StartRecord2FlashStorage({clientIndex}): SDCard Problem! FlashStorageStatus is {FlashStorageStatesOfClients[clientIndex]}");
 
-                            error_ReadingFlashStatus[clientIndex] = false;
+                            flashStatusUsable[clientIndex] = false;
                         }
                         else
                         {
-                            error_ReadingFlashStatus[clientIndex] = true;
+                            flashStatusUsable[clientIndex] = true;
                             break;
                         }
 
@@ -93,7 +92,7 @@ namespace FtdiCommunication.MatrixSensor
                     // The counter is reused for the start phase, so it must be reset first.
                     retry_StatusReq_Count = 0;
 
-                    if (error_ReadingFlashStatus[clientIndex])
+                    if (flashStatusUsable[clientIndex])
                     {
                         while (retry_StatusReq_Count < retry_StatusReq_Total)
                         {
@@ -141,7 +140,7 @@ namespace FtdiCommunication.MatrixSensor
                 // Stops the whole start when a plugged, compatible client whose status check
                 // succeeded is still not recording after the start attempts. Clients already
                 // handled are rolled back, and later clients are never tried.
-                if (!(isClientUnpluggedAndCompatibleButRecording[clientIndex] || (! error_ReadingFlashStatus[clientIndex])
+                if (!(isClientUnpluggedAndCompatibleButRecording[clientIndex] || (! flashStatusUsable[clientIndex])
                     || await IsSensorClientRecordingToSdCard(clientIndex)))
                 {
                     //! not recording apparently, so reset all clients (if at least one of them was recording)
@@ -187,7 +186,7 @@ namespace FtdiCommunication.MatrixSensor
                     continue;
 
                 // Check if no error occured while starting
-                if (await IsSensorClientRecordingToSdCard(sensorIndex) == false && !error_ReadingFlashStatus[sensorIndex])
+                if (await IsSensorClientRecordingToSdCard(sensorIndex) == false && !flashStatusUsable[sensorIndex])
                 {
                     // The error code is 11 plus the numeric FlashStorageStatus of the first client
                     // that failed. For example, a status with value 3 gives 14. A result of 0
@@ -212,7 +211,7 @@ namespace FtdiCommunication.MatrixSensor
             const int RETRY_STATUS_REQ_MAX_TOTAL = 5;
 
             bool[] isClientUnpluggedAndCompatibleButRecording = ArrayHelper.CreateAndInitArray(this.ConnectionCount, false);
-            bool[] error_ReadingFlashStatus = ArrayHelper.CreateAndInitArray(this.ConnectionCount, false);
+            bool[] flashStatusUsable = ArrayHelper.CreateAndInitArray(this.ConnectionCount, false);
             DateTime currTimeStampUtc = DateTime.UtcNow;
 
             // Get all Connected Client Ids

@@ -157,7 +157,7 @@ namespace FtdiCommunication.MatrixSensor
                     }
 
                     // sum clients values and set indicators
-                    bool isAnyNecessaryClientRemaining = true;
+                    bool noNecessaryClientRemaining = true;
                     for (short i = 0; i < ShallStopListeningDataFromClient.Length; i++)
                     {
                         // Clients that were already stopped and never started streaming count as
@@ -169,13 +169,13 @@ namespace FtdiCommunication.MatrixSensor
                         }
                         if (IsClientAllowedListeningData(i))
                         {
-                            // The flag name reads inversely: it stays true only when no allowed
-                            // client is left, and in that case streaming stops.
-                            isAnyNecessaryClientRemaining = false;
+                            // The flag stays true only when no allowed client is left, and in
+                            // that case streaming stops.
+                            noNecessaryClientRemaining = false;
                         }
                         // else client not used anymore and streaming is no more needed
                     }
-                    if (isAnyNecessaryClientRemaining)
+                    if (noNecessaryClientRemaining)
                     {
                         StopListeningData();
                     }

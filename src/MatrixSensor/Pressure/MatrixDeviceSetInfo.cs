@@ -923,17 +923,15 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             }
             private float findMultiplierFromShort(short raw)
             {
-                // Despite its name, this is the high-order byte of the 16-bit value; only its bits
-                // 4 and 5 select the range.
-                byte low = (byte)(raw >> 8);
-                byte high = (byte)(raw & 0xFF);
+                // Only bits 4 and 5 of the high-order byte select the range.
+                byte high = (byte)(raw >> 8);
 
                 foreach (KeyValuePair<byte, float> it in Multipliers)
                 {
                     // The order 0x30, 0x20, 0x10, 0x00 matters: a value with both range bits set
                     // must match 0x30 before 0x20 or 0x10, and the 0x00 entry always matches, so
                     // the final return 0 is reached only if the list changes.
-                    if ((low & it.Key) == it.Key)
+                    if ((high & it.Key) == it.Key)
                         return it.Value;
                 }
 
@@ -956,12 +954,11 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             }
             private float findOffsetFromShort(short raw)
             {
-                byte low = (byte)(raw >> 8);
-                byte high = (byte)(raw & 0xFF);
+                byte high = (byte)(raw >> 8);
 
                 foreach (KeyValuePair<byte, float> it in Offsets)
                 {
-                    if ((low & it.Key) == it.Key)
+                    if ((high & it.Key) == it.Key)
                         return it.Value;
                 }
 
@@ -1048,8 +1045,7 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             }
             private static float FindMultiplierFromShortStatic(short raw, float[] calibGainFactors)
             {
-                byte low = (byte)(raw >> 8);
-                byte high = (byte)(raw & 0xFF);
+                byte high = (byte)(raw >> 8);
 
                 List<KeyValuePair<byte, float>> listMultipliers = new List<KeyValuePair<byte, float>>
                 {
@@ -1060,7 +1056,7 @@ namespace FtdiCommunication.MatrixSensor.Pressure
                 };
                 foreach (KeyValuePair<byte, float> it in listMultipliers)
                 {
-                    if ((low & it.Key) == it.Key)
+                    if ((high & it.Key) == it.Key)
                         return it.Value;
                 }
                 
@@ -1068,8 +1064,7 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             }
             private static float FindOffsetFromShortStatic(short raw, float [] calibGainOffsets)
             {
-                byte low = (byte)(raw >> 8);
-                byte high = (byte)(raw & 0xFF);
+                byte high = (byte)(raw >> 8);
 
                 List<KeyValuePair<byte, float>> listOffsets = new List<KeyValuePair<byte, float>>
                 {
@@ -1080,7 +1075,7 @@ namespace FtdiCommunication.MatrixSensor.Pressure
                 };
                 foreach (KeyValuePair<byte, float> it in listOffsets)
                 {
-                    if ((low & it.Key) == it.Key)
+                    if ((high & it.Key) == it.Key)
                         return it.Value;
                 }
 
