@@ -513,6 +513,8 @@ namespace FtdiCommunication
             // directions of each client or sensor change.
             ARR_CLIENT_EVENTS = new ushort[]{ EVT_CLIENTCONNECTED, EVT_CLIENTDISCONNECTED };
             ARR_SENSOR_EVENTS = new ushort[] { EVT_SENSORCONNECTED, EVT_SENSORDISCONNECTED };
+            _sArrDefaultMasterHandshakeEvents = new ushort[] { EVT_CLIENTCONNECTED, EVT_CLIENTDISCONNECTED, EVT_SENSORCONNECTED, EVT_SENSORDISCONNECTED, EVT_HEARTBEAT, EVT_HARDWARELOGMSG };
+            _sArrDefaultClientHandshakeEvents = new ushort[] { EVT_CLIENTDISCONNECTED, EVT_SENSORDISCONNECTED, EVT_HEARTBEAT, EVT_HARDWARELOGMSG };
         }
         protected static readonly Dictionary<int, string> CMD_NAMES;
 

@@ -476,7 +476,7 @@ namespace FtdiCommunication
             });
             // Returns false on cancellation or exhausted retries; in both cases the shared
             // CancelOperationTokenSource is cancelled.
-            if (!bResult || !ReadyClients[nClientIndex])
+            if (!ReadyClients[nClientIndex])
             {
                 if (cancelToken.IsCancellationRequested || CancelOperationTokenSource.IsCancellationRequested)
                 {
@@ -834,7 +834,7 @@ namespace FtdiCommunication
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private static readonly ushort[] _sArrDefaultMasterHandshakeEvents = { EVT_CLIENTCONNECTED, EVT_CLIENTDISCONNECTED, EVT_SENSORCONNECTED, EVT_SENSORDISCONNECTED, EVT_HEARTBEAT, EVT_HARDWARELOGMSG };
+        private static readonly ushort[] _sArrDefaultMasterHandshakeEvents;
 
         /// <summary>
         /// Default Masterhandshake events handled by the internal communication handling when starting.
@@ -846,7 +846,7 @@ namespace FtdiCommunication
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private static readonly ushort[] _sArrDefaultClientHandshakeEvents = { EVT_CLIENTDISCONNECTED, EVT_SENSORDISCONNECTED, EVT_HEARTBEAT, EVT_HARDWARELOGMSG };
+        private static readonly ushort[] _sArrDefaultClientHandshakeEvents;
 
         /// <summary>
         /// Default Clienthandshake events handled by the internal communication handling when starting.
