@@ -108,7 +108,7 @@ namespace FtdiCommunication
         /// Builds or reuses the device handles, opens them, and configures either the FT4222
         /// SPI/GPIO pair or a plain serial port. It then binds the read/write/clean delegates to
         /// the matching implementation. Any failing step returns false and leaves
-        /// IsSharedCommunicationInterfaceSet unchanged.
+        /// IsSharedCommunicationInterfaceSet false.
         /// </summary>
         protected bool InitSharedCommunicationInterface()
         {
@@ -147,6 +147,7 @@ namespace FtdiCommunication
             // This clears the disposed flag so that DisposeSharedDevice will release the newly
             // created handles later.
             _isSharedDeviceDisposed = false;
+            this.IsSharedCommunicationInterfaceSet = false;
             FTDI.FT_STATUS ftStatus = FTDI.FT_STATUS.FT_OK;
             OpenSharedConnection();
 
@@ -490,8 +491,8 @@ namespace FtdiCommunication
         }
 
         /// <summary>
-        /// A client is ready only if all four Communication arrays exist and reach the index. The
-        /// result itself depends only on the ready and compatible client flags.
+        /// A client is ready only if all four Communication arrays exist and reach the index, and
+        /// both the client and its sensor are ready and compatible.
         /// </summary>
         public bool IsSensorClientReadyToStream(int nSensorConnectionIndex)
         {
@@ -507,7 +508,8 @@ namespace FtdiCommunication
                     Communication.CompatibleSensors != null && nSensorConnectionIndex < Communication.CompatibleSensors.Length)
                 {
                     return Communication.ReadyClients[nSensorConnectionIndex] && 
-                        Communication.CompatibleClients[nSensorConnectionIndex];
+                        Communication.CompatibleClients[nSensorConnectionIndex] &&
+                        Communication.ReadySensors[nSensorConnectionIndex] && Communication.CompatibleSensors[nSensorConnectionIndex];
                 }
             }
             return false;
@@ -660,6 +662,7 @@ namespace FtdiCommunication
                     CurrentUSBMasterInfo = null;
                     CurrentPortSettings = null;
                     CurrentFT4222Settings = null;
+                    this.IsSharedCommunicationInterfaceSet = false;
                 }
                 // The simulation reference is dropped whenever disposing is requested, even if the
                 // interface was never initialized.
