@@ -666,6 +666,8 @@ namespace FtdiCommunication
         if (!writeSuccess) {
           return false;
         }
+        if (ExpectedFileParts[clientIdx].Remove(new KeyValuePair<uint, ushort>(packageOffset, packageLength)))
+          ReadCountRecordDataByteLength[clientIdx] += packageLength;
 
         // clientIdx is used to index arrays above, so a negative index would already have thrown
         // before this test is reached.
@@ -683,9 +685,9 @@ namespace FtdiCommunication
 
         // Re-Assemble Downloaded File on package offset (written packages not continous, has gaps because of repetitions)
         Array.Copy(packageBytes, 0, ExpectedRecordData[clientIdx], packageOffset, packageLength);
-        // The byte count grows by every written package, repeats included, so it can exceed the
-        // actual file size.
-        ReadCountRecordDataByteLength[clientIdx] = ReadCountRecordDataByteLength[clientIdx] + packageLength;
+        // A written part leaves the expected list and is counted once; a repeat is not counted again.
+        if (ExpectedFileParts[clientIdx].Remove(new KeyValuePair<uint, ushort>(packageOffset, packageLength)))
+          ReadCountRecordDataByteLength[clientIdx] = ReadCountRecordDataByteLength[clientIdx] + packageLength;
         isFinished = (clientIdx > -1) == true && //*
                             ExpectedFileParts[clientIdx].Count == 0;
       }

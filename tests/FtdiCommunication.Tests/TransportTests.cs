@@ -60,6 +60,8 @@ namespace FtdiCommunication.Tests
         protected override bool WriteMessageTo(byte[] m, DeviceType d, bool w) => false;
         public Task<TransactionResponse> Transact(string pnp, TransactionRequest r, int t = 0, bool w = false) => DoTransaction(pnp, r, t, w);
         public Task<bool> ReadLiveStream() { ShallListeningData = IsListeningForData = true; return DirectReadStreamFromClients(CancellationToken.None, CommunicationMode.LiveStream); }
+        public Task<bool> ReadRecordStream() { FlashStorageStatesOfClients ??= new FlashStorageStatus[1]; ShallListeningData = IsListeningForData = true; return DirectReadStreamFromClients(CancellationToken.None, CommunicationMode.RecordStream); }
+        public FlashStorageStatus RecordState => FlashStorageStatesOfClients[0];
         public bool AsyncListenerFinished => IsListenAsyncCommunicationThreadFinished;
         public Task<bool> ServeUpdateTransfer(CommunicationBase communication, ushort addr, byte[] image) { Communication = communication; ShallListeningData = true; return ListenForUpdateTransferMessages(addr, image); }
     }
@@ -286,6 +288,35 @@ namespace FtdiCommunication.Tests
 
                 Assert.Equal(image, received);
                 Assert.Equal(CommunicationBase.CMD_ENDUPDATETRANSFER, new TransactionResponse(spi.Writes[^1]).Command);
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task RecordStreamRead_WritesEachExpectedPartOnce_AndSucceedsWhenAllAreIn()
+        {
+            var (spi, _) = AttachMaster();
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                manager.ProcessDownloadDataCancellationTokenSource = new CancellationTokenSource();
+                manager.ExpectedRecordData = new[] { new byte[8] };
+                manager.ExpectedFileParts = new[] { new List<KeyValuePair<uint, ushort>> { new(0, 4), new(4, 4) } };
+                manager.ReadCountRecordDataByteLength = new long[1];
+                byte[] Part(uint offset, ushort msgId) => new TransactionResponse(0x0001, CommunicationBase.CMD_GETRECORDDATA, msgId, BitConverter.GetBytes(offset)
+                    .Concat(BitConverter.GetBytes((ushort)4)).Concat(Enumerable.Range((int)offset + 1, 4).Select(i => (byte)i)).ToArray()).Transaction;
+                // The first part comes twice (a repeat), then the second.
+                foreach (var frame in new[] { Part(0, 1), Part(0, 2), Part(4, 3) })
+                {
+                    spi.QueueRead(frame);
+                    await manager.ReadRecordStream().WaitAsync(TimeSpan.FromSeconds(10));
+                }
+
+                Assert.Empty(manager.ExpectedFileParts[0]);
+                Assert.Equal(8, manager.ReadCountRecordDataByteLength[0]);
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, manager.ExpectedRecordData[0]);
+                Assert.Equal(FlashStorageStatus.DownloadRecordDataSucceeded, manager.RecordState);
             }
             finally { Release(manager); }
         }
