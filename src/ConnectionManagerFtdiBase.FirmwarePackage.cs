@@ -23,12 +23,11 @@ namespace FtdiCommunication
         private async Task<bool> CheckClients()
         {
             var clientAddresses = await Communication.GetConnectedDevices(CurrentUSBMasterInfo.PnPDeviceId);
-            int clientCount = clientAddresses.Count;
 
             // Battery flags start true and are set false for a low battery. Connection flags start
             // false and are set true for no answer. Both are indexed by client index.
-            bool[] reqBatteryState = ArrayHelper.CreateAndInitArray(clientCount, true);
-            bool[] reqConnectionState = ArrayHelper.CreateAndInitArray(clientCount, false);
+            bool[] reqBatteryState = ArrayHelper.CreateAndInitArray((int)ConnectionCount, true);
+            bool[] reqConnectionState = ArrayHelper.CreateAndInitArray((int)ConnectionCount, false);
 
             // Broadcast operations are not tied to one client, so they are left out of the count
             // of needed addresses.
@@ -274,9 +273,8 @@ namespace FtdiCommunication
 
                 if (_percentProgressCallback != null)
                 {
-                    // For example, with 4 files the steps report (0+1)/4=0, 101/4=25, 201/4=50 and
-                    // 301/4=75. 100 is never reached here.
-                    int progress = (int)(((100 * c) + 1) / numberOfUpdates);
+                    // For example, with 4 files the steps report 25, 50, 75 and 100.
+                    int progress = (int)((100 * (c + 1)) / numberOfUpdates);
 
                     // Mit der Fortschrittsanzeige sparen ....
                     if (progress > progressOld)
