@@ -88,6 +88,7 @@ namespace FtdiCommunication
             }
             catch (Exception)
             {
+                return -2;
             }
             finally
             {
@@ -98,8 +99,7 @@ namespace FtdiCommunication
                 FinishFirmwareUpdate();
             }
 
-            // An exception in the try block is swallowed, so the count at that moment is returned.
-            // That can be 0 even though no step finished.
+            // An exception in the try block returns -2 above.
             return failedUpdateOperationsCount;
         }
 
