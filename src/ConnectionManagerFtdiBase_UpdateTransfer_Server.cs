@@ -68,14 +68,16 @@ namespace FtdiCommunication
                 isCommunicationError = request.IsCommunicationError;
                 if (isCommunicationError && request.PayloadData != null && request.PayloadData.Length > 0)
                 {
-                  // An error transaction from an address below 1 is logged as an error from the
-                  // master; listening still continues.
+                  // An error transaction from an address below 1 is an error from the master: the
+                  // update ends as failed.
                   if(request.PayloadData.Length == 1)
                   {
                     await Logger.LogWarnAsync(String.Format("ListenForUpdateTransferMessages(...): While Update device with address {0} received Error Transaction from device {1} with code {2} !", addr, request.Address, request.PayloadData[0]));
                     if(request.Address < 1)   //master did send a error transaction, so we die too
                     {
                       bool s = await Logger.LogErrorAsync(String.Format("ListenForUpdateTransferMessages(...): Error while Update device with address {0}. Stop Update caused by Error Transaction from Master!", addr));
+                      UpdateError = true;
+                      this.StopListeningData();
                     }
                   }                  
                 }
