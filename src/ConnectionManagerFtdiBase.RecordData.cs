@@ -224,10 +224,8 @@ namespace FtdiCommunication
 			// Transfer
 			if (nModeFileParts == 1 || nModeFileParts == 2)
 			{
-				// Integer division skips a final partial part, so only whole parts are read; for
-				// example 2500 bytes with 1024-byte parts reads two parts and leaves the last 452
-				// bytes zero.
-				for (var j = 0; j < unFileSizeInBytes / FileTransferClientFilePartByteSize; j++)
+				// The part count is rounded up, so a final short part is read with its own length.
+				for (var j = 0; j < (unFileSizeInBytes + FileTransferClientFilePartByteSize - 1) / FileTransferClientFilePartByteSize; j++)
 				{
 					int filePartByteLength = (int)unFileSizeInBytes - j * (int)FileTransferClientFilePartByteSize >= FileTransferClientFilePartByteSize ? FileTransferClientFilePartByteSize : (int)unFileSizeInBytes - j * (int)FileTransferClientFilePartByteSize;
 
@@ -240,13 +238,13 @@ namespace FtdiCommunication
 						switch (nModeFileParts)
 						{
 							case 1:
-								return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), (uint)j * FileTransferClientFilePartByteSize, FileTransferClientFilePartByteSize);
+								return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), (uint)j * FileTransferClientFilePartByteSize, (ushort)filePartByteLength);
 							case 3:
 								return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), (uint)j * FileTransferClientFilePartByteSize, FileTransferClientFilePartByteSize);
 							default:
 								{
 									// Mode 2 indexes the list by j, so the list must hold at least
-									// as many entries as the number of whole parts.
+									// as many entries as the number of parts.
 									var nGlobalPageIndex = lstOnlySpecificFilePartsToDownload[j].Key;
 									var nPartIndex = lstOnlySpecificFilePartsToDownload[j].Value;
 
