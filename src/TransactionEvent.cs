@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Force.Crc32;
+using VisuPress.CoreTypes;
 using VisuPress.DataTransfer;
 
 namespace FtdiCommunication
@@ -247,11 +248,10 @@ namespace FtdiCommunication
         /// <param name="byArrTransactionData"></param>
         public TransactionEvent(byte[] byArrTransactionData)
         {
-            // This constructor always decodes little endian with CRC32, because the header info is
-            // built with false and the flags are never changed before Init.
-            _communicationIsBigEndian = false;
-            _useCRC32Checksum = true;
-            _thi = new TransactionHeaderInfo(false);
+            // Byte order and checksum follow BaseConstants, as for requests and responses.
+            _communicationIsBigEndian = BaseConstants.CommunicationIsBigEndian;
+            _useCRC32Checksum = BaseConstants.UseCRC32ForTransactions;
+            _thi = new TransactionHeaderInfo(_communicationIsBigEndian);
             _byArrTransaction = null;
             _byArrPayload = null;
             _uiAddress = 0;
