@@ -57,9 +57,8 @@ namespace FtdiCommunication
             Name = name;
             ComPort = comPort;
 
-            // Only an exact flag value of 2 counts as high speed; any other bit set alongside it
-            // makes this false.
-            IsHiSpeedDevice = foundFTDIDevice.Flags == 2;
+            // The flags are bits (1 opened, 2 high speed).
+            IsHiSpeedDevice = (foundFTDIDevice.Flags & 2) != 0;
             Flags = string.Format("{0:x}", foundFTDIDevice.Flags);
             Type = foundFTDIDevice.Type.ToString();
             // Eight upper-case hex digits with the vendor ID in the top half, for example
