@@ -53,7 +53,7 @@ namespace FtdiCommunication
             // return the same type.
             DeviceSetInfo = (TMatrixDeviceSetInfo)other.DeviceSetInfo.Clone();   // currently there is no native copy constructor for the device class provided. 
             PortSettings = new PortSettings(other.PortSettings);
-            // The network configuration is not copied and stays null in the new session.
+            USBMasterNetworkInfo = new MasterWifiNetworkConfiguration(other.USBMasterNetworkInfo);
             FT4222Settings = new FT4222Settings(other.FT4222Settings);
         }
 
