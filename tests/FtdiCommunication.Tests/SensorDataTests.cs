@@ -78,6 +78,23 @@ namespace FtdiCommunication.Tests
             Assert.Equal(-1, set.GetVisualizationPos(0));
         }
 
+        [Fact]
+        public void GenericRenderParameters_TaxelsInsideContour_SplitAtContourMiddle_KeyedBySensorIds()
+        {
+            var bag = SensorBag();
+            bag[BaseConstants.PROP_SENSOR_CONTOURPOINTS] = F(10, 20, 70, 20, 70, 140, 10, 140);
+            bag[BaseConstants.PROP_SENSOR_CELLPOSITIONPOINTS] = F(20, 130, 35, 70);
+
+            var render = new GenericMatrixSensorRenderParametersBase(bag);
+
+            var contour = render.ContourPointListUnscaled;
+            Assert.All(render.TaxelPointListUnscaled, p => Assert.InRange(p.Y, contour.Min(c => c.Y), contour.Max(c => c.Y)));
+            // midpoint of contour X 10..70 is 40, of Y 20..140 is 80: the second taxel lies below both
+            Assert.Equal(1, render.RightCellsStartIndex);
+            Assert.Equal(1, render.FrontCellsStartIndex);
+            Assert.Equal(MatrixDeviceSetInfo.RenderParamKey(7, 3, 5, "1.0"), render.RenderParamKey);
+        }
+
         [Theory]
         [InlineData(0x0123, 292f)]
         [InlineData(0x1123, 2930f)]

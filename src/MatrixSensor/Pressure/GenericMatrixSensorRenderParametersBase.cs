@@ -919,11 +919,9 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             else if (taxelPointCoordinateArray.Length.Equals(0)) { return null; }
 
             var pointList = new List<PointF>();
-            // These thresholds are half the contour extent, not its midpoint, and are compared
-            // against raw coordinates, so they only split the sensor in the middle when the
-            // contour's minimum is 0.
-            float xRightCellVal = m_Taxel_Width / 2.0f;
-            float yFrontCellVal = m_Taxel_Height / 2.0f;
+            // The contour's midpoint, compared against raw coordinates.
+            float xRightCellVal = m_MinTaxel_X + m_Taxel_Width / 2.0f;
+            float yFrontCellVal = m_MinTaxel_Y + m_Taxel_Height / 2.0f;
             try
             {
                 // The X span in pixels keeps the contour's aspect ratio against yDim; e.g. yDim
@@ -1020,10 +1018,9 @@ namespace FtdiCommunication.MatrixSensor.Pressure
                     float xRaw = taxelPointCoordinateArray[i];
                     float yRaw = taxelPointCoordinateArray[i + 1];
 
-                    // Unscaled taxels use the sensor's mirror flags, while unscaled contour points
-                    // below always flip only vertically, so the two lists can disagree in
-                    // orientation when MirrorHorizontal is set or MirrorVertical is cleared.
-                    PointF point = Transform(this.MirrorHorizontal, this.MirrorVertical, new PointF(xRaw, yRaw), new SizeF(m_Taxel_Width, m_Taxel_Height));
+                    // The same vertical flip as the unscaled contour points below, so the taxels
+                    // stay inside their contour.
+                    PointF point = Transform(false, true, new PointF(xRaw, yRaw), new SizeF(m_Taxel_Width, m_Taxel_Height));
 
                     pointList.Add(new PointF(point.X, point.Y));
                 }
@@ -1209,8 +1206,8 @@ namespace FtdiCommunication.MatrixSensor.Pressure
         {
             get
             {
-                // Always the fixed unknown key, independent of the sensor IDs read in Init.
-                return MatrixDeviceSetInfo.RenderParamKey(-1,-1,-1, "Unknown");
+                // The key the device set registers this sensor's variant under.
+                return MatrixDeviceSetInfo.RenderParamKey(SensorTypeId, SensorSubTypeId, SensorVariantId, SensorHWVersion ?? "Unknown");
             }
         }
 
