@@ -18,13 +18,15 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             x = genericSensor.VisualizationRenderSize.Width;
             y = genericSensor.VisualizationRenderSize.Height;
             n = genericSensor.SensorCellCount;
-            // m and q are always zero here because a generic sensor description supplies only a
-            // render size and a cell count.
-            m = 0;
+            // A generic sensor has no virtual cells, so m equals n; q is zero because a generic
+            // sensor description supplies no quadrangles.
+            m = n;
             q = 0;
             SensorTypeString = genericSensor.SensorTypeString;
             SensorSubTypeString = genericSensor.SensorSubTypeString;
             SensorVariantString = genericSensor.SensorVariantString;
+            MirrorHorizontal = genericSensor.MirrorHorizontal;
+            MirrorVertical = genericSensor.MirrorVertical;
         }
 
         /// <summary>
