@@ -16,8 +16,8 @@ namespace FtdiCommunication.MatrixSensor.Pressure
         }
 
         /// <summary>
-        /// Deep copy. Each part goes through its own copy constructor, so the sensor's render
-        /// parameters are not carried over.
+        /// Deep copy. Each part goes through its own copy constructor, the sensor's render
+        /// parameters included.
         /// </summary>
         public MatrixSensorDeviceParametersBase(MatrixSensorDeviceParametersBase other)
         {

@@ -30,9 +30,10 @@ namespace FtdiCommunication.MatrixSensor.Pressure
 
         public SensorParameterBase(SensorParameterBase other)
         {
-            // Render parameters and GenericRenderParameter are not copied; the new instance starts
-            // with neither and they must be assigned again.
-            m_RenderParameter = null;
+            // Render parameters and GenericRenderParameter are copied through their own Clone and
+            // copy constructor.
+            m_RenderParameter = (MatrixSensorRenderParametersBase)other.m_RenderParameter?.Clone();
+            GenericRenderParameter = other.GenericRenderParameter == null ? null : new GenericMatrixSensorRenderParametersBase(other.GenericRenderParameter);
             IconLabelText = other.IconLabelText;
             IconLabelFontSize = other.IconLabelFontSize;
             // Color is a value type, so this rebuilds the same ARGB value.
