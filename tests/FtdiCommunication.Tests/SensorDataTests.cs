@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
+using System.Xml.Linq;
 using FtdiCommunication.MatrixSensor.Pressure;
 using VisuPress.CoreTypes;
 using Xunit;
@@ -194,6 +197,16 @@ namespace FtdiCommunication.Tests
             Assert.Equal(80f, thresholds.MaxSensorValue);
             Assert.False(thresholds.WasReCalibrated);
             Assert.Equal(new[] { 7f, 7f }, thresholds.TaraThresholds);
+
+            // data saved without re-tara loads with re-tara at zero too
+            var serializer = new DataContractSerializer(typeof(SensorThresholdParameters));
+            var saved = new MemoryStream();
+            serializer.WriteObject(saved, thresholds);
+            var xml = XDocument.Parse(Encoding.UTF8.GetString(saved.ToArray()));
+            xml.Root.Elements().Where(e => e.Name.LocalName == "ReTaraThresholds").Remove();
+            var loaded = (SensorThresholdParameters)serializer.ReadObject(xml.CreateReader());
+            Assert.Equal(new[] { 0f, 0f }, loaded.ReTaraThresholds);
+            Assert.False(loaded.WasReCalibrated);
         }
 
         [Fact]

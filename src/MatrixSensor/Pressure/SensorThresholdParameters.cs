@@ -58,8 +58,8 @@ namespace FtdiCommunication.MatrixSensor.Pressure
         private float[] neutralThresholds;
 
         /// <summary>
-        /// This is not copied from another instance. Every constructor path sets it to
-        /// HighDefaultTreshold through ResetDefaultThresholds.
+        /// Every constructor path sets it to HighDefaultTreshold through ResetDefaultThresholds;
+        /// SensorThresholdParameters(SensorThresholdParameters) then copies the other instance's value.
         /// </summary>
         [DataMember(Name = "MaxSensorValue")] private float maxSensorValue;
 
@@ -156,6 +156,7 @@ namespace FtdiCommunication.MatrixSensor.Pressure
             SetNeutralThresholds(thresholdsToCopy.NeutralThresholds);
             SetLowThresholds(thresholdsToCopy.LowThresholds);
             SetHighThresholds(thresholdsToCopy.HighThresholds);
+            this.MaxSensorValue = thresholdsToCopy.MaxSensorValue;
         }
 
         /// <summary>
@@ -609,14 +610,14 @@ namespace FtdiCommunication.MatrixSensor.Pressure
         void OnDeserialized(StreamingContext c)
         {
             // Data saved without "ReTaraThresholds" gets a re-tara array of MatrixSize elements
-            // filled with the tara default. TaraSensorValues and TaraThresholds then have an array
-            // to read.
+            // filled with 0, so WasReCalibrated stays false and TaraThresholds returns the loaded
+            // tara.
             if (this.reTaraThresholds == null)
             {
                 this.reTaraThresholds = new float[this.MatrixSize];
                 for (int i = 0; i < this.reTaraThresholds.Length; ++i)
                 {
-                    this.reTaraThresholds[i] = this.TaraDefaultTreshold;
+                    this.reTaraThresholds[i] = 0f;
                 }
 
                 // The cache is cleared so WasReCalibrated is worked out from the rebuilt array on
