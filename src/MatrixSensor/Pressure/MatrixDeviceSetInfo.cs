@@ -236,6 +236,7 @@ namespace FtdiCommunication.MatrixSensor.Pressure
                 // keeps the loaded ids and dictionaries, and loaded thresholds are not reset.
                 InitMatrixSensor(SensorTypeId, SensorSubTypeId, SensorVariantId, SensorPositionId, MatrixSize, SensorHWVersion, true);
                 GetCalibrationParameters(m_dictSensorProperties, out m_arrSensorCalibParameters_C0, out m_arrSensorCalibParameters_C1, out m_arrSensorCalibParameters_C2, out m_arrSensorCalibParameters_C3, out m_arrSensorCalibParameters_C4);
+                GetSensorSurfaceAreaInMM2(m_dictSensorProperties, out m_uiSensorSurfaceAreaInMM2);
                 GetCalibGainFactors(m_dictClientProperties, out m_CalibGainFactors);
                 GetCalibGainOffsets(m_dictClientProperties, out m_CalibGainOffsets);
 
@@ -839,10 +840,9 @@ namespace FtdiCommunication.MatrixSensor.Pressure
                     if (dictSensorProperties.TryGetValue(BaseConstants.PROP_SENSOR_SENSORSURFACEAREA, out value_surface))
                     {
                         sensorSurfaceAreaInMM2 = TransferData.ConvertBytesTo<UInt32>(value_surface, 0, BaseConstants.CommunicationIsBigEndian);
+                        return true;
                     }
                 }
-                // Always returns false, even when the area was read, so callers cannot use the
-                // result to tell whether it was found.
                 return false;
             }
 
