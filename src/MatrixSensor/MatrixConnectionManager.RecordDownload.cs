@@ -459,11 +459,8 @@ namespace FtdiCommunication.MatrixSensor
                     // The awaited results are also in arrDoneProcess; reading tasks[].Result here
                     // does not block because WhenAll has already completed.
                     arrProcessDone[clientIdx] = tasks[clientIdx].Result;
-                    // A client whose processing returned false gets no end notification here, but
-                    // it still makes the overall result false.
-                    if (!arrProcessDone[clientIdx])
-                        continue;
-
+                    // Every client is told its own result; a false one also makes the overall
+                    // result false.
                     await NotifyForEndRecordTransferData(clientIdx, arrProcessDone[clientIdx]);
                     // The short pause separates the end notifications of successive clients.
                     await Task.Delay(100);
