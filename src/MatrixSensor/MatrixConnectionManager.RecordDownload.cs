@@ -426,9 +426,8 @@ namespace FtdiCommunication.MatrixSensor
                 // self start task for each connected client
                 for (int clientIdx = 0; clientIdx < this.ConnectionCount; clientIdx++)
                 {
-                    // Skipped clients still get a task. Their record array and calibration arrays
-                    // are null and their matrix size is 0, so HandleRecordDataSamples must accept
-                    // those inputs.
+                    // Skipped clients (no header dictionary set above) get a task that succeeds at
+                    // once, whether they are connected or not.
                     var task = new
                     {
                         tskClientIdx = clientIdx,
@@ -446,7 +445,7 @@ namespace FtdiCommunication.MatrixSensor
                     // Each client's samples are processed on its own long-running task. The
                     // anonymous object captures this iteration's values, so each lambda sees its
                     // own client index and arrays rather than the shared loop variable.
-                    tasks[clientIdx] = Task<bool>.Factory.StartNew(() =>
+                    tasks[clientIdx] = this.p_hmHeaderVariables[clientIdx] == null ? Task.FromResult(true) : Task<bool>.Factory.StartNew(() =>
                         HandleRecordDataReading(task.tskClientIdx, task.tskRecordMatrixSize, task.tskNeedDecodingRawValues,
                             task.tskSensorCalibParameters_C0, task.tskSensorCalibParameters_C1, task.tskSensorCalibParameters_C2, task.tskSensorCalibParameters_C3,
                             task.tskSensorCalibParameters_C4, task.tskGainFactors, task.tskGainOffsets, task.tskrArrClientRecordDataFile).Result, TaskCreationOptions.LongRunning);
