@@ -249,12 +249,12 @@ namespace FtdiCommunication.MatrixSensor
                             // general catch.
                             this.p_dictRecordFileParts[clientIdx] = devicePropsReceived!;
                             byte[] numberOfCellsArr = new byte[0];
-                            // The cell count is read only when stored as exactly two little-endian
-                            // bytes. In every other case the matrix size stays 0 and the tara
-                            // array below is empty.
+                            // The cell count is read only when stored as exactly two bytes, in the
+                            // link's byte order. In every other case the matrix size stays 0 and
+                            // the tara array below is empty.
                             if (this.p_dictRecordFileParts[clientIdx].TryGetValue(BaseConstants.PROP_SENSOR_NUMOFCELLS, out numberOfCellsArr) && numberOfCellsArr.Length == 2)
                             {
-                                clientRecordMatrixSize[clientIdx] = TransferData.ConvertBytesTo<UInt16>(numberOfCellsArr,0, Endianess.LittleEndian);
+                                clientRecordMatrixSize[clientIdx] = TransferData.ConvertBytesTo<UInt16>(numberOfCellsArr,0, CommunicationIsBigEndian);
                             }
 
                             byte[] serialNoDataArr = new byte[0];
@@ -294,9 +294,9 @@ namespace FtdiCommunication.MatrixSensor
                             float[] taraArray = new float[clientRecordMatrixSize[clientIdx]];
 
                             // The tara layout is a 2-byte serial length, the serial bytes, a
-                            // 2-byte data length, then one 4-byte float per cell in native byte
-                            // order. For example, with a 10-byte serial the floats start at offset
-                            // 14.
+                            // 2-byte data length, then one 4-byte float per cell, all in the
+                            // link's byte order. For example, with a 10-byte serial the floats
+                            // start at offset 14.
                             int taraFileRPointer = 0;
                             ushort taraSerialLength = TransferData.ConvertBytesTo<ushort>(fileDataTaraBytes, taraFileRPointer, CommunicationIsBigEndian);
                             taraFileRPointer += 2;
@@ -311,13 +311,12 @@ namespace FtdiCommunication.MatrixSensor
                                 taraFileRPointer += taraSerialLength;
                                 ushort rawTaraLength = TransferData.ConvertBytesTo<ushort>(fileDataTaraBytes, taraFileRPointer, CommunicationIsBigEndian);
                                 taraFileRPointer += 2;
-                                // The count copied comes from the matrix size, not from
+                                // The count read comes from the matrix size, not from
                                 // rawTaraLength. A file shorter than matrixSize*4 bytes after the
                                 // header throws.
-                                System.Buffer.BlockCopy(fileDataTaraBytes, taraFileRPointer, taraArray, 0, (int)(taraArray.Length * 4));
                                 for (int i = 0 ; i < taraArray.Length ; i++)
                                 {
-                                    this.p_dData_Pressure[clientIdx][i] = (float)taraArray[i];
+                                    this.p_dData_Pressure[clientIdx][i] = TransferData.ConvertBytesTo<Single>(fileDataTaraBytes, taraFileRPointer + i * 4, CommunicationIsBigEndian);
                                 }
                                 arrRecordDataOk[clientIdx] = true;
                                 await Logger.LogInfoAsync("Finish process sensor-tara file successful.");
