@@ -122,11 +122,10 @@ namespace FtdiCommunication.MatrixSensor
                                         // *** [Timestamp][SensorValues][IMUValues] ***
 
                                         bwPressure.Write((int)recordMatrixSize);
-                                        // The IMU file begins with the streaming request's bit
-                                        // mask byte. It comes from WifiCommunication, not
-                                        // from the request parsed out of this file's header.
+                                        // The IMU file begins with the bit mask byte of the
+                                        // request parsed out of this file's header.
                                         if (iIMUDataBufferSize > 0)
-                                            bwIMU.Write(WifiCommunication.IMUDataRequestForStreaming.GetAsBitMaskByte());
+                                            bwIMU.Write(IMUDataRequestHeader.GetAsBitMaskByte());
 
                                         while (!bFinished)
                                         {
@@ -235,7 +234,7 @@ namespace FtdiCommunication.MatrixSensor
                                                     {
                                                         // oMatrixIMUData is never stored in this branch.
                                                         // Only the raw IMU bytes are written to the file.
-                                                        MatrixIMUData oMatrixIMUData = new MatrixIMUData(arrIMURecordData, WifiCommunication.IMUDataRequestForStreaming);
+                                                        MatrixIMUData oMatrixIMUData = new MatrixIMUData(arrIMURecordData, IMUDataRequestHeader);
 
                                                         bwIMU.Write(oTimestamp.ToBinary());
                                                         bwIMU.Write(arrIMURecordData);
@@ -407,7 +406,7 @@ namespace FtdiCommunication.MatrixSensor
                                 // Accumulate IMU values
                                 if (arrIMURecordData != null && arrIMURecordData.Length > 0)
                                 {
-                                    MatrixIMUData oMatrixIMUData = new MatrixIMUData(arrIMURecordData, WifiCommunication.IMUDataRequestForStreaming);
+                                    MatrixIMUData oMatrixIMUData = new MatrixIMUData(arrIMURecordData, IMUDataRequestHeader);
 
                                     // IMU values are keyed by the same timestamp as the sensor
                                     // values, so both collections line up frame by frame.
