@@ -338,10 +338,8 @@ namespace FtdiCommunication.MatrixSensor
                     int iRecordFrameLength = iTimestampLength + iSensorDataBufferSize + iIMUDataBufferSize;
 
                     int iLoopCount = 0;
-                    // This count uses the full buffer length, including the header. It can be
-                    // higher than the number of frames actually present, so completion depends on
-                    // iLoopCount reaching it or on the for-loop bound running out.
-                    int nMaxLoops = arrClientRecordDataFile.Length / iRecordFrameLength;
+                    // This count covers the whole frames after the header.
+                    int nMaxLoops = (arrClientRecordDataFile.Length - iRecordDataStartPosition) / iRecordFrameLength;
                     int nLastFireProgresValue = 0;
 
                     await Logger.LogInfoAsync("Read sensor values...");
@@ -354,9 +352,9 @@ namespace FtdiCommunication.MatrixSensor
                         byte[] arrTimestamp = new byte[iTimestampLength];
                         byte[] arrSensorValues = new byte[iSensorDataBufferSize];
                         byte[] arrIMUValues = new byte[iIMUDataBufferSize];
-                        // If nMaxLoops is zero this division throws outside the try block. That
-                        // happens when the buffer is shorter than one frame.
-                        int iProgressInPercent = 100 * iLoopCount / nMaxLoops;
+                        // If nMaxLoops is zero (less than one frame after the header) the progress
+                        // stays at 0.
+                        int iProgressInPercent = nMaxLoops > 0 ? 100 * iLoopCount / nMaxLoops : 0;
 
                         try
                         {
@@ -425,9 +423,6 @@ namespace FtdiCommunication.MatrixSensor
                             nLastFireProgresValue = iProgressInPercent;
 
                             iLoopCount++;
-                            // When nMaxLoops overcounts, this point may never be reached, so no
-                            // final 100% event is sent. bRet still stays true from its initial
-                            // value.
                             if (iLoopCount >= nMaxLoops)
                             {
                                 await NotifyForProgressRecordTransferData(this, clientIdx, ".vprec", 100);
