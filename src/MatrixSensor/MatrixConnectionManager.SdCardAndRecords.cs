@@ -468,7 +468,7 @@ namespace FtdiCommunication.MatrixSensor
                     System.IO.Directory.Delete(tempFolderInstance, true);
                 }
 
-                return System.IO.Directory.Exists(tempFolderInstance);
+                return !System.IO.Directory.Exists(tempFolderInstance);
             }
             catch (Exception ex)
             {

@@ -1,6 +1,10 @@
 using System;
 using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using FtdiCommunication;
+using FtdiCommunication.MatrixSensor;
 using FtdiCommunication.Properties;
 using Xunit;
 
@@ -76,6 +80,19 @@ namespace FtdiCommunication.Tests
 
             Assert.False(info.IsInitialized);
             Assert.Equal("", info.FileNamePrefix);
+        }
+
+        [Fact]
+        public void CleanTempFolderForRecordFiles_RemovesTheDownloadFolder_AndReportsSuccess()
+        {
+            // The manager's constructor needs WPF; the temp folder calls read none of its members.
+            object manager = RuntimeHelpers.GetUninitializedObject(typeof(MatrixConnectionManager<SensorDataTests.TestDeviceSet>));
+            object Call(string name, params object[] args) => manager.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, args);
+            string clientFolder = (string)Call("GetTempFolderForRecordFiles", 0);
+            Assert.True(Directory.Exists(clientFolder));
+
+            Assert.True((bool)Call("CleanTempFolderForRecordFiles"));
+            Assert.False(Directory.Exists(clientFolder));
         }
     }
 }
