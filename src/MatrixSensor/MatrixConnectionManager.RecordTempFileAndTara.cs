@@ -310,9 +310,8 @@ namespace FtdiCommunication.MatrixSensor
                     await Task.Delay(100);
                 }
 
-                // If no attempt returned a value, this is the default pair with a null key and
-                // null array, not null. Null is returned only after an exception.
-                return taraInfo;
+                // Every answer ends the retries, so all attempts used means none answered.
+                return nTryCount < nRetryLimit ? taraInfo : null;
             }
             catch (Exception ex)
             {
