@@ -99,9 +99,7 @@ namespace FtdiCommunication.MatrixSensor
 
         public async Task<bool[]> SetScanRateForDeviceSet(int newScanFrequencyInHz, bool bSetAlsoForCurrentConnectedDeviceSet)
         {
-            // This ignores the passed flag and always also updates the current connected device
-            // set.
-            return await SetScanRateForDeviceSet(newScanFrequencyInHz, CurrentConnectedDeviceSet, true);
+            return await SetScanRateForDeviceSet(newScanFrequencyInHz, CurrentConnectedDeviceSet, bSetAlsoForCurrentConnectedDeviceSet);
         }
 
         public virtual async Task<bool[]> SetScanRateForDeviceSet(int newScanFrequencyInHz, MatrixDeviceSetInfo matrixDeviceSet, bool bSetAlsoForCurrentConnectedDeviceSet)
@@ -170,14 +168,15 @@ namespace FtdiCommunication.MatrixSensor
                                     }
                                     else
                                     {
-                                        // When setting the cycle fails, the properties still
-                                        // record the requested frequency, but the client reports
-                                        // failure.
-                                        if (TrySetScanFrequenciesToWiFiComClientProperties(i, CurrentClientScanFrequencyInHz, CurrentClientScanFrequencyInHz))
+                                        // When setting the cycle fails, the device keeps its old
+                                        // cycle, so the properties record that cycle's frequency as
+                                        // the used one, and the client reports failure.
+                                        freqInHz = (ushort)Math.Round(1000.0d / currentScanCycleInMs, MidpointRounding.AwayFromZero);
+                                        if (TrySetScanFrequenciesToWiFiComClientProperties(i, CurrentClientScanFrequencyInHz, freqInHz))
                                         {
                                             if (bSetAlsoForCurrentConnectedDeviceSet)
                                             {
-                                                TrySetScanFrequenciesToCurrentConnectedDeviceSetClientProperties(i, CurrentClientScanFrequencyInHz, CurrentClientScanFrequencyInHz);
+                                                TrySetScanFrequenciesToCurrentConnectedDeviceSetClientProperties(i, CurrentClientScanFrequencyInHz, freqInHz);
                                             }
                                         }
                                         rc[i] = false;
