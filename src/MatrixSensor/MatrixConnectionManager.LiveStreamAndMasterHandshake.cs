@@ -308,7 +308,7 @@ namespace FtdiCommunication.MatrixSensor
             await WifiCommunication.GetDeviceProperty(pnpDeviceId, devAddr, propId);
 
         public async Task<Dictionary<ushort, byte[]>> GetMasterDeviceProperties(string pnpDeviceId, ushort devAddr) =>
-            await WifiCommunication.GetDeviceProperties(CurrentUSBMasterInfo.PnPDeviceId, devAddr);
+            await WifiCommunication.GetDeviceProperties(pnpDeviceId, devAddr);
 
         public async Task<byte[]> GetMasterSensorProperty(string pnpDeviceId, ushort devAddr, ushort propId) =>
             await WifiCommunication.GetSensorProperty(pnpDeviceId, devAddr, propId);
