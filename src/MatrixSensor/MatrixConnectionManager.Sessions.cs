@@ -45,19 +45,19 @@ namespace FtdiCommunication.MatrixSensor
                     var sessionIdx = SessionContainer.IndexOf(SessionContainer.Find(it => sessionId.ToLower() == it.SessionId.ToLower()));
                     if (sessionIdx != CurrentActiveSessionIndex)
                     {
-                        // The switch below runs only when the currently active session holds
-                        // complete connection data; if it doesn't, nothing changes and the method
-                        // returns false although the requested session exists.
+                        // The switch below runs only when the requested session holds complete
+                        // connection data; if it doesn't, nothing changes and the method returns
+                        // false.
                         var prevActiveSessionIdx = CurrentActiveSessionIndex;
 
-                        // Check if current active session holds valid connection data:
-                        if ((CurrentActiveSessionIndex >= 0) 
-                            && (CurrentActiveSessionIndex < SessionContainer.Count)
-                            && (SessionContainer[CurrentActiveSessionIndex].USBMasterInfo != null) 
-                            && (SessionContainer[CurrentActiveSessionIndex].DeviceSetInfo != null) 
-                            && (SessionContainer[CurrentActiveSessionIndex].PortSettings != null) 
-                            && (SessionContainer[CurrentActiveSessionIndex].FT4222Settings != null) 
-                            && (SessionContainer[CurrentActiveSessionIndex].USBMasterNetworkInfo != null))
+                        // Check if requested session holds valid connection data:
+                        if ((sessionIdx >= 0) 
+                            && (sessionIdx < SessionContainer.Count)
+                            && (SessionContainer[sessionIdx].USBMasterInfo != null) 
+                            && (SessionContainer[sessionIdx].DeviceSetInfo != null) 
+                            && (SessionContainer[sessionIdx].PortSettings != null) 
+                            && (SessionContainer[sessionIdx].FT4222Settings != null) 
+                            && (SessionContainer[sessionIdx].USBMasterNetworkInfo != null))
                         {
                             // Switch current connection to the requested session:
 
