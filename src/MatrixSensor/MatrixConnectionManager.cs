@@ -254,10 +254,7 @@ namespace FtdiCommunication.MatrixSensor
                 this.SupportedFW_Master_Comm_MAJOR = new List<string>() { "v2.", "2.", // all supported FW versions
                                                                           "v3.", "3."};
             }
-            // This condition tests whether SupportedFW_Client_Comm_MAJOR is empty, not
-            // SupportedHW_Client_MAJOR. Because of that, the order of these blocks matters for
-            // whether the hardware list gets filled.
-            if ((this.SupportedHW_Client_MAJOR == null) || (SupportedFW_Client_Comm_MAJOR.Count == 0))
+            if ((this.SupportedHW_Client_MAJOR == null) || (this.SupportedHW_Client_MAJOR.Count == 0))
             {
                 this.SupportedHW_Client_MAJOR = new List<string>() { "v1.", "1.", // all supported HW versions
                                                                      "v2.", "2." };
