@@ -149,12 +149,12 @@ namespace FtdiCommunication.MatrixSensor
             {
                 lock (p_lockThis)
                 {
-                    // Only the lock is taken, with no second null check inside it, so two threads
-                    // that both see a null instance can each build a manager and the later one
-                    // replaces the earlier. The instance is never rebuilt, so a later call with a
-                    // different nConnectionCount still gets the first instance and its original
-                    // array sizes.
-                    p_instance = new MatrixConnectionManager<TMatrixDeviceSetInfo>(nConnectionCount);
+                    // The null check is repeated inside the lock, so two threads that both saw a
+                    // null instance build only one manager. The instance is never rebuilt, so a
+                    // later call with a different nConnectionCount still gets the first instance
+                    // and its original array sizes.
+                    if (p_instance == null)
+                        p_instance = new MatrixConnectionManager<TMatrixDeviceSetInfo>(nConnectionCount);
                 }
             }
             return p_instance;
