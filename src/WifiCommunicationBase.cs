@@ -21,9 +21,9 @@ namespace FtdiCommunication
         public static int START_MASTER = 0;
 
         /// <summary>
-        /// Scaled from the base start value; RECONNECT_CLIENTS on the next line reads its own field
-        /// during static initialisation, so it gets its default value of 0 times 4 rather than the
-        /// base value.
+        /// Scaled from the base start value. RECONNECT_CLIENTS on the next line reads its own field
+        /// during static initialisation, so it is 0; WIFI_SPECIFIC_TIMEOUTS gives this key the wait
+        /// before a paused handshake round starts over.
         /// </summary>
         public static int START_WIFIMASTER = 4 * START_MASTER;
         public static int RECONNECT_CLIENTS = 4 * RECONNECT_CLIENTS;
@@ -99,6 +99,7 @@ namespace FtdiCommunication
             { 0x3008, 200},   // CMD_SETPAIRINGTIMEOUT
             { 0x3009, 200},   // CMD_GETSESSION
             { 0x300a, 200},   // CMD_SETSESSION
+            { RECONNECT_CLIENTS, 1000},
         };
         #endregion Global public static members for WIFI CardioControl
 
