@@ -140,8 +140,8 @@ namespace FtdiCommunication
 
         /// <summary>
         /// Loops until cancellation, an IO error or repeated listing failures. It returns false on
-        /// an IO error or after three listing failures in a row, and true when an unexpected
-        /// exception is logged. Cancellation is rethrown.
+        /// an IO error, after three listing failures in a row, or when an unexpected exception is
+        /// logged. Cancellation is rethrown.
         /// </summary>
         private async Task<bool> WaitForReadyClientsAndSensors(CancellationToken cancelToken)
         {
@@ -386,7 +386,7 @@ namespace FtdiCommunication
                 Logger.LogException("WaitForReadyClientsAndSensors() failed!", ex);
             }
 
-            return true;
+            return false;
 
         }
     }
