@@ -362,11 +362,11 @@ namespace FtdiCommunication
                         //Check sensor compatibility
                         ReadySensors[sensorIDX] = await TryConnectCompatibleSensor(CurrentUSBDevice.PnPDeviceId, sensorID, cancelToken);
 
-                        //Remember the serial number of the sensor, if the property dictionary holds it
-                        if (SensorPropertyDictionaries != null && SensorPropertyDictionaries[sensorIDX] != null && SensorPropertyDictionaries[sensorIDX].ContainsKey(BaseConstants.PROP_SENSOR_SERIALNUMBER))
+                        //Remember the serial number of the sensor, if it is ready and the property dictionary holds it
+                        if (ReadySensors[sensorIDX] && SensorPropertyDictionaries != null && SensorPropertyDictionaries[sensorIDX] != null && SensorPropertyDictionaries[sensorIDX].ContainsKey(BaseConstants.PROP_SENSOR_SERIALNUMBER))
                         {
-                            // The serial is only remembered when the property dictionary holds it;
-                            // without one, the sensor is tested again every round.
+                            // The serial is only remembered for a ready sensor whose property
+                            // dictionary holds it; otherwise the sensor is tested again every round.
                             FoundSensorSerials[sensorIDX] = ByteArrayToString(SensorPropertyDictionaries[sensorIDX][BaseConstants.PROP_SENSOR_SERIALNUMBER], true);
                         }
 
