@@ -474,7 +474,7 @@ namespace FtdiCommunication
                                                 {
                                                     if ((await GetMasterFwVersion(masterDev.PnPDeviceId)).Item1 == 4)
                                                     {
-                                                        SetUSBDevice(masterDev, 0);
+                                                        await SetUSBDevice(masterDev, 0);
                                                         MasterPropertyDictionary = new Dictionary<ushort, byte[]>();
                                                         nRetVal = masterDevVec.IndexOf(device);
                                                         waitTimeoutTokenSource.Cancel();
