@@ -219,9 +219,7 @@ namespace FtdiCommunication.MatrixSensor
                         compTooltip = DeviceSetInfo.CompareForClientCompatibility(index, ref clientProperties, ref isCompatible);
                         if (isCompatible)
                         {
-                            // Stays false even in the compatible path, so the finally block below
-                            // always writes false to ClientIsCurrentlyPluggedAndCompatible.
-                            clientIsCurrentlyPluggedAndCompatible = false;
+                            clientIsCurrentlyPluggedAndCompatible = true;
                             if (this.ConnectionScreenCtrl != null)
                             {
                                 ConnectionScreenCtrl.SetClientToolTip(clientKey, compTooltip);
