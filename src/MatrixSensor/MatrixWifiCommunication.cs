@@ -689,14 +689,13 @@ namespace FtdiCommunication.MatrixSensor
 
         /// <summary>
         /// Clearing both arrays makes every client and sensor count as not connected until new
-        /// handshakes arrive. The description text is kept, because false is always passed on,
-        /// whatever the caller asked.
+        /// handshakes arrive.
         /// </summary>
         public void ResetConnectionView(bool resetDescription = true)
         {
             clientsConnected = ConnectionManager.ResetArrayForAllConnections<bool>(false);
             sensorsConnected = ConnectionManager.ResetArrayForAllConnections<bool>(false);
-            InitDeviceConnectionTopology(false);
+            InitDeviceConnectionTopology(resetDescription);
         }
 
         /// <summary>
