@@ -746,14 +746,14 @@ namespace FtdiCommunication.MatrixSensor
                 int sensorId = ConnectionScreenCtrl.IdFromElementName(sensorKey);
 
                 bool isBadSignal = false;
-                // A client counts as having a good signal only when its RSSI is strictly above the
+                // A client counts as having a good signal when its RSSI is at or above the
                 // streaming threshold. All entries stay true when no connection manager exists.
                 bool[] bRSSIClientIsOK = ArrayHelper.CreateAndInitArray<bool>((int)ConnectionCount, true);
                 if (ConnectionManager != null)
                 {
                     for (int ci = 0; ci < ConnectionCount; ci++)
                     {
-                        bRSSIClientIsOK[ci] = (ConnectionManager.GetRSSI(ci) > Settings.Default.RSSIThresholdStreaming);
+                        bRSSIClientIsOK[ci] = (ConnectionManager.GetRSSI(ci) >= Settings.Default.RSSIThresholdStreaming);
                     }
                 }
 
