@@ -1161,8 +1161,8 @@ namespace FtdiCommunication
         }
 
         /// <summary>
-        /// Removes the master, every client it links to, those clients' sensor lines, and the
-        /// master–client lines. The linked clients' sensors themselves stay.
+        /// Removes the master, every client it links to, those clients' sensors and sensor lines,
+        /// and the master–client lines, as RemoveClient does for one client.
         /// </summary>
         public void RemoveMaster(int devIdx)
         {
@@ -1193,6 +1193,13 @@ namespace FtdiCommunication
                                                 string clnt1Name = connName[0];
                                                 if (clnt1Name == clntName)
                                                 { // connection to specified client found,...
+                                                    foreach (UIElement sens in SensorGrid.Children.Cast<UIElement>().ToList())
+                                                    { // ... look for sensor...
+                                                        if (((FrameworkElement)sens).Name == connName[1])
+                                                        { // ... found!
+                                                            _ReferenceElementRemoveEvent((FrameworkElement)sens); // request sensor remove
+                                                        }
+                                                    }
                                                     _ReferenceLineRemoveEvent((Line)clntconn);// request connection line remove
                                                 }
                                             }
