@@ -123,7 +123,9 @@ namespace FtdiCommunication
 
                     // Device addresses start at 1 and map to slot address - 1, so address 1 fills
                     // slot 0. Address 0 is not stored at all, which also avoids a negative index.
-                    if (devAddr > 0)
+                    // Only a valid subtype response carries the flag; an error response of a device
+                    // without the subtype still does.
+                    if (devAddr > 0 && response2 != null && response2.IsValid)
                     {
                         int idx = (int)(devAddr - 1);
                         this.PluggedSensors[idx] = response2.SensorConnectedFlag;

@@ -222,17 +222,16 @@ namespace FtdiCommunication
 			int nFileContentIndex = 0;
 
 			// Transfer
-			if (nModeFileParts == 1 || nModeFileParts == 2)
+			if (nModeFileParts == 1 || nModeFileParts == 2 || nModeFileParts == 3)
 			{
-				// The part count is rounded up, so a final short part is read with its own length.
-				for (var j = 0; j < (unFileSizeInBytes + FileTransferClientFilePartByteSize - 1) / FileTransferClientFilePartByteSize; j++)
+				// The part count is rounded up, so a final short part is read with its own length;
+				// mode 2 reads each listed part, with the length the list gives it.
+				for (var j = 0; j < (nModeFileParts == 2 ? (uint)lstOnlySpecificFilePartsToDownload.Count : (unFileSizeInBytes + FileTransferClientFilePartByteSize - 1) / FileTransferClientFilePartByteSize); j++)
 				{
-					int filePartByteLength = (int)unFileSizeInBytes - j * (int)FileTransferClientFilePartByteSize >= FileTransferClientFilePartByteSize ? FileTransferClientFilePartByteSize : (int)unFileSizeInBytes - j * (int)FileTransferClientFilePartByteSize;
+					int filePartByteLength = nModeFileParts == 2 ? lstOnlySpecificFilePartsToDownload[j].Value : (int)unFileSizeInBytes - j * (int)FileTransferClientFilePartByteSize >= FileTransferClientFilePartByteSize ? FileTransferClientFilePartByteSize : (int)unFileSizeInBytes - j * (int)FileTransferClientFilePartByteSize;
 
 					var fileResult = new byte[FileTransferClientFilePartByteSize];
 
-					// Mode 3 is never reached inside this branch, so the big-file case in the
-					// switch is not taken here.
 					fileResult = await BlockReadFileTransferWithRetries<byte[]>(async () =>
 					{
 						switch (nModeFileParts)
@@ -240,11 +239,10 @@ namespace FtdiCommunication
 							case 1:
 								return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), (uint)j * FileTransferClientFilePartByteSize, (ushort)filePartByteLength);
 							case 3:
-								return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), (uint)j * FileTransferClientFilePartByteSize, FileTransferClientFilePartByteSize);
+								return await Communication.GetFileTransferData(CurrentUSBMasterInfo.PnPDeviceId, ClientAddressFromIndex(nSensorConnectionIndex), (uint)j * FileTransferClientFilePartByteSize, (ushort)filePartByteLength);
 							default:
 								{
-									// Mode 2 indexes the list by j, so the list must hold at least
-									// as many entries as the number of parts.
+									// Mode 2 reads the list's parts in list order.
 									var nGlobalPageIndex = lstOnlySpecificFilePartsToDownload[j].Key;
 									var nPartIndex = lstOnlySpecificFilePartsToDownload[j].Value;
 

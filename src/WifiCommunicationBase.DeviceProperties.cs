@@ -124,16 +124,16 @@ namespace FtdiCommunication
 
 				// this is to speed up connection on initial connnect, we dont need to do this for every device
 				// as the device is smart enough recognizing pluggged sensor
-				if (localResponse != null && devAddr > 0)
+				if (localResponse != null && localResponse.IsValid && devAddr > 0)
 				{
 					// Address 0 is the gateway and has no slot. Device address n is stored at slot
 					// n-1, so PluggedSensors needs at least devAddr entries. Otherwise the
 					// IndexOutOfRangeException lands in the general catch below, and the method
 					// returns only what was read so far.
 					int index = devAddr - 1;
-					// The flag comes from the subtype response, not the device type response. It
-					// is stored even when that response was invalid or an error; only a null
-					// response leaves the slot unchanged.
+					// The flag comes from the subtype response, not the device type response. A
+					// missing or invalid response leaves the slot unchanged; an error response of a
+					// device without the subtype still sets it.
 					PluggedSensors[index] = localResponse.SensorConnectedFlag;
 				}
 

@@ -62,6 +62,7 @@ namespace FtdiCommunication.Tests
         public Task<bool> ReadLiveStream() { ShallListeningData = IsListeningForData = true; return DirectReadStreamFromClients(CancellationToken.None, CommunicationMode.LiveStream); }
         public Task<bool> ReadRecordStream() { FlashStorageStatesOfClients ??= new FlashStorageStatus[1]; ShallListeningData = IsListeningForData = true; return DirectReadStreamFromClients(CancellationToken.None, CommunicationMode.RecordStream); }
         public FlashStorageStatus RecordState => FlashStorageStatesOfClients[0];
+        public Task<byte[]> DownloadFile(CommunicationBase communication, bool bigFile, List<KeyValuePair<uint, ushort>> parts) { Communication = communication; BigFileTransfer = bigFile; return DownloadFilesContinously(0, "data.bin", parts, null, true); }
         public bool AsyncListenerFinished => IsListenAsyncCommunicationThreadFinished;
         public Task<bool> ServeUpdateTransfer(CommunicationBase communication, ushort addr, byte[] image) { Communication = communication; ShallListeningData = true; return ListenForUpdateTransferMessages(addr, image); }
     }
@@ -317,6 +318,67 @@ namespace FtdiCommunication.Tests
                 Assert.Equal(8, manager.ReadCountRecordDataByteLength[0]);
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, manager.ExpectedRecordData[0]);
                 Assert.Equal(FlashStorageStatus.DownloadRecordDataSucceeded, manager.RecordState);
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task FileDownload_BigFileModeReadsTheWholeFile_ListedPartsAreReadInListOrder()
+        {
+            var (spi, _) = AttachMaster();
+            byte[] file = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
+            // The device: the file's size for the download start, the asked bytes for each part request.
+            spi.Reply = frame =>
+            {
+                var request = new TransactionRequest(frame);
+                byte[] payload = request.Command == CommunicationBase.CMD_BEGINFILEDOWNLOAD ? BitConverter.GetBytes((uint)file.Length)
+                    : request.Command == CommunicationBase.CMD_GETDOWNLOADTRANSFERDATA
+                        ? file.Skip((int)BitConverter.ToUInt32(request.PayloadData, 0)).Take(BitConverter.ToUInt16(request.PayloadData, 4)).ToArray()
+                        : new byte[] { 0 };
+                return new TransactionResponse(request.Address, request.Command, request.MessageId, payload).Transaction;
+            };
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                var communication = (CommunicationBase)RuntimeHelpers.GetUninitializedObject(typeof(MatrixWifiCommunication<SensorDataTests.TestDeviceSet>));
+                communication.ConnectionManager = manager;
+
+                Assert.Equal(file, await manager.DownloadFile(communication, true, null).WaitAsync(TimeSpan.FromSeconds(20)));
+
+                // three listed parts of a file of two 2048-byte parts: each is read, back to back
+                var parts = new List<KeyValuePair<uint, ushort>> { new(0, 10), new(100, 10), new(2500, 10) };
+                byte[] listed = await manager.DownloadFile(communication, false, parts).WaitAsync(TimeSpan.FromSeconds(20));
+                Assert.Equal(parts.SelectMany(p => file.Skip((int)p.Key).Take(p.Value)), listed.Take(30));
+            }
+            finally { Release(manager); }
+        }
+
+        [Fact]
+        public async Task GetDeviceProperties_SubtypeRequestUnanswered_KeepsThePluggedSensorFlag()
+        {
+            var (spi, _) = AttachMaster();
+            // The device answers each property request with two bytes, but not the subtype request.
+            spi.Reply = frame =>
+            {
+                var request = new TransactionRequest(frame);
+                return BitConverter.ToUInt16(request.PayloadData, 0) == VisuPress.CoreTypes.BaseConstants.PROP_DEVICE_SUBTYPE ? null
+                    : new TransactionResponse(request.Address, request.Command, request.MessageId, new byte[] { 1, 0 }).Transaction;
+            };
+            TestConnectionManager manager = null;
+            try
+            {
+                manager = await ConnectMaster();
+                var communication = (CommunicationBase)RuntimeHelpers.GetUninitializedObject(typeof(MatrixWifiCommunication<SensorDataTests.TestDeviceSet>));
+                communication.ConnectionManager = manager;
+                typeof(CommunicationBase).GetField("<PluggedSensors>k__BackingField", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .SetValue(communication, new[] { true });
+
+                var properties = await communication.GetDeviceProperties(manager.CurrentUSBMasterInfo.PnPDeviceId, 0x0001).WaitAsync(TimeSpan.FromSeconds(60));
+
+                Assert.True(properties.ContainsKey(VisuPress.CoreTypes.BaseConstants.PROP_DEVICE_TYPE));
+                Assert.False(properties.ContainsKey(VisuPress.CoreTypes.BaseConstants.PROP_DEVICE_SUBTYPE));
+                Assert.True(communication.PluggedSensors[0]);
             }
             finally { Release(manager); }
         }
