@@ -96,6 +96,8 @@ namespace FtdiCommunication.Tests
             Assert.Equal(1, render.RightCellsStartIndex);
             Assert.Equal(1, render.FrontCellsStartIndex);
             Assert.Equal(MatrixDeviceSetInfo.RenderParamKey(7, 3, 5, "1.0"), render.RenderParamKey);
+            // a file-based set compared with a generic sensor's set: unequal, no exception
+            Assert.False(new RenderParameter_FromGenericSensor().RenderParametersAreEqual(render));
         }
 
         [Theory]

@@ -69,12 +69,14 @@ namespace FtdiCommunication.MatrixSensor.Pressure
 
         /// <summary>
         /// Two render parameter sets count as equal when their taxel-position and contour files
-        /// match, ignoring case. Throws if the argument is not a MatrixSensorRenderParametersBase.
+        /// match, ignoring case. Any argument that is not a MatrixSensorRenderParametersBase is
+        /// unequal; a missing file name is equal only to another missing one.
         /// </summary>
         public bool RenderParametersAreEqual(object otherRenderParameters)
         {
-            return TaxelPositionsFile.ToLower() == ((MatrixSensorRenderParametersBase)otherRenderParameters).TaxelPositionsFile.ToLower() &&
-                    ContourFile.ToLower() == ((MatrixSensorRenderParametersBase)otherRenderParameters).ContourFile.ToLower();
+            return otherRenderParameters is MatrixSensorRenderParametersBase other &&
+                    TaxelPositionsFile?.ToLower() == other.TaxelPositionsFile?.ToLower() &&
+                    ContourFile?.ToLower() == other.ContourFile?.ToLower();
         }
         public MatrixSensorRenderParametersBase()
         {
