@@ -520,10 +520,8 @@ namespace FtdiCommunication
                     bResult = CheckSensorCompatibility(pnpDeviceId, clientAdress, ref sensorProperties, out bool bIsReadable, out bool bSensorIsCompatible);
 
                     // A hardware version above 0x00FF triggers extra reads before the properties
-                    // are accepted. The indexer throws KeyNotFoundException when
-                    // PROP_SENSOR_HWVERSION is missing, and the exception escapes Task.Run to the
-                    // caller.
-                    if (bResult && ConvertBytesTo<ushort>(sensorProperties[CoreTypes.BaseConstants.PROP_SENSOR_HWVERSION], 0) > 0x00FF && bSensorIsCompatible)
+                    // are accepted. A read without PROP_SENSOR_HWVERSION takes no extra reads.
+                    if (bResult && sensorProperties.TryGetValue(CoreTypes.BaseConstants.PROP_SENSOR_HWVERSION, out byte[] hwVersion) && ConvertBytesTo<ushort>(hwVersion, 0) > 0x00FF && bSensorIsCompatible)
                     {
                         // Up to nMaxRetrys / 5 = 4 re-reads with 50 ms pauses, stopping at the
                         // first read that again reports a version above 0x00FF and compatibility.
@@ -535,7 +533,8 @@ namespace FtdiCommunication
                             // instead of merging with the previous reply.
                             sensorProperties.Clear();
                             CheckSensorCompatibility(pnpDeviceId, clientAdress, ref sensorProperties, out bool bIsReadable2, out bool bSensorIsCompatible2);
-                            if (ConvertBytesTo<ushort>(sensorProperties[CoreTypes.BaseConstants.PROP_SENSOR_HWVERSION], 0) > 0x00FF && bSensorIsCompatible2)
+                            // A failed re-read leaves the key out and counts as not confirmed.
+                            if (sensorProperties.TryGetValue(CoreTypes.BaseConstants.PROP_SENSOR_HWVERSION, out byte[] hwVersion2) && ConvertBytesTo<ushort>(hwVersion2, 0) > 0x00FF && bSensorIsCompatible2)
                             {
                                 break;
                             }
