@@ -525,10 +525,9 @@ namespace FtdiCommunication
       if (isNewThreadRequired == true)
       {
         this.ResetListenToAsyncCommunicationCancellationTokenSource();
-        // StartNew with an async delegate returns Task<Task>, so the stored task completes when
-        // the inner task is first returned, not when listening ends.
+        // Unwrap keeps the listening task itself, so a running listener is not started twice.
         this.ListenForAsyncCommunicationTask
-                 = Task.Factory.StartNew<Task>(() => this.ListenAsyncCommunicationTask(), this.ListenToAsyncCommunicationCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+                 = Task.Factory.StartNew<Task>(() => this.ListenAsyncCommunicationTask(), this.ListenToAsyncCommunicationCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current).Unwrap();
       }
 
       // Set after the task may have started, so the loop waits for this flag before it listens.
