@@ -245,7 +245,7 @@ namespace FtdiCommunication
                     return false;
                 }
 
-                // Handshake.None keeps mode 0. The XON/XOFF characters stay 0 in every mode.
+                // Handshake.None keeps mode 0. The XON/XOFF characters are 0 except in XON/XOFF mode.
                 UInt16 uiHandshakeMode = 0;
                 byte ucXON = 0;
                 byte ucXOFF = 0;
@@ -256,6 +256,8 @@ namespace FtdiCommunication
                 else if (this.CurrentPortSettings.HandshakeMode == Handshake.XOn)
                 {
                     uiHandshakeMode = FTDI.FT_FLOW_CONTROL.FT_FLOW_XON_XOFF;
+                    ucXON = 0x11;
+                    ucXOFF = 0x13;
                 }
                 else if(this.CurrentPortSettings.HandshakeMode != Handshake.None)
                 {
